@@ -1,0 +1,123 @@
+/*
+ * Runs when the feature is activated. It makes sure the stored language settings exist and records
+ * the install time on the local Central Administration web application. It then sets fresh-install
+ * flags according to licence counts. If the ChartsLib store is empty, licences from an older store
+ * named by a fixed GUID are copied in under "WeltetiaCharts". The other receiver hooks do nothing.
+ */
+using System;
+using System.Security.Permissions;
+using Weltetia.Charts.Business.Helpers;
+using Weltetia.Licensing;
+using Weltetia.Licensing.Base;
+using Weltetia.Localization;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Security;
+using Weltetia.Charts;
+
+
+namespace Weltetia.Charts
+{
+    public class AdminFeatureReceiver : SPFeatureReceiver
+    {
+        public Type GetWebPartType()
+        {
+            return typeof(WeltetiaChartWebPart);
+        }
+
+        public override void FeatureActivated(SPFeatureReceiverProperties properties)
+        {
+            var langSettings = new LanguageSettings();
+            // The settings are created only when missing, so reactivating keeps the settings that
+            // already exist.
+            if (!langSettings.IfObjectExist())
+            {
+                langSettings.CreatePersistedObject();
+            }
+
+            // Written on every activation using local time, so each reactivation moves the
+            // recorded install time forward.
+            LicensingHelper.SetInstallationTime(WeltetiaProductType.ChartsLib, DateTime.Now, SPAdministrationWebApplication.Local);
+            // The flag is first set with (true, false). The branches below may set it again with
+            // other values after the licence checks.
+            LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.ChartsLib, SPAdministrationWebApplication.Local
+                                                        , true, false);
+
+            int licenseCount = LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.ChartsLib);
+            // The import step runs only when ChartsLib has no licences, so a later activation
+            // skips it once licences are present.
+            if (licenseCount == 0)
+            {
+                var licenseHelper =
+                    new LicenseOperationsHelper(new Guid("73216637-01C1-4A6D-8864-D0C87A01FC2D"));
+
+                var allChartsLicenses = licenseHelper.GetAllLicense();
+
+                // licenseCount now holds the older store's count. For example, if two licences are
+                // found, the count becomes 2, both are imported, and control goes to the else
+                // chain below.
+                licenseCount = allChartsLicenses.Count;
+                foreach (var chartLic in allChartsLicenses)
+                {
+                    LicensingHelper.ImportLicense(chartLic.LicenseKey, chartLic.ServerName
+                                                              , chartLic.ServerId, chartLic.IsLicenseImported,
+                                                              chartLic.ActivationDate, "WeltetiaCharts",
+                                                              chartLic.LicenseType, chartLic.LicenseIssuedFor,
+                                                              chartLic.TrialPeriod, SPAdministrationWebApplication.Local);
+
+                }
+            }
+
+            // Zero here means neither store held a licence, so ChartsLib's flag is set again with
+            // (false, false).
+            if (licenseCount == 0)
+            {
+                LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.ChartsLib
+                                                    , SPAdministrationWebApplication.Local
+                                                    , false, false);
+            }
+            else
+                if (licenseCount > 0 &&
+                    LicensingHelper.IsTrialOrStandard(
+                        LicensingHelper.GetLatestLicense(WeltetiaProductType.ChartsLib)))
+                {
+                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.ChartsLib
+                                                        , SPAdministrationWebApplication.Local
+                                                        , false, true);
+                }
+                else if (LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.ChartsLib) > 0 && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.DashboardFilter) == 0)
+                {
+                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.DashboardFilter
+                                                        , SPAdministrationWebApplication.Local
+                                                        , false, true);
+
+                }
+                else if (LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.ChartsLib) > 0 && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.DashboardFilter) > 0
+                    && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.DataDisplayWebpart) == 0)
+                {
+                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.DataDisplayWebpart
+                                                        , SPAdministrationWebApplication.Local
+                                                        , false, true);
+
+                }
+
+        }
+
+        /// <summary>
+        /// Deactivating leaves the settings, install time and licences set during activation
+        /// unchanged.
+        /// </summary>
+        public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
+        {
+        }
+
+        public override void FeatureInstalled(SPFeatureReceiverProperties properties)
+        {
+        }
+
+        public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
+        {
+        }
+
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+
+
+
+namespace Weltetia.Charts.Business.Helpers
+{
+    internal static class DataTypeHelper
+    {
+        #region Private Static Fields
+
+        private static readonly List<string> NumericNonIntegerType = new List<string>(new[]
+             {
+                 "System.Decimal",
+                 "System.Double",
+                 "System.Single",
+                 "System.Byte"
+             });
+
+        private static readonly List<string> IntegerType = new List<string>(new[]
+             {
+                 "System.Int16",
+                 "System.Int32",
+                 "System.Int64"
+             });
+
+        private static readonly List<string> DateTimeType = new List<string>(new[]
+             {
+                 "System.DateTime",
+                 "System.DateTimeOffset",
+                 "System.DateTimeKind"
+             });
+
+        #endregion
+
+
+        #region Public Static Methods
+
+        public static string GetSimplifiedDataType(string dataType)
+        {
+            if (NumericNonIntegerType.Contains(dataType))
+            {
+                return "Number";
+            }
+
+            if (IntegerType.Contains(dataType))
+            {
+                return "Integer Number";
+            }
+
+            if (DateTimeType.Contains(dataType))
+            {
+                return "Date/Time";
+            }
+
+            if (dataType == "Microsoft.SharePoint.SPFieldLookupValue")
+            {
+                return "Lookup Value";
+            }
+
+            if (dataType == "Microsoft.SharePoint.SPFieldCalculated")
+            {
+                return "Calculated Field";
+            }
+
+            if (dataType == "Microsoft.SharePoint.SPFieldUserValue")
+            {
+                return "User";
+            }
+
+            if (dataType == "System.String")
+            {
+                return "Text";
+            }
+
+            if (dataType == "System.Boolean")
+            {
+                return "Boolean";
+            }
+
+            if (dataType == "System.Byte[]")
+            {
+                return "Data";
+            }
+
+            return dataType;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,19 @@
+namespace Weltetia.Charts.Business.Helpers
+{
+    public class DefinedNamedRangedValue
+    {
+        public string NamedRange { get; set; }
+
+        public string FullAddress { get; set; }
+
+        public string SheetName { get; set; }
+
+        public string StartColumn { get; set; }
+
+        public string StartRow { get; set; }
+
+        public string EndColumn { get; set; }
+
+        public string EndRow { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+#region Using Directives
+
+
+#endregion
+
+namespace Weltetia.Charts.Logs
+{
+    public enum LogEntryType
+    {
+        Info,
+        Error
+    }
+}

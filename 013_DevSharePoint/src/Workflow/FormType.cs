@@ -1,0 +1,8 @@
+namespace Dev.SharePoint.Workflow
+{
+	public enum FormType
+	{
+		Association = 0,
+		Initiation = 1
+	}
+}
