@@ -26,7 +26,12 @@ namespace Dev.Core.Logs
         /// <summary>
         /// Info message
         /// </summary>
-        Info = 2
+        Info = 2,
+
+        /// <summary>
+        /// Exception message
+        /// </summary>
+        Exception = 3
     }
 
     public class LogProviderManager

@@ -1,0 +1,203 @@
+// Stand-in for the SharePoint host: part of the SharePoint stand-in, not the real product.
+// The one farm of this process, its one server and its services.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Microsoft.SharePoint.Administration
+{
+    public class SPFarm : SPPersistedObject
+    {
+        private static readonly object Sync = new object();
+        private static SPFarm local;
+
+        private readonly SPFeatureDefinitionCollection featureDefinitions = new SPFeatureDefinitionCollection();
+        private SPFeatureCollection features;
+
+        private SPFarm(string name, Guid id)
+            : base(name, null, id)
+        {
+        }
+
+        /// <summary>The farm of this process, with its server, web service and web applications.</summary>
+        public static SPFarm Local
+        {
+            get
+            {
+                lock (Sync)
+                {
+                    if (local == null)
+                    {
+                        local = new SPFarm("SharePoint_Config", StableId("farm:" + Environment.MachineName));
+                        local.Update();
+                        local.features = new SPFeatureCollection(local);
+                        new SPServer(Environment.MachineName, local).Update();
+                        SPWebService.CreateServices(local);
+                    }
+                    return local;
+                }
+            }
+        }
+
+        public SPServerCollection Servers
+        {
+            get { return new SPServerCollection(FindAll<SPServer>(Id)); }
+        }
+
+        public SPServiceCollection Services
+        {
+            get { return new SPServiceCollection(FindAll<SPService>(Id)); }
+        }
+
+        public SPFeatureDefinitionCollection FeatureDefinitions
+        {
+            get { return featureDefinitions; }
+        }
+
+        /// <summary>The features activated at farm scope.</summary>
+        public SPFeatureCollection Features
+        {
+            get { return features; }
+        }
+
+        public SPPersistedObject GetObject(Guid id)
+        {
+            return FindById(id);
+        }
+
+        public SPPersistedObject GetObject(string name, Guid parentId, Type type)
+        {
+            return FindByName(name, parentId, type);
+        }
+
+        public override void Delete()
+        {
+            throw new InvalidOperationException("The local farm cannot be deleted.");
+        }
+
+        // A Guid that stays the same for the same text, so ids survive a restart of the process.
+        internal static Guid StableId(string text)
+        {
+            using (MD5 md5 = MD5.Create())
+                return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+        }
+    }
+
+    public enum SPServerRole
+    {
+        Invalid,
+        WebFrontEnd,
+        Application,
+        SingleServer
+    }
+
+    public class SPServer : SPPersistedObject
+    {
+        private SPServer()
+        {
+        }
+
+        internal SPServer(string name, SPFarm farm)
+            : base(name, farm, SPFarm.StableId("server:" + name))
+        {
+            Role = SPServerRole.SingleServer;
+        }
+
+        /// <summary>The server this process runs on.</summary>
+        public static SPServer Local
+        {
+            get { return SPFarm.Local.Servers[Environment.MachineName]; }
+        }
+
+        public SPServerRole Role { get; set; }
+
+        public string Address
+        {
+            get { return Name; }
+        }
+    }
+
+    public class SPServerCollection : IEnumerable<SPServer>
+    {
+        private readonly List<SPServer> servers;
+
+        internal SPServerCollection(List<SPServer> servers)
+        {
+            this.servers = servers;
+        }
+
+        public int Count
+        {
+            get { return servers.Count; }
+        }
+
+        public SPServer this[string name]
+        {
+            get { return servers.Find(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)); }
+        }
+
+        public IEnumerator<SPServer> GetEnumerator()
+        {
+            return servers.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class SPService : SPPersistedObject
+    {
+        protected SPService()
+        {
+        }
+
+        protected SPService(string name, SPFarm farm)
+            : base(name, farm)
+        {
+        }
+
+        internal SPService(string name, SPFarm farm, Guid id)
+            : base(name, farm, id)
+        {
+        }
+    }
+
+    public class SPServiceCollection : IEnumerable<SPService>
+    {
+        private readonly List<SPService> services;
+
+        internal SPServiceCollection(List<SPService> services)
+        {
+            this.services = services;
+        }
+
+        public int Count
+        {
+            get { return services.Count; }
+        }
+
+        public SPService this[string name]
+        {
+            get { return services.Find(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)); }
+        }
+
+        public T GetValue<T>() where T : SPService
+        {
+            return (T)services.Find(s => s is T);
+        }
+
+        public IEnumerator<SPService> GetEnumerator()
+        {
+            return services.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}
