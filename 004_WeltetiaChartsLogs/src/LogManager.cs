@@ -127,6 +127,37 @@ namespace Weltetia.Charts.Logs
         }
 
         /// <summary>
+        /// Keeps the log list under a new "_Old" title and creates an empty one in its place.
+        /// </summary>
+        /// <returns>true when a new log list was created.</returns>
+        public static bool RenameList(SPWeb web)
+        {
+            if (!web.Lists.Contains(LogListNames.LogList.ListTitle))
+                return false;
+            var list = web.Lists[LogListNames.LogList.ListTitle];
+            StringBuilder newListName = new StringBuilder(LogListNames.LogList.ListTitle).Append("_Old");
+            while (web.Lists.Contains(newListName.ToString()))
+                newListName.Append("_Old");
+            list.Title = newListName.ToString();
+            list.Update();
+            return InitializeList(web) != null;
+        }
+
+        /// <summary>
+        /// Deletes every entry of the log list.
+        /// </summary>
+        /// <returns>false when the web has no log list.</returns>
+        public static bool ClearLogs(SPWeb web)
+        {
+            if (!web.Lists.Contains(LogListNames.LogList.ListTitle))
+                return false;
+            SPListItemCollection items = web.Lists[LogListNames.LogList.ListTitle].Items;
+            for (int i = items.Count - 1; i >= 0; i--)
+                items.Delete(i);
+            return true;
+        }
+
+        /// <summary>
         /// Logs the specified event.
         /// </summary>
         /// <param name="type">The type.</param>

@@ -81,10 +81,10 @@ namespace Weltetia.Charts.Logs
             // that logging never throws into the caller.
             try
             {
-                // LogEntryType values other than Information and Error write nothing.
+                // LogEntryType values other than Info and Error write nothing.
                 switch (msgType)
                 {
-                    case LogEntryType.Information:
+                    case LogEntryType.Info:
                         Manager.WriteTrace(SPULS.eventID, GetCategory(catInformation, catInformationText), TraceSeverity.High, rawMsg);
                         break;
                     case LogEntryType.Error:

@@ -1,4 +1,4 @@
-namespace Weltetia.Licensing.Base
+namespace Weltetia.Common
 {
     /// <summary>
     /// Values are powers of two apart from 1 and 2, and parsed key values are cast to them; keep

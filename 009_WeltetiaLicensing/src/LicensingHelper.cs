@@ -22,7 +22,7 @@ using System.Security;
 using Microsoft.SharePoint.Administration;
 using Weltetia.Localization;
 using Weltetia.Licensing.Validator;
-using WeltetiaProductType = Weltetia.Licensing.Base.WeltetiaProductType;
+using WeltetiaProductType = Weltetia.Common.WeltetiaProductType;
 
 namespace Weltetia.Licensing
 {

@@ -94,15 +94,15 @@ namespace Weltetia.Localization
             {
                 switch (this.ProductType)
                 {
-                    case WeltetiaProductType.DataGrid:
+                    case WeltetiaProductType.WeltetiaDataGrid:
                         _productType = "Weltetia//DataParts";
                         _resourceType = "DataGridLanguageStrings";
                         break;
-                    case WeltetiaProductType.Charts:
+                    case WeltetiaProductType.WeltetiaCharts:
                         _productType = "Weltetia//DataParts";
                         _resourceType = "ChartsLanguageStrings";
                         break;
-                    case WeltetiaProductType.DashboardFilters:
+                    case WeltetiaProductType.WeltetiaFilter:
                         _productType = "Weltetia//DataParts";
                         _resourceType = "DashboardFiltersLanguageStrings";
                         break;

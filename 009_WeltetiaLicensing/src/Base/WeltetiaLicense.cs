@@ -2,6 +2,7 @@ using System;
 using System.Security;
 using Weltetia.Licensing.Validator;
 using Weltetia.Localization;
+using Weltetia.Common;
 using Weltetia.Common.Utils;
 
 namespace Weltetia.Licensing.Base
