@@ -1,0 +1,49 @@
+/*
+ * The host example's web part page: takes its web parts from the stand-in's
+ * SPLimitedWebPartManager for its own URL and puts each in its zone, as SharePoint's web part
+ * page does.
+ */
+using System;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls.WebParts;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebPartPages;
+using SPWebPart = Microsoft.SharePoint.WebPartPages.WebPart;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+
+namespace Weltetia.Host
+{
+    public class DefaultPage : Page
+    {
+        protected HtmlForm form;
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            WebPartManager webPartManager = new WebPartManager { ID = "WebPartManager" };
+            form.Controls.Add(webPartManager);
+            string pageUrl = Request.AppRelativeCurrentExecutionFilePath.TrimStart('~', '/');
+            using (SPLimitedWebPartManager manager = SPContext.Current.Web.GetLimitedWebPartManager(pageUrl, PersonalizationScope.Shared))
+            {
+                foreach (WebPart webPart in manager.WebParts)
+                {
+                    SPWebPart spWebPart = webPart as SPWebPart;
+                    Zone(spWebPart == null ? "Main" : spWebPart.ZoneID).Controls.Add(webPart);
+                    webPartManager.AddWebPart(webPart);
+                }
+            }
+        }
+
+        private Control Zone(string zoneId)
+        {
+            Control zone = form.FindControl(zoneId);
+            if (zone == null)
+            {
+                zone = new HtmlGenericControl("div") { ID = zoneId };
+                form.Controls.Add(zone);
+            }
+            return zone;
+        }
+    }
+}
