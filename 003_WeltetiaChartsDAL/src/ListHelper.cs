@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Weltetia.Common.Utils.Extension;
+using Dev.SharePoint.Utils.Extensions;
 using Microsoft.SharePoint;
 
 namespace Weltetia.Charts.DAL
@@ -95,6 +96,22 @@ namespace Weltetia.Charts.DAL
             {
                 web.Lists[listTitle].Delete();
             }
+        }
+
+        /// <summary>
+        /// Check Column Definition of a column that is not required
+        /// </summary>
+        public static bool CheckColumnDefinition(SPList list, string displayName, SPFieldType type)
+        {
+            return CheckColumnDefinition(list, displayName, type, false);
+        }
+
+        /// <summary>
+        /// Check Column Definition of a column that is not required, with its field configuration
+        /// </summary>
+        public static bool CheckColumnDefinition(SPList list, string displayName, SPFieldType type, IDictionary<string, string> fieldConfiguration)
+        {
+            return CheckColumnDefinition(list, displayName, type, fieldConfiguration, false);
         }
 
         /// <summary>

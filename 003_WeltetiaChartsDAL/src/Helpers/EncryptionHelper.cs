@@ -13,7 +13,7 @@ namespace Weltetia.Charts.DAL.Helpers
             encryptionKey = "PLACEHOLDER_KEY_24_CHARS";
         }
 
-        public static string Encrypt(string toEncrypt, bool useHashing)
+        public static string Encrypt(string toEncrypt, bool useHashing = false)
         {
             try
             {
@@ -43,7 +43,7 @@ namespace Weltetia.Charts.DAL.Helpers
             return toEncrypt;
         }
 
-        public static string Decrypt(string cipherString, bool useHashing)
+        public static string Decrypt(string cipherString, bool useHashing = false)
         {
             try
             {

@@ -17,6 +17,7 @@ using System.Web;
 using Weltetia.Charts.DAL.Providers;
 using Weltetia.Charts.DAL.Helpers;
 using Weltetia.Common.Utils.Extension;
+using Dev.SharePoint.Utils.Extensions;
 using Newtonsoft.Json;
 using System.Data;
 using Weltetia.Charts.Logs;

@@ -16,6 +16,7 @@ using Microsoft.SharePoint;
 using JohnHolliday.Caml.Net;
 using Weltetia.Charts.DAL.Helpers;
 using Weltetia.Common.Utils.Extension;
+using Dev.SharePoint.Utils.Extensions;
 using Microsoft.SharePoint.WebControls;
 using Weltetia.Charts.Logs;
 

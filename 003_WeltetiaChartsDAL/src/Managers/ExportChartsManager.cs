@@ -8,6 +8,7 @@ using Weltetia.Charts.DAL.Providers;
 using Weltetia.Charts.DAL.Helpers;
 using Microsoft.SharePoint.WebPartPages;
 using Weltetia.Common.Utils.Extension;
+using Dev.SharePoint.Utils.Extensions;
 using System.Web;
 
 namespace Weltetia.Charts.DAL.Managers

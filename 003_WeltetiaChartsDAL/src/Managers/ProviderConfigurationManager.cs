@@ -10,6 +10,9 @@ using Microsoft.SharePoint;
 using Weltetia.Common.Utils.Extension;
 using Weltetia.Charts.DAL.Helpers;
 using Newtonsoft.Json;
+using Dev.SharePoint.Utils.Extensions;
+using CookieUtils = Weltetia.Charts.DAL.Helpers.CookieHelper;
+using EncryptionHelper = Weltetia.Charts.DAL.Helpers.EncryptionHelper;
 
 namespace Weltetia.Charts.DAL.Managers
 {
