@@ -22,13 +22,18 @@ using Microsoft.SharePoint.Taxonomy;
 using Microsoft.VisualBasic;
 namespace Weltetia.Charts.Business.Helpers
 {
-    static internal partial class ExportFormat
+    internal static partial class ExportFormat
     {
         #region Excel Sheet Operations
 
         private static void UpdateCellValue(UInt32Value rowIndex, string columnName, SheetData chartSheetData, string text, UInt32Value styleIndex)
         {
-            Row xRow = new Row { RowIndex = rowIndex };
+            // Rows are written in order: a cell of the last row joins it (a sheet may hold each row index once).
+            Row xRow = chartSheetData.LastChild as Row;
+            if (xRow == null || xRow.RowIndex.Value != rowIndex.Value)
+            {
+                xRow = chartSheetData.AppendChild(new Row { RowIndex = rowIndex });
+            }
 
             Cell xCell = new Cell();
             xCell.CellReference = columnName;// Sheet column
@@ -47,7 +52,6 @@ namespace Weltetia.Charts.Business.Helpers
             }
             xCell.StyleIndex = styleIndex;
             xRow.AppendChild(xCell);
-            chartSheetData.AppendChild(xRow);
         }
 
         private static void ApplyRowStyle(UInt32Value rowIndex, SheetData chartSheetData, UInt32Value styleIndex)

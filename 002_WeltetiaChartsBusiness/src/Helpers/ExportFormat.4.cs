@@ -2,13 +2,15 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using System;
 using System.Data;
+using DataTable = System.Data.DataTable;
+using Index = DocumentFormat.OpenXml.Drawing.Charts.Index;
 using System.Linq;
 using System.Web;
 using DocumentFormat.OpenXml.Drawing.Charts;
 
 namespace Weltetia.Charts.Business.Helpers
 {
-    static partial class ExportFormat
+    internal static partial class ExportFormat
     {
         static void ColumnBarStacketChart(ref ChartPart chartPart, DataTable data , ChartAxis[] chartAxis , bool columnChart , bool stacked ,  bool _100PStacked,bool _2D)
         {

@@ -5,6 +5,8 @@
 
 using System;
 using System.Data;
+using DataTable = System.Data.DataTable;
+using Index = DocumentFormat.OpenXml.Drawing.Charts.Index;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Drawing;
@@ -12,7 +14,7 @@ using DocumentFormat.OpenXml.Drawing.Charts;
 
 namespace Weltetia.Charts.Business.Helpers
 {
-    static partial class ExportFormat
+    internal static partial class ExportFormat
     {
         /// <summary>
         /// This function is used to draw a 2d or 3d pie chart or a doughnut chart

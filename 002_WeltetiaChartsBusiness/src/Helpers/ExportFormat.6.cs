@@ -4,13 +4,15 @@ using DocumentFormat.OpenXml.Packaging;
 
 using System;
 using System.Data;
+using DataTable = System.Data.DataTable;
+using Index = DocumentFormat.OpenXml.Drawing.Charts.Index;
 using SolidFill = DocumentFormat.OpenXml.Drawing.SolidFill;
 using RgbColorModelHex = DocumentFormat.OpenXml.Drawing.RgbColorModelHex;
 using NoFill = DocumentFormat.OpenXml.Drawing.NoFill;
 
 namespace Weltetia.Charts.Business.Helpers
 {
-    static partial class ExportFormat
+    internal static partial class ExportFormat
     {
         #region another chart
 

@@ -3,6 +3,8 @@ using DocumentFormat.OpenXml.Drawing.Charts;
 using DocumentFormat.OpenXml.Packaging;
 using System;
 using System.Data;
+using DataTable = System.Data.DataTable;
+using Index = DocumentFormat.OpenXml.Drawing.Charts.Index;
 
 namespace Weltetia.Charts.Business.Helpers
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using DataTable = System.Data.DataTable;
 
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
