@@ -1,0 +1,89 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
+using Weltetia.Charts.Business.Helpers;
+using Xunit;
+using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
+using Picture = DocumentFormat.OpenXml.Presentation.Picture;
+
+namespace Weltetia.Tests.Charts
+{
+    public class ExportTests
+    {
+        [Fact]
+        public void ExcelExportIsAValidPackageHoldingTheDataAndTheChartImage()
+        {
+            MemoryStream chartImage = CreateChartImage();
+            DataTable data = new DataTable();
+            data.Columns.Add("Region");
+            data.Columns.Add("Amount");
+            data.Rows.Add("North", "120");
+            data.Rows.Add("South", "230.5");
+            DataTable seriesConfiguration = new DataTable();
+            seriesConfiguration.Columns.Add("category_column");
+            seriesConfiguration.Columns.Add("series_column0");
+            seriesConfiguration.Rows.Add("Region", "Amount\n\n");
+
+            // ExportFormat is internal to the business assembly; a spline chart goes to the sheet as a picture.
+            MemoryStream xlsx = (MemoryStream)typeof(DataExporter).Assembly.GetType("Weltetia.Charts.Business.Helpers.ExportFormat", true).GetMethod("Export")
+                .Invoke(null, new object[] { "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", data, seriesConfiguration, chartImage, Guid.NewGuid().ToString(),
+                    "Sales Page", "http://127.0.0.1:8080/default.aspx", string.Empty, "spline", "Sales", "by region", "Region", "Amount", true, false });
+
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(new MemoryStream(xlsx.ToArray()), false))
+            {
+                Assert.Empty(new OpenXmlValidator(FileFormatVersions.Office2010).Validate(document).Select(error => error.Description));
+                WorksheetPart worksheetPart = document.WorkbookPart.WorksheetParts.Single();
+                string[] values = worksheetPart.Worksheet.Descendants<Cell>().Where(cell => cell.CellValue != null).Select(cell => cell.CellValue.Text).ToArray();
+                Assert.Subset(new HashSet<string>(values), new HashSet<string> { "Region", "Amount", "North", "South", "230.5" });
+                Assert.Equal(chartImage.ToArray(), ReadAll(worksheetPart.DrawingsPart.ImageParts.Single()));
+            }
+        }
+
+        [Fact]
+        public void PowerPointExportIsAValidPackageHoldingTheSlideImage()
+        {
+            MemoryStream chartImage = CreateChartImage();
+            DataExporter exporter = new DataExporter(new Hashtable { { "type", "application/vnd.openxmlformats-officedocument.presentationml.presentation" } });
+
+            using (PresentationDocument document = PresentationDocument.Open(exporter.GetDataStreamForPPTX(chartImage), false))
+            {
+                Assert.Empty(new OpenXmlValidator(FileFormatVersions.Office2010).Validate(document).Select(error => error.Description));
+                SlidePart slidePart = document.PresentationPart.SlideParts.Single();
+                Assert.Single(slidePart.Slide.Descendants<Picture>());
+                Assert.Equal(chartImage.ToArray(), ReadAll(slidePart.ImageParts.Single()));
+            }
+        }
+
+        private static MemoryStream CreateChartImage()
+        {
+            MemoryStream stream = new MemoryStream();
+            using (Bitmap bitmap = new Bitmap(200, 150))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.Clear(Color.White);
+                graphics.FillRectangle(Brushes.SteelBlue, 40, 50, 40, 100);
+                bitmap.Save(stream, ImageFormat.Png);
+            }
+            stream.Position = 0;
+            return stream;
+        }
+
+        private static byte[] ReadAll(OpenXmlPart part)
+        {
+            using (Stream source = part.GetStream())
+            using (MemoryStream copy = new MemoryStream())
+            {
+                source.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
+    }
+}
