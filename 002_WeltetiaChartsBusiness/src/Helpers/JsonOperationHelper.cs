@@ -9,8 +9,8 @@
  */
 using System;
 using System.Linq;
-using Weltetia.Newtonsoft.Json;
-using Weltetia.Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Weltetia.Charts.Business.Helpers
 {

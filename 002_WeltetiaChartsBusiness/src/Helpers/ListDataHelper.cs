@@ -20,7 +20,7 @@ using Weltetia.Charts.Business.ProviderResponse;
 using Weltetia.Charts.Logs;
 using Weltetia.Common.Utils;
 using Weltetia.Common.Utils.Extension;
-using Weltetia.Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Taxonomy;

@@ -8,7 +8,7 @@ using Weltetia.Charts.DAL.Operations;
 using Weltetia.Charts.DAL.Providers;
 using Weltetia.Charts.Business.ProviderResponse;
 
-using LocalizationSettings = Weltetia.Charts.DAL.ChartsLocalizationHelper.Settings;
+using LocalizationSettings = Weltetia.Charts.DAL.ChartsLocalizationHelper;
 
 namespace Weltetia.Charts.Business.Providers
 {
@@ -31,7 +31,7 @@ namespace Weltetia.Charts.Business.Providers
         {
             if (String.IsNullOrEmpty(Configuration.Query))
             {
-                throw new WeltetiaChartsException(LocalizationSettings.GetLocalizedString("Exception_QueryCantBeEmpty"));
+                throw new WeltetiaChartsException(LocalizationSettings.Settings.GetLocalizedString("Exception_QueryCantBeEmpty"));
             }
 
             var table = new DataTable("ODBC Table");

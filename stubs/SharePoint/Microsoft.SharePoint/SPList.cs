@@ -145,6 +145,7 @@ namespace Microsoft.SharePoint
         private readonly SPViewCollection views;
         private readonly SPContentTypeCollection contentTypes;
         private readonly SPWorkflowAssociationCollection workflowAssociations = new SPWorkflowAssociationCollection();
+        private readonly SPRoleAssignmentCollection roleAssignments = new SPRoleAssignmentCollection();
         private readonly string rootFolderUrl;
 
         internal SPList(SPWeb web, string title, string description, SPListTemplateType templateType, string rootFolderUrl)
@@ -286,6 +287,20 @@ namespace Microsoft.SharePoint
             return ParentWeb.DoesUserHavePermissions(permissions);
         }
 
+        /// <summary>True once the list no longer takes its permissions from its web.</summary>
+        public bool HasUniqueRoleAssignments { get; private set; }
+
+        public SPRoleAssignmentCollection RoleAssignments
+        {
+            get { return roleAssignments; }
+        }
+
+        /// <summary>The list takes its own permissions; the web keeps no role assignments here, so there are none to copy.</summary>
+        public void BreakRoleInheritance(bool copyRoleAssignments)
+        {
+            HasUniqueRoleAssignments = true;
+        }
+
         public void CheckPermissions(SPBasePermissions permissions)
         {
             ParentWeb.CheckPermissions(permissions);
@@ -340,6 +355,22 @@ namespace Microsoft.SharePoint
         internal void RemoveRow(int id)
         {
             rows.RemoveAll(r => r.ContainsKey("ID") && (int)r["ID"] == id);
+        }
+    }
+
+    /// <summary>The users given rights on a list of its own.</summary>
+    public class SPRoleAssignmentCollection
+    {
+        private readonly List<SPUser> members = new List<SPUser>();
+
+        public int Count
+        {
+            get { return members.Count; }
+        }
+
+        public void Remove(int index)
+        {
+            members.RemoveAt(index);
         }
     }
 

@@ -50,13 +50,13 @@ namespace Weltetia.Charts.Business.Providers.Base
         public abstract IList<DataColumnDefinition> GetColumns();
         public abstract IList<DataColumnDefinition> GetColumnsToView(ChartConfiguration ChartConfiguration, bool IsDynamicFilter);
         public abstract InfoResponse Connect(params Object[] values);
-        public abstract IList<Entity> GetEntities();
-        public abstract IList<EntityView> GetViews();
-        public abstract void SetView(string viewId);
+        public virtual IList<Entity> GetEntities() { return null; }
+        public virtual IList<EntityView> GetViews() { return null; }
+        public virtual void SetView(string viewId) { }
         protected abstract DataTable GetDataFromStorage(ChartConfiguration ChartConfiguration, IList<Helpers.ConnectionInformation> consumedWebPartConnection);
         protected abstract DataTable GetDataFromStorage(bool includeFiltering, bool includeGrouping, bool includeSelectedFields, bool includeTop, ChartConfiguration ChartConfiguration);
         protected abstract List<string> GetDataForSuggestion(string fieldName, ChartConfiguration chartConfig);
-        protected abstract string GetViewFields();
+        protected virtual string GetViewFields() { return string.Empty; }
         protected abstract string BuildFilterQuery(bool DynamicFilterOnChartField);
 
         protected abstract object ApplyParameters(object queryCommand);

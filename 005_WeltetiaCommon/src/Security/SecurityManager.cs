@@ -2,7 +2,7 @@ using Microsoft.SharePoint;
 
 
 
-namespace Weltetia.Charts.Business.Security
+namespace Weltetia.Common.Security
 {
     public static class SecurityManager
     {
@@ -18,6 +18,11 @@ namespace Weltetia.Charts.Business.Security
         public static bool IsSiteAdmin()
         {
             return SPContext.Current.Web.UserIsSiteAdmin;
+        }
+
+        public static bool IsRootAdmin()
+        {
+            return SPContext.Current.Site.RootWeb.UserIsSiteAdmin;
         }
 
         public static void ApplyListSecurity(SPList list)
