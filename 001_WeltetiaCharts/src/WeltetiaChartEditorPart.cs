@@ -6,7 +6,7 @@ using System.Web.UI.WebControls.WebParts;
 using Weltetia.Charts.Business;
 using Weltetia.Charts.DAL;
 using Weltetia.Charts.Utils;
-using Weltetia.Common.SharePoint.Base.EditorParts;
+using Dev.SharePoint.Base.EditorParts;
 using Weltetia.Common.Security;
 using Weltetia.Common.Utils;
 using Weltetia.Data.Sources.Base;

@@ -10,7 +10,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls.WebParts;
 using Weltetia.Charts.Utils;
-using Weltetia.Common.SharePoint.Base.WebParts;
+using Dev.SharePoint.Base.WebParts;
 using Weltetia.Common.Utils;
 
 namespace Weltetia.Charts

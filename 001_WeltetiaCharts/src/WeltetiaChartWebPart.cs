@@ -23,7 +23,7 @@ using Weltetia.Charts.DAL.Operations;
 using Weltetia.Charts.DAL.Providers;
 using Weltetia.Charts.Logs;
 using Weltetia.Charts.Utils;
-using Weltetia.Common.SharePoint.Base.WebParts;
+using Dev.SharePoint.Base.WebParts;
 using Weltetia.Common.Security;
 using Weltetia.Common.Utils;
 using Microsoft.SharePoint;

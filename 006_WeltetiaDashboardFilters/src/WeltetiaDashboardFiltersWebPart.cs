@@ -19,7 +19,7 @@ using Microsoft.SharePoint.Administration;
 
 using Weltetia.Common.Security;
 using Weltetia.Common.Utils;
-using Weltetia.Common.SharePoint.Base.WebParts;
+using Dev.SharePoint.Base.WebParts;
 using Weltetia.Charts.Logs;
 using Weltetia.Data.Sources.Operations;
 using Weltetia.Licensing;

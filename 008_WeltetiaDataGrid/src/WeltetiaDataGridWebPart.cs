@@ -25,7 +25,7 @@ using Weltetia.Licensing.Globals;
 
 using System.Web.UI.WebControls.WebParts;
 using Weltetia.Licensing.WebParts;
-using Weltetia.Common.SharePoint.Base.WebParts;
+using Dev.SharePoint.Base.WebParts;
 using Weltetia.Common.Security;
 using Microsoft.SharePoint.Administration;
 using Weltetia.Charts.Logs;

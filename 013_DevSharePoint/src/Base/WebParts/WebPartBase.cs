@@ -38,6 +38,7 @@ namespace Dev.SharePoint.Base.WebParts
 				try
 				{
 					CreateControls();
+					OnCreateWebPartMenu();
 					base.CreateChildControls();
 				}
 				catch (Exception ex)
@@ -116,6 +117,14 @@ namespace Dev.SharePoint.Base.WebParts
 		/// Override to implement custom controls
 		/// </summary>
 		protected virtual void CreateControls()
+		{
+
+		}
+
+		/// <summary>
+		/// Override to add items to the web part's menu
+		/// </summary>
+		protected virtual void OnCreateWebPartMenu()
 		{
 
 		}
