@@ -10,8 +10,11 @@ namespace Weltetia.Tests.Localization
         public void UnknownLanguageFallsBackToEnglishAndZeroLcidThrows()
         {
             new LanguageSettings().CreatePersistedObject();
+            var german = new LanguageSettings(1031, WeltetiaProductType.WeltetiaCharts);
 
-            Assert.Equal(1033, new LanguageSettings(1031, WeltetiaProductType.WeltetiaCharts).CurrentSiteLanguage);
+            Assert.Equal(1033, german.CurrentSiteLanguage);
+            Assert.Equal("No aggregate function is selected for the grouping.", german.GetLocalizedString("Exception_AggregateFunction"));
+            Assert.Equal("Your license has expired.", german.GetLocalizedCommonString("LicenseExpired"));
             Assert.Throws<WeltetiaLanguageSettingsException>(() => new LanguageSettings(0).CurrentSiteLanguage);
         }
     }

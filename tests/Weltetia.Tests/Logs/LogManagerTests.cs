@@ -26,7 +26,15 @@ namespace Weltetia.Tests.Logs
                 SPFarm.Local.FeatureDefinitions.Add(new SPFeatureDefinition(Guid.NewGuid(), "WeltetiaChartsWP", new Version(2, 1), SPFeatureScope.Farm, null));
             LogManager.CreateList(web);
 
-            LogManager.LogException(new InvalidOperationException("chart failed"), "Chart", string.Empty, "Render");
+            try
+            {
+                LogManager.LogException(new InvalidOperationException("chart failed"), "Chart", string.Empty, "Render");
+            }
+            finally
+            {
+                // Configuration is read from the web application's while a request is current.
+                HttpContext.Current = null;
+            }
 
             SPListItem entry = web.Lists[LogManager.LogListTitle].Items.Cast<SPListItem>().Last();
             Assert.Equal("chart failed", entry[LogListNames.LogList.Exception]);
