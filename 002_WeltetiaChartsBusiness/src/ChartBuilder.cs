@@ -241,8 +241,8 @@ namespace Weltetia.Charts.Business
                 case ChartType.StackedBar3D:
                 case ChartType.StackedArea2D:
                 case ChartType.MSStackedColumn2D:
-                case ChartType.MSColumn3DLine:
-                case ChartType.MSColumn2DLineDY:
+                case ChartType.MSColumnLine3D:
+                case ChartType.MSCombiDY2D:
                 case ChartType.MSColumn3DLineDY:
                 case ChartType.StackedColumn2DLine:
                 case ChartType.MSCombi2D:
@@ -585,21 +585,21 @@ namespace Weltetia.Charts.Business
                     switch (contextualFilter.Type)
                     {
                         case ContextualFilterType.CurrentUser:
-                            provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equals, contextualFilter.ColumnName, new Parameter(string.Empty, "currentuser"), string.Empty));
+                            provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(string.Empty, "currentuser"), string.Empty));
                             break;
-                        case ContextualFilterType.UserProperty:
-                            provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equals, contextualFilter.ColumnName, new Parameter(SharePointUtils.GetUserProperty(SPContext.Current.Web.CurrentUser.LoginName, contextualFilter.UserPropertyToRetrieve), "text"), string.Empty));
+                        case ContextualFilterType.CurrentUserProperty:
+                            provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(SharePointUtils.GetUserProperty(SPContext.Current.Web.CurrentUser.LoginName, contextualFilter.UserPropertyToRetrieve), "text"), string.Empty));
                             break;
-                        case ContextualFilterType.Querystringparameter:
+                        case ContextualFilterType.TextQueryString:
                             if (qs != null)
                             {
                                 QueryStringParameter queryStringParam = qs.FirstOrDefault(x => x.parameter.Equals(contextualFilter.QueryStringParameterName));
                                 if (queryStringParam != null)
                                 {
                                     if (string.IsNullOrEmpty(contextualFilter.QueryStringValuesDelimiter))
-                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equals, contextualFilter.ColumnName, new Parameter(queryStringParam.value, "text"), string.Empty));
+                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(queryStringParam.value, "text"), string.Empty));
                                     else
-                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.IsInList, contextualFilter.ColumnName, new Parameter(queryStringParam.value.Split(new[] { contextualFilter.QueryStringValuesDelimiter }, StringSplitOptions.RemoveEmptyEntries).ToList(), "text"), string.Empty));
+                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.IN, contextualFilter.ColumnName, new Parameter(queryStringParam.value.Split(new[] { contextualFilter.QueryStringValuesDelimiter }, StringSplitOptions.RemoveEmptyEntries).ToList(), "text"), string.Empty));
                                 }
                             }
                             break;
@@ -614,7 +614,7 @@ namespace Weltetia.Charts.Business
                     if (provider.Configuration.GroupBy.ColumnName == column.ColumnName
                         && column.DataType == "Date/Time")
                     {
-                        provider.Configuration.GroupBy.GroupDatesBy = GroupDatesPart.Date;
+                        provider.Configuration.GroupBy.GroupDatesBy = GroupDatesPart.Day;
                         break;
                     }
                 }
@@ -736,7 +736,7 @@ namespace Weltetia.Charts.Business
                 removeDynamicFilters = null;
                 
             }
-            if (configuration.DynamicFilterConfiguration.FilterType == DynamicFilterType.Wizard && provider.Configuration.DynamicFilterOperations != null ||
+            if (configuration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField && provider.Configuration.DynamicFilterOperations != null ||
                 collabDashboardsFilters.Count > 0)
             {
                 var lenght = provider.Configuration.DynamicFilterOperations != null ? provider.Configuration.DynamicFilterOperations.Count : 0;
@@ -981,7 +981,7 @@ namespace Weltetia.Charts.Business
 
                 _serverStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaCharts);
                 string exportMenuItem = string.Empty;
-                if (_serverStatus != WeltetiaServerStatus.ValidPlusODMode)
+                if (_serverStatus != WeltetiaServerStatus.Licensed)
                 {
                     if (!JsonOperationHelper.AttributeExists(configuration.Settings, "exportenabled"))
                         configuration.Settings = JsonOperationHelper.AddAttribute(configuration.Settings, "exportenabled", "0");
@@ -1034,7 +1034,7 @@ namespace Weltetia.Charts.Business
                     }
                     macroParams.CurrentXAxis = XMLHelper.XmlDecode(configuration.Categories.ColumnName);
 
-                    if (provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.SharePointList)
+                    if (provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.List)
                     {
                         IList<Weltetia.Charts.Business.ProviderResponse.DataColumnDefinition> columns = provider.GetColumns();
                         if (columns.Any(x => x.ColumnName.Equals(configuration.Categories.ColumnName) || x.ColumnName.Equals(macroParams.CurrentXAxis)))
@@ -1071,7 +1071,7 @@ namespace Weltetia.Charts.Business
                 IList<Weltetia.Charts.Business.ProviderResponse.DataColumnDefinition> column = null;
                 if (isMacroUsed.Contains(WIZARDFILTER, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.SharePointList || provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.Xml)
+                    if (provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.List || provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.Xml)
                     {
                         column = provider.GetColumns();
                     }
@@ -1080,7 +1080,7 @@ namespace Weltetia.Charts.Business
                     {
                         if (string.IsNullOrEmpty(operation.IsDynamicFilter) && !operation.IsDrillDownFilter)
                         {
-                            macroXml.Append(GetFilterTextForDynamicTitle(operation, column != null ? column.FirstOrDefault(x => x.ColumnName.Equals(operation.ColumnName)) : null,configuration, provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.SharePointList));
+                            macroXml.Append(GetFilterTextForDynamicTitle(operation, column != null ? column.FirstOrDefault(x => x.ColumnName.Equals(operation.ColumnName)) : null,configuration, provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.List));
                         }
                     }
                     macroParams.WizardFilter = macroXml.ToString();
@@ -1088,13 +1088,13 @@ namespace Weltetia.Charts.Business
                 }
                 if (isMacroUsed.Contains(USERFILTER, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (drilldownparams.drilllevel == "0" && configuration.DynamicFilterConfiguration.FilterType == DynamicFilterType.Wizard && provider.Configuration.DynamicFilterOperations != null)
+                    if (drilldownparams.drilllevel == "0" && configuration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField && provider.Configuration.DynamicFilterOperations != null)
                     {
                         column = provider.GetColumnsToView(configuration, true);
                     }
                     else if(column == null)
                     {
-                        if (provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.SharePointList || provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.Xml)
+                        if (provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.List || provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.Xml)
                         {
                             column = provider.GetColumns();
                         }
@@ -1104,7 +1104,7 @@ namespace Weltetia.Charts.Business
                     {
                         if (!string.IsNullOrEmpty(operation.IsDynamicFilter))
                         {
-                            macroXml.Append(GetFilterTextForDynamicTitle(operation, column != null ? column.FirstOrDefault(x => x.ColumnName.Equals(operation.ColumnName)) : null, configuration, provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.SharePointList));
+                            macroXml.Append(GetFilterTextForDynamicTitle(operation, column != null ? column.FirstOrDefault(x => x.ColumnName.Equals(operation.ColumnName)) : null, configuration, provider.Configuration.Type == Weltetia.Charts.DAL.Providers.ProviderType.List));
                         }
                     }
                     List<ConnectionInformation> consumedConnections = GetConsumedConnection(consumedConnection);
@@ -1260,7 +1260,7 @@ namespace Weltetia.Charts.Business
             Weltetia.Charts.DAL.Providers.ProviderConfiguration provider = configuration.Configuration;
             bool haveColumnName = false;
             bool isExternalList = false;
-            if (provider.Type != Weltetia.Charts.DAL.Providers.ProviderType.SharePointList)
+            if (provider.Type != Weltetia.Charts.DAL.Providers.ProviderType.List)
                 return configuration;
             string dn = "";
             bool viewFieldsEmpty = true;
@@ -1513,46 +1513,46 @@ namespace Weltetia.Charts.Business
             {
                 case "Any":
                     break;
-                case "Equals":
+                case "Equal":
                     sb.AppendFormat(" = {0}" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "NotEquals":
+                case "NotEqual":
                     sb.AppendFormat(" not equal {0}", GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "GreaterThan":
+                case "Greater":
                     sb.AppendFormat(" > {0}", GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "GreaterThanOrEquals":
+                case "GreaterEqual":
                     sb.AppendFormat(" >= {0}" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "LessThan":
+                case "Less":
                     sb.AppendFormat(" < {0}" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "LessThanOrEquals":
+                case "LessEqual":
                     sb.AppendFormat(" <= {0}" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
                 case "Contains":
                     sb.AppendFormat(" contains '{0}'" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "Previous":
+                case "Last":
                     sb.AppendFormat(" is previous {0} {1}" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider) , operation.Parameter.Value2);
                     break;
-                case "Date":
+                case "Current":
                     sb.AppendFormat(" is {0}" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "Between":
+                case "Range":
                     sb.AppendFormat(" is between {0} - {1}", GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider), GetDateFormattedValue(operation.Parameter.Value2, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "IsEmpty":
+                case "Empty":
                     sb.AppendFormat(" is empty");
                     break;
-                case "IsNotEmpty":
+                case "NotEmpty":
                     sb.AppendFormat(" is not empty");
                     break;
                 case "BeginsWith":
                     sb.AppendFormat(" begins with '{0}'", GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider));
                     break;
-                case "PrevIncludingToday":
+                case "CurrentLast":
                     sb.AppendFormat(" in past (incl. today) {0} {1}" , GetDateFormattedValue(operation.Parameter.Value1, operation.Parameter.ValueType, configuration, isListDataProvider) , operation.Parameter.Value2);
                     break;
             }
@@ -1687,8 +1687,8 @@ namespace Weltetia.Charts.Business
                 case ChartType.StackedArea2D:
                 case ChartType.MSStackedColumn2D:
                     return "Stacked";
-                case ChartType.MSColumn3DLine:
-                case ChartType.MSColumn2DLineDY:
+                case ChartType.MSColumnLine3D:
+                case ChartType.MSCombiDY2D:
                 case ChartType.MSColumn3DLineDY:
                 case ChartType.StackedColumn2DLine:
                 case ChartType.MSCombi2D:

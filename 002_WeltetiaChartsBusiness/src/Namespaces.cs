@@ -8,3 +8,7 @@ namespace Weltetia.Localization.HelperClasses { }
 namespace Weltetia.Charts.Logs.Enumerations { }
 namespace Weltetia.Charts.Logs.HelperClasses { }
 namespace Weltetia.Charts.Business.Builders { }
+namespace Weltetia.Common.Enums { }
+namespace Weltetia.Charts.Business.Extensions { }
+namespace Weltetia.Charts.DAL.SourceObjects { }
+namespace Weltetia.Data.SharePoint.SharePointExceptions { }

@@ -52,7 +52,7 @@ namespace Weltetia.Charts.Business
         {
             switch (configuration.Type)
             {
-                case ProviderType.SharePointList:
+                case ProviderType.List:
                     return new ListDataProvider(configuration);                
                 case ProviderType.MSSQL:
                     return new MsSqlDataProvider(configuration);
@@ -64,7 +64,7 @@ namespace Weltetia.Charts.Business
                     return new BdcDataProvider(configuration);
                 case ProviderType.Excel:
                     return new ExcelDataProvider(configuration);
-                case ProviderType.ConnectableWebparts:
+                case ProviderType.ConnectedWebPart:
                     return new ConnectableWebPartsProvider(configuration);
                 case ProviderType.ODBC:
                     return new ODBCDataProvider(configuration);

@@ -79,7 +79,7 @@ namespace Weltetia.Charts.Business
         public string GetProviderConfiguration(string webPartId, string name, string IsDynamicFilter)
         {
             Providers.Base.IDataProvider Provider = ProviderManager.GetProvider(webPartId, name, IsDynamicFilter);
-            if (Provider.Configuration.Type == ProviderType.SPList) {
+            if (Provider.Configuration.Type == ProviderType.List) {
                 var chartConfigManager = new ChartConfigurationManager(true);
                 ChartConfiguration chartConfigInstance = chartConfigManager.Get(webPartId);
                 if (chartConfigInstance != null) {
@@ -384,7 +384,7 @@ namespace Weltetia.Charts.Business
             else
             {
                 IList<DataColumnDefinition> dataColumns = Provider.GetColumnsToView(chartConfigInstance, IsDynamicFilter);
-                if (IsDynamicFilter && chartConfigInstance.DynamicFilterConfiguration.FilterType == DynamicFilterType.SeriesDependent)
+                if (IsDynamicFilter && chartConfigInstance.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField)
                 {
                     string seriesName = string.Empty;
                     string ConditionString = string.Empty;
@@ -632,8 +632,8 @@ namespace Weltetia.Charts.Business
                           {
                               new AggregateFunctionResponse(AggregateFunction.Average,"avg"),
                               new AggregateFunctionResponse(AggregateFunction.Count,"count"),    
-                              new AggregateFunctionResponse(AggregateFunction.Maximum,"max"),
-                              new AggregateFunctionResponse(AggregateFunction.Minimum,"min"),
+                              new AggregateFunctionResponse(AggregateFunction.Max,"max"),
+                              new AggregateFunctionResponse(AggregateFunction.Min,"min"),
                               new AggregateFunctionResponse(AggregateFunction.Sum,"sum")                              
                           };
             return JsonConvert.SerializeObject(result);          // Serialize the operations enum response in JSON format
@@ -685,12 +685,12 @@ namespace Weltetia.Charts.Business
         {
             var result = new List<FilterOperationResponse>
                           {
-                              new FilterOperationResponse(OperationType.Equals,"="),
+                              new FilterOperationResponse(OperationType.Equal,"="),
                               new FilterOperationResponse(OperationType.NotEqual,"!="),
-                              new FilterOperationResponse(OperationType.GreaterThan,">"),
-                              new FilterOperationResponse(OperationType.GreaterThanOrEqual,">="),
-                              new FilterOperationResponse(OperationType.LessThan,"<"),
-                              new FilterOperationResponse(OperationType.LessThanOrEqual,"<="),
+                              new FilterOperationResponse(OperationType.Greater,">"),
+                              new FilterOperationResponse(OperationType.GreaterEqual,">="),
+                              new FilterOperationResponse(OperationType.Less,"<"),
+                              new FilterOperationResponse(OperationType.LessEqual,"<="),
                               new FilterOperationResponse(OperationType.Contains,"contains")
                           };
             return JsonConvert.SerializeObject(result);          // Serialize the operations enum response in JSON format
@@ -1566,7 +1566,7 @@ namespace Weltetia.Charts.Business
                                 var item = LicensingHelper.GetLicenseByServerId(wfe.Value, ProductType).LastOrDefault();
                                 if (item != null)
                                 {
-                                    if(ProductType == WeltetiaProductType.DVS_Charts)
+                                    if(ProductType == WeltetiaProductType.WeltetiaCharts)
                                     {
                                         if (item.LicenseKey.Equals("<CHARTS_NOT_FOUND_RESPONSE_KEY>") || item.LicenseKey.Equals("<CHARTS_DEVELOPMENT_LICENSE_KEY>"))
                                         {
@@ -1593,7 +1593,7 @@ namespace Weltetia.Charts.Business
                 }
                 if (licMode.Equals("FreeLicense", StringComparison.OrdinalIgnoreCase) || licMode.Equals("ProLicense", StringComparison.OrdinalIgnoreCase))
                 {
-                    LicensingHelper.SetFreshInstallFlagToNull(WeltetiaProductType.DVS_Charts, null, "");
+                    LicensingHelper.SetFreshInstallFlagToNull(WeltetiaProductType.WeltetiaCharts, null, "");
                     LicensingHelper.SetFreshInstallFlagToNull(WeltetiaProductType.DVS_Socialcast, null, "");
                 }
                 return GetActivationList();

@@ -6,6 +6,6 @@ namespace Weltetia.Common
     /// </summary>
     public enum WeltetiaProductType
     {
-        WeltetiaCharts = 1, WeltetiaDataGrid = 2, WeltetiaFilter = 4
+        WeltetiaCharts = 1, WeltetiaDataGrid = 2, WeltetiaFilter = 4, DVS_Socialcast = 8
     }
 }

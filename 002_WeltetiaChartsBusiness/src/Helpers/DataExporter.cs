@@ -164,12 +164,12 @@ namespace Weltetia.Charts.Business.Helpers
 
                 if (level > 0)
                 {
-                    serviceDate = DrillDownHelper.GetDrillDownChartDataTable(this.WebPartId, this.Level, this.SeriesName, this.Filters, this.NormalGrouping, this.DynamicFilter, connectionInfo, out columnDefinition, out filterOperation, out chartConfig);
+                    serviceDate = DrillDownHelper.GetDrillDownChartDataTable(this.WebPartId, this.Level, this.SeriesName, this.Filters, this.NormalGrouping, this.DynamicFilter, connectionInfo, ref columnDefinition, ref filterOperation, ref chartConfig);
                 }
                 else
                 {
                     chartConfig = (new ChartConfigurationManager(true)).Get(this.WebPartId);
-                    serviceDate = (ChartBuilder.ProcessFilters(ProviderManager.GetProvider(chartConfig.WebPartId, chartConfig.ProviderName, this.DynamicFilter), chartConfig, connectionInfo, serviceDate, false, out columnDefinition, out filterOperation).CopyToDataTableWithColumnCaption(columnDefinition, chartConfig));
+                    serviceDate = (ChartBuilder.ProcessFilters(ProviderManager.GetProvider(chartConfig.WebPartId, chartConfig.ProviderName, this.DynamicFilter), chartConfig, connectionInfo, serviceDate, false, ref columnDefinition, ref filterOperation, this.Level, null, null).CopyToDataTableWithColumnCaption(columnDefinition, chartConfig));
                 }
 
                 if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "caption"))

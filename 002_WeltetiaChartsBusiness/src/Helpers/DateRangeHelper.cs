@@ -177,7 +177,7 @@ namespace Weltetia.Charts.Business.Helpers
                 operation.LogicalType = (i - 1) == 0 ? sourceOperation.LogicalType : "0";
 
                 operation.Parameter = new Parameter(startDate.ToString(), startDate.AddDays(includeSunday ? 5 : 4).ToString(), sourceOperation.Parameter.ValueType);
-                operation.Type = OperationType.BetweenDates;
+                operation.Type = OperationType.Range;
                 newOperations.Add(operation);
                 startDate = startDate.AddDays(7);
             }
@@ -216,7 +216,7 @@ namespace Weltetia.Charts.Business.Helpers
 
                 operation.Parameter = new Parameter(startDate.ToString(), endDate.ToString(), sourceOperation.Parameter.ValueType);
 
-                operation.Type = OperationType.BetweenDates;
+                operation.Type = OperationType.Range;
                 newOperations.Add(operation);
             }
 
@@ -463,7 +463,7 @@ namespace Weltetia.Charts.Business.Helpers
                 Operation operation = new Operation
                 {
                     ColumnName = baseFilterOperation.ColumnName,
-                    Type = OperationType.BetweenDates,
+                    Type = OperationType.Range,
                     Parameter = new Parameter()
                 };
 
@@ -485,7 +485,7 @@ namespace Weltetia.Charts.Business.Helpers
                         }
                         break;
 
-                    case GroupDatesPart.Yearhalf:
+                    case GroupDatesPart.HalfYear:
                         var halfYearValues = dateOperation.Value.Split(new[] { "HY", "'" }, StringSplitOptions.RemoveEmptyEntries);
 
                         int halfYear;

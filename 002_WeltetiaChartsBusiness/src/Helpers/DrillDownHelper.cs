@@ -60,7 +60,7 @@ namespace Weltetia.Charts.Business.Helpers
 
 
                 result = ChartBuilder.GetXml(configuration, provider, false, IsDynamicFilter,
-                    drillLevel, ConsumedConnection, rootChartId, parentChartId, drillDownParams);
+                    drillLevel, ConsumedConnection, rootChartId, parentChartId, drillDownParams, null, null);
                 chartLocation = SharePointUtils.UpdatePath(chartLocation, "_LAYOUTS");
             }
             catch(WeltetiaChartsException exc)
@@ -84,7 +84,7 @@ namespace Weltetia.Charts.Business.Helpers
             DataTable dataTable = null;
 
             DataTable copyDataTable = ExtensionsHelper.CopyToDataTableWithColumnCaption(ChartBuilder.ProcessFilters(provider, configuration, consumedWebPartConnection, dataTable,
-                true, ref columns, ref FilterOperations, drillLevel), columns);
+                true, ref columns, ref FilterOperations, drillLevel, null, null), columns);
 
             return copyDataTable;
         }
@@ -112,7 +112,7 @@ namespace Weltetia.Charts.Business.Helpers
 
             provider.Configuration.IsDynamicFilter = IsDynamicFilter;
             IList<DrillDownFilters> drillFiltersData = JsonConvert.DeserializeObject<List<DrillDownFilters>>(filterString);
-            if (bool.Parse(isGetDrillDownGrouping) || configuration.DrillDown.GroupDatesBy == GroupDatesPart.NoGrouping)
+            if (bool.Parse(isGetDrillDownGrouping) || configuration.DrillDown.GroupDatesBy == GroupDatesPart.None)
             {
                 MultilevelDrillDown drillDownbyColumnValue = null;
                 IList<MultilevelDrillDown> mulitleveldrilldownlist = JsonConvert.DeserializeObject<List<MultilevelDrillDown>>(configuration.DrillDown.MultiLevelDrillDownConfig);
@@ -143,10 +143,10 @@ namespace Weltetia.Charts.Business.Helpers
                     DrillFilter.value = XMLHelper.XmlDecode(Uri.UnescapeDataString(DrillFilter.value)).Replace("&quot;", "\"").Replace("&apos;", "'");
                     string columntypeFilter = columns.FirstOrDefault(i => i.Title.Equals(DrillFilter.label) || i.ColumnName.Equals(DrillFilter.label)).DataType;
                     columntypeFilter = string.IsNullOrEmpty(columntypeFilter) ? "System.String" : columntypeFilter;
-                    if (columntypeFilter != "Date/Time" || !provider.Configuration.GroupBy.ColumnName.Equals(DrillFilter.label) || provider.Configuration.GroupBy.GroupDatesBy == GroupDatesPart.NoGrouping)
+                    if (columntypeFilter != "Date/Time" || !provider.Configuration.GroupBy.ColumnName.Equals(DrillFilter.label) || provider.Configuration.GroupBy.GroupDatesBy == GroupDatesPart.None)
                         provider.Configuration.FilterOperations.Add(provider.Configuration.FilterOperations.Count > 0 ?
-                        new Operation(OperationType.Is, DrillFilter.label, new Parameter(DrillFilter.value, columntypeFilter), "0", "", true) :
-                        new Operation(OperationType.Is, DrillFilter.label, new Parameter(DrillFilter.value, columntypeFilter), "", true));
+                        new Operation(OperationType.Equal, DrillFilter.label, new Parameter(DrillFilter.value, columntypeFilter), "0", "", true) :
+                        new Operation(OperationType.Equal, DrillFilter.label, new Parameter(DrillFilter.value, columntypeFilter), "", true));
                     else
                         toggle = true;
                 }
@@ -206,7 +206,7 @@ namespace Weltetia.Charts.Business.Helpers
                 }
                 else
                 {
-                    configuration.DrillDown.GroupDatesBy = GroupDatesPart.NoGrouping;
+                    configuration.DrillDown.GroupDatesBy = GroupDatesPart.None;
                 }
 
 
@@ -242,7 +242,7 @@ namespace Weltetia.Charts.Business.Helpers
             if (intFunction == 999 || intFunction == -1)
                 intFunction = (int)provider.Configuration.GroupBy.Functions.First(x => x.ColumnName.Equals(configuration.DataSets[0].ColumnName)).Function;
             if (!isDate)
-                provider.Configuration.GroupBy = new GroupByOperation(configuration.Categories.ColumnName, "", GroupDatesPart.NoGrouping, GroupDatesPart.NoGrouping, "", new List<AggregateCase>() { 
+                provider.Configuration.GroupBy = new GroupByOperation(configuration.Categories.ColumnName, "", GroupDatesPart.None, GroupDatesPart.None, "", new List<AggregateCase>() { 
                     new AggregateCase() { 
                         ColumnName = configuration.DataSets[0].ColumnName, DisplayName = configuration.DataSets[0].ColumnName, Function = (AggregateFunction)intFunction } });
             else
@@ -300,7 +300,7 @@ namespace Weltetia.Charts.Business.Helpers
         public MultilevelDrillDownDateTime()
         {
             this.Order = -1;
-            this.ColumnName = GroupDatesPart.NoGrouping;
+            this.ColumnName = GroupDatesPart.None;
             this.Settings = "";
 
         }

@@ -23,7 +23,7 @@ namespace Weltetia.Charts.Business.Helpers
                 string listId = "";
 
                 var spUser = SPContext.Current.Web.CurrentUser;
-                if ((DAL.Operations.eScopeTypes)System.Enum.Parse(typeof(DAL.Operations.eScopeTypes), Configuration.EntityScope) == DAL.Operations.eScopeTypes.SharePointList)
+                if ((DAL.Operations.eScopeTypes)System.Enum.Parse(typeof(DAL.Operations.eScopeTypes), Configuration.EntityScope) == DAL.Operations.eScopeTypes.ListUrl)
                 {
                     SPSecurity.RunWithElevatedPrivileges(delegate ()
                     {

@@ -47,7 +47,7 @@ namespace Weltetia.Charts.Business.Helpers
                 return provider;
             }
 
-            eScopeTypes Scope = eScopeTypes.NONCONTEXTUAL;
+            eScopeTypes Scope = eScopeTypes.Others;
 
             var listID = new Guid(provider.Configuration.Entity);
             Guid contextWebID;
@@ -63,7 +63,7 @@ namespace Weltetia.Charts.Business.Helpers
 
             if (contextWebID.Equals(SPContext.Current.Web.ID))
             {
-                Scope = eScopeTypes.CURRENT;
+                Scope = eScopeTypes.CurrentSite;
             }
 
             provider.Configuration.SiteCollection = SiteCollectionID.ToString();
@@ -89,7 +89,7 @@ namespace Weltetia.Charts.Business.Helpers
             //In case of existing connections
             if (string.IsNullOrEmpty(Configuration.EntityScope))
             {
-                enumTypeval = eScopeTypes.NONCONTEXTUAL;
+                enumTypeval = eScopeTypes.Others;
                 webGuid = GetAllWebs()
                     .Where(w => w.Lists.Contains(listID))
                     .Select(w => w.ID)
@@ -102,15 +102,15 @@ namespace Weltetia.Charts.Business.Helpers
             {
                 switch (enumTypeval)
                 {
-                    case eScopeTypes.CROSSFARM:
+                    case eScopeTypes.ListUrl:
                         spsite = new SPSite(Configuration.ListUrl);
                         spweb = spsite.OpenWeb();
                         break;
-                    case eScopeTypes.CURRENT:
+                    case eScopeTypes.CurrentSite:
                         spsite = new SPSite(SPContext.Current.Site.ID);
                         spweb = spsite.OpenWeb(SPContext.Current.Web.ID);
                         break;
-                    case eScopeTypes.NONCONTEXTUAL:
+                    case eScopeTypes.Others:
                         spsite = new SPSite(siteGuid);
                         spweb = spsite.AllWebs[webGuid];
                         break;
@@ -130,15 +130,15 @@ namespace Weltetia.Charts.Business.Helpers
 
                 switch (enumTypeval)
                 {
-                    case eScopeTypes.CROSSFARM:
+                    case eScopeTypes.ListUrl:
                         spsite = new SPSite(Configuration.ListUrl);
                         spweb = spsite.OpenWeb();
                         break;
-                    case eScopeTypes.CURRENT:
+                    case eScopeTypes.CurrentSite:
                         spsite = new SPSite(SPContext.Current.Site.ID);
                         spweb = spsite.OpenWeb(SPContext.Current.Web.ID);
                         break;
-                    case eScopeTypes.NONCONTEXTUAL:
+                    case eScopeTypes.Others:
                         spsite = new SPSite(siteGuid);
                         spweb = spsite.AllWebs[webGuid];
                         break;
@@ -181,23 +181,23 @@ namespace Weltetia.Charts.Business.Helpers
 
                 switch (scopetype)
                 {
-                    case eScopeTypes.CROSSFARM:
+                    case eScopeTypes.ListUrl:
                         spsite = new SPSite(Configuration.ListUrl);
                         spweb = spsite.OpenWeb();
                         break;
-                    case eScopeTypes.CURRENT:
+                    case eScopeTypes.CurrentSite:
                         {
                             spsite = new SPSite(SPContext.Current.Site.ID);
                             spweb = spsite.OpenWeb(SPContext.Current.Web.ID);
                             break;
                         }
-                    case eScopeTypes.NONCONTEXTUAL:
+                    case eScopeTypes.Others:
                         webGuid = !string.IsNullOrEmpty(Configuration.Web) ? new Guid(Configuration.Web) : Guid.Empty;
                         siteGuid = !string.IsNullOrEmpty(Configuration.SiteCollection) ? new Guid(Configuration.SiteCollection) : Guid.Empty;
 
                         if (string.IsNullOrEmpty(Configuration.EntityScope))
                         {
-                            scopetype = eScopeTypes.NONCONTEXTUAL;
+                            scopetype = eScopeTypes.Others;
                             webGuid = GetAllWebs()
                                 .Where(w => w.Lists.Contains(listID))
                                 .Select(w => w.ID)
@@ -232,7 +232,7 @@ namespace Weltetia.Charts.Business.Helpers
                         spUser = SPContext.Current.Web.CurrentUser;
                     }
 
-                    if (scopetype == eScopeTypes.NONCONTEXTUAL)
+                    if (scopetype == eScopeTypes.Others)
                     {
 
                         SPSecurity.RunWithElevatedPrivileges(delegate ()
@@ -253,7 +253,7 @@ namespace Weltetia.Charts.Business.Helpers
 
                         if (string.IsNullOrEmpty(Configuration.EntityScope))
                         {
-                            scopetype = eScopeTypes.NONCONTEXTUAL;
+                            scopetype = eScopeTypes.Others;
                             webGuid = GetAllWebs()
                                 .Where(w => w.Lists.Contains(listID))
                                 .Select(w => w.ID)
@@ -324,23 +324,23 @@ namespace Weltetia.Charts.Business.Helpers
 
                     switch (scopetype)
                     {
-                        case eScopeTypes.CROSSFARM:
+                        case eScopeTypes.ListUrl:
                             spsite = new SPSite(Configuration.ListUrl);
                             spweb = spsite.OpenWeb();
                             break;
-                        case eScopeTypes.CURRENT:
+                        case eScopeTypes.CurrentSite:
                             {
                                 spsite = SPContext.Current.Site;
                                 spweb = SPContext.Current.Web;
                                 break;
                             }
-                        case eScopeTypes.NONCONTEXTUAL:
+                        case eScopeTypes.Others:
                             webGuid = !string.IsNullOrEmpty(Configuration.Web) ? new Guid(Configuration.Web) : Guid.Empty;
                             siteGuid = !string.IsNullOrEmpty(Configuration.SiteCollection) ? new Guid(Configuration.SiteCollection) : Guid.Empty;
 
                             if (string.IsNullOrEmpty(Configuration.EntityScope))
                             {
-                                scopetype = eScopeTypes.NONCONTEXTUAL;
+                                scopetype = eScopeTypes.Others;
                                 webGuid = GetAllWebs()
                                     .Where(w => w.Lists.Contains(listID))
                                     .Select(w => w.ID)
@@ -380,7 +380,7 @@ namespace Weltetia.Charts.Business.Helpers
                         {
                             SPSecurity.CatchAccessDeniedException = catchAccessException;
                         }
-                        if (scopetype == eScopeTypes.NONCONTEXTUAL)
+                        if (scopetype == eScopeTypes.Others)
                         {
                             SPSecurity.RunWithElevatedPrivileges(delegate ()
                             {
@@ -400,7 +400,7 @@ namespace Weltetia.Charts.Business.Helpers
 
                             if (string.IsNullOrEmpty(Configuration.EntityScope))
                             {
-                                scopetype = eScopeTypes.NONCONTEXTUAL;
+                                scopetype = eScopeTypes.Others;
                                 webGuid = GetAllWebs()
                                     .Where(w => w.Lists.Contains(listID))
                                     .Select(w => w.ID)
@@ -462,17 +462,17 @@ namespace Weltetia.Charts.Business.Helpers
 
             switch (scopetype)
             {
-                case eScopeTypes.CROSSFARM:
+                case eScopeTypes.ListUrl:
                     spsite = new SPSite(Configuration.ListUrl);
                     spweb = spsite.OpenWeb();
                     break;
-                case eScopeTypes.CURRENT:
+                case eScopeTypes.CurrentSite:
                     {
                         spsite = SPContext.Current.Site;
                         spweb = SPContext.Current.Web;
                         break;
                     }
-                case eScopeTypes.NONCONTEXTUAL:
+                case eScopeTypes.Others:
                     Guid webGuid = !string.IsNullOrEmpty(Configuration.Web) ? new Guid(Configuration.Web) : Guid.Empty;
                     Guid siteGuid = !string.IsNullOrEmpty(Configuration.SiteCollection) ? new Guid(Configuration.SiteCollection) : Guid.Empty;
 

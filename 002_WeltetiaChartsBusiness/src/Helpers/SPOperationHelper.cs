@@ -187,7 +187,7 @@ namespace Weltetia.Charts.Business.Helpers
         {
             if (string.IsNullOrEmpty(Configuration.EntityScope))
             {
-                return eScopeTypes.Site;
+                return eScopeTypes.Others;
             }
             return (eScopeTypes)Enum.Parse(typeof(eScopeTypes), Configuration.EntityScope);
         }

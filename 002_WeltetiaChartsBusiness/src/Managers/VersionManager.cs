@@ -16,14 +16,14 @@ namespace Weltetia.Charts.Business.Managers
         {
             return new List<ProviderTypeResponse>
                        {
-                           new ProviderTypeResponse("SharePoint List", ProviderType.SharePoint),
-                           new ProviderTypeResponse("Microsoft SQL Server Database", ProviderType.Sql),
+                           new ProviderTypeResponse("SharePoint List", ProviderType.List),
+                           new ProviderTypeResponse("Microsoft SQL Server Database", ProviderType.MSSQL),
                            new ProviderTypeResponse("Oracle Database", ProviderType.Oracle),
-                           new ProviderTypeResponse("CSV File", ProviderType.Csv),
-                           new ProviderTypeResponse("Business Data Connectivity", ProviderType.BusinessDataConnectivity),
+                           new ProviderTypeResponse("CSV File", ProviderType.CSV),
+                           new ProviderTypeResponse("Business Data Connectivity", ProviderType.BDC),
                            new ProviderTypeResponse("Microsoft Office Excel File", ProviderType.Excel),
-                           new ProviderTypeResponse("Web Parts in Current Page", ProviderType.WebPartRelation),
-                           new ProviderTypeResponse("ODBC Data Source", ProviderType.Odbc)
+                           new ProviderTypeResponse("Web Parts in Current Page", ProviderType.ConnectedWebPart),
+                           new ProviderTypeResponse("ODBC Data Source", ProviderType.ODBC)
                        };
         }
     }

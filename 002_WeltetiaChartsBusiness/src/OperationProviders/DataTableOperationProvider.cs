@@ -52,7 +52,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                 if(filterDate.IsDateOnly())
                 {
                     DateTime toDate = new DateTime(filterDate.Year, filterDate.Month, filterDate.Day, 23, 59, 59);
-                    if (Provider.Configuration.Type == ProviderType.SQLServer)
+                    if (Provider.Configuration.Type == ProviderType.MSSQL)
                     {
                         filter = String.Format(" (YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3}) ", Provider.GetFormattedColumnName(operation.ColumnName),
                             filterDate.Year, filterDate.Month, filterDate.Day);
@@ -70,7 +70,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                 }
                 else
                 {
-                    if (Provider.Configuration.Type == ProviderType.SQLServer)
+                    if (Provider.Configuration.Type == ProviderType.MSSQL)
                     {
                         filter = String.Format(" (YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3} and HOUR({0}) = {4} and MINUTE({0}) = {5} and SECOND({0}) = {6}) ",
                             Provider.GetFormattedColumnName(operation.ColumnName), filterDate.Year, filterDate.Month, filterDate.Day, filterDate.Hour,
@@ -111,7 +111,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                 if (filterDate.IsDateOnly())
                 {
                     DateTime toDate = new DateTime(filterDate.Year, filterDate.Month, filterDate.Day, 23, 59, 59);
-                    if (Provider.Configuration.Type == ProviderType.SQLServer)
+                    if (Provider.Configuration.Type == ProviderType.MSSQL)
                     {
                         filter = String.Format(" (not (YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3})) ", Provider.GetFormattedColumnName(operation.ColumnName),
                             filterDate.Year, filterDate.Month, filterDate.Day);
@@ -129,7 +129,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                 }
                 else
                 {
-                    if (Provider.Configuration.Type == ProviderType.SQLServer)
+                    if (Provider.Configuration.Type == ProviderType.MSSQL)
                     {
                         filter = String.Format(" (not (YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3} and HOUR({0}) = {4} and MINUTE({0}) = {5} and SECOND({0}) = {6})) ",
                             Provider.GetFormattedColumnName(operation.ColumnName), filterDate.Year, filterDate.Month, filterDate.Day, filterDate.Hour,
@@ -183,7 +183,7 @@ namespace Weltetia.Charts.Business.OperationProviders
 
                 filterDate = new DateTime(filterDate.Year, filterDate.Month, filterDate.Day, hour, minute, second);
 
-                if (Provider.Configuration.Type == ProviderType.SQLServer)
+                if (Provider.Configuration.Type == ProviderType.MSSQL)
                 {
                     filter = String.Format(" ({0} > CAST('{1}' AS DATETIME)) ",
                        Provider.GetFormattedColumnName(operation.ColumnName),
@@ -276,7 +276,7 @@ namespace Weltetia.Charts.Business.OperationProviders
 
                 filterDate = new DateTime(filterDate.Year, filterDate.Month, filterDate.Day, hour, minute, second);
 
-                if (Provider.Configuration.Type == ProviderType.SQLServer)
+                if (Provider.Configuration.Type == ProviderType.MSSQL)
                 {
                     filter = String.Format(" ({0} <= CAST('{1}' AS DATETIME)) ",
                       Provider.GetFormattedColumnName(operation.ColumnName),
@@ -349,7 +349,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                 {
                     var filterDate = DateTimeHelper.GetClientDateTime(formattedValue);
                     var toDate = new DateTime(filterDate.Year, filterDate.Month, filterDate.Day, 23, 59, 59);
-                    if (Provider.Configuration.Type == ProviderType.SQLServer)
+                    if (Provider.Configuration.Type == ProviderType.MSSQL)
                     {
                         filter.AppendFormat("(YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3}) or ", columnName,
                             filterDate.Year, filterDate.Month, filterDate.Day);
@@ -382,7 +382,7 @@ namespace Weltetia.Charts.Business.OperationProviders
         {
             DateTime startDate = Helpers.DateRangeHelper.GetStartDate(operation.Parameter.Value2, Int32.Parse(operation.Parameter.Value1)).AddDays(-1);
             DateTime endDate = Helpers.DateRangeHelper.GetEndDate(operation.Parameter.Value2, Int32.Parse(operation.Parameter.Value1));
-            if (Provider.Configuration.Type == ProviderType.SQLServer)
+            if (Provider.Configuration.Type == ProviderType.MSSQL)
             {
                 return string.Format(" ({0} > {3}CAST('{1} 23:59:59' AS DATETIME) AND {0} <= {3}CAST('{2} 23:59:59' AS DATETIME)) ",
                            Provider.GetFormattedColumnName(operation.ColumnName),
@@ -406,7 +406,7 @@ namespace Weltetia.Charts.Business.OperationProviders
         {
             DateTime startDate = Helpers.DateRangeHelper.GetStartDate(operation.Parameter.Value1).AddDays(-1);
             DateTime endDate = Helpers.DateRangeHelper.GetEndDate(operation.Parameter.Value1).AddDays(1);
-            if (Provider.Configuration.Type == ProviderType.SQLServer)
+            if (Provider.Configuration.Type == ProviderType.MSSQL)
             {
                 return string.Format(" ({0} > {3}CAST('{1} 23:59:59' AS DATETIME) AND {0} < {3}CAST('{2}' AS DATETIME)) ",
                            Provider.GetFormattedColumnName(operation.ColumnName),
@@ -430,7 +430,7 @@ namespace Weltetia.Charts.Business.OperationProviders
         {
             DateTime startDate = DateTime.Now; DateTime endDate = DateTime.Now;
             Helpers.DateRangeHelper.GetStartEndDateCurrentLast(operation.Parameter.Value2, Int32.Parse(operation.Parameter.Value1), out startDate, out endDate);
-            if (Provider.Configuration.Type == ProviderType.SQLServer)
+            if (Provider.Configuration.Type == ProviderType.MSSQL)
             {
                 return string.Format(" ({0} >= {3}CAST('{1}' AS DATETIME) AND {0} <= {3}CAST('{2} 23:59:59' AS DATETIME)) ",
                            Provider.GetFormattedColumnName(operation.ColumnName),
@@ -470,7 +470,7 @@ namespace Weltetia.Charts.Business.OperationProviders
 
                 string filter;
 
-                if (Provider.Configuration.Type == ProviderType.SQLServer)
+                if (Provider.Configuration.Type == ProviderType.MSSQL)
                 {
                     filter = String.Format(" ({0} >= CAST('{1}' AS DATETIME) AND {0} <= CAST('{2}' AS DATETIME)) ",
                         Provider.GetFormattedColumnName(operation.ColumnName), fromDate.ToString("yyyyMMdd HH:mm:ss"),

@@ -22,13 +22,13 @@ namespace Weltetia.Charts.Business.OperationProviders {
                     return Equal(operation);
                 case OperationType.NotEqual:
                     return NotEqual(operation);
-                case OperationType.GreaterThan:
+                case OperationType.Greater:
                     return Greater(operation);
-                case OperationType.GreaterThanOrEqualTo:
+                case OperationType.GreaterEqual:
                     return GreaterEqual(operation);
-                case OperationType.LessThan:
+                case OperationType.Less:
                     return Less(operation);
-                case OperationType.LessThanOrEqualTo:
+                case OperationType.LessEqual:
                     return LessEqual(operation);
                 case OperationType.Contains:
                     return Contains(operation);
@@ -42,9 +42,9 @@ namespace Weltetia.Charts.Business.OperationProviders {
                     return Current(operation);
                 case OperationType.Range:
                     return Range(operation);
-                case OperationType.IsEmpty:
+                case OperationType.Empty:
                     return Empty(operation);
-                case OperationType.IsNotEmpty:
+                case OperationType.NotEmpty:
                     return NotEmpty(operation);
                 case OperationType.BeginsWith:
                     return BeginsWith(operation);

@@ -250,7 +250,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                 {
                     DateTime dateTimeValue = DateTimeHelper.GetClientDateTime(s);
                     DateTime endDateValue = new DateTime(dateTimeValue.Year, dateTimeValue.Month, dateTimeValue.Day, 23, 59, 59);
-                    if (Provider.Configuration.Type == DAL.Providers.ProviderType.Sql)
+                    if (Provider.Configuration.Type == DAL.Providers.ProviderType.MSSQL)
                     {
                         sb.AppendFormat("(YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3}) or ", formattedColumnName, dateTimeValue.Year, dateTimeValue.Month, dateTimeValue.Day);
                     }

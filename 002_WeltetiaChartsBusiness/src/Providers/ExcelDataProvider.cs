@@ -68,7 +68,7 @@ namespace Weltetia.Charts.Business.Providers
                 ExcelConfiguration excelConfig = ExcelDataHelper.GetExcelConfiguraionParams(Configuration);
                 using (Helpers.ExcelFileHelper.GetExcelFileStream(Configuration, excelConfig))
                 {
-                    List<string> sheetNames = ExcelDataHelper.GetSheetNames(Configuration);
+                    string[] sheetNames = ExcelDataHelper.GetSheetNames(Configuration);
                     infoResponse = new InfoResponse(true, "Connection succeeded");
                 }
             }

@@ -90,7 +90,7 @@ namespace Weltetia.Charts.Business.Providers
             var views = new List<EntityView>();
             var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope)
                                   ? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope)
-                                  : eScopeTypes.Web;
+                                  : eScopeTypes.CurrentSite;
             var webGuid = !string.IsNullOrEmpty(this.Configuration.Web)
                               ? new Guid(this.Configuration.Web)
                               : Guid.Empty;
@@ -106,17 +106,17 @@ namespace Weltetia.Charts.Business.Providers
                         SPWeb web = null;
                         switch (enumTypeval)
                         {
-                            case eScopeTypes.Remote:
+                            case eScopeTypes.ListUrl:
                                 site = new SPSite(this.Configuration.ListUrl);
                                 web = site.OpenWeb();
                                 break;
 
-                            case eScopeTypes.Web:
+                            case eScopeTypes.CurrentSite:
                                 site = new SPSite(SPContext.Current.Site.ID);
                                 web = site.OpenWeb(SPContext.Current.Web.ID);
                                 break;
 
-                            case eScopeTypes.Site:
+                            case eScopeTypes.Others:
                                 site = new SPSite(siteGuid);
                                 web = site.AllWebs[webGuid];
                                 break;
@@ -159,7 +159,7 @@ namespace Weltetia.Charts.Business.Providers
         public override string GetViewQuery(string viewID, string listGuid)
         {
             string filterQuery = string.Empty;
-            var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope)? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope): eScopeTypes.Web;
+            var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope)? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope): eScopeTypes.CurrentSite;
             var webGuid = !string.IsNullOrEmpty(this.Configuration.Web) ? new Guid(this.Configuration.Web) : Guid.Empty;
             var siteGuid = !string.IsNullOrEmpty(this.Configuration.SiteCollection) ? new Guid(this.Configuration.SiteCollection) : Guid.Empty;
             Guid listID;
@@ -179,17 +179,17 @@ namespace Weltetia.Charts.Business.Providers
                     SPWeb web = null;
                     switch (enumTypeval)
                     {
-                        case eScopeTypes.Remote:
+                        case eScopeTypes.ListUrl:
                             site = new SPSite(this.Configuration.ListUrl);
                             web = site.OpenWeb();
                             break;
 
-                        case eScopeTypes.Web:
+                        case eScopeTypes.CurrentSite:
                             site = new SPSite(SPContext.Current.Site.ID);
                             web = site.OpenWeb(SPContext.Current.Web.ID);
                             break;
 
-                        case eScopeTypes.Site:
+                        case eScopeTypes.Others:
                             site = new SPSite(siteGuid);
                             web = site.AllWebs[webGuid];
                             break;
@@ -251,7 +251,7 @@ namespace Weltetia.Charts.Business.Providers
         /// <param name="viewId">View ID to set the view</param>
         public override void SetView(string viewId)
         {
-            var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope) ? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope) : eScopeTypes.Web;
+            var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope) ? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope) : eScopeTypes.CurrentSite;
             var webGuid = !string.IsNullOrEmpty(this.Configuration.Web) ? new Guid(this.Configuration.Web) : Guid.Empty;
             var siteGuid = !string.IsNullOrEmpty(this.Configuration.SiteCollection) ? new Guid(this.Configuration.SiteCollection) : Guid.Empty;
             var listID = new Guid(this.Configuration.Entity);
@@ -263,17 +263,17 @@ namespace Weltetia.Charts.Business.Providers
                         SPWeb web = null;
                         switch (enumTypeval)
                         {
-                            case eScopeTypes.Remote:
+                            case eScopeTypes.ListUrl:
                                 site = new SPSite(this.Configuration.ListUrl);
                                 web = site.OpenWeb();
                                 break;
 
-                            case eScopeTypes.Web:
+                            case eScopeTypes.CurrentSite:
                                 site = new SPSite(SPContext.Current.Site.ID);
                                 web = site.OpenWeb(SPContext.Current.Web.ID);
                                 break;
 
-                            case eScopeTypes.Site:
+                            case eScopeTypes.Others:
                                 site = new SPSite(siteGuid);
                                 web = site.AllWebs[webGuid];
                                 break;
@@ -390,7 +390,7 @@ namespace Weltetia.Charts.Business.Providers
                                 case GroupDatesPart.Year:
                                     return new DataColumnDefinition(
                                         column.ColumnName, "System.Double", column.Caption);
-                                case GroupDatesPart.DateTime:
+                                case GroupDatesPart.None:
                                 case GroupDatesPart.Day:
                                     return new DataColumnDefinition(
                                         column.ColumnName, column.DataType.FullName, column.Caption);
@@ -470,7 +470,7 @@ namespace Weltetia.Charts.Business.Providers
             {
                 var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope)
                                       ? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope)
-                                      : eScopeTypes.Web;
+                                      : eScopeTypes.CurrentSite;
                 var webGuid = !string.IsNullOrEmpty(this.Configuration.Web)
                                   ? new Guid(this.Configuration.Web)
                                   : Guid.Empty;
@@ -483,15 +483,15 @@ namespace Weltetia.Charts.Business.Providers
                 SPWeb web = null;
                 switch (enumTypeval)
                 {
-                    case eScopeTypes.Remote:
+                    case eScopeTypes.ListUrl:
                         site = new SPSite(this.Configuration.ListUrl);
                     web = site.OpenWeb();
                         break;
-                    case eScopeTypes.Web:
+                    case eScopeTypes.CurrentSite:
                         site = new SPSite(SPContext.Current.Site.ID);
                     web = site.OpenWeb(SPContext.Current.Web.ID);
                         break;
-                    case eScopeTypes.Site:
+                    case eScopeTypes.Others:
                         site = new SPSite(siteGuid);
                     web = site.AllWebs[webGuid];
                         break;
@@ -538,7 +538,7 @@ namespace Weltetia.Charts.Business.Providers
         /// <returns>Returns webfolder</returns>
         public override WebFolder GetWebFolder()
         {
-            var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope) ? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope) : eScopeTypes.Web;
+            var enumTypeval = !string.IsNullOrEmpty(this.Configuration.EntityScope) ? (eScopeTypes)Enum.Parse(typeof(eScopeTypes), this.Configuration.EntityScope) : eScopeTypes.CurrentSite;
             var webGuid = !string.IsNullOrEmpty(this.Configuration.Web) ? new Guid(this.Configuration.Web) : Guid.Empty;
             var siteGuid = !string.IsNullOrEmpty(this.Configuration.SiteCollection) ? new Guid(this.Configuration.SiteCollection) : Guid.Empty;
             Guid listID = new Guid(this.Configuration.Entity);
@@ -551,16 +551,16 @@ namespace Weltetia.Charts.Business.Providers
             {
                 switch (enumTypeval)
                 {
-                    case eScopeTypes.Remote:
+                    case eScopeTypes.ListUrl:
                         site = new SPSite(Configuration.ListUrl);
                         web = site.OpenWeb();
                         break;
 
-                    case eScopeTypes.Web:
+                    case eScopeTypes.CurrentSite:
                         site = new SPSite(SPContext.Current.Site.ID);
                         web = site.OpenWeb(SPContext.Current.Web.ID);
                         break;
-                    case eScopeTypes.Site:
+                    case eScopeTypes.Others:
                         SPSecurity.RunWithElevatedPrivileges(
                     delegate
                     {
@@ -582,7 +582,7 @@ namespace Weltetia.Charts.Business.Providers
                 {
                     user = SPContext.Current.Web.CurrentUser;
                 }
-                if (enumTypeval == eScopeTypes.Site)
+                if (enumTypeval == eScopeTypes.Others)
                 {
                     SPSecurity.RunWithElevatedPrivileges(
                     delegate
@@ -729,8 +729,8 @@ namespace Weltetia.Charts.Business.Providers
                 }
 
                 if (chartConfig.DynamicFilterConfiguration.FilterType
-                    == DynamicFilterType.ChartValuesAsFilter
-                    && this.Configuration.GroupBy.Enabled() && this.Configuration.GroupBy.GroupDatesBy != GroupDatesPart.DateTime)
+                    == DynamicFilterType.FilterOnChartField
+                    && this.Configuration.GroupBy.Enabled() && this.Configuration.GroupBy.GroupDatesBy != GroupDatesPart.None)
                 {
                     data = DataTableHelper.ApplyGroupBy(data, this.Configuration.GroupBy, chartConfig);
                 }
@@ -829,8 +829,8 @@ namespace Weltetia.Charts.Business.Providers
                 
                 query.Query = (string)this.ApplyParameters(
                     string.IsNullOrEmpty(this.Configuration.View) 
-                    ? this.BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.ChartValuesAsFilter)
-                    : this.BuildFilterQuery(list.Views[new Guid(this.Configuration.View)], ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.ChartValuesAsFilter));
+                    ? this.BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField)
+                    : this.BuildFilterQuery(list.Views[new Guid(this.Configuration.View)], ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField));
                 
                 if (consumedWebPartConnection != null)
                 {
@@ -866,7 +866,7 @@ namespace Weltetia.Charts.Business.Providers
                 this.BuildQueryWithFolder(oWeb, folderUrl, dataRecursive, ref query);
 
                 if (!this.Configuration.GroupBy.Enabled() && this.Configuration.TopOperation != null && this.Configuration.TopOperation.TopValue > 0
-                    && this.Configuration.TopOperation.TopFormat == TopValueFormat.Fixed)
+                    && this.Configuration.TopOperation.TopFormat == TopValueFormat.Records)
                 {
                     if (query.RowLimit == 0 || query.RowLimit >= this.Configuration.TopOperation.TopValue)
                     {
@@ -895,7 +895,7 @@ namespace Weltetia.Charts.Business.Providers
 
                 if (this.Configuration.FilterOperations.Count() > 0 && this.Configuration.FilterOperations[0].AddEmptyRecords)
                 {
-                    Operation filterOperation = this.Configuration.FilterOperations.FirstOrDefault(x => x.Type == OperationType.Equals || x.Type == OperationType.Contains || x.Type == OperationType.GreaterOrEqual || x.Type == OperationType.NotEquals);
+                    Operation filterOperation = this.Configuration.FilterOperations.FirstOrDefault(x => x.Type == OperationType.Last || x.Type == OperationType.Current || x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
                     data = DataProviderBase.AddEmptyRecords(data, filterOperation);
                 }
 
@@ -1025,7 +1025,7 @@ namespace Weltetia.Charts.Business.Providers
                     if (!string.IsNullOrEmpty(this.Configuration.View))
                     {                        
                         var view = list.Views[new Guid(this.Configuration.View)];
-                        query.Query = (string)this.ApplyParameters(this.BuildFilterQuery(view, ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.ChartValuesAsFilter));                        
+                        query.Query = (string)this.ApplyParameters(this.BuildFilterQuery(view, ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField));                        
                         if (!view.Paged)
                         {
                             query.RowLimit = view.RowLimit;
@@ -1040,7 +1040,7 @@ namespace Weltetia.Charts.Business.Providers
                     }
                     else
                     {
-                        query.Query = (string)this.ApplyParameters(this.BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.ChartValuesAsFilter));
+                        query.Query = (string)this.ApplyParameters(this.BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField));
                     }
                 }
 
@@ -1055,7 +1055,7 @@ namespace Weltetia.Charts.Business.Providers
                     if (!includeGrouping || !this.Configuration.GroupBy.Enabled())
                     {
                         if (this.Configuration.TopOperation != null && this.Configuration.TopOperation.TopValue > 0
-                            && this.Configuration.TopOperation.TopFormat == TopValueFormat.Fixed)
+                            && this.Configuration.TopOperation.TopFormat == TopValueFormat.Records)
                         {
                             if (query.RowLimit == 0 || query.RowLimit >= this.Configuration.TopOperation.TopValue)
                             {
@@ -1109,7 +1109,7 @@ namespace Weltetia.Charts.Business.Providers
 
                 if (this.Configuration.FilterOperations.Count() > 0 && this.Configuration.FilterOperations[0].AddEmptyRecords)
                 {
-                    Operation filterOperation = this.Configuration.FilterOperations.FirstOrDefault(x => x.Type == OperationType.Equals || x.Type == OperationType.Contains || x.Type == OperationType.GreaterOrEqual || x.Type == OperationType.NotEquals);
+                    Operation filterOperation = this.Configuration.FilterOperations.FirstOrDefault(x => x.Type == OperationType.Last || x.Type == OperationType.Current || x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
                     data = DataProviderBase.AddEmptyRecords(data, filterOperation);
                 }
 

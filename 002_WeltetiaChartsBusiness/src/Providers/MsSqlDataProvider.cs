@@ -95,7 +95,7 @@ namespace Weltetia.Charts.Business.Providers
         {
             var resultVar = " top " + Configuration.TopOperation.TopValue;
 
-            if (Configuration.TopOperation.TopFormat == TopValueFormat.Percent)
+            if (Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
             {
                 resultVar += " percent ";
             }
@@ -132,7 +132,7 @@ namespace Weltetia.Charts.Business.Providers
                 case GroupDatesPart.Year:
                     OrderBy = "order by YEAR({0}) {1}";
                     return "group by YEAR({0})";
-                case GroupDatesPart.HY:
+                case GroupDatesPart.HalfYear:
                     OrderBy = "order by YEAR({0}) {1}, case DATEPART(QUARTER, {0}) when 1 then 'HY1''' when 2 then 'HY1''' when 3 then 'HY2''' when 4 then 'HY2''' else '' end + CAST(YEAR({0}) as varchar) {1}";
                     return "group by case DATEPART(QUARTER, {0}) when 1 then 'HY1''' when 2 then 'HY1''' when 3 then 'HY2''' when 4 then 'HY2''' else '' end + CAST(YEAR({0}) as varchar), YEAR({0})";//HY1'2013
                 case GroupDatesPart.Quarter:
@@ -147,7 +147,7 @@ namespace Weltetia.Charts.Business.Providers
                 case GroupDatesPart.Hour:
                     OrderBy = "order by YEAR({0}) {1}, MONTH({0}) {1}, DAY({0}) {1}, DATEPART(HOUR, {0}) {1}"; 
                     return "group by YEAR({0}), MONTH({0}), DAY({0}), DATEPART(HOUR, {0})";
-                case GroupDatesPart.Minutes:
+                case GroupDatesPart.Minute:
                     OrderBy = "order by YEAR({0}) {1}, MONTH({0}) {1}, DAY({0}) {1}, DATEPART(HOUR, {0}) {1}, DATEPART(MINUTE, {0}) {1}";
                     return "group by YEAR({0}), MONTH({0}), DAY({0}), DATEPART(HOUR, {0}), DATEPART(MINUTE, {0})";//26 Feb 2013 09:37
                 default:
@@ -161,7 +161,7 @@ namespace Weltetia.Charts.Business.Providers
             {
                 case GroupDatesPart.Year:
                     return "YEAR({0})";
-                case GroupDatesPart.HY:
+                case GroupDatesPart.HalfYear:
                     return "case DATEPART(QUARTER, {0}) when 1 then 'HY1''' when 2 then 'HY1''' when 3 then 'HY2''' when 4 then 'HY2''' else '' end + CAST(YEAR({0}) as varchar)";//HY1'2013
                 case GroupDatesPart.Quarter:
                     return "'Q'+CAST(DATEPART(QUARTER, {0}) as varchar)+''''+CAST(YEAR({0}) as varchar)";//Q1'2013
@@ -171,7 +171,7 @@ namespace Weltetia.Charts.Business.Providers
                     return "DATEADD(yy, YEAR({0}) - 1900, DATEADD(m, MONTH({0}) - 1, DAY({0}) - 1))";//26 Feb 2013
                 case GroupDatesPart.Hour:
                     return "DATEADD(HH, DATEPART(HOUR, {0}),  DATEADD(yy, YEAR({0}) - 1900, DATEADD(m, MONTH({0}) - 1, DAY({0}) - 1)))";//26 Feb 2013 09AM
-                case GroupDatesPart.Minutes:
+                case GroupDatesPart.Minute:
                     return "DATEADD(MINUTE, DATEPART(MINUTE, {0}), DATEADD(HH, DATEPART(HOUR, {0}),  DATEADD(yy, YEAR({0}) - 1900, DATEADD(m, MONTH({0}) - 1, DAY({0}) - 1))))";//26 Feb 2013 09:37
                 default:
                     return string.Empty;
@@ -188,7 +188,7 @@ namespace Weltetia.Charts.Business.Providers
             {
                 case GroupDatesPart.Year:	//2013
                     return string.Format("YEAR({0}) = {1}", GetFormattedColumnName(Configuration.GroupBy.ColumnName), int.Parse(Configuration.GroupBy.FilterGroupDateValue, CultureInfo.InvariantCulture));
-                case GroupDatesPart.HY:	//HY1'2013
+                case GroupDatesPart.HalfYear:	//HY1'2013
                     var strArr = Configuration.GroupBy.FilterGroupDateValue.Split(new string[] { "HY", "'" }, StringSplitOptions.RemoveEmptyEntries);
                     return string.Format("YEAR({0}) = {1} and case DATEPART(QUARTER, {0}) when 1 then 1 when 2 then 1 when 3 then 2 when 4 then 2 end = {2}",
                         GetFormattedColumnName(Configuration.GroupBy.ColumnName), int.Parse(strArr[1], CultureInfo.InvariantCulture), int.Parse(strArr[0], CultureInfo.InvariantCulture));

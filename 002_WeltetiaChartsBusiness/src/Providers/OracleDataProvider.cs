@@ -96,7 +96,7 @@ namespace Weltetia.Charts.Business.Providers
     
         protected override string GetTopQuery()
         {
-            if (Configuration.TopOperation.TopFormat == TopValueFormat.Percent)
+            if (Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
             {
                 return "select * from ({0}) where rownum <= round(" + (Configuration.TopOperation.TopValue / 100d).ToString(CultureInfo.InvariantCulture) + " * (select count(1) from ({0})))";
             }
@@ -111,7 +111,7 @@ namespace Weltetia.Charts.Business.Providers
                 case GroupDatesPart.Year:
                     OrderBy = "order by extract(year from {1}.{0}) {2}";
                     return "group by extract(year from {0})";
-                case GroupDatesPart.HY:
+                case GroupDatesPart.HalfYear:
                     OrderBy = "order by extract(year from {1}.{0}) {2}, {0} {2}";
                     return "group by 'HY' || case to_char({0}, 'Q') when '1' then '1' when '2' then '1' when '3' then '2' when '4' then '2' end || to_char({0}, '''YYYY'), extract(year from {0})";
                 case GroupDatesPart.Quarter:
@@ -126,7 +126,7 @@ namespace Weltetia.Charts.Business.Providers
                 case GroupDatesPart.Hour:
                     OrderBy = "order by case when {0} is null then null else to_date(to_char({0}, 'YYYY/mm/dd') || ' ' || to_char({0}, 'hh24'), 'yyyy/mm/dd hh24:mi:ss') end  {2}";
                     return "group by case when {0} is null then null else to_date(to_char({0}, 'YYYY/mm/dd') || ' ' || to_char({0}, 'hh24'), 'yyyy/mm/dd hh24:mi:ss') end";
-                case GroupDatesPart.Minutes:
+                case GroupDatesPart.Minute:
                     OrderBy = "order by case when {0} is null then null else to_date(to_char({0}, 'YYYY/mm/dd') || ' ' || to_char({0}, 'hh24') || ':' || to_char({0}, 'mi'), 'yyyy/mm/dd hh24:mi:ss') end  {2}";
                     return "group by case when {0} is null then null else to_date(to_char({0}, 'YYYY/mm/dd') || ' ' || to_char({0}, 'hh24') || ':' || to_char({0}, 'mi'), 'yyyy/mm/dd hh24:mi:ss') end";
                 default:
@@ -141,7 +141,7 @@ namespace Weltetia.Charts.Business.Providers
             {
                 case GroupDatesPart.Year:
                     return "extract(year from {0})";
-                case GroupDatesPart.HY:
+                case GroupDatesPart.HalfYear:
                     return "'HY' || case to_char({0}, 'Q') when '1' then '1' when '2' then '1' when '3' then '2' when '4' then '2' end || to_char({0}, '''YYYY')";//HY1'2013
                 case GroupDatesPart.Quarter:
                     return "'Q' || to_char({0}, 'Q''YYYY')";//Q1'2013
@@ -151,7 +151,7 @@ namespace Weltetia.Charts.Business.Providers
                     return "to_date(to_char({0}, 'YYYY/mm/dd'), 'yyyy/mm/dd hh24:mi:ss')";
                 case GroupDatesPart.Hour:	//26 Feb 2013 09
                     return "case when {0} is null then null else to_date(to_char({0}, 'YYYY/mm/dd') || ' ' || to_char({0}, 'hh24'), 'yyyy/mm/dd hh24:mi:ss') end";
-                case GroupDatesPart.Minutes:	//26 Feb 2013 09:13	//26 Feb 2013 09:30
+                case GroupDatesPart.Minute:	//26 Feb 2013 09:13	//26 Feb 2013 09:30
                     return "case when {0} is null then null else to_date(to_char({0}, 'YYYY/mm/dd') || ' ' || to_char({0}, 'hh24') || ':' || to_char({0}, 'mi'), 'yyyy/mm/dd hh24:mi:ss') end";
                 default:
                     return string.Empty;
@@ -168,7 +168,7 @@ namespace Weltetia.Charts.Business.Providers
             {
                 case GroupDatesPart.Year:
                     return string.Format("extract(year from {0}) = {1}", GetFormattedColumnName(Configuration.GroupBy.ColumnName), int.Parse(Configuration.GroupBy.FilterGroupDateValue, CultureInfo.InvariantCulture));
-                case GroupDatesPart.HY:	//HY1'2013
+                case GroupDatesPart.HalfYear:	//HY1'2013
                     return string.Format("'HY' || case to_char({0}, 'Q') when '1' then '1' when '2' then '1' when '3' then '2' when '4' then '2' end || to_char({0}, '''YYYY') = '{1}'",
                         GetFormattedColumnName(Configuration.GroupBy.ColumnName), Configuration.GroupBy.FilterGroupDateValue.Replace("'", "''"));
                 case GroupDatesPart.Quarter:	//Q1'2013

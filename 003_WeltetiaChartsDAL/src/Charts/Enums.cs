@@ -65,5 +65,15 @@ namespace Weltetia.Charts.DAL.Charts
         ScrollStackedColumn2D = 46,
         ScrollCombi2D = 47,
         ScrollCombiDY2D = 48,
+
+        Bar3D = 57,
+        ScrollBar2D = 58,
+        ZoomLineDY = 59,
+        AngularGauge = 60,
+        HLinearGauge = 61,
+        VLinearGauge = 62,
+        BulbGauge = 63,
+        DigitalGauge = 64,
+        DigitalLedGauge = 65,
     }
 }

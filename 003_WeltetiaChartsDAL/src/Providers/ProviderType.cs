@@ -1,4 +1,4 @@
 namespace Weltetia.Charts.DAL.Providers
 {
-    public enum ProviderType { List, MSSQL, CSV, Excel, Oracle, BDC, ConnectedWebPart, ODBC }
+    public enum ProviderType { List, MSSQL, CSV, Excel, Oracle, BDC, ConnectedWebPart, ODBC, Xml }
 }

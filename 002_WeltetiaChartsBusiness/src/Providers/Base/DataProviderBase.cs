@@ -374,15 +374,16 @@ namespace Weltetia.Charts.Business.Providers.Base
             if (column == null) return dataTable;
             switch (operation.Type)
             {
-                case DAL.Operations.OperationType.ByLastDays:
+                case DAL.Operations.OperationType.Current:
                     startDate = DateRangeHelper.GetStartDate(operation.Parameter.Value1);
                     break;
-                case DAL.Operations.OperationType.ByLastUnits:
+                case DAL.Operations.OperationType.Last:
+                case DAL.Operations.OperationType.CurrentLast:
                     startDate = DateRangeHelper.GetStartDate(operation.Parameter.Value2, int.Parse(operation.Parameter.Value1));
                     endDate = DateRangeHelper.GetEndDate(operation.Parameter.Value2, int.Parse(operation.Parameter.Value1));
 
                     break;
-                case DAL.Operations.OperationType.ByRange:
+                case DAL.Operations.OperationType.Range:
                     startDate = DateTimeHelper.GetClientDateTime(operation.Parameter.Value1);
                     endDate = DateTimeHelper.GetClientDateTime(operation.Parameter.Value2);
                     break;

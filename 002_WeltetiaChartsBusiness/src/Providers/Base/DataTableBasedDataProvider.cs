@@ -108,9 +108,9 @@ namespace Weltetia.Charts.Business.Providers.Base
                     .Select(column =>
                     {
                         return groupBy.ColumnName == column.ColumnName && columns[groupBy.ColumnName] == "Date/Time" ?
-                            Configuration.GroupBy.GroupDatesBy == GroupDatesPart.YearMonth ?
+                            Configuration.GroupBy.GroupDatesBy == GroupDatesPart.Year ?
                                 new DataColumnDefinition(column.ColumnName, "System.Double", column.Caption) :
-                                Configuration.GroupBy.GroupDatesBy == GroupDatesPart.None || Configuration.GroupBy.GroupDatesBy == GroupDatesPart.YearMonthDay ?
+                                Configuration.GroupBy.GroupDatesBy == GroupDatesPart.None || Configuration.GroupBy.GroupDatesBy == GroupDatesPart.Day ?
                                     new DataColumnDefinition(column.ColumnName, column.DataType.FullName, column.Caption) :
                                     new DataColumnDefinition(column.ColumnName, "System.String", column.Caption) :
                             new DataColumnDefinition(column.ColumnName, column.DataType.FullName, column.Caption);
@@ -303,7 +303,7 @@ namespace Weltetia.Charts.Business.Providers.Base
         {
             try
             {
-                if (chartConfig.DynamicFilterConfiguration.FilterType == DynamicFilterType.FromWhereClause && Configuration.GroupBy.Enabled() && Configuration.GroupBy.GroupDatesBy != GroupDatesPart.None)
+                if (chartConfig.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField && Configuration.GroupBy.Enabled() && Configuration.GroupBy.GroupDatesBy != GroupDatesPart.None)
                 {
                     var dt = RetrieveData();
                     dt = ApplyGroupBy(dt, chartConfig);
@@ -332,7 +332,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 DataTable data = RetrieveData();
 
                 IList<DataColumnDefinition> columnsToSelect = GetColumns();
-                string query = BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FromWhereClause);
+                string query = BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField);
 
                 query = (string)ApplyParameters(query);
 
@@ -361,7 +361,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 if (Configuration.FilterOperations.Count() > 0 && Configuration.FilterOperations[0].AddEmptyRecords)
                 {
                     var operationWithAdditionalColumns = Configuration.FilterOperations.FirstOrDefault(x =>
-                        x.Type == OperationType.CheckBox || x.Type == OperationType.DropDown || x.Type == OperationType.MultipleChoice || x.Type == OperationType.DynamicMetadata);
+                        x.Type == OperationType.Last || x.Type == OperationType.Current || x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
                     dataTable = AddEmptyRecords(dataTable, operationWithAdditionalColumns);
                 }
 
@@ -384,10 +384,10 @@ namespace Weltetia.Charts.Business.Providers.Base
                            ChartConfiguration.Categories.Sort,
                            ChartConfiguration.Categories.ColumnName, dataTable, columnsToSelect);
 
-                if (Configuration.TopOperation != null && Configuration.TopOperation.TopFormat != TopValueFormat.ShowAll && Configuration.TopOperation.TopValue > 0)
+                if (Configuration.TopOperation != null && Configuration.TopOperation.TopFormat != TopValueFormat.None && Configuration.TopOperation.TopValue > 0)
                 {
                     int topValue = Configuration.TopOperation.TopValue;
-                    if (Configuration.TopOperation.TopFormat == TopValueFormat.Percent)
+                    if (Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
                         topValue = Utils.GetPercentageValue(dataTable.Rows.Count, Configuration.TopOperation.TopValue);
                     dataTable = dataTable.GetTopRows(topValue);
                 }
@@ -411,7 +411,7 @@ namespace Weltetia.Charts.Business.Providers.Base
 
             if (includeFiltering)
             {
-                query = query = BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FromWhereClause);
+                query = query = BuildFilterQuery(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField);
                 query = (string)ApplyParameters(query);
             }
 
@@ -430,7 +430,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 if (Configuration.FilterOperations.Count() > 0 && Configuration.FilterOperations[0].AddEmptyRecords)
                 {
                     var operationWithAdditionalColumns = Configuration.FilterOperations.FirstOrDefault(x =>
-                        x.Type == OperationType.CheckBox || x.Type == OperationType.DropDown || x.Type == OperationType.MultipleChoice || x.Type == OperationType.DynamicMetadata);
+                        x.Type == OperationType.Last || x.Type == OperationType.Current || x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
                     dataTable = AddEmptyRecords(dataTable, operationWithAdditionalColumns);
                 }
 
@@ -476,10 +476,10 @@ namespace Weltetia.Charts.Business.Providers.Base
                     }
                     #endregion
 
-                    if (Configuration.TopOperation != null && Configuration.TopOperation.TopFormat != TopValueFormat.ShowAll && Configuration.TopOperation.TopValue > 0)
+                    if (Configuration.TopOperation != null && Configuration.TopOperation.TopFormat != TopValueFormat.None && Configuration.TopOperation.TopValue > 0)
                     {
                         int topValue = Configuration.TopOperation.TopValue;
-                        if (Configuration.TopOperation.TopFormat == TopValueFormat.Percent)
+                        if (Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
                             topValue = Utils.GetPercentageValue(dataTable.Rows.Count, Configuration.TopOperation.TopValue);
 
                         dataTable = dataTable.GetTopRows(topValue);

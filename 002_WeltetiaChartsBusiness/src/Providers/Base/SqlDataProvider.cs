@@ -141,7 +141,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                                     {
                                         case GroupDatesPart.Year:
                                             return new DataColumnDefinition(column.ColumnName, "System.Double", column.Caption);
-                                        case GroupDatesPart.Off:
+                                        case GroupDatesPart.None:
                                         case GroupDatesPart.Day:
                                             return new DataColumnDefinition(column.ColumnName, column.DataType.FullName, column.Caption);
                                         default:
@@ -259,11 +259,11 @@ namespace Weltetia.Charts.Business.Providers.Base
                         this.GetFormattedColumnName(fieldName),
                         Storage);
                         dataTable = this.RetrieveData(queryCommand, false);
-                        if (chartConfig.DynamicFilterConfiguration.FilterType == DynamicFilterType.FieldFilter
+                        if (chartConfig.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField
                             &&
                                     this.Configuration.GroupBy.Enabled()
                             &&
-                                    this.Configuration.GroupBy.GroupDatesBy != GroupDatesPart.Off)
+                                    this.Configuration.GroupBy.GroupDatesBy != GroupDatesPart.None)
                         {
                             dataTable = DataTableHelper.ApplyGroupBy(dataTable, this.Configuration.GroupBy, chartConfig);
                         }
@@ -285,11 +285,11 @@ namespace Weltetia.Charts.Business.Providers.Base
 
                 dataTable = this.RetrieveData(queryCommand, false);
 
-                if (chartConfig.DynamicFilterConfiguration.FilterType == DynamicFilterType.FieldFilter
+                if (chartConfig.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField
                             &&
                                     this.Configuration.GroupBy.Enabled()
                             &&
-                                    this.Configuration.GroupBy.GroupDatesBy != GroupDatesPart.Off)
+                                    this.Configuration.GroupBy.GroupDatesBy != GroupDatesPart.None)
                 {
                     dataTable = DataTableHelper.ApplyGroupBy(dataTable, this.Configuration.GroupBy, chartConfig);
                 }
@@ -338,7 +338,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                         var groupByClmName = this.Configuration.GroupBy.ColumnName;
                         if (isDrillDown)
                         {
-                            this.Configuration.GroupBy.GroupDatesBy = GroupDatesPart.Off;
+                            this.Configuration.GroupBy.GroupDatesBy = GroupDatesPart.None;
                             this.Configuration.GroupBy.ColumnName = ChartConfiguration.Categories.ColumnName;
                         }
 
@@ -382,9 +382,9 @@ namespace Weltetia.Charts.Business.Providers.Base
 
                 filterQuery = this.BuildCombinedWhereFilter(
                     (string)this.ApplyParameters(this.BuildWehereQuery(ChartConfiguration)), consumedWebPartConnection);
-                if (this.Configuration.Type == ProviderType.SqlDataProvider && this.Configuration.TopOperation != null)
+                if (this.Configuration.Type == ProviderType.MSSQL && this.Configuration.TopOperation != null)
                 {
-                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         strTop = this.GetTopQuery();
                     }
@@ -398,18 +398,18 @@ namespace Weltetia.Charts.Business.Providers.Base
                     GrpByQuery,
                     orderByQuery, strTop);
 
-                if (this.Configuration.Type == ProviderType.OracleDataProvider && this.Configuration.TopOperation != null)
+                if (this.Configuration.Type == ProviderType.Oracle && this.Configuration.TopOperation != null)
                 {
-                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         queryCommand = string.Format(this.GetTopQuery(), queryCommand);
                     }
                 }
 
                 dataTable = this.RetrieveData(queryCommand, ChartConfiguration.Settings.AttributeExists("isPreview"));
-                if (dataTable.Rows.Count == 0 && this.Configuration.Type == ProviderType.OracleDataProvider && this.Configuration.TopOperation != null)
+                if (dataTable.Rows.Count == 0 && this.Configuration.Type == ProviderType.Oracle && this.Configuration.TopOperation != null)
                 {
-                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         queryCommand = string.Format(
                             "select {5}{0} from {1} {2} {3} {4}",
@@ -423,9 +423,9 @@ namespace Weltetia.Charts.Business.Providers.Base
                     }
                 }
 
-                if (dataTable.Rows.Count == 0 && this.Configuration.Type == ProviderType.OracleDataProvider && this.Configuration.TopOperation != null)
+                if (dataTable.Rows.Count == 0 && this.Configuration.Type == ProviderType.Oracle && this.Configuration.TopOperation != null)
                 {
-                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         queryCommand = string.Format(
                             "select {5}{0} from {1} {2} {3} {4}",
@@ -445,8 +445,8 @@ namespace Weltetia.Charts.Business.Providers.Base
                         this.Configuration.FilterOperations
                             .FirstOrDefault(
                                 x =>
-                                x.Type == OperationType.IsNotNull || x.Type == OperationType.IsNull ||
-                                x.Type == OperationType.NotLike || x.Type == OperationType.Ignore);
+                                x.Type == OperationType.Last || x.Type == OperationType.Current ||
+                                x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
 
                     dataTable = AddEmptyRecords(dataTable, criteria);
                     if (this.Configuration.GroupBy.Enabled() && !this.Configuration.GroupBy.SplitEnabled())
@@ -474,7 +474,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                     dataTable = DataTableHelper.ApplySplitBy(dataTable, this.Configuration.GroupBy, ChartConfiguration);
                     if (this.Configuration.TopOperation != null)
                     {
-                        if (this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                        if (this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                         {
                             int topValue = this.Configuration.TopOperation.TopValue;
                             if (this.Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
@@ -511,8 +511,8 @@ namespace Weltetia.Charts.Business.Providers.Base
 
                 string where = "";
                 var DataTableOp = new DataTableOperations(this.Configuration);
-                DataTableOp.Configuration.Type = ProviderType.ExcelDataProvider;
-                where = DataTableOp.BuildFilter(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FieldFilter);
+                DataTableOp.Configuration.Type = ProviderType.Excel;
+                where = DataTableOp.BuildFilter(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField);
                 where = DataTableOp.ApplyParameter(where);
 
                 if (string.IsNullOrEmpty(where))
@@ -542,8 +542,8 @@ namespace Weltetia.Charts.Business.Providers.Base
                         this.Configuration.FilterOperations
                             .FirstOrDefault(
                                 x =>
-                                x.Type == OperationType.IsNotNull || x.Type == OperationType.IsNull ||
-                                x.Type == OperationType.NotLike || x.Type == OperationType.Ignore);
+                                x.Type == OperationType.Last || x.Type == OperationType.Current ||
+                                x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
 
                     dataTable = AddEmptyRecords(dataTable, criteria);
                 }
@@ -569,7 +569,7 @@ namespace Weltetia.Charts.Business.Providers.Base
 
                 if (this.Configuration.TopOperation != null)
                 {
-                    if (this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if (this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         int topValue = this.Configuration.TopOperation.TopValue;
                         if (this.Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
@@ -653,9 +653,9 @@ namespace Weltetia.Charts.Business.Providers.Base
                 }
                 if (includeFiltering) filterQuery = this.BuildCombinedWhereFilter((string)this.ApplyParameters(this.BuildWehereQuery(ChartConfiguration)), null);
 
-                if (includeTop && this.Configuration.Type == ProviderType.SqlDataProvider && this.Configuration.TopOperation != null)
+                if (includeTop && this.Configuration.Type == ProviderType.MSSQL && this.Configuration.TopOperation != null)
                 {
-                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         strTop = this.GetTopQuery();
                     }
@@ -669,9 +669,9 @@ namespace Weltetia.Charts.Business.Providers.Base
                     GrpByQuery,
                     orderByQuery, strTop);
 
-                if (includeTop && this.Configuration.Type == ProviderType.OracleDataProvider && this.Configuration.TopOperation != null)
+                if (includeTop && this.Configuration.Type == ProviderType.Oracle && this.Configuration.TopOperation != null)
                 {
-                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         queryCommand = string.Format(this.GetTopQuery(), queryCommand);
                     }
@@ -679,9 +679,9 @@ namespace Weltetia.Charts.Business.Providers.Base
 
                 dataTable = this.RetrieveData(queryCommand, false);
 
-                if (includeTop && dataTable.Rows.Count == 0 && this.Configuration.Type == ProviderType.OracleDataProvider && this.Configuration.TopOperation != null)
+                if (includeTop && dataTable.Rows.Count == 0 && this.Configuration.Type == ProviderType.Oracle && this.Configuration.TopOperation != null)
                 {
-                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                    if ((!this.Configuration.GroupBy.Enabled() || !this.Configuration.GroupBy.SplitEnabled()) && this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                     {
                         queryCommand = string.Format(
                             "select {5}{0} from {1} {2} {3} {4}",
@@ -701,8 +701,8 @@ namespace Weltetia.Charts.Business.Providers.Base
                         this.Configuration.FilterOperations
                             .FirstOrDefault(
                                 x =>
-                                x.Type == OperationType.IsNotNull || x.Type == OperationType.IsNull ||
-                                x.Type == OperationType.NotLike || x.Type == OperationType.Ignore);
+                                x.Type == OperationType.Last || x.Type == OperationType.Current ||
+                                x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
 
                     dataTable = AddEmptyRecords(dataTable, criteria);
                     if (includeGrouping && this.Configuration.GroupBy.Enabled() && !this.Configuration.GroupBy.SplitEnabled())
@@ -730,7 +730,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                     dataTable = DataTableHelper.ApplySplitBy(dataTable, this.Configuration.GroupBy, ChartConfiguration);
                     if (this.Configuration.TopOperation != null)
                     {
-                        if (this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                        if (this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                         {
                             int topValue = this.Configuration.TopOperation.TopValue;
                             if (this.Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
@@ -769,8 +769,8 @@ namespace Weltetia.Charts.Business.Providers.Base
                 if (includeFiltering)
                 {
                     var DataTableOp = new DataTableOperations(this.Configuration);
-                    DataTableOp.Configuration.Type = ProviderType.ExcelDataProvider;
-                    where = DataTableOp.BuildFilter(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FieldFilter);
+                    DataTableOp.Configuration.Type = ProviderType.Excel;
+                    where = DataTableOp.BuildFilter(ChartConfiguration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField);
                     where = DataTableOp.ApplyParameter(where);
                 }
 
@@ -782,8 +782,8 @@ namespace Weltetia.Charts.Business.Providers.Base
                         this.Configuration.FilterOperations
                             .FirstOrDefault(
                                 x =>
-                                x.Type == OperationType.IsNotNull || x.Type == OperationType.IsNull ||
-                                x.Type == OperationType.NotLike || x.Type == OperationType.Ignore);
+                                x.Type == OperationType.Last || x.Type == OperationType.Current ||
+                                x.Type == OperationType.Range || x.Type == OperationType.CurrentLast);
 
                     dataTable = AddEmptyRecords(dataTable, criteria);
                 }
@@ -810,7 +810,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                     dataTable = this.SortDataTable(ChartConfiguration.Categories.SortColumn, ChartConfiguration.Categories.Sort, ChartConfiguration.Categories.ColumnName, dataTable, this.GetColumns());
                     if (this.Configuration.TopOperation != null)
                     {
-                        if (this.Configuration.TopOperation.TopFormat != TopValueFormat.Off && this.Configuration.TopOperation.TopValue > 0)
+                        if (this.Configuration.TopOperation.TopFormat != TopValueFormat.None && this.Configuration.TopOperation.TopValue > 0)
                         {
                             int topValue = this.Configuration.TopOperation.TopValue;
                             if (this.Configuration.TopOperation.TopFormat == TopValueFormat.Percentage)
@@ -838,7 +838,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 case GroupDatesPart.Day:
                 case GroupDatesPart.Hour:
                 case GroupDatesPart.Minute:
-                case GroupDatesPart.DayAndHour:
+                case GroupDatesPart.HalfYear:
                     strgroupByColumn = string.Format(this.GetDateGroupField(this.Configuration.GroupBy.GroupDatesBy), this.GetFormattedColumnName(this.Configuration.GroupBy.ColumnName));
                     break;
                 default:
@@ -869,14 +869,14 @@ namespace Weltetia.Charts.Business.Providers.Base
                 case GroupDatesPart.Day:
                 case GroupDatesPart.Hour:
                 case GroupDatesPart.Minute:
-                case GroupDatesPart.DayAndHour:
+                case GroupDatesPart.HalfYear:
                     clmAggregate = string.Format(GetDateGroupByFunc(this.Configuration.GroupBy.GroupDatesBy, out orderBy), this.GetFormattedColumnName(this.Configuration.GroupBy.ColumnName));
                     break;
                 default:
                     if (!IsAggregateOnly(this.Configuration.GroupBy.ColumnName))
                     {
                         clmAggregate = string.Format("group by {0}", this.GetFormattedColumnName(this.Configuration.GroupBy.ColumnName));
-                        if (this.Configuration.Type == ProviderType.OracleDataProvider)
+                        if (this.Configuration.Type == ProviderType.Oracle)
                         {
                             orderBy = "order by {1}.{0} {2}";
                         }
@@ -891,7 +891,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                     }
                     break;
             }
-            if (this.Configuration.Type == ProviderType.OracleDataProvider)
+            if (this.Configuration.Type == ProviderType.Oracle)
             {
                 orderBy = string.Format(orderBy, this.GetFormattedColumnName(this.Configuration.GroupBy.ColumnName), this.GetFormattedColumnName(source), "{0}");
             }
@@ -903,7 +903,7 @@ namespace Weltetia.Charts.Business.Providers.Base
 
             if (string.IsNullOrEmpty(categories.SortColumn) || string.IsNullOrEmpty(categories.Sort) || categories.Sort.Equals("(None)", StringComparison.OrdinalIgnoreCase))
             {
-                if (this.Configuration.Type == ProviderType.SqlDataProvider && this.Configuration.GroupBy.ColumnName.Equals(this.Configuration.GroupBy.Functions.FirstOrDefault().ColumnName))
+                if (this.Configuration.Type == ProviderType.MSSQL && this.Configuration.GroupBy.ColumnName.Equals(this.Configuration.GroupBy.Functions.FirstOrDefault().ColumnName))
                 {
                     orderByColumn = "order by 2";
                 }
@@ -919,7 +919,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 orderByColumn = this.Configuration.GroupBy.ColumnName;
                 if (categories.SortColumn.Equals(this.Configuration.GroupBy.ColumnName))
                 {
-                    if (this.Configuration.Type == ProviderType.SqlDataProvider && this.Configuration.GroupBy.ColumnName.Equals(this.Configuration.GroupBy.Functions.FirstOrDefault().ColumnName))
+                    if (this.Configuration.Type == ProviderType.MSSQL && this.Configuration.GroupBy.ColumnName.Equals(this.Configuration.GroupBy.Functions.FirstOrDefault().ColumnName))
                     {
                         orderByColumn = string.Format("order by 2 {0}", categories.Sort);
                     }
@@ -1112,7 +1112,7 @@ namespace Weltetia.Charts.Business.Providers.Base
             switch (aggFunc.Function)
             {
                 case AggregateFunction.Average:
-                    if (this.Configuration.Type == ProviderType.OracleDataProvider)
+                    if (this.Configuration.Type == ProviderType.Oracle)
                     {
                         return string.Format("ROUND(avg({0}), 25)", this.GetFormattedColumnName(aggFunc.ColumnName));
                     }
@@ -1123,11 +1123,11 @@ namespace Weltetia.Charts.Business.Providers.Base
 
                 case AggregateFunction.Count:
                     return string.Format("count({0})", this.GetFormattedColumnName(aggFunc.ColumnName));
-                case AggregateFunction.Maximum:
+                case AggregateFunction.Max:
                     return string.Format("max({0})", this.GetFormattedColumnName(aggFunc.ColumnName));
-                case AggregateFunction.Minimum:
+                case AggregateFunction.Min:
                     return string.Format("min({0})", this.GetFormattedColumnName(aggFunc.ColumnName));
-                case AggregateFunction.Total:
+                case AggregateFunction.Sum:
                     return string.Format("sum({0})", this.GetFormattedColumnName(aggFunc.ColumnName));
                 default:
                     return string.Empty;
@@ -1141,17 +1141,17 @@ namespace Weltetia.Charts.Business.Providers.Base
             {
                 switch (aggFunc.Function)
                 {
-                    case AggregateFunction.Minimum:
+                    case AggregateFunction.Min:
                         builder.AppendFormat(", min({0}) as {1}", this.GetFormattedColumnName(aggFunc.ColumnName), this.GetFormattedColumnName(aggFunc.DisplayName));
                         break;
-                    case AggregateFunction.Maximum:
+                    case AggregateFunction.Max:
                         builder.AppendFormat(", max({0}) as {1}", this.GetFormattedColumnName(aggFunc.ColumnName), this.GetFormattedColumnName(aggFunc.DisplayName));
                         break;
-                    case AggregateFunction.Total:
+                    case AggregateFunction.Sum:
                         builder.AppendFormat(", sum({0}) as {1}", this.GetFormattedColumnName(aggFunc.ColumnName), this.GetFormattedColumnName(aggFunc.DisplayName));
                         break;
                     case AggregateFunction.Average:
-                        if (this.Configuration.Type == ProviderType.OracleDataProvider)
+                        if (this.Configuration.Type == ProviderType.Oracle)
                         {
                             builder.AppendFormat(", ROUND(avg({0}), 25) as {1}", this.GetFormattedColumnName(aggFunc.ColumnName), this.GetFormattedColumnName(aggFunc.DisplayName));
                         }
@@ -1246,7 +1246,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 if (string.IsNullOrEmpty(this.Configuration.FilterOperations[i].IsDynamicFilter)
                     ||
                         chartConfiguration.DynamicFilterConfiguration.FilterType
-                     != DynamicFilterType.FieldFilter || this.Configuration.DynamicFilterOperations == null)
+                     != DynamicFilterType.FilterOnChartField || this.Configuration.DynamicFilterOperations == null)
                 {
                     string query;
                     if ((string.IsNullOrEmpty(this.Configuration.FilterOperations[i].Parameter.Value1)) &&
@@ -1361,7 +1361,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                     .Append(" AND ");
             }
 
-            if (this.Configuration.GroupBy.FilterGroupDateType != GroupDatesPart.Off)
+            if (this.Configuration.GroupBy.FilterGroupDateType != GroupDatesPart.None)
             {
                 queryBuilder.Append("(").Append(this.CreateDrillDownDateFilter()).Append(")")
                     .Append(" AND ");
