@@ -119,7 +119,7 @@ namespace Weltetia.Data.Sources
 		}
 		public IList<KeyValuePair<string, string>> GetExternalSystems()
 		{
-			var metadata = SPFarm.Local.Servers.GetValue<BdcService>().GetDatabaseBackedMetadataCatalog(SPServiceContext.Current);
+			var metadata = SPFarm.Local.Services.GetValue<BdcService>().GetDatabaseBackedMetadataCatalog(SPServiceContext.Current);
 			var lobSystems = metadata.GetLobSystems("*");
 			var instanceDict = new Dictionary<string, string>();
 			foreach (var instance in lobSystems)

@@ -33,7 +33,7 @@ namespace Weltetia.Data.Sources
                     if (_csvCacheData == null)
                     {
                         string csvFileData = null;
-                        if (Configuration.CsvConfiguration.FileLocationType == CsvFileLocationType.URL)
+                        if (Configuration.CsvConfiguration.FileLocationType == CsvFileLocationType.HostedOnWeb)
                         {
                             csvFileData = DownloadFile(Configuration.CsvConfiguration.FilePath, Configuration.CsvConfiguration.NetworkUserName, Configuration.CsvConfiguration.NetworkPassword);
                         }

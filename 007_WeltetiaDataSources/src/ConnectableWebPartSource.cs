@@ -14,6 +14,7 @@ using Microsoft.BusinessData.MetadataModel;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Portal.WebControls;
 using Microsoft.SharePoint.WebPartPages;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 
 namespace Weltetia.Data.Sources
 {

@@ -4,7 +4,6 @@ using System;
 using System.Data.Common;
 using System.Data.SqlClient;
 using Weltetia.Common;
-using Weltetia.Common.Constants;
 using Weltetia.Data.Sources.Base;
 using Weltetia.Data.Sources.Configuration;
 using Weltetia.Data.Sources.Operations;

@@ -10,6 +10,7 @@ using Weltetia.Data.Sources.Operations.FilterQueryOperations;
 using Weltetia.Data.Sources.Operations.OperationProviders;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
+using Dev.SharePoint.Utils.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

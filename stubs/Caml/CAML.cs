@@ -1,6 +1,7 @@
 /*
  * Stand-in for the CAML query builder library that the product calls (no package serves it).
- * Each member builds the CAML XML text of its element; values are XML-escaped.
+ * Each member builds the CAML XML text of its element; field names and types are XML-escaped,
+ * values are written as given (the callers encode them).
  */
 using System;
 using System.Globalization;
@@ -42,9 +43,15 @@ namespace JohnHolliday.Caml.Net
             return Value("Boolean", value ? "1" : "0");
         }
 
+        public static string Value(object value)
+        {
+            return Value("Text", Convert.ToString(value, CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>The value is written as given: callers XML-encode what they take from users.</summary>
         public static string Value(string valueType, string value)
         {
-            return "<Value Type=\"" + Escape(valueType) + "\">" + Escape(value) + "</Value>";
+            return "<Value Type=\"" + Escape(valueType) + "\">" + value + "</Value>";
         }
 
         public static string Where(string clause) { return Element("Where", clause); }

@@ -1,4 +1,3 @@
-using Weltetia.Common.Constants;
 using Weltetia.Common.Utils;
 using Weltetia.Common.Utils.Extension;
 using Weltetia.Data.Sources.Components;
@@ -393,7 +392,7 @@ namespace Weltetia.Data.Sources.Base
             {
 
                 if (!previewConfiguration.IncludeSorting && previewConfiguration.IncludeTopOperation
-                    && Configuration.TopOperation != null && Configuration.TopOperation.TopFormat != TopValueFormat.Top
+                    && Configuration.TopOperation != null && Configuration.TopOperation.TopFormat != TopValueFormat.None
                     && Configuration.TopOperation.TopValue > 0)
                 {
                     var topValue = Configuration.TopOperation.TopValue;

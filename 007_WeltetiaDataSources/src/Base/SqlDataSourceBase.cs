@@ -4,16 +4,13 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using Weltetia.Common.Utils.Extension;
-using Weltetia.Data.Sources.Common;
 using Weltetia.Data.Sources.Configuration;
 using Weltetia.Data.Sources.Operations;
 using Weltetia.Data.Sources.Operations.FilterQueryOperations;
 using Weltetia.Data.Sources.Components;
 using System.Text;
 using System.Data.Common;
-using Weltetia.Data.Sources.Controls;
-using DataSourceLocalizationSettings = Weltetia.Localization.DataSources.DataSourceLocalizationSettings;
-using Weltetia.Common.Catch;
+using DataSourceLocalizationSettings = Weltetia.Data.Sources.DataSourceLocalizationSettings;
 
 namespace Weltetia.Data.Sources.Base {
 
@@ -486,7 +483,7 @@ namespace Weltetia.Data.Sources.Base {
         private string GetGroupingColumnName() {
             var fieldBuilder = new StringBuilder();
             foreach (var groupByColumn in Configuration.GroupOperation.GroupByColumns) {
-                if (groupByColumn.GroupDatesPart == GroupDatesPart.NoGrouping) {
+                if (groupByColumn.GroupDatesPart == GroupDatesPart.None) {
                     fieldBuilder.AppendFormat("{0}, ", GetFormattedColumnName(groupByColumn.ColumnName));
                 } else {
                     fieldBuilder.AppendFormat(GetDateGroupField(groupByColumn.GroupDatesPart), GetFormattedColumnName(groupByColumn.ColumnName), GetFormattedColumnName(groupByColumn.ColumnName)).Append(", ");
@@ -515,9 +512,9 @@ namespace Weltetia.Data.Sources.Base {
                     case GroupDatesPart.Month:
                     case GroupDatesPart.Quarter:
                     case GroupDatesPart.Year:
-                    case GroupDatesPart.DayMonth:
-                    case GroupDatesPart.MonthYear:
-                    case GroupDatesPart.DayMonthYear:
+                    case GroupDatesPart.HalfYear:
+                    case GroupDatesPart.Hour:
+                    case GroupDatesPart.Minute:
                         whereQueryBuilder.AppendFormat(GetDateGroupByFunc(groupByColumn.GroupDatesPart, out columnFormat), GetFormattedColumnName(groupByColumn.ColumnName)).Append(", ");
                         break;
                     default:

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Weltetia.Data.Sources.Base;
-using Weltetia.Data.Sources.Localization;
 
 namespace Weltetia.Data.Sources.Components
 {

@@ -77,7 +77,7 @@ namespace Weltetia.Data.Sources.Components
             return Expression.Lambda<Func<DataRow, bool>>(whereExpression, paramExpression).Compile();
         }
 
-        public static string GetFilterQuery(IList<FilterOperation> conditions, FilterQueryOperationsBase filterQueryOperationProvider)
+        public static string GetFilterQuery(this IList<FilterOperation> conditions, FilterQueryOperationsBase filterQueryOperationProvider)
         {
             if (conditions == null || conditions.Count == 0)
             {

@@ -5,7 +5,6 @@ using System.Data;
 using System.IO;
 using Weltetia.Data.Sources.Configuration;
 using Weltetia.Data.Sources.Operations;
-using Weltetia.Data.Sources.Schemas;
 namespace Weltetia.Data.Sources.Components
 {
     public class ExcelDataHelper

@@ -60,7 +60,7 @@ namespace Weltetia.Data.Sources.Configuration
                 case SQLServerAuthenticationType.SQLAuth:
                     return string.Format("Server={0};Database={1};", ServerName, DataBaseName);
                 case SQLServerAuthenticationType.WindowsAuth:
-                case SQLServerAuthenticationType.SSOAuth:
+                case SQLServerAuthenticationType.DomainAuth:
                     return string.Format("Data Source={0};Initial Catalog={1};", ServerName, DataBaseName);
                 default:
                     return string.Format("Data Source={0};", ServerName);

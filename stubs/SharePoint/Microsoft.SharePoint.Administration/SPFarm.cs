@@ -35,6 +35,7 @@ namespace Microsoft.SharePoint.Administration
                         local.features = new SPFeatureCollection(local);
                         new SPServer(Environment.MachineName, local).Update();
                         SPWebService.CreateServices(local);
+                        new BusinessData.SharedService.BdcService(local).Update();
                     }
                     return local;
                 }
@@ -188,6 +189,12 @@ namespace Microsoft.SharePoint.Administration
         public T GetValue<T>() where T : SPService
         {
             return (T)services.Find(s => s is T);
+        }
+
+        /// <summary>The service of the type with the name; the empty name stands for the type's default service.</summary>
+        public T GetValue<T>(string name) where T : SPService
+        {
+            return (T)services.Find(s => s is T && (string.IsNullOrEmpty(name) || string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)));
         }
 
         public IEnumerator<SPService> GetEnumerator()

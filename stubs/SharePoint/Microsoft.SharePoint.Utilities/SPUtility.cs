@@ -202,4 +202,13 @@ namespace Microsoft.SharePoint.Utilities
             return HttpUtility.HtmlEncode(text);
         }
     }
+
+    public static class SPUrlUtility
+    {
+        /// <summary>The two parts joined by one slash.</summary>
+        public static string CombineUrl(string baseUrlPath, string additionalNodes)
+        {
+            return baseUrlPath.TrimEnd('/') + "/" + additionalNodes.TrimStart('/');
+        }
+    }
 }

@@ -25,6 +25,7 @@ namespace Microsoft.SharePoint.WebPartPages
         // Properties kept for every part, beside those marked [Personalizable].
         private static readonly string[] CommonProperties = { "Title", "Description", "Height", "Width", "ChromeType", "ChromeState", "Hidden", "AllowClose", "AllowEdit", "AllowHide", "AllowMinimize", "ExportMode" };
         private static readonly Dictionary<string, List<StoredPart>> Pages = new Dictionary<string, List<StoredPart>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, List<SPWebPartConnection>> Connections = new Dictionary<string, List<SPWebPartConnection>>(StringComparer.OrdinalIgnoreCase);
 
         private readonly string pageKey;
         private readonly List<System.Web.UI.WebControls.WebParts.WebPart> parts;
@@ -52,6 +53,21 @@ namespace Microsoft.SharePoint.WebPartPages
         public SPLimitedWebPartCollection WebParts
         {
             get { return new SPLimitedWebPartCollection(parts); }
+        }
+
+        /// <summary>The connections between the page's parts.</summary>
+        public SPWebPartConnectionCollection SPWebPartConnections
+        {
+            get
+            {
+                lock (Pages)
+                {
+                    List<SPWebPartConnection> connections;
+                    if (!Connections.TryGetValue(pageKey, out connections))
+                        Connections[pageKey] = connections = new List<SPWebPartConnection>();
+                    return new SPWebPartConnectionCollection(connections);
+                }
+            }
         }
 
         /// <summary>Puts the part on the page and keeps it.</summary>

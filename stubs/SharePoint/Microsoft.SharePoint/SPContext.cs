@@ -73,6 +73,27 @@ namespace Microsoft.SharePoint
         }
     }
 
+    /// <summary>The context BDC and other service applications are reached through: a site collection.</summary>
+    public sealed class SPServiceContext
+    {
+        private SPServiceContext(SPSite site)
+        {
+            Site = site;
+        }
+
+        public static SPServiceContext Current
+        {
+            get { return SPContext.Current == null ? null : new SPServiceContext(SPContext.Current.Site); }
+        }
+
+        internal SPSite Site { get; private set; }
+
+        public static SPServiceContext GetContext(SPSite site)
+        {
+            return new SPServiceContext(site);
+        }
+    }
+
     public static class SPSecurity
     {
         public delegate void CodeToRunElevated();

@@ -96,6 +96,51 @@ namespace Microsoft.SharePoint
 
         public bool Hidden { get; set; }
 
+        /// <summary>The .NET type of the field's values; null for calculated and computed fields.</summary>
+        public virtual Type FieldValueType
+        {
+            get
+            {
+                switch (Type)
+                {
+                    case SPFieldType.Calculated:
+                    case SPFieldType.Computed:
+                        return null;
+                    case SPFieldType.Lookup:
+                        return typeof(SPFieldLookupValue);
+                    case SPFieldType.MultiChoice:
+                        return typeof(SPFieldMultiChoiceValue);
+                    default:
+                        return TableType;
+                }
+            }
+        }
+
+        // The column type of the field in SPListItemCollection.GetDataTable().
+        internal Type TableType
+        {
+            get
+            {
+                switch (Type)
+                {
+                    case SPFieldType.Integer:
+                    case SPFieldType.Counter:
+                        return typeof(int);
+                    case SPFieldType.Number:
+                    case SPFieldType.Currency:
+                        return typeof(double);
+                    case SPFieldType.DateTime:
+                        return typeof(DateTime);
+                    case SPFieldType.Boolean:
+                        return typeof(bool);
+                    case SPFieldType.Guid:
+                        return typeof(Guid);
+                    default:
+                        return typeof(string);
+                }
+            }
+        }
+
         public bool ReadOnlyField
         {
             get { return Type == SPFieldType.Counter || Type == SPFieldType.Computed || Type == SPFieldType.Calculated; }
@@ -186,6 +231,10 @@ namespace Microsoft.SharePoint
                 case SPFieldType.Lookup:
                 case SPFieldType.User:
                     return new SPFieldLookup(fields, internalName, title, type, id);
+                case SPFieldType.Calculated:
+                    return new SPFieldCalculated(fields, internalName, title, id);
+                case SPFieldType.ModStat:
+                    return new SPFieldModStat(fields, internalName, title, id);
                 default:
                     return new SPField(fields, internalName, title, type, id);
             }
@@ -207,6 +256,62 @@ namespace Microsoft.SharePoint
         public int NumberOfLines { get; set; }
 
         public bool AppendOnly { get; set; }
+    }
+
+    /// <summary>A field whose value is worked out from a formula; the stand-in stores the value given.</summary>
+    public class SPFieldCalculated : SPField
+    {
+        internal SPFieldCalculated(SPFieldCollection fields, string internalName, string title, Guid id)
+            : base(fields, internalName, title, SPFieldType.Calculated, id)
+        {
+            OutputType = SPFieldType.Text;
+        }
+
+        public string Formula { get; set; }
+
+        /// <summary>The type of the worked-out values.</summary>
+        public SPFieldType OutputType { get; set; }
+
+        internal override object Normalize(object value)
+        {
+            return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>The approval status field of a list with content approval.</summary>
+    public class SPFieldModStat : SPField
+    {
+        internal SPFieldModStat(SPFieldCollection fields, string internalName, string title, Guid id)
+            : base(fields, internalName, title, SPFieldType.ModStat, id)
+        {
+        }
+    }
+
+    /// <summary>Several choices, written ";#a;#b;#".</summary>
+    public class SPFieldMultiChoiceValue
+    {
+        private readonly List<string> choices = new List<string>();
+
+        public SPFieldMultiChoiceValue(string fieldValue)
+        {
+            if (!string.IsNullOrEmpty(fieldValue))
+                choices.AddRange(fieldValue.Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        public int Count
+        {
+            get { return choices.Count; }
+        }
+
+        public string this[int index]
+        {
+            get { return choices[index]; }
+        }
+
+        public override string ToString()
+        {
+            return choices.Count == 0 ? string.Empty : ";#" + string.Join(";#", choices.ToArray()) + ";#";
+        }
     }
 
     public class SPFieldLookup : SPField
@@ -300,6 +405,11 @@ namespace Microsoft.SharePoint
         public bool ContainsField(string name)
         {
             return Find(name) != null;
+        }
+
+        public bool ContainsFieldWithStaticName(string staticName)
+        {
+            return TryGetFieldByStaticName(staticName) != null;
         }
 
         public SPField TryGetFieldByStaticName(string staticName)

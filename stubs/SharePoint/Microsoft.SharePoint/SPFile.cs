@@ -223,6 +223,12 @@ namespace Microsoft.SharePoint
         {
             get { return new SPFolderCollection(web, this); }
         }
+
+        /// <summary>The folder's property bag (the stand-in keeps none).</summary>
+        public Hashtable Properties
+        {
+            get { return new Hashtable(); }
+        }
     }
 
     public class SPFileCollection : IEnumerable

@@ -29,6 +29,17 @@ namespace Microsoft.SharePoint
         GanttTasks = 150
     }
 
+    public enum SPBaseType
+    {
+        UnspecifiedBaseType = -1,
+        GenericList = 0,
+        DocumentLibrary = 1,
+        Unused = 2,
+        DiscussionBoard = 3,
+        Survey = 4,
+        Issue = 5
+    }
+
     public abstract class SPBaseCollection : IEnumerable
     {
         public abstract int Count { get; }
@@ -171,6 +182,7 @@ namespace Microsoft.SharePoint
             }
             views = new SPViewCollection(this);
             views.Add("All Items", new[] { IsLibrary ? "FileLeafRef" : "Title" }, string.Empty, 30, true);
+            EnableAttachments = !IsLibrary;
         }
 
         public Guid ID { get; private set; }
@@ -186,6 +198,19 @@ namespace Microsoft.SharePoint
         public DateTime Created { get; private set; }
 
         public SPListTemplateType BaseTemplate { get; private set; }
+
+        public SPBaseType BaseType
+        {
+            get { return IsLibrary ? SPBaseType.DocumentLibrary : SPBaseType.GenericList; }
+        }
+
+        /// <summary>True for an external list (its items come from a BDC entity).</summary>
+        public bool HasExternalDataSource { get; set; }
+
+        public bool EnableAttachments { get; set; }
+
+        /// <summary>What anonymous users may do in the list (nothing unless set).</summary>
+        public SPBasePermissions AnonymousPermMask64 { get; set; }
 
         public SPWeb ParentWeb { get; private set; }
 
@@ -245,11 +270,21 @@ namespace Microsoft.SharePoint
             get { return new SPListItemCollection(this, rows.Select(r => new SPListItem(this, r)).ToList()); }
         }
 
+        /// <summary>The folder items of the list (rows whose FSObjType is 1).</summary>
+        public SPListItemCollection Folders
+        {
+            get { return new SPListItemCollection(this, rows.Where(r => r.ContainsKey("FSObjType") && Convert.ToInt32(r["FSObjType"]) == 1).Select(r => new SPListItem(this, r)).ToList()); }
+        }
+
         /// <summary>The items a query selects (see SPQueryEvaluator).</summary>
         public SPListItemCollection GetItems(SPQuery query)
         {
             List<SPListItem> all = rows.Select(r => new SPListItem(this, r)).ToList();
-            return new SPListItemCollection(this, query == null ? all : SPQueryEvaluator.Evaluate(this, query, all).ToList());
+            if (query == null)
+                return new SPListItemCollection(this, all);
+            SPListItemCollectionPosition next;
+            List<SPListItem> page = SPQueryEvaluator.Evaluate(this, query, all, out next).ToList();
+            return new SPListItemCollection(this, page) { ViewFields = query.ViewFields, ListItemCollectionPosition = next };
         }
 
         public SPListItem GetItemById(int id)
@@ -284,6 +319,11 @@ namespace Microsoft.SharePoint
         public bool DoesUserHavePermissions(SPBasePermissions permissions)
         {
             return ParentWeb.DoesUserHavePermissions(permissions);
+        }
+
+        public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissions)
+        {
+            return SPPermissionCheck.Has(user, permissions);
         }
 
         public void CheckPermissions(SPBasePermissions permissions)
@@ -343,7 +383,12 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPListItem
+    public abstract class SPItem
+    {
+        public abstract int ID { get; }
+    }
+
+    public class SPListItem : SPItem
     {
         internal const string UniqueIdKey = "UniqueId";
 
@@ -375,7 +420,7 @@ namespace Microsoft.SharePoint
             get { return values; }
         }
 
-        public int ID
+        public override int ID
         {
             get
             {
@@ -440,6 +485,28 @@ namespace Microsoft.SharePoint
         {
             get { return Get(Fields[index]); }
             set { Set(Fields[index], value); }
+        }
+
+        public SPAttachmentCollection Attachments
+        {
+            get { return new SPAttachmentCollection(this); }
+        }
+
+        /// <summary>The value as text: a lookup or user by its shown value, a date by the web's culture.</summary>
+        public string GetFormattedValue(string fieldName)
+        {
+            SPField field = Fields.GetField(fieldName);
+            object value = Get(field);
+            if (value == null)
+                return string.Empty;
+            if (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User)
+                return new SPFieldLookupValue(value.ToString()).LookupValue;
+            return Convert.ToString(value, Web.Locale);
+        }
+
+        public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissions)
+        {
+            return SPPermissionCheck.Has(user, permissions);
         }
 
         public void Update()
@@ -522,9 +589,46 @@ namespace Microsoft.SharePoint
 
         public SPList List { get; private set; }
 
+        public SPFieldCollection Fields
+        {
+            get { return List.Fields; }
+        }
+
+        /// <summary>Where the next page of the query starts; null after the last page.</summary>
+        public SPListItemCollectionPosition ListItemCollectionPosition { get; internal set; }
+
+        internal string ViewFields { get; set; }
+
         public override int Count
         {
             get { return items.Count; }
+        }
+
+        /// <summary>
+        /// The items as a table: ID and the query's view fields (all visible fields when it names
+        /// none), typed by field type; lookups and users by their shown value, other kinds as text.
+        /// </summary>
+        public System.Data.DataTable GetDataTable()
+        {
+            List<SPField> shown = string.IsNullOrEmpty(ViewFields)
+                ? Fields.Cast<SPField>().Where(f => !f.Hidden).ToList()
+                : System.Xml.Linq.XElement.Parse("<ViewFields>" + ViewFields + "</ViewFields>").Elements("FieldRef")
+                    .Select(e => Fields.GetField((string)e.Attribute("Name"))).ToList();
+            shown.Insert(0, Fields.GetFieldByInternalName("ID"));
+            System.Data.DataTable table = new System.Data.DataTable(List.Title);
+            foreach (SPField field in shown.Distinct())
+                table.Columns.Add(field.InternalName, field.TableType);
+            foreach (SPListItem item in items)
+            {
+                System.Data.DataRow row = table.NewRow();
+                foreach (SPField field in shown.Distinct())
+                {
+                    object value = item[field.InternalName];
+                    row[field.InternalName] = value == null ? DBNull.Value : field.TableType == typeof(string) ? (object)item.GetFormattedValue(field.InternalName) : value;
+                }
+                table.Rows.Add(row);
+            }
+            return table;
         }
 
         public SPListItem this[int index]
@@ -637,6 +741,7 @@ namespace Microsoft.SharePoint
             Title = title;
             Query = query ?? string.Empty;
             RowLimit = rowLimit;
+            Paged = true;
             ViewFields = new SPViewFieldCollection();
         }
 
@@ -650,6 +755,20 @@ namespace Microsoft.SharePoint
         public string Query { get; set; }
 
         public uint RowLimit { get; set; }
+
+        /// <summary>Whether the view shows its items page by page (RowLimit at a time).</summary>
+        public bool Paged { get; set; }
+
+        /// <summary>The view's attributes as a View element.</summary>
+        public string PropertiesXml
+        {
+            get
+            {
+                return new System.Xml.Linq.XElement("View", new System.Xml.Linq.XAttribute("Name", ID.ToString("B").ToUpperInvariant()),
+                    new System.Xml.Linq.XAttribute("DisplayName", Title), new System.Xml.Linq.XAttribute("Url", ServerRelativeUrl),
+                    new System.Xml.Linq.XAttribute("DefaultView", DefaultView ? "TRUE" : "FALSE")).ToString();
+            }
+        }
 
         public bool DefaultView { get; set; }
 
@@ -729,6 +848,45 @@ namespace Microsoft.SharePoint
         public IEnumerator GetEnumerator()
         {
             return names.GetEnumerator();
+        }
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>The files attached to a list item, kept under Attachments/{item id}/ of the list.</summary>
+    public class SPAttachmentCollection : IEnumerable
+    {
+        private readonly SPListItem item;
+
+        internal SPAttachmentCollection(SPListItem item)
+        {
+            this.item = item;
+        }
+
+        public string UrlPrefix
+        {
+            get { return item.Web.Url + SPUrl.Combine(item.ParentList.RootFolder.ServerRelativeUrl, "Attachments/" + item.ID).Substring(item.Web.ServerRelativeUrl.TrimEnd('/').Length) + "/"; }
+        }
+
+        private string Folder
+        {
+            get { return SPUrl.Combine(item.ParentList.RootFolder.ServerRelativeUrl, "Attachments/" + item.ID); }
+        }
+
+        public int Count
+        {
+            get { return Names.Count; }
+        }
+
+        private List<string> Names
+        {
+            get { return item.Web.Files.Keys.Where(k => SPUrl.IsUnder(k, Folder) && k.Length > Folder.Length).Select(k => k.Substring(Folder.Length + 1)).ToList(); }
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return Names.GetEnumerator();
         }
     }
 }

@@ -62,6 +62,23 @@ namespace Microsoft.SharePoint
             state = site.state;
         }
 
+        /// <summary>Opens the site collection as the token's user.</summary>
+        public SPSite(Guid id, SPUserToken userToken)
+            : this(id)
+        {
+            UserToken = userToken;
+        }
+
+        public SPSite(string requestUrl, SPUserToken userToken)
+            : this(requestUrl)
+        {
+            UserToken = userToken;
+        }
+
+        public SPUserToken UserToken { get; private set; }
+
+        public bool CatchAccessDeniedException { get; set; }
+
         public Guid ID
         {
             get { return state.Id; }
@@ -422,6 +439,12 @@ namespace Microsoft.SharePoint
             return SPPermissionCheck.Has(CurrentUser, permissions);
         }
 
+        /// <summary>Whether the user of this login, a user of the site, has the rights.</summary>
+        public bool DoesUserHavePermissions(string loginName, SPBasePermissions permissions)
+        {
+            return SPPermissionCheck.Has(SiteUsers.Contains(loginName) ? SiteUsers[loginName] : null, permissions);
+        }
+
         public void CheckPermissions(SPBasePermissions permissions)
         {
             SPPermissionCheck.Check(CurrentUser, permissions);
@@ -445,6 +468,18 @@ namespace Microsoft.SharePoint
             if (list == null)
                 throw new FileNotFoundException(string.Format("The list at {0} could not be found.", url));
             return list;
+        }
+
+        /// <summary>The list that holds a page (a view or form) at the URL.</summary>
+        public SPList GetListFromWebPartPageUrl(string pageUrl)
+        {
+            return GetList(pageUrl);
+        }
+
+        /// <summary>The text (UTF-8) of the file at the URL.</summary>
+        public string GetFileAsString(string url)
+        {
+            return System.Text.Encoding.UTF8.GetString(GetFile(url).OpenBinary());
         }
 
         public SPList GetCatalog(SPListTemplateType typeCatalog)

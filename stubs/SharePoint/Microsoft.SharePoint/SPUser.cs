@@ -48,6 +48,12 @@ namespace Microsoft.SharePoint
 
         public SPSite ParentSite { get; internal set; }
 
+        /// <summary>A token to open a site as this user.</summary>
+        public SPUserToken UserToken
+        {
+            get { return new SPUserToken(LoginName); }
+        }
+
         public override string ToString()
         {
             return LoginName;
@@ -127,6 +133,17 @@ namespace Microsoft.SharePoint
         {
             return Items.GetEnumerator();
         }
+    }
+
+    /// <summary>Who a site object was opened as.</summary>
+    public class SPUserToken
+    {
+        internal SPUserToken(string loginName)
+        {
+            LoginName = loginName;
+        }
+
+        internal string LoginName { get; private set; }
     }
 
     public class SPGroup

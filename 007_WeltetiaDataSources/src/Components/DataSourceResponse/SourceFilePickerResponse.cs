@@ -1,4 +1,3 @@
-using Weltetia.Common.Constants;
 using Weltetia.Common.Utils;
 using Microsoft.SharePoint;
 using Weltetia.Localization;

@@ -85,7 +85,7 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
         /// </summary>
         /// <param name="List">The SharePoint list.</param>
         /// <returns>True if it has sub-folders.</returns>
-        public static bool ListHasFolder(SPList List)
+        public static bool ListHasFolder(this SPList List)
         {
             bool hasFolder = false;
             foreach (SPFolder folder in List.RootFolder.SubFolders)
@@ -140,7 +140,7 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
         /// </summary>
         /// <param name="table">Table with columns that must be changed.</param>
         /// <param name="changes">[DisplayName, Alias].</param>
-        public static void RenameDataTableColumns(DataTable table, IDictionary<string, string> changes)
+        public static void RenameDataTableColumns(this DataTable table, IDictionary<string, string> changes)
         {
             try
             {
@@ -282,7 +282,7 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
         /// for sub-system 1 expects us to pass a DataTable instance that acts as a reference.</param>
         /// <param name="columns">The columns that are required in the reference table.</param>
         /// <returns>The reference data table.</returns>
-        public static DataTable FormatDataTable(DataTable table, SPListItem item, IDictionary<string, Type> columns)
+        public static DataTable FormatDataTable(this DataTable table, SPListItem item, IDictionary<string, Type> columns)
         {
             DataRow row = table.NewRow();
 
@@ -340,12 +340,12 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
             return null;
         }
 
-        public static bool FieldExistsInList(SPFieldCollection SPFields, string FieldName)
+        public static bool FieldExistsInList(this SPFieldCollection SPFields, string FieldName)
         {
             return SPFields.ContainsField(FieldName) || SPFields.ContainsFieldWithStaticName(FieldName);
         }
 
-        public static IDictionary<string, Type> GetColumnsAsDictionary(IList<DataColumn> list)
+        public static IDictionary<string, Type> GetColumnsAsDictionary(this IList<DataColumn> list)
         {
             IDictionary<string, Type> result = new Dictionary<string, Type>();
             foreach (DataColumn column in list)

@@ -1,10 +1,10 @@
-using Weltetia.Common.Localization.Service;
 using Weltetia.Common.Utils;
 using Weltetia.Common.Utils.Extension;
 using Weltetia.Data.Sources.Configuration;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
+using Dev.SharePoint.Utils.Extensions;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

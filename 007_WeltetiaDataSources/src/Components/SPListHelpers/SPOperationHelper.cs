@@ -1,4 +1,3 @@
-using Weltetia.Common.Constants;
 using Weltetia.Common.Utils;
 using Weltetia.Data.Sources.Components.DataSourceResponse;
 using Weltetia.Localization;

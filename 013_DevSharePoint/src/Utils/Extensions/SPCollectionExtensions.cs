@@ -71,6 +71,18 @@ namespace Dev.SharePoint.Utils.Extensions
             return false;
         }
 
+        public static bool Contains(this SPViewCollection collection, Guid viewId)
+        {
+            try
+            {
+                return collection[viewId] != null;
+            }
+            catch (Exception ex)
+            {
+                return false;
+            }
+        }
+
         public static bool Contains(this SPFieldCollection collection, string fieldName)
         {
             try

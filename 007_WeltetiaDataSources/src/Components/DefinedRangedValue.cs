@@ -1,4 +1,4 @@
-namespace Weltetia.Charts.Business.Helpers
+namespace Weltetia.Data.Sources.Components
 {
     public class DefinedRangedValue
     {

@@ -4,7 +4,7 @@ using System.Globalization;
 
 
 
-namespace Weltetia.Charts.Business.Helpers
+namespace Weltetia.Common.Utils
 {
     public static class DateTimeHelper
     {
@@ -35,6 +35,19 @@ namespace Weltetia.Charts.Business.Helpers
             }
 
             return DateTime.Parse(time);
+        }
+
+        public static DateTime ParseTime(object time)
+        {
+            return ParseTime(time.ToString());
+        }
+
+        /// <summary>
+        /// A date and time as the client sends it: month before day (MM/dd/yyyy) or ISO 8601.
+        /// </summary>
+        public static DateTime GetClientDateTime(string clientDateTime)
+        {
+            return DateTime.Parse(clientDateTime, CultureInfo.InvariantCulture);
         }
 
     }

@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 
 
-namespace Weltetia.Charts.Business.Helpers
+namespace Weltetia.Common.Utils
 {
-    internal static class DataTypeHelper
+    public static class DataTypeHelper
     {
         #region Private Static Fields
 
@@ -84,6 +85,23 @@ namespace Weltetia.Charts.Business.Helpers
             }
 
             return dataType;
+        }
+
+        /// <summary>
+        /// The value as a double; defaultValue when it is null, DBNull or not a number.
+        /// </summary>
+        public static double ConvertToDoubleWithNullCheck(object value, double defaultValue)
+        {
+            double result;
+            if (value == null || value == DBNull.Value)
+            {
+                return defaultValue;
+            }
+            if (value is IConvertible && !(value is string))
+            {
+                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+            }
+            return double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : defaultValue;
         }
 
         #endregion

@@ -1,0 +1,33 @@
+using System;
+using System.Text;
+using System.Xml;
+
+namespace Weltetia.Common.Utils.Extension
+{
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// Replaces every occurrence of oldValue, found with the given comparison, by newValue.
+        /// </summary>
+        public static string FastReplace(this string value, string oldValue, string newValue, StringComparison comparison)
+        {
+            StringBuilder result = new StringBuilder(value.Length);
+            int start = 0;
+            int index;
+            while ((index = value.IndexOf(oldValue, start, comparison)) >= 0)
+            {
+                result.Append(value, start, index - start).Append(newValue);
+                start = index + oldValue.Length;
+            }
+            return result.Append(value, start, value.Length - start).ToString();
+        }
+
+        /// <summary>
+        /// The name with its _xHHHH_ escapes (as in "Unit_x0020_Price") turned back into characters.
+        /// </summary>
+        public static string DecodeName(this string name)
+        {
+            return XmlConvert.DecodeName(name);
+        }
+    }
+}

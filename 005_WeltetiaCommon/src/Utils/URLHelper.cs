@@ -1,0 +1,21 @@
+using System;
+
+namespace Weltetia.Common.Utils
+{
+    public static class URLHelper
+    {
+        /// <summary>
+        /// The server-relative path of a URL ("http://host/sites/a/page.aspx" gives "/sites/a/page.aspx");
+        /// a URL that is already relative is returned as it is.
+        /// </summary>
+        public static string GetRelativeURL(string url)
+        {
+            Uri uri;
+            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+            {
+                return Uri.UnescapeDataString(uri.AbsolutePath);
+            }
+            return url;
+        }
+    }
+}
