@@ -5,14 +5,17 @@ namespace Weltetia.Common.Utils
     public static class URLHelper
     {
         /// <summary>
-        /// The server-relative path of a page URL (absolute or relative), without its query.
+        /// The server-relative path of a URL ("http://host/sites/a/page.aspx" gives "/sites/a/page.aspx");
+        /// a URL that is already relative is returned as it is.
         /// </summary>
         public static string GetRelativeURL(string url)
         {
-            Uri absolute;
-            if (Uri.TryCreate(url, UriKind.Absolute, out absolute))
-                return Uri.UnescapeDataString(absolute.AbsolutePath);
-            return url.Split('?')[0];
+            Uri uri;
+            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+            {
+                return Uri.UnescapeDataString(uri.AbsolutePath);
+            }
+            return url;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the SharePoint host: part of the SharePoint stand-in, not the real product.
-// Managed-metadata fields. The stand-in's lists have none, so a list's fields hold no TaxonomyField.
+// Managed metadata fields: the stand-in has none of its own, the type lets code look for them.
 namespace Microsoft.SharePoint.Taxonomy
 {
     public class TaxonomyField : SPField

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 
 namespace Weltetia.Common.Utils.Extension
 {
-    public static class Extensions
+    public static class JsonExtensions
     {
         /// <summary>
         /// The object that the JSON text holds.
