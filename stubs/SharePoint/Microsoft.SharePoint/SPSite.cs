@@ -209,9 +209,13 @@ namespace Microsoft.SharePoint
             return SPWebService.ContentService.WebApplications.SelectMany(w => w.Sites.Cast<SPSite>());
         }
 
-        // The site whose URL best matches; any other URL reaches the one site there is.
+        // The site whose URL best matches; any other http(s) URL reaches the one site there is.
+        // A file path or a URL of another scheme is not in the farm.
         private static SPSite Find(string url)
         {
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+                throw new FileNotFoundException(string.Format("The Web application at {0} could not be found.", url));
             List<SPSite> sites = AllSites().ToList();
             string path = SPUrl.PathOf(url);
             SPSite best = sites.Where(s => SPUrl.IsUnder(path, s.ServerRelativeUrl)).OrderByDescending(s => s.ServerRelativeUrl.Length).FirstOrDefault();
