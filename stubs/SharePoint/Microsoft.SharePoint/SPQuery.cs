@@ -88,8 +88,8 @@ namespace Microsoft.SharePoint
 
     /// <summary>
     /// Selects the rows of a query: the folder (and its subfolders when the scope is recursive),
-    /// the Where element (Eq, Neq, Gt, Geq, Lt, Leq, BeginsWith, Contains, IsNull, IsNotNull, In,
-    /// And, Or), the OrderBy element, then one page of RowLimit rows from ListItemCollectionPosition.
+    /// the Where element (Eq, Neq, Gt, Geq, Lt, Leq, BeginsWith, Contains, IsNull, IsNotNull, And,
+    /// Or), the OrderBy element, then one page of RowLimit rows from ListItemCollectionPosition.
     /// A FieldRef names a field by internal name or title, or by ID. Values compare by their Type:
     /// numbers as numbers, dates by day unless IncludeTimeValue="TRUE", text without case, a lookup
     /// or user by its shown value or, with LookupId="TRUE" on the FieldRef, by its id. An empty
@@ -159,8 +159,6 @@ namespace Microsoft.SharePoint
             object itemValue = Comparable(Raw(item, field), field, byId);
             if (IsEmpty(itemValue))
                 return false;
-            if (condition.Name.LocalName == "In")
-                return condition.Element("Values").Elements("Value").Any(v => Compare(itemValue, v) == 0);
             XElement value = condition.Element("Value");
             switch (condition.Name.LocalName)
             {
