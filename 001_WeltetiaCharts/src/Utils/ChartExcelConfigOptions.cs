@@ -25,9 +25,9 @@ namespace Weltetia.Charts.Utils
             excelDataSourceConfig.SheetRange = Range.NullIfEmpty();
             excelDataSourceConfig.NamedRange = NamedRange.NullIfEmpty();
 
-            excelDataSourceConfig.LocationType = String.IsNullOrEmpty(FileLocation) || FileLocation.Equals("0") ? ExcelFileLocationType.Server : ExcelFileLocationType.UNC;
-            excelDataSourceConfig.ExcelRangeType = String.IsNullOrEmpty(NamedRange) ? ExcelRangeSelectionType.SheetName : ExcelRangeSelectionType.NamedRange;
-            excelDataSourceConfig.NumberFormat = numberFormat.Equals("0") ? NumberFormatType.US : NumberFormatType.LE;
+            excelDataSourceConfig.LocationType = String.IsNullOrEmpty(FileLocation) || FileLocation.Equals("0") ? ExcelFileLocationType.CurrentSite : ExcelFileLocationType.Network;
+            excelDataSourceConfig.ExcelRangeType = String.IsNullOrEmpty(NamedRange) ? ExcelRangeSelectionType.WorkSheet : ExcelRangeSelectionType.NamedRange;
+            excelDataSourceConfig.NumberFormat = numberFormat.Equals("0") ? NumberFormatType.Regular : NumberFormatType.European;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Weltetia.Charts.Utils
         {
             switch (configuration.Type)
             {
-                case ProviderType.Entity:
+                case ProviderType.List:
                     
                     dataSourceConfiguration.Type = DataSourceType.SPList;
                     dataSourceConfiguration.SPListConfiguration = new SPListDataSourceConfiguration
@@ -46,15 +46,15 @@ namespace Weltetia.Charts.Utils
                     };
                     if (configuration.EntityScope.Equals("1"))
                     {
-                        dataSourceConfiguration.SPListConfiguration.ListLocation = SPListLocation.Current;
+                        dataSourceConfiguration.SPListConfiguration.ListLocation = SPListLocation.CurrentSite;
                     }
                     else if (configuration.EntityScope.Equals("2"))
                     {
-                        dataSourceConfiguration.SPListConfiguration.ListLocation = SPListLocation.CurrentCollection;
+                        dataSourceConfiguration.SPListConfiguration.ListLocation = SPListLocation.DifferentSite;
                     }
                     else if (configuration.EntityScope.Equals("3"))
                     {
-                        dataSourceConfiguration.SPListConfiguration.ListLocation = SPListLocation.CentralAdmin;
+                        dataSourceConfiguration.SPListConfiguration.ListLocation = SPListLocation.DifferentSite;
                     }
                     break;
                 case ProviderType.Excel:
@@ -65,32 +65,24 @@ namespace Weltetia.Charts.Utils
                     oldExcelConfig.CopyConfig(dataSourceConfiguration.ExcelConfiguration,
                         configuration.Numbers.IsEuropeanFormat);
                     break;
-                case ProviderType.Csv:
-                    dataSourceConfiguration.Type = DataSourceType.Csv;                    
+                case ProviderType.CSV:
+                    dataSourceConfiguration.Type = DataSourceType.CSV;                    
                     dataSourceConfiguration.CsvConfiguration = new CSVDataSourceConfiguration
                     {
-                        FileLocationType = !string.IsNullOrEmpty(configuration.Connection) ? CsvFileLocationType.FilePath : CsvFileLocationType.InLine,
+                        FileLocationType = !string.IsNullOrEmpty(configuration.Connection) ? CsvFileLocationType.HostedOnWeb : CsvFileLocationType.StaticCsvData,
                         FilePath = configuration.Connection.NullIfEmpty(),
                         InlineData = configuration.Query.NullIfEmpty(),
                         NetworkUserName = configuration.Login.NullIfEmpty(),
                         NetworkPassword = configuration.Password.NullIfEmpty(),
-                        NumberFormat = configuration.Numbers.IsEuropeanFormat.Equals("0")? NumberFormatType.NonEuropeanFormat : NumberFormatType.EuropeanFormat,
+                        NumberFormat = configuration.Numbers.IsEuropeanFormat.Equals("0")? NumberFormatType.Regular : NumberFormatType.European,
                     };
                     break;
-                case ProviderType.SqlServer:
-                case ProviderType.OLTPSQLServer:
+                case ProviderType.MSSQL:
                     var sqlConfig = configuration.Connection.Split(new[] { ";" }, System.StringSplitOptions.RemoveEmptyEntries);
                     string databaseToUse;
                     string serverToUse = string.Empty;
-                    if (configuration.Type == ProviderType.OLTPSQLServer)
-                    {
-                        dataSourceConfiguration.Type = DataSourceType.OLTPSQLServer;
-                    }
-                    else
-                    {
-                        dataSourceConfiguration.Type = DataSourceType.SQLServer;
-                        serverToUse = sqlConfig[1].Split(new[] { "=" }, System.StringSplitOptions.RemoveEmptyEntries)[1];
-                    }
+                    dataSourceConfiguration.Type = DataSourceType.MSSQL;
+                    serverToUse = sqlConfig[1].Split(new[] { "=" }, System.StringSplitOptions.RemoveEmptyEntries)[1];
                     databaseToUse = sqlConfig[0].Split(new[] { "=" }, System.StringSplitOptions.RemoveEmptyEntries)[1];
                     dataSourceConfiguration.SQLConfiguration = new SQLConfiguration(dataSourceConfiguration.Type)
                     {
@@ -107,7 +99,7 @@ namespace Weltetia.Charts.Utils
                     };
                     if (!string.IsNullOrEmpty(dataSourceConfiguration.SQLConfiguration.SelectQueryText))
                     {
-                        dataSourceConfiguration.SQLConfiguration.SQLDataSourceType = SQLDataSourceType.DefinedQuery;
+                        dataSourceConfiguration.SQLConfiguration.SQLDataSourceType = SQLDataSourceType.Query;
                     }
                     else if (!string.IsNullOrEmpty(dataSourceConfiguration.SQLConfiguration.ViewName))
                     {
@@ -118,16 +110,16 @@ namespace Weltetia.Charts.Utils
                         dataSourceConfiguration.SQLConfiguration.SQLDataSourceType = SQLDataSourceType.Table;
                     }
                     break;
-                case ProviderType.BusinessData:
-                    dataSourceConfiguration.Type = DataSourceType.BusinessData;
+                case ProviderType.BDC:
+                    dataSourceConfiguration.Type = DataSourceType.BDC;
                     dataSourceConfiguration.BdcConfiguration = new BdcDataSourceConfiguration
                     {
                         Entity = configuration.Entity,
                         ExternalSystem = configuration.Connection
                     };
                     break;
-                case ProviderType.ConnectedWebParts:
-                    dataSourceConfiguration.Type = DataSourceType.ConnectableWebPart;
+                case ProviderType.ConnectedWebPart:
+                    dataSourceConfiguration.Type = DataSourceType.ConnectedWebPart;
                     var connectedConfig = JsonConvert.DeserializeObject<ChartWebPartInCurrentPageConfig>(configuration.ConnectedWebPart);
                     dataSourceConfiguration.ConnectableWebPartConfiguration = new ConnectableWebPartConfiguration();
                     connectedConfig.CopyConfig(dataSourceConfiguration.ConnectableWebPartConfiguration);
@@ -146,9 +138,9 @@ namespace Weltetia.Charts.Utils
                 case "Today":
                     return DateRangeType.Today;
                 case "This Week (Sun-Today)":
-                    return DateRangeType.ThisWeekSunday;
+                    return DateRangeType.ThisWeekSunToday;
                 case "This Week (Mon-Today)":
-                    return DateRangeType.ThisWeekMonday;
+                    return DateRangeType.ThisWeekMonToday;
                 case "This Month":
                     return DateRangeType.ThisMonth;
                 case "This Quarter":
@@ -158,11 +150,11 @@ namespace Weltetia.Charts.Utils
                 case "Day(s)":
                     return DateRangeType.Days;
                 case "Week(s) (Sun-Sat)":
-                    return DateRangeType.Weeks;
+                    return DateRangeType.WeeksSunSat;
                 case "Week(s) (Mon-Sun)":
-                    return DateRangeType.WeeksMonday;
+                    return DateRangeType.WeeksMonSun;
                 case "Business week(s) (Mon-Fri)":
-                    return DateRangeType.BusinessWeek;
+                    return DateRangeType.BusinessWeeksMonFri;
                 case "Month(s)":
                     return DateRangeType.Months;
                 case "Quarter(s)":
@@ -170,7 +162,7 @@ namespace Weltetia.Charts.Utils
                 case "Year(s)":
                     return DateRangeType.Years;
                 default:
-                    return DateRangeType.Custom;
+                    return DateRangeType.None;
             }
 
         }
@@ -187,8 +179,8 @@ namespace Weltetia.Charts.Utils
             {
                 var columnName = operation.ColumnName;
                 var operationType = operation.Type;
-                var logicalType = operation.LogicalType.Equals("0") ? LogicalType.And : LogicalType.Or;
-                var newFilterOperation = new FilterOperation(columnName, operationType, logicalType, FilterType.User)
+                var logicalType = operation.LogicalType.Equals("0") ? LogicalType.AND : LogicalType.OR;
+                var newFilterOperation = new FilterOperation(columnName, (FilterOperationType)operationType, logicalType, FilterType.Static)
                 {
                     FilterValue = new FilterValue()
                     {
@@ -197,26 +189,22 @@ namespace Weltetia.Charts.Utils
                 };
                 switch (newFilterOperation.OperationType)
                 {
-                    case FilterOperationType.InLast:
-                    case FilterOperationType.NotInLast:
+                    case FilterOperationType.Last:
                         newFilterOperation.FilterValue.Values = new List<string>() { operation.Parameter.Value1 };
                         newFilterOperation.FilterValue.DateRangeType = ConvertDateRangeStringToType(operation.Parameter.Value2);
                         break;
-                    case FilterOperationType.Is:
-                    case FilterOperationType.IsNot:
+                    case FilterOperationType.Current:
                         newFilterOperation.FilterValue.DateRangeType = ConvertDateRangeStringToType(operation.Parameter.Value1);
                         break;
-                    case FilterOperationType.StartsWith:
-                    case FilterOperationType.EndsWith:
+                    case FilterOperationType.BeginsWith:
                     case FilterOperationType.Contains:
-                    case FilterOperationType.NotContains:
-                    case FilterOperationType.NotEqualTo:
-                    case FilterOperationType.EqualTo:
-                    case FilterOperationType.GreaterThan:
-                    case FilterOperationType.LessThan:
+                    case FilterOperationType.NotEqual:
+                    case FilterOperationType.Equal:
+                    case FilterOperationType.Greater:
+                    case FilterOperationType.Less:
                         newFilterOperation.FilterValue.Values = new List<string>() { operation.Parameter.Value1 };
                         break;
-                    case FilterOperationType.Between:
+                    case FilterOperationType.Range:
                         newFilterOperation.FilterValue.Values = new List<string>() { operation.Parameter.Value1, operation.Parameter.Value2 };
                         break;
                     default:
@@ -239,7 +227,7 @@ namespace Weltetia.Charts.Utils
             var convertedGroupBy = new GroupByOperations();
             if (groupBy.Enabled())
             {
-                convertedGroupBy.GroupByColumns = new List<GroupColumn>() { new GroupColumn(groupBy.ColumnName, groupBy.GroupDatesBy) };
+                convertedGroupBy.GroupByColumns = new List<GroupColumn>() { new GroupColumn(groupBy.ColumnName, (Weltetia.Data.Sources.Operations.GroupDatesPart)groupBy.GroupDatesBy) };
                 if (groupBy.SplitEnabled())
                 {
                     convertedGroupBy.PivotColumns = new List<GroupColumn>() { new GroupColumn(groupBy.SplitByColumnName) };
@@ -247,7 +235,7 @@ namespace Weltetia.Charts.Utils
                 convertedGroupBy.GroupValues = new List<GroupByValue>();
                 foreach (var value in groupBy.Functions)
                 {
-                    convertedGroupBy.GroupValues.Add(new GroupByValue(value.ColumnName, value.DisplayName, value.Function));
+                    convertedGroupBy.GroupValues.Add(new GroupByValue(value.ColumnName, value.DisplayName, (GroupByFunctions)value.Function));
                 }
             }
             return convertedGroupBy;
@@ -283,12 +271,12 @@ namespace Weltetia.Charts.Utils
                 }
                 if (groupOperations && topOperations)
                 {
-                    if (configuration.TopOperation.TopValue > 0 && configuration.TopOperation.TopFormat != TopValueFormat.None)
+                    if (configuration.TopOperation.TopValue > 0 && configuration.TopOperation.TopFormat != Weltetia.Charts.DAL.Operations.TopValueFormat.None)
                     {
                         dataSourceConfiguration.TopOperation = new TopValueOperation
                         {
                             TopValue = configuration.TopOperation.TopValue,
-                            TopFormat = configuration.TopOperation.TopFormat
+                            TopFormat = (Weltetia.Data.Sources.Operations.TopValueFormat)configuration.TopOperation.TopFormat
                         };
                         sortOperations = true;
                     }

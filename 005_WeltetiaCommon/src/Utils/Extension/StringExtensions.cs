@@ -7,6 +7,14 @@ namespace Weltetia.Common.Utils.Extension
     public static class StringExtensions
     {
         /// <summary>
+        /// Null for a null or empty string, else the string.
+        /// </summary>
+        public static string NullIfEmpty(this string value)
+        {
+            return string.IsNullOrEmpty(value) ? null : value;
+        }
+
+        /// <summary>
         /// Replaces every occurrence of oldValue, found with the given comparison, by newValue.
         /// </summary>
         public static string FastReplace(this string value, string oldValue, string newValue, StringComparison comparison)
