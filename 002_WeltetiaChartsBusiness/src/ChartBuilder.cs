@@ -23,6 +23,8 @@ using Newtonsoft.Json;
 using System.Xml.Linq;
 using System.Collections.ObjectModel;
 using DataSet = Weltetia.Charts.DAL.Charts.DataSet;
+using Dev.SharePoint.Utils.Extensions;
+using Weltetia.Common;
 namespace Weltetia.Charts.Business
 {
     public static class ChartBuilder
@@ -787,24 +789,24 @@ namespace Weltetia.Charts.Business
             };
             switch (filter.OperationType)
             {
-                case Weltetia.Data.Sources.Operations.FilterOperationType.IsInList:
+                case Weltetia.Data.Sources.Operations.FilterOperationType.IN:
                     operation.Parameter.Value1 = null;
                     operation.Parameter.Values = filter.FilterValue.Values;
                     break;
-                case Weltetia.Data.Sources.Operations.FilterOperationType.Between:
+                case Weltetia.Data.Sources.Operations.FilterOperationType.Range:
                     operation.Parameter.Value1 = filter.FilterValue.Values[0];
                     operation.Parameter.Value2 = filter.FilterValue.Values[1];
                     break;
-                case Weltetia.Data.Sources.Operations.FilterOperationType.Inthelast:
+                case Weltetia.Data.Sources.Operations.FilterOperationType.Current:
                     operation.Parameter.Value1 = GetStringNameForDateRangeType(filter.FilterValue.DateRangeType);
                     break;
-                case Weltetia.Data.Sources.Operations.FilterOperationType.Previous:
-                case Weltetia.Data.Sources.Operations.FilterOperationType.PrevIncludingToday:
+                case Weltetia.Data.Sources.Operations.FilterOperationType.Last:
+                case Weltetia.Data.Sources.Operations.FilterOperationType.CurrentLast:
                     operation.Parameter.Value1 = filter.FilterValue.Values[0];
                     operation.Parameter.Value2 = GetStringNameForDateRangeType(filter.FilterValue.DateRangeType);
                     break;
-                case Weltetia.Data.Sources.Operations.FilterOperationType.IsEmpty:
-                case Weltetia.Data.Sources.Operations.FilterOperationType.IsNotEmpty:
+                case Weltetia.Data.Sources.Operations.FilterOperationType.Empty:
+                case Weltetia.Data.Sources.Operations.FilterOperationType.NotEmpty:
                     operation.Parameter.Value1 = null;
                     break;
                 default:

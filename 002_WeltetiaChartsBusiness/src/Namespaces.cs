@@ -12,3 +12,5 @@ namespace Weltetia.Common.Enums { }
 namespace Weltetia.Charts.Business.Extensions { }
 namespace Weltetia.Charts.DAL.SourceObjects { }
 namespace Weltetia.Data.SharePoint.SharePointExceptions { }
+namespace Microsoft.BusinessData.Infrastructure.SecureStore { }
+namespace Microsoft.BusinessData.MetadataModel.Collections { }

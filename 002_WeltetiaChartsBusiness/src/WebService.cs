@@ -31,6 +31,7 @@ using Newtonsoft.Json.Linq;
 using Weltetia.Charts.Business.ProviderResponse;
 using Weltetia.Common;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+using Weltetia.Data.Sources;
 
 namespace Weltetia.Charts.Business
 {
@@ -1154,16 +1155,16 @@ namespace Weltetia.Charts.Business
                 }
                 else
                 {
-                    ChartConfiguration = (src != null) ? GetPropValue(src.WebBrowsableObject, "WP_ChartConfiguration") as string : string.Empty;
-                    ProviderConfiguration = (src != null) ? GetPropValue(src.WebBrowsableObject, "WP_ProviderConfiguration") as string : string.Empty;
+                    ChartConfiguration = (src != null) ? GetPropValue(src, "WP_ChartConfiguration") as string : string.Empty;
+                    ProviderConfiguration = (src != null) ? GetPropValue(src, "WP_ProviderConfiguration") as string : string.Empty;
                 }
                 //replace id with new webpartin into ChartConfiguration and ProviderConfiguration
                 if (!string.IsNullOrEmpty(ChartConfiguration)) ChartConfiguration = ChartConfiguration.FastReplace(exportedWebPartId, webPartId, StringComparison.InvariantCultureIgnoreCase);
                 if (!string.IsNullOrEmpty(ProviderConfiguration)) ProviderConfiguration = ProviderConfiguration.FastReplace(exportedWebPartId, webPartId, StringComparison.InvariantCultureIgnoreCase);
                 if (dest != null && !string.IsNullOrEmpty(ChartConfiguration) && !string.IsNullOrEmpty(ProviderConfiguration))
                 {
-                    SetPropValue(dest.WebBrowsableObject, "WP_ChartConfiguration", ChartConfiguration);
-                    SetPropValue(dest.WebBrowsableObject, "WP_ProviderConfiguration", ProviderConfiguration);
+                    SetPropValue(dest, "WP_ChartConfiguration", ChartConfiguration);
+                    SetPropValue(dest, "WP_ProviderConfiguration", ProviderConfiguration);
                     Manager.SaveChanges(dest);
                 }
             }

@@ -29,4 +29,11 @@ namespace Weltetia.Charts.Business
         {
         }
     }
+
+    /// <summary>
+    /// The file named is not of a type the provider reads.
+    /// </summary>
+    public class InvalidFileExtension : WeltetiaException
+    {
+    }
 }

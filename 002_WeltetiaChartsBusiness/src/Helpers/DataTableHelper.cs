@@ -14,7 +14,7 @@ using Weltetia.Charts.DAL.Operations;
 using Weltetia.Charts.DAL.Providers;
 using Weltetia.Common.Utils;
 using Weltetia.Data.Sources.Configuration;
-using Weltetia.Data.Sources.Operations;
+using NumberFormatType = Weltetia.Data.Sources.Operations.NumberFormatType;
 using SourceTableHelper = Weltetia.Data.Sources.Components.DataTableHelper;
 
 namespace Weltetia.Charts.Business.Helpers

@@ -8,6 +8,7 @@ using Weltetia.Charts.Business.ProviderResponse;
 using System.Data;
 using System.IO;
 using Newtonsoft.Json;
+using Weltetia.Data.Sources.Components;
 namespace Weltetia.Charts.Business.Helpers
 {
 

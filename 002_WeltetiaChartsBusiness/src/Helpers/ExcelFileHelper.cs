@@ -3,6 +3,9 @@ using System.IO;
 using Weltetia.Common.Utils;
 using Weltetia.Charts.DAL.Providers;
 using Microsoft.SharePoint;
+using Impersonator = Weltetia.Data.Sources.Components.Impersonator;
+using LogonType = Weltetia.Data.Sources.Components.LogonType;
+using LogonProvider = Weltetia.Data.Sources.Components.LogonProvider;
 
 namespace Weltetia.Charts.Business.Helpers
 {

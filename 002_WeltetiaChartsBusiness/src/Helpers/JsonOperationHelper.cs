@@ -69,7 +69,7 @@ namespace Weltetia.Charts.Business.Helpers
         /// <param name="json"></param>
         /// <param name="attribute"></param>
         /// <returns></returns>
-        public static bool AttributeExists(string json, string attribute)
+        public static bool AttributeExists(this string json, string attribute)
         {
             // Uses the same lookup as ReplaceAttributeValue: the result is true only when the
             // working object has the name with a leading underscore.
@@ -123,7 +123,7 @@ namespace Weltetia.Charts.Business.Helpers
         /// <param name="json"></param>
         /// <param name="attribute"></param>
         /// <returns></returns>
-        public static object GetAttributeValue(string json, string attribute)
+        public static object GetAttributeValue(this string json, string attribute)
         {
             JObject parent = JObject.Parse(json);
             JObject child;

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Xml;
+using Dev.SharePoint.Utils.Extensions;
 
 namespace Weltetia.Charts.Business.Helpers
 {

@@ -68,7 +68,7 @@ namespace Weltetia.Charts.Business.Helpers
                         {
                             bool rwa = oWeb.AllowUnsafeUpdates;
                             oWeb.AllowUnsafeUpdates = rwa;
-                            SPList activationList = SharePointUtils.FindListByTitle(oWeb.Lists, "WeltetiaCharts_Activation");
+                            SPList activationList = DebugInformationHelper.FindListByTitle(oWeb.Lists, "WeltetiaCharts_Activation");
                             if (activationList != null)
                             {
                                 activationResult = (activationList.Items.Count > 0);
@@ -175,7 +175,7 @@ namespace Weltetia.Charts.Business.Helpers
                                 {
                                     using (SPWeb web = site.RootWeb)
                                     {
-                                        SPList activationList = SharePointUtils.FindListByTitle(web.Lists, "WeltetiaCharts_Activation");
+                                        SPList activationList = DebugInformationHelper.FindListByTitle(web.Lists, "WeltetiaCharts_Activation");
                                         if (activationList != null)
                                         {
                                             StringBuilder batch = new StringBuilder();
@@ -239,7 +239,7 @@ namespace Weltetia.Charts.Business.Helpers
                                         SPList activationList = null;
                                         try
                                         {
-                                            activationList = SharePointUtils.FindListByTitle(web.Lists, "WeltetiaCharts_Activation");
+                                            activationList = DebugInformationHelper.FindListByTitle(web.Lists, "WeltetiaCharts_Activation");
                                         }
                                         catch (System.UnauthorizedAccessException)
                                         {

@@ -132,7 +132,7 @@ namespace Weltetia.Charts.Business.Providers
         /// </summary>
         public override IList<Instance> GetInstances()
         {
-            INamedLobSystemDictionary dictionary = SPFarm.Local.Servers.GetValue<BdcService>().GetDatabaseBackedMetadataCatalog(SPServiceContext.Current).GetLobSystems("*");
+            INamedLobSystemDictionary dictionary = SPFarm.Local.Services.GetValue<BdcService>().GetDatabaseBackedMetadataCatalog(SPServiceContext.Current).GetLobSystems("*");
 
             Dictionary<string, string> instanceDict = new Dictionary<string, string>();
 

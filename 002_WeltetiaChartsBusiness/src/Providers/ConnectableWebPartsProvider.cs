@@ -17,6 +17,7 @@ using Microsoft.SharePoint.Portal.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Newtonsoft.Json;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+using TableConsumerHelper = Weltetia.Data.Sources.Components.TableConsumerHelper;
 
 namespace Weltetia.Charts.Business.Providers
 {

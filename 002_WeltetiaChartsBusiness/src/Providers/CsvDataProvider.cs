@@ -11,6 +11,12 @@ using System.Linq;
 using System.Net;
 using Weltetia.Charts.Business.Providers.Base;
 using Weltetia.Charts.DAL;
+using Impersonator = Weltetia.Data.Sources.Components.Impersonator;
+using LogonType = Weltetia.Data.Sources.Components.LogonType;
+using LogonProvider = Weltetia.Data.Sources.Components.LogonProvider;
+using LargeFileSizeException = Weltetia.Data.Sources.WeltetiaLargeFileSizeException;
+using InvalidLoginPasswordException = Weltetia.Data.Sources.WeltetiaInvalidLoginPasswordException;
+using Weltetia.Data.Sources;
 
 namespace Weltetia.Charts.Business.Providers
 {

@@ -24,6 +24,8 @@ namespace Weltetia.Charts.Business.Providers
     using JohnHolliday.Caml.Net;
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Utilities;
+    using Weltetia.Data.Sources;
+    using Dev.SharePoint.Utils.Extensions;
 
     /// <summary>
     ///   ListData provider is responsible to create data tabled and

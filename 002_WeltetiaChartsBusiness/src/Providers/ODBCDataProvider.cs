@@ -9,6 +9,7 @@ using Weltetia.Charts.DAL.Providers;
 using Weltetia.Charts.Business.ProviderResponse;
 
 using LocalizationSettings = Weltetia.Charts.DAL.ChartsLocalizationHelper;
+using Impersonator = Weltetia.Data.Sources.Components.Impersonator;
 
 namespace Weltetia.Charts.Business.Providers
 {
@@ -49,7 +50,7 @@ namespace Weltetia.Charts.Business.Providers
                 }
                 catch
                 {
-                    using (var rtop = Helpers.Impersonator.RevertToAppPool())
+                    using (var rtop = Impersonator.RevertToAppPool())
                     {
                         using (var connection = new OdbcConnection(Configuration.Connection))
                         {
@@ -95,7 +96,7 @@ namespace Weltetia.Charts.Business.Providers
                 }
                 catch
                 {
-                    using (var rtop = Helpers.Impersonator.RevertToAppPool())
+                    using (var rtop = Impersonator.RevertToAppPool())
                     {
                         using (var connection = new OdbcConnection(Configuration.Connection))
                         {

@@ -88,6 +88,15 @@ namespace Weltetia.Common.Utils
         }
 
         /// <summary>
+        /// Whether the data type (a .NET type name or its simplified name) is a number.
+        /// </summary>
+        public static bool IsNumeric(string dataType)
+        {
+            string simplified = GetSimplifiedDataType(dataType);
+            return simplified == "Number" || simplified == "Integer Number";
+        }
+
+        /// <summary>
         /// The value as a double; defaultValue when it is null, DBNull or not a number.
         /// </summary>
         public static double ConvertToDoubleWithNullCheck(object value, double defaultValue)

@@ -50,5 +50,13 @@ namespace Weltetia.Common.Utils
             return DateTime.Parse(clientDateTime, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// Whether the client's text is a date; the date in result.
+        /// </summary>
+        public static bool ParseDateTime(string clientDateTime, out DateTime result)
+        {
+            return DateTime.TryParse(clientDateTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
+        }
+
     }
 }

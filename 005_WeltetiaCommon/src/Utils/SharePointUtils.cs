@@ -1,6 +1,8 @@
 using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.WebPartPages;
+using System.Web.UI.WebControls.WebParts;
 
 namespace Weltetia.Common.Utils
 {
@@ -39,6 +41,43 @@ namespace Weltetia.Common.Utils
         public static bool IsDocumentLibrary(this SPList list)
         {
             return list.BaseType == SPBaseType.DocumentLibrary;
+        }
+
+        /// <summary>
+        /// The path of a file in a SharePoint folder (_layouts, _CONTROLTEMPLATES) as the farm
+        /// serves it: this farm keeps the folder's files directly in it, with no version folder.
+        /// </summary>
+        public static string UpdatePath(string path, string folder)
+        {
+            return path;
+        }
+
+        /// <summary>
+        /// The title of the web part with this id on the page.
+        /// </summary>
+        public static string GetWebPartTitle(string pageUrl, string webPartId)
+        {
+            using (SPLimitedWebPartManager manager = SPContext.Current.Web.GetLimitedWebPartManager(URLHelper.GetRelativeURL(pageUrl), PersonalizationScope.Shared))
+            {
+                System.Web.UI.WebControls.WebParts.WebPart webPart = manager.WebParts[webPartId];
+                return webPart == null ? string.Empty : webPart.Title;
+            }
+        }
+
+        /// <summary>
+        /// A profile property of the user as the site keeps it (AccountName, PreferredName,
+        /// WorkEmail); empty for a property the site does not keep.
+        /// </summary>
+        public static string GetUserProperty(string loginName, string propertyName)
+        {
+            SPUser user = SPContext.Current.Web.EnsureUser(loginName);
+            switch ((propertyName ?? string.Empty).ToLowerInvariant())
+            {
+                case "accountname": return user.LoginName;
+                case "preferredname": return user.Name;
+                case "workemail": return user.Email;
+                default: return string.Empty;
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 
 namespace Weltetia.Common.Utils
 {
@@ -16,6 +17,27 @@ namespace Weltetia.Common.Utils
                 return Uri.UnescapeDataString(uri.AbsolutePath);
             }
             return url;
+        }
+
+        /// <summary>
+        /// The value encoded for a query string.
+        /// </summary>
+        public static string QueryStringEncode(string value)
+        {
+            return HttpUtility.UrlEncode(value);
+        }
+
+        public static string URLDecode(string value)
+        {
+            return HttpUtility.UrlDecode(value);
+        }
+
+        /// <summary>
+        /// The value escaped for a URI; empty for no value.
+        /// </summary>
+        public static string EscapeDataString(string value)
+        {
+            return value == null ? string.Empty : Uri.EscapeDataString(value);
         }
     }
 }

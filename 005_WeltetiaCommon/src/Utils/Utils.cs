@@ -46,6 +46,14 @@ namespace Weltetia.Common.Utils
             }
         }
 
+        /// <summary>
+        /// The value with the LIKE wildcards (% _ [) and the escape character escaped by it.
+        /// </summary>
+        public static string SqlEscapeLike(string escape, string value)
+        {
+            return value.Replace(escape, escape + escape).Replace("%", escape + "%").Replace("_", escape + "_").Replace("[", escape + "[");
+        }
+
         public static string EscapeRegexCharacters(string value)
         {
             return Regex.Escape(value);

@@ -52,6 +52,9 @@ namespace Microsoft.SharePoint.Administration
             get { return new SPServiceCollection(FindAll<SPService>(Id)); }
         }
 
+        /// <summary>The build of SharePoint the farm runs, as the host sets it.</summary>
+        public Version BuildVersion { get; set; }
+
         public SPFeatureDefinitionCollection FeatureDefinitions
         {
             get { return featureDefinitions; }
@@ -118,6 +121,29 @@ namespace Microsoft.SharePoint.Administration
         {
             get { return Name; }
         }
+
+        /// <summary>The farm's services running here: the stand-in runs them all on its one server.</summary>
+        public IEnumerable<SPServiceInstance> ServiceInstances
+        {
+            get
+            {
+                foreach (SPService service in SPFarm.Local.Services)
+                    yield return new SPServiceInstance(this, service);
+            }
+        }
+    }
+
+    public class SPServiceInstance
+    {
+        internal SPServiceInstance(SPServer server, SPService service)
+        {
+            Server = server;
+            Service = service;
+        }
+
+        public SPServer Server { get; private set; }
+
+        public SPService Service { get; private set; }
     }
 
     public class SPServerCollection : IEnumerable<SPServer>

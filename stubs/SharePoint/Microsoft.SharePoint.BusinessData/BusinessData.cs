@@ -34,6 +34,15 @@ namespace Microsoft.BusinessData.Runtime
     }
 }
 
+namespace Microsoft.BusinessData.Infrastructure.Collections
+{
+    /// <summary>A collection read by position.</summary>
+    public interface IReadOnlyCollection<T> : IEnumerable<T>
+    {
+        T this[int index] { get; }
+    }
+}
+
 namespace Microsoft.BusinessData.MetadataModel
 {
     public interface ILobSystemInstance
@@ -43,7 +52,7 @@ namespace Microsoft.BusinessData.MetadataModel
         ILobSystem GetLobSystem();
     }
 
-    public interface INamedLobSystemInstanceDictionary : IDictionary<string, ILobSystemInstance>
+    public interface INamedLobSystemInstanceDictionary : IDictionary<string, ILobSystemInstance>, Microsoft.BusinessData.Infrastructure.Collections.IReadOnlyCollection<KeyValuePair<string, ILobSystemInstance>>
     {
     }
 
@@ -135,6 +144,10 @@ namespace Microsoft.SharePoint.BusinessData.MetadataModel
 
         private class InstanceDictionary : Dictionary<string, ILobSystemInstance>, INamedLobSystemInstanceDictionary
         {
+            public KeyValuePair<string, ILobSystemInstance> this[int index]
+            {
+                get { return this.ElementAt(index); }
+            }
         }
 
         private class LobSystem : ILobSystem, ILobSystemInstance

@@ -4,8 +4,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using System.Web.UI.WebControls.WebParts;
 
 namespace Microsoft.SharePoint.WebPartPages
@@ -127,6 +129,56 @@ namespace Microsoft.SharePoint.WebPartPages
                 Pages[pageKey].Remove(stored);
             }
             parts.RemoveAll(p => string.Equals(p.ID, webPart.ID, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Writes the part's .webpart file: its type and kept properties.</summary>
+        public void ExportWebPart(System.Web.UI.WebControls.WebParts.WebPart webPart, System.Xml.XmlWriter writer)
+        {
+            const string ns = "http://schemas.microsoft.com/WebPart/v3";
+            writer.WriteStartElement("webParts");
+            writer.WriteStartElement("webPart", ns);
+            writer.WriteStartElement("metaData", ns);
+            writer.WriteStartElement("type", ns);
+            writer.WriteAttributeString("name", webPart.GetType().AssemblyQualifiedName);
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.WriteStartElement("data", ns);
+            writer.WriteStartElement("properties", ns);
+            foreach (KeyValuePair<string, object> value in Read(webPart))
+            {
+                writer.WriteStartElement("property", ns);
+                writer.WriteAttributeString("name", value.Key);
+                writer.WriteString(value.Value == null ? string.Empty : TypeDescriptor.GetConverter(value.Value).ConvertToInvariantString(value.Value));
+                writer.WriteEndElement();
+            }
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+        }
+
+        /// <summary>A new part from a .webpart file (not yet on the page); null with the error when it can't be made.</summary>
+        public System.Web.UI.WebControls.WebParts.WebPart ImportWebPart(System.Xml.XmlReader reader, out string errorMessage)
+        {
+            errorMessage = null;
+            try
+            {
+                XElement root = XElement.Load(reader);
+                Type type = Type.GetType(root.Descendants().First(e => e.Name.LocalName == "type").Attribute("name").Value, true);
+                System.Web.UI.WebControls.WebParts.WebPart part = (System.Web.UI.WebControls.WebParts.WebPart)Activator.CreateInstance(type);
+                foreach (XElement value in root.Descendants().Where(e => e.Name.LocalName == "property"))
+                {
+                    PropertyInfo property = Property(type, (string)value.Attribute("name"));
+                    if (property != null)
+                        property.SetValue(part, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(value.Value), null);
+                }
+                return part;
+            }
+            catch (Exception e)
+            {
+                errorMessage = e.Message;
+                return null;
+            }
         }
 
         public void Dispose()

@@ -476,6 +476,27 @@ namespace Microsoft.SharePoint
             return GetList(pageUrl);
         }
 
+        /// <summary>
+        /// Runs the batch's methods (SetList, SetVar ID, SetVar Cmd) on this web's lists; the
+        /// stand-in knows the Delete command. Gives the result of each method.
+        /// </summary>
+        public string ProcessBatchData(string batchXml)
+        {
+            System.Text.StringBuilder results = new System.Text.StringBuilder("<Results>");
+            foreach (System.Xml.Linq.XElement method in System.Xml.Linq.XDocument.Parse(batchXml).Root.Elements("Method"))
+            {
+                Func<string, string> setVar = name => method.Elements("SetVar").Where(v => (string)v.Attribute("Name") == name).Select(v => v.Value.Trim()).FirstOrDefault();
+                string id = setVar("ID");
+                int code = 0;
+                if (setVar("Cmd") == "Delete")
+                    Lists[new Guid(method.Element("SetList").Value.Trim())].GetItemById(int.Parse(id, CultureInfo.InvariantCulture)).Delete();
+                else
+                    code = -1;
+                results.AppendFormat("<Result ID=\"{0}\" Code=\"{1}\"></Result>", id, code);
+            }
+            return results.Append("</Results>").ToString();
+        }
+
         /// <summary>The text (UTF-8) of the file at the URL.</summary>
         public string GetFileAsString(string url)
         {

@@ -64,7 +64,7 @@ namespace Weltetia.Charts.Business.Providers.Base
         public virtual DataTable GetData(ChartConfiguration ChartConfiguration, IList<Helpers.ConnectionInformation> consumedWebPartConnection, string DrillDownLevel)
         {
             DataTable result;
-            bool isEnabled = DAL.SettingsHelper.GetSettingBoolean(Utils.CacheManager.GenerateEnabledKey(Configuration.WebPartId));
+            bool isEnabled = DAL.SettingsHelper.GetSettingBoolean(CacheManager.GenerateEnabledKey(Configuration.WebPartId));
             if (isEnabled && CacheManager.Current.Contains(CacheKey)
                 && (string.IsNullOrEmpty(DrillDownLevel) || String.Equals(DrillDownLevel, "0")))
             {

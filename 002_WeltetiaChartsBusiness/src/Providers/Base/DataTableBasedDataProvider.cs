@@ -12,6 +12,7 @@ using Weltetia.Charts.DAL.Operations;
 using Weltetia.Charts.DAL.Providers;
 using Weltetia.Common.Utils;
 using Weltetia.Common.Utils.Extension;
+using Weltetia.Data.Sources;
 
 namespace Weltetia.Charts.Business.Providers.Base
 {

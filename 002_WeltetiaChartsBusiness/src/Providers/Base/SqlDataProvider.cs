@@ -20,6 +20,10 @@ namespace Weltetia.Charts.Business.Providers.Base
     using Weltetia.Charts.DAL.Providers;
     using Weltetia.Common.Utils;
     using Weltetia.Common.Utils.Extension;
+    using Impersonator = Weltetia.Data.Sources.Components.Impersonator;
+    using LogonType = Weltetia.Data.Sources.Components.LogonType;
+    using LogonProvider = Weltetia.Data.Sources.Components.LogonProvider;
+    using Weltetia.Data.Sources;
 
     public abstract class SqlDataProvider : DataProviderBase
     {

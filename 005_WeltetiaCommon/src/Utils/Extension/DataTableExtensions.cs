@@ -19,7 +19,7 @@ namespace Weltetia.Common.Utils.Extension
             return column.DataType.IsDateTime();
         }
 
-        public static IList<T> GetDistinctElements<T>(this DataTable table, string columnName)
+        public static List<T> GetDistinctElements<T>(this DataTable table, string columnName)
         {
             return table.GetDistinctElements<T>(columnName, long.MaxValue);
         }
@@ -28,7 +28,7 @@ namespace Weltetia.Common.Utils.Extension
         /// The distinct values of a column that are not empty, as T; an ArgumentOutOfRangeException
         /// when there are more than limit of them.
         /// </summary>
-        public static IList<T> GetDistinctElements<T>(this DataTable table, string columnName, long limit)
+        public static List<T> GetDistinctElements<T>(this DataTable table, string columnName, long limit)
         {
             List<T> values = new List<T>();
             foreach (object value in table.AsEnumerable().Select(row => row[columnName]).Where(value => value != DBNull.Value).Distinct())

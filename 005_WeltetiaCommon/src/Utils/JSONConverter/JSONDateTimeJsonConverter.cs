@@ -5,11 +5,11 @@ using System.Globalization;
 
 using Newtonsoft.Json;
 
-using Weltetia.Charts.Business.Helpers;
 
 
 
-namespace Weltetia.Charts.Business.JSONConverter
+
+namespace Weltetia.Common.Utils.JSONConverter
 {
     public class JSONDateTimeJsonConverter : JsonConverter
     {
