@@ -8,6 +8,7 @@ using System;
 using System.Security.Permissions;
 using Weltetia.Charts.Business.Helpers;
 using Weltetia.Licensing;
+using Weltetia.Common;
 using Weltetia.Licensing.Base;
 using Weltetia.Localization;
 using Microsoft.SharePoint;
@@ -37,13 +38,13 @@ namespace Weltetia.Charts
 
             // Written on every activation using local time, so each reactivation moves the
             // recorded install time forward.
-            LicensingHelper.SetInstallationTime(WeltetiaProductType.ChartsLib, DateTime.Now, SPAdministrationWebApplication.Local);
+            LicensingHelper.SetInstallationTime(WeltetiaProductType.WeltetiaCharts, DateTime.Now, SPAdministrationWebApplication.Local);
             // The flag is first set with (true, false). The branches below may set it again with
             // other values after the licence checks.
-            LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.ChartsLib, SPAdministrationWebApplication.Local
+            LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.WeltetiaCharts, SPAdministrationWebApplication.Local
                                                         , true, false);
 
-            int licenseCount = LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.ChartsLib);
+            int licenseCount = LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.WeltetiaCharts);
             // The import step runs only when ChartsLib has no licences, so a later activation
             // skips it once licences are present.
             if (licenseCount == 0)
@@ -72,30 +73,30 @@ namespace Weltetia.Charts
             // (false, false).
             if (licenseCount == 0)
             {
-                LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.ChartsLib
+                LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.WeltetiaCharts
                                                     , SPAdministrationWebApplication.Local
                                                     , false, false);
             }
             else
                 if (licenseCount > 0 &&
                     LicensingHelper.IsTrialOrStandard(
-                        LicensingHelper.GetLatestLicense(WeltetiaProductType.ChartsLib)))
+                        LicensingHelper.GetLatestLicense(WeltetiaProductType.WeltetiaCharts)))
                 {
-                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.ChartsLib
+                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.WeltetiaCharts
                                                         , SPAdministrationWebApplication.Local
                                                         , false, true);
                 }
-                else if (LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.ChartsLib) > 0 && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.DashboardFilter) == 0)
+                else if (LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.WeltetiaCharts) > 0 && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.WeltetiaFilter) == 0)
                 {
-                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.DashboardFilter
+                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.WeltetiaFilter
                                                         , SPAdministrationWebApplication.Local
                                                         , false, true);
 
                 }
-                else if (LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.ChartsLib) > 0 && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.DashboardFilter) > 0
-                    && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.DataDisplayWebpart) == 0)
+                else if (LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.WeltetiaCharts) > 0 && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.WeltetiaFilter) > 0
+                    && LicensingHelper.GetWeltetiaLicenseCount(WeltetiaProductType.WeltetiaDataGrid) == 0)
                 {
-                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.DataDisplayWebpart
+                    LicensingHelper.SetFreshInstallFlag(WeltetiaProductType.WeltetiaDataGrid
                                                         , SPAdministrationWebApplication.Local
                                                         , false, true);
 

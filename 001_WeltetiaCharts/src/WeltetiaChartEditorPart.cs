@@ -4,6 +4,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Weltetia.Charts.Business;
+using CacheManager = Weltetia.Charts.Business.CacheManager;
 using Weltetia.Charts.DAL;
 using Weltetia.Charts.Utils;
 using Dev.SharePoint.Base.EditorParts;
@@ -11,6 +12,7 @@ using Weltetia.Common.Security;
 using Weltetia.Common.Utils;
 using Weltetia.Data.Sources.Base;
 using Weltetia.Licensing;
+using Weltetia.Common;
 using Weltetia.Licensing.Base;
 using Microsoft.SharePoint.Administration;
 
@@ -125,9 +127,9 @@ namespace Weltetia.Charts
       EnsureChildControls();
       if (SecurityManager.HasPermissions())
       {
-        var licenceType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.DashboardChart);
-        var licenceStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.DashboardChart);
-        var expDays = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.DashboardChart);
+        var licenceType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaCharts);
+        var licenceStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaCharts);
+        var expDays = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaCharts);
 
         if (LicensingHelper.isLicenseExpired(licenceStatus))
         {

@@ -12,6 +12,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Weltetia.Charts.Business;
+using CacheManager = Weltetia.Charts.Business.CacheManager;
 using Weltetia.Charts.Business.Helpers;
 using Weltetia.Charts.Business.ProviderResponse;
 using Weltetia.Charts.Business.Providers;
@@ -23,6 +24,7 @@ using Weltetia.Charts.DAL.Operations;
 using Weltetia.Charts.DAL.Providers;
 using Weltetia.Charts.Logs;
 using Weltetia.Charts.Utils;
+using Weltetia.Data.Sources.Components;
 using Dev.SharePoint.Base.WebParts;
 using Weltetia.Common.Security;
 using Weltetia.Common.Utils;
@@ -30,6 +32,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
 using Weltetia.Licensing;
+using Weltetia.Common;
 using Weltetia.Licensing.Base;
 using Weltetia.Licensing.Globals;
 using Weltetia.Localization;
@@ -41,8 +44,8 @@ namespace Weltetia.Charts
     {
         private const string ProductBuild = "?build=4.0.2.1";
         private string PathToControl = SharePointUtils.UpdatePath("~/_CONTROLTEMPLATES/Weltetia/DataParts/Charts/WeltetiaChartsWebPart.ascx", "_CONTROLTEMPLATES");
-        private WeltetiaServerStatus _serverStatus = WeltetiaServerStatus.NotCalculated;
-        private WeltetiaServerType _WeltetiaServerType = WeltetiaServerType.Dev;
+        private WeltetiaServerStatus _serverStatus = WeltetiaServerStatus.NotSet;
+        private WeltetiaServerType _WeltetiaServerType = WeltetiaServerType.Development;
         private string _evaluationText = string.Empty;
         private List<IWebPartParameters> _parameterProviders = new List<IWebPartParameters>();
         private List<ConnectionInformation> _webPartConnectionFilters = new List<ConnectionInformation>();
@@ -216,10 +219,10 @@ namespace Weltetia.Charts
         {
             get
             {
-                if (_serverStatus == WeltetiaServerStatus.NotCalculated)
+                if (_serverStatus == WeltetiaServerStatus.NotSet)
                 {
-                    _WeltetiaServerType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.Charts);
-                    _serverStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.Charts);
+                    _WeltetiaServerType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaCharts);
+                    _serverStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaCharts);
                 }
 
                 return _serverStatus;
@@ -232,7 +235,7 @@ namespace Weltetia.Charts
             {
                 if (string.IsNullOrEmpty(_evaluationText))
                 {
-                    _evaluationText = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.Charts);
+                    _evaluationText = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaCharts);
                 }
                 return _evaluationText;
             }
@@ -303,9 +306,9 @@ namespace Weltetia.Charts
 
             lblNote.Text = string.Empty;
 
-            if (this.CurrentServerStatus != WeltetiaServerStatus.Active)
+            if (this.CurrentServerStatus != WeltetiaServerStatus.Licensed)
             {
-                SetActivationText(WeltetiaServerStatus.Trial);
+                SetActivationText(WeltetiaServerStatus.OnTrial);
             }
             else
             {
@@ -428,7 +431,7 @@ namespace Weltetia.Charts
                         {
                             if (filterProvider.ParameterValues != null)
                             {
-                                _webPartConnectionFilters.Add(new ConnectionInformation(null, filterProvider.ParameterName, null, ConnectionInformation.ConnectionType.Multi, filterProvider.ParameterValues));
+                                _webPartConnectionFilters.Add(new ConnectionInformation(null, filterProvider.ParameterName, null, ConnectionInformation.ConnectionType.MultiValued, filterProvider.ParameterValues));
                             }
                         }
                     }
@@ -621,14 +624,14 @@ namespace Weltetia.Charts
         }
         private bool setWaterMark()
         {
-            if (this._serverStatus == WeltetiaServerStatus.Expired)
+            if (this._serverStatus == WeltetiaServerStatus.TrialExpired)
             {
                 labelActivation.Text = HttpUtility.HtmlDecode(
-                    LicensingHelper.GetTrialMessage(WeltetiaProductType.Charts, -1, false, true));
+                    LicensingHelper.GetTrialMessage(WeltetiaProductType.WeltetiaCharts, -1, false, true));
                 labelActivation.ToolTip = string.Empty;
                 return true;
             }
-            else if (this._WeltetiaServerType == WeltetiaServerType.Dev)
+            else if (this._WeltetiaServerType == WeltetiaServerType.Development)
             {
                 labelActivation.Text = string.Format(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("LicenseRunningProDev_UpgradeToProWFE"));
                 labelActivation.ToolTip = string.Empty;
@@ -658,24 +661,21 @@ namespace Weltetia.Charts
         {
             switch (status)
             {
-                case WeltetiaServerStatus.WFENotRegistered:
-                case WeltetiaServerStatus.Active:
+                case WeltetiaServerStatus.No_ServerID:
+                case WeltetiaServerStatus.Licensed:
                     SetActivationText(false);
                     break;
-                case WeltetiaServerStatus.KeyInvalid:
+                case WeltetiaServerStatus.Surrendered:
                     labelActivation.Text = string.Format(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("LicenseNoLongerValid"));
                     labelActivation.ToolTip = ChartsLocalizationHelper.Settings.GetLocalizedCommonString("LicenseNoLongerValidToolTip");
                     SetActivationText(false);
                     break;
-                case WeltetiaServerStatus.Expired:
+                case WeltetiaServerStatus.TrialExpired:
                     labelActivation.Text = string.Format(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("LicenseExpired"));
                     labelActivation.ToolTip = ChartsLocalizationHelper.Settings.GetLocalizedCommonString("LicenseExpiredToolTip");
                     SetActivationText(false);
                     break;
-                case WeltetiaServerStatus.FarmLimit:
-                case WeltetiaServerStatus.Trial:
-                case WeltetiaServerStatus.TrialLimitReached:
-                case WeltetiaServerStatus.QuantityLimit:
+                case WeltetiaServerStatus.OnTrial:
                     SetActivationText(true);
                     break;
                 default:
@@ -750,7 +750,7 @@ namespace Weltetia.Charts
                 foreach (ConnectionInformation connectionInfo in consumedConnections)
                 {
                     connectionInfo.ConsumerField = Uri.EscapeDataString(connectionInfo.ConsumerField);
-                    if (connectionInfo.ConsumerConnectionType == ConnectionInformation.ConnectionType.Multi)
+                    if (connectionInfo.ConsumerConnectionType == ConnectionInformation.ConnectionType.MultiValued)
                     {
                         List<string> consumedMulti = new List<string>();
                         foreach (string consumedValue in connectionInfo.ConsumedMultiValue)
@@ -1210,12 +1210,12 @@ namespace Weltetia.Charts
                                 {
                                     connectionInfo = new ConnectionInformation(rowParamTran.ProviderFieldNames[0],
                                                                     rowParamTran.ConsumerFieldNames[0],_filterFields[rowParamTran.ConsumerFieldNames[0]].ToString(),
-                                                                    ConnectionInformation.ConnectionType.Single, null);
+                                                                    ConnectionInformation.ConnectionType.SingleValued, null);
                                 }
                                 else
                                 {
                                     connectionInfo = new ConnectionInformation(rowParamTran.ProviderFieldNames[0], rowParamTran.ConsumerFieldNames[0], null,
-                                                                    ConnectionInformation.ConnectionType.Single, null);
+                                                                    ConnectionInformation.ConnectionType.SingleValued, null);
                                 }
                                 break;
                             case "RowToParametersTransformer":
@@ -1224,12 +1224,12 @@ namespace Weltetia.Charts
                                 {
                                     connectionInfo = new ConnectionInformation(rowParamTran1.ProviderFieldNames[0],
                                                         rowParamTran1.ConsumerFieldNames[0], _filterFields[rowParamTran1.ConsumerFieldNames[0]].ToString(),
-                                                        ConnectionInformation.ConnectionType.Single, null);
+                                                        ConnectionInformation.ConnectionType.SingleValued, null);
                                 }
                                 else
                                 {
                                     connectionInfo = new ConnectionInformation(rowParamTran1.ProviderFieldNames[0], rowParamTran1.ConsumerFieldNames[0], null,
-                                                                    ConnectionInformation.ConnectionType.Single, null);
+                                                                    ConnectionInformation.ConnectionType.SingleValued, null);
                                 }
                                 break;
                             case "TransformableFilterValuesToParametersTransformer":
@@ -1240,11 +1240,11 @@ namespace Weltetia.Charts
                                 {
                                     connectionInfo = new ConnectionInformation(providerName,
                                                         consumerName,
-                                                        _filterFields[consumerName].ToString(), ConnectionInformation.ConnectionType.Single, null);
+                                                        _filterFields[consumerName].ToString(), ConnectionInformation.ConnectionType.SingleValued, null);
                                 }
                                 else
                                 {
-                                    connectionInfo = new ConnectionInformation(providerName, consumerName, null, ConnectionInformation.ConnectionType.Single, null);
+                                    connectionInfo = new ConnectionInformation(providerName, consumerName, null, ConnectionInformation.ConnectionType.SingleValued, null);
                                 }
                                 break;
                             default:
@@ -1388,7 +1388,7 @@ namespace Weltetia.Charts
             if (provider.GetType().Equals(typeof(TransformableFilterValuesToFilterValuesTransformer)))
             {
                 TransformableFilterValuesToFilterValuesTransformer filterTransformer = provider as TransformableFilterValuesToFilterValuesTransformer;
-                if (this.CurrentServerStatus != WeltetiaServerStatus.Trial && string.IsNullOrEmpty(filterTransformer.MappedConsumerParameterName))
+                if (this.CurrentServerStatus != WeltetiaServerStatus.OnTrial && string.IsNullOrEmpty(filterTransformer.MappedConsumerParameterName))
                 {
                     returnVal = true;
                 }
@@ -1396,7 +1396,7 @@ namespace Weltetia.Charts
             else if (provider.GetType().Equals(typeof(TransformableFilterValuesToParametersTransformer)))
             {
                 TransformableFilterValuesToParametersTransformer multiTransofmer = provider as TransformableFilterValuesToParametersTransformer;
-                if (this.CurrentServerStatus != WeltetiaServerStatus.Trial && multiTransofmer.ConsumerFieldNames.Count() == 0)
+                if (this.CurrentServerStatus != WeltetiaServerStatus.OnTrial && multiTransofmer.ConsumerFieldNames.Count() == 0)
                 {
                     returnVal = true;
                 }

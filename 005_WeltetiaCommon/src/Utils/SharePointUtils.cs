@@ -53,6 +53,27 @@ namespace Weltetia.Common.Utils
         }
 
         /// <summary>
+        /// The URL of the current request's web.
+        /// </summary>
+        public static string GetCurrentWebSiteUrl()
+        {
+            return SPContext.Current.Web.Url;
+        }
+
+        /// <summary>
+        /// The server-relative URL of a page, as the web part pages are found by.
+        /// </summary>
+        public static string GetPageURL(string url)
+        {
+            return URLHelper.GetRelativeURL(url);
+        }
+
+        public static Version GetSharePointVersion()
+        {
+            return SPFarm.Local.BuildVersion;
+        }
+
+        /// <summary>
         /// The title of the web part with this id on the page.
         /// </summary>
         public static string GetWebPartTitle(string pageUrl, string webPartId)
