@@ -28,7 +28,7 @@ for part in 0*/; do
 done
 sed -e "s#@SITE@#$site#g" -e "s#@RUN@#$run#g" host/nginx.conf > "$run/nginx.conf"
 
-WELTETIA_RESOURCES=$site/Resources setsid fastcgi-mono-server4 /applications=/:"$site" \
+WELTETIA_RESOURCES=$site/Resources WELTETIA_SITE_URL=http://127.0.0.1:8080 setsid fastcgi-mono-server4 /applications=/:"$site" \
   /socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 < /dev/null &
 echo $! > "$run/fastcgi.pid"
 nginx -c "$run/nginx.conf"

@@ -1,7 +1,7 @@
 /*
- * The host example's request module: does what SharePoint does for the product's code. At the
- * first request it loads the seed site (HostSeed) and activates the product's features; on each
- * request it gives the code the stand-in's current site, web and user.
+ * The host example's request module: does what SharePoint does for the product's code. On each
+ * request it gives the code the stand-in's current site, web and user; at the first request it
+ * also activates the product's features and loads the seed site (HostSeed).
  */
 using System;
 using System.Web;
@@ -19,16 +19,17 @@ namespace Weltetia.Host
             application.BeginRequest += (sender, e) =>
             {
                 HttpContext context = ((HttpApplication)sender).Context;
+                SPSite site = new SPSite(context.Request.Url.ToString());
+                SPContext.Current = new SPContext(site.OpenWeb());
                 lock (StartLock)
                 {
                     if (!started)
                     {
-                        HostSeed.Load(context.Server.MapPath("~/seed.json"), new SPSite(context.Request.Url.ToString()).RootWeb);
-                        HostFeatures.Activate();
+                        HostFeatures.Activate(site);
+                        HostSeed.Load(context.Server.MapPath("~/seed.json"), site.RootWeb);
                         started = true;
                     }
                 }
-                SPContext.Current = new SPContext(new SPSite(context.Request.Url.ToString()).OpenWeb());
             };
         }
 

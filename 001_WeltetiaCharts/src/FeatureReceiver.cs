@@ -1,5 +1,6 @@
 /*
- * Removes a chart web part's files when its feature is turned off. FeatureDeactivating uses GetWeb
+ * Creates the lists the charts keep their data in when the feature is turned on, and removes a
+ * chart web part's files when it is turned off. FeatureDeactivating uses GetWeb
  * to find the target web from the feature's scope, then deletes every web part gallery file whose
  * name contains "Weltetia". Log appends messages to a dated file but writes only under an
  * installer, and it ignores any failure.
@@ -24,6 +25,14 @@ namespace Weltetia.Charts
 
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
+            // The lists the charts read and write; the error log's lookups need the chart and
+            // provider configuration lists first.
+            using (SPWeb web = GetWeb(properties))
+            {
+                Weltetia.Charts.DAL.MF.CreateLists(web, null);
+                new Weltetia.Charts.DAL.Managers.ActivationManager().CreateList(web);
+                Weltetia.Charts.Logs.LogManager.CreateList(web);
+            }
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)

@@ -18,6 +18,20 @@ namespace Microsoft.SharePoint.WebPartPages
         private WebPartMenu menu;
         private WebPartManager detachedManager;
 
+        /// <summary>Mono's web part leaves the text direction unimplemented; a part renders with none.</summary>
+        public override ContentDirection Direction
+        {
+            get { return ContentDirection.NotSet; }
+            set { }
+        }
+
+        /// <summary>Mono's web part renders none of its child controls; a part renders each of them.</summary>
+        protected override void RenderChildren(System.Web.UI.HtmlTextWriter writer)
+        {
+            foreach (System.Web.UI.Control control in Controls)
+                control.RenderControl(writer);
+        }
+
         /// <summary>The height as text ("500px"); empty when not set.</summary>
         public new string Height
         {
