@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.UI.WebControls.WebParts;
+using System.Xml.Linq;
+using Microsoft.SharePoint;
+using Weltetia.Charts.Business;
+using Weltetia.Charts.Business.Helpers;
+using Weltetia.Charts.DAL.Charts;
+using Weltetia.Charts.DAL.Managers;
+using Weltetia.Charts.DAL.Operations;
+using Weltetia.Charts.DAL.Providers;
+using Xunit;
+using DataSet = Weltetia.Charts.DAL.Charts.DataSet;
+
+namespace Weltetia.Tests.Charts
+{
+    /// <summary>A chart's configuration kept by the DAL managers on a page's web part, and the chart XML built from it.</summary>
+    public class ChartTests : IDisposable
+    {
+        /// <summary>The chart web part's two properties, as the DAL reads and writes them.</summary>
+        public class ChartPart : Microsoft.SharePoint.WebPartPages.WebPart
+        {
+            [Personalizable]
+            public string WP_ChartConfiguration { get; set; }
+
+            [Personalizable]
+            public string WP_ProviderConfiguration { get; set; }
+        }
+
+        private const string Csv = "Region,Product,Sales\nEast,Pens,10\nWest,Pens,5\nEast,Ink,30\nNorth,Ink,7\nWest,Ink,20";
+
+        private readonly SPWeb web = new SPSite("http://localhost:8080/").RootWeb;
+
+        static ChartTests()
+        {
+            // As in a web application (cookies read its configuration).
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+        }
+        private readonly string page = "/Pages/chart" + Guid.NewGuid().ToString("N") + ".aspx";
+
+        public void Dispose()
+        {
+            HttpContext.Current = null;
+        }
+
+        // Puts a chart web part on a new page and saves its configuration through the managers.
+        private string NewChart(ProviderConfiguration provider, ChartConfiguration chart)
+        {
+            SPContext.Current = new SPContext(web);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost:8080" + page, ""), new HttpResponse(TextWriter.Null));
+            ChartPart part = new ChartPart { ID = "g_" + Guid.NewGuid().ToString("N") };
+            using (var manager = web.GetLimitedWebPartManager(page, PersonalizationScope.Shared))
+                manager.AddWebPart(part, "Main", 0);
+            provider.WebPartId = chart.WebPartId = part.ID;
+            new ProviderConfigurationManager(true).Save(provider);
+            new ChartConfigurationManager(true).Save(chart);
+            return part.ID;
+        }
+
+        private static ChartConfiguration Chart(string category, string series)
+        {
+            return new ChartConfiguration(null, new List<DataSet> { new DataSet { ColumnName = series } }, new Categories { ColumnName = category })
+            {
+                Type = ChartType.Column2D,
+                Settings = "{\"chart\":{\"_caption\":\"Sales\",\"data\":null}}"
+            };
+        }
+
+        private static ProviderConfiguration CsvBySum(params Operation[] filters)
+        {
+            var sum = new List<AggregateCase> { new AggregateCase { ColumnName = "Sales", DisplayName = "Total", Function = AggregateFunction.Sum } };
+            return new ProviderConfiguration(null, new List<string> { "Region", "Sales" }, filters.ToList(), new GroupByOperation("Region", null, GroupDatesPart.None, GroupDatesPart.None, null, sum))
+            {
+                Type = ProviderType.CSV,
+                Query = Csv
+            };
+        }
+
+        private static string[] Sets(string xml)
+        {
+            return XElement.Parse(xml).Elements("set").Select(s => (string)s.Attribute("label") + "=" + (string)s.Attribute("value")).ToArray();
+        }
+
+        [Fact]
+        public void ConfigurationIsReadBackFromTheWebPartWithItsSecretsEncryptedThere()
+        {
+            var provider = new ProviderConfiguration(null, new List<string> { "Region" }, null, null) { Type = ProviderType.MSSQL, Connection = "Server=db;Database=sales", Login = "sa", Password = "s3cret" };
+            string id = NewChart(provider, Chart("Region", "Sales"));
+
+            string stored;
+            using (var manager = web.GetLimitedWebPartManager(page, PersonalizationScope.Shared))
+                stored = ((ChartPart)manager.WebParts[id]).WP_ProviderConfiguration;
+            Assert.DoesNotContain("s3cret", stored);
+            Assert.DoesNotContain("Server=db", stored);
+
+            ProviderConfiguration read = new ProviderConfigurationManager(true).Get(id, id);
+            Assert.Equal(new[] { "Server=db;Database=sales", "sa", "s3cret" }, new[] { read.Connection, read.Login, read.Password });
+            Assert.Equal(new[] { "Region" }, read.ViewFields);
+            Assert.Equal("Sales", new ChartConfigurationManager(true).Get(id).DataSets[0].ColumnName);
+        }
+
+        [Fact]
+        public void ListProviderChartShowsTheListItems()
+        {
+            SPContext.Current = new SPContext(web);
+            SPList list = web.Lists[web.Lists.Add("Sales" + Guid.NewGuid().ToString("N"), string.Empty, SPListTemplateType.GenericList)];
+            list.Fields.Add("Region", SPFieldType.Text, false);
+            list.Fields.Add("Sales", SPFieldType.Number, false);
+            foreach (var row in new[] { Tuple.Create("North", 12.5), Tuple.Create("South", 8.0) })
+            {
+                SPListItem item = list.Items.Add();
+                item["Region"] = row.Item1;
+                item["Sales"] = row.Item2;
+                item.Update();
+            }
+            var provider = new ProviderConfiguration(null, new List<string> { "Region", "Sales" }, null, null) { Type = ProviderType.List, Entity = list.ID.ToString() };
+            string id = NewChart(provider, Chart("Region", "Sales"));
+
+            Assert.Equal(new[] { "North=12.5", "South=8" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
+        }
+
+        [Fact]
+        public void CsvProviderChartGroupsTheFilteredRows()
+        {
+            string id = NewChart(CsvBySum(new Operation(OperationType.Greater, "Sales", new Parameter("6", "Number"), "")), Chart("Region", "Sales"));
+
+            Assert.Equal(new[] { "East=40", "North=7", "West=20" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
+        }
+
+        [Fact]
+        public void DrillingIntoACategoryGroupsItsRowsByTheNextColumn()
+        {
+            ChartConfiguration chart = Chart("Region", "Sales");
+            chart.DrillDown.GroupBy = "Product";
+            chart.DrillDown.MultiLevelDrillDownConfig = string.Empty;
+            string id = NewChart(CsvBySum(), chart);
+
+            string answer = DrillDownHelper.GetDrillDownChartXml(id, "", "", "1", "Sales", "[{\"label\":\"Region\",\"value\":\"East\"}]", "true", "", "", "http://localhost:8080" + page, "Region", "East");
+            string xml = Uri.UnescapeDataString(answer.Substring(answer.IndexOf("xml:\"") + 5).TrimEnd('}', '"'));
+
+            Assert.Equal(new[] { "Ink=30", "Pens=10" }, Sets(xml));
+        }
+    }
+}
