@@ -9,6 +9,7 @@ using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
+using Microsoft.SharePoint;
 using Weltetia.Charts.Business.Helpers;
 using Xunit;
 using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
@@ -21,6 +22,7 @@ namespace Weltetia.Tests.Charts
         [Fact]
         public void ExcelExportIsAValidPackageHoldingTheDataAndTheChartImage()
         {
+            SPContext.Current = new SPContext(new SPSite("http://127.0.0.1:8080/").RootWeb);
             MemoryStream chartImage = CreateChartImage();
             DataTable data = new DataTable();
             data.Columns.Add("Region");
