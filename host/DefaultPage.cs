@@ -4,6 +4,8 @@
  * page does.
  */
 using System;
+using System.Text;
+using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls.WebParts;
@@ -31,6 +33,27 @@ namespace Weltetia.Host
                     SPWebPart spWebPart = webPart as SPWebPart;
                     Zone(spWebPart == null ? "Main" : spWebPart.ZoneID).Controls.Add(webPart);
                     webPartManager.AddWebPart(webPart);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Puts each part's menu before it, as the web part's chrome does.
+        /// </summary>
+        protected override void OnPreRenderComplete(EventArgs e)
+        {
+            base.OnPreRenderComplete(e);
+            foreach (WebPart webPart in WebPartManager.GetCurrentWebPartManager(this).WebParts)
+            {
+                SPWebPart spWebPart = webPart as SPWebPart;
+                if (spWebPart != null && spWebPart.WebPartMenu.MenuItems.Count > 0)
+                {
+                    StringBuilder menu = new StringBuilder("<ul class=\"ms-wpmenu\">");
+                    foreach (MenuItem item in spWebPart.WebPartMenu.MenuItems)
+                    {
+                        menu.AppendFormat("<li><a href=\"#\" onclick=\"{0}\">{1}</a></li>", HttpUtility.HtmlAttributeEncode(item.ClientEvent), HttpUtility.HtmlEncode(item.Text));
+                    }
+                    webPart.Parent.Controls.AddAt(webPart.Parent.Controls.IndexOf(webPart), new LiteralControl(menu.Append("</ul>").ToString()));
                 }
             }
         }

@@ -1,0 +1,50 @@
+using System;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Weltetia.Tests.Charts
+{
+    public class ChartWebPartTests
+    {
+        private const string Service = "_layouts/Weltetia/DataParts/Charts/WebService.aspx";
+
+        [Fact]
+        public void WebServiceSavesTheConfigurationThenComputesTheChartXml()
+        {
+            HostedSite site = HostedSite.Start();
+            site.Get("default.aspx", "");
+            SaveProvider(site, string.Empty);
+            string list = Regex.Match(site.Get(Service, "method=GetEntities&webPartId=g_chart1&name=g_chart1&HostURL=/default.aspx"), "\"Name\":\"Sales\",\"Value\":\"([^\"]+)\"").Groups[1].Value;
+
+            string saved = SaveProvider(site, ",\"Entity\":\"" + list + "\",\"ViewFields\":[\"Region\",\"Amount\"]," +
+                "\"GroupBy\":{\"ColumnName\":\"Region\",\"Functions\":[{\"ColumnName\":\"Amount\",\"DisplayName\":\"Amount\",\"Function\":3}]}");
+            site.Get(Service, "method=SaveChartConfiguration&webPartId=g_chart1&HostURL=/default.aspx&configuration=" + Uri.EscapeDataString(
+                "{\"WebPartId\":\"g_chart1\",\"Type\":0,\"DataSets\":[{\"ColumnName\":\"Amount\"}],\"Categories\":{\"ColumnName\":\"Region\"},\"Settings\":\"{\\\"chart\\\":{\\\"data\\\":null}}\"}"));
+            string xml = site.Get(Service, "GetChartXml=g_chart1&HostURL=/default.aspx");
+
+            Assert.True(saved.Contains("\"Successful\":true"), saved);
+            Assert.True(xml.Contains("<set label=\"North\" value=\"320.5\" /><set label=\"South\" value=\"230\" />"), xml);
+            Assert.Contains("\"Successful\":false", site.Get(Service, "method=NoSuchMethod&webPartId=g_chart1"));
+        }
+
+        private static string SaveProvider(HostedSite site, string listSettings)
+        {
+            return site.Get(Service, "method=SaveProviderConfiguration&webPartId=g_chart1&HostURL=/default.aspx&configuration=" + Uri.EscapeDataString(
+                "{\"Name\":\"g_chart1\",\"WebPartId\":\"g_chart1\",\"Type\":0,\"EntityScope\":\"1\"" + listSettings + "}"));
+        }
+
+        [Fact]
+        public void AnExpiredTrialOpensTheTrialExpiredWindowInsteadOfTheWizard()
+        {
+            HostedSite site = HostedSite.Start();
+            Assert.Contains("CC_ShowWizardWindow", site.Get("default.aspx", ""));
+
+            site.ExpireTrial();
+            string page = site.Get("default.aspx", "");
+
+            Assert.DoesNotContain("CC_ShowWizardWindow", page);
+            Assert.Contains("onclick=\"CCSP.ShowTrialExpiredWindow(&#39;WPMenuEdit&#39;, 1);\">Edit This Chart", page);
+            Assert.Contains("onclick=\"CCSP.ShowTrialExpiredWindow('WPMenuEdit', 1);; return false;\"", page);
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Web;
+using System.Web.Hosting;
+using Microsoft.SharePoint.Administration;
+using Weltetia.Common;
+using Weltetia.Licensing;
+
+namespace Weltetia.Tests.Charts
+{
+    /// <summary>
+    /// The host example's site laid out as start.sh lays it out, served by ASP.NET in an
+    /// application domain of its own; each instance has its own farm.
+    /// </summary>
+    public class HostedSite : MarshalByRefObject
+    {
+        public static HostedSite Start()
+        {
+            string repository = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+            string site = Path.Combine(Path.GetTempPath(), "weltetia-site-" + Guid.NewGuid().ToString("N"));
+            Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(site, "bin"), "*.dll");
+            Copy(Path.Combine(repository, "host"), site, "*.aspx", "web.config", "seed.json");
+            Copy(Path.Combine(repository, "001_WeltetiaCharts/Layouts"), Path.Combine(site, "_layouts"), "*");
+            Copy(Path.Combine(repository, "001_WeltetiaCharts/ControlTemplates"), Path.Combine(site, "_CONTROLTEMPLATES"), "*");
+            Copy(Path.Combine(repository, "011_WeltetiaLocalization/Resources"), Path.Combine(site, "Resources"), "*");
+            return (HostedSite)ApplicationHost.CreateApplicationHost(typeof(HostedSite), "/", site);
+        }
+
+        public string Get(string page, string query)
+        {
+            StringWriter output = new StringWriter();
+            HttpRuntime.ProcessRequest(new PageRequest("/" + page, query, output));
+            return output.ToString();
+        }
+
+        public void ExpireTrial()
+        {
+            LicensingHelper.SetInstallationTime(WeltetiaProductType.WeltetiaCharts, DateTime.Now.AddDays(-31), SPAdministrationWebApplication.Local);
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// A request for a page in a folder of the site (the simple request takes its first
+        /// folder for the page).
+        /// </summary>
+        private class PageRequest : SimpleWorkerRequest
+        {
+            private readonly string path;
+            private readonly string query;
+
+            public PageRequest(string path, string query, TextWriter output)
+                : base(string.Empty, query, output)
+            {
+                this.path = path;
+                this.query = query;
+            }
+
+            public override string GetUriPath() { return path; }
+            public override string GetFilePath() { return path; }
+            public override string GetPathInfo() { return string.Empty; }
+            public override string GetRawUrl() { return path + "?" + query; }
+            public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1)); }
+        }
+
+        private static void Copy(string from, string to, params string[] patterns)
+        {
+            foreach (string pattern in patterns)
+            {
+                foreach (string file in Directory.GetFiles(from, pattern, SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(to, file.Substring(from.Length + 1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target, true);
+                }
+            }
+        }
+    }
+}
