@@ -297,51 +297,7 @@ namespace Microsoft.SharePoint.WebPartPages
     }
 
     /// <summary>SharePoint's row-to-parameters transformer: a list row's fields to a consumer's parameters.</summary>
-    public class SPRowToParametersTransformer : WebPartTransformer, IWebPartParameters
+    public class SPRowToParametersTransformer : RowToParametersTransformer
     {
-        private IWebPartRow provider;
-        private PropertyDescriptorCollection consumerSchema;
-
-        public SPRowToParametersTransformer()
-        {
-            ProviderFieldNames = new string[0];
-            ConsumerFieldNames = new string[0];
-        }
-
-        public string[] ProviderFieldNames { get; set; }
-
-        public string[] ConsumerFieldNames { get; set; }
-
-        public override object Transform(object providerData)
-        {
-            provider = (IWebPartRow)providerData;
-            return this;
-        }
-
-        public PropertyDescriptorCollection Schema
-        {
-            get
-            {
-                if (consumerSchema == null)
-                    return PropertyDescriptorCollection.Empty;
-                return new PropertyDescriptorCollection(consumerSchema.Cast<PropertyDescriptor>()
-                    .Where(p => ConsumerFieldNames.Contains(p.Name, StringComparer.OrdinalIgnoreCase)).ToArray());
-            }
-        }
-
-        public void SetConsumerSchema(PropertyDescriptorCollection schema)
-        {
-            consumerSchema = schema;
-        }
-
-        public void GetParametersData(ParametersCallback callback)
-        {
-            if (provider == null)
-            {
-                callback(null);
-                return;
-            }
-            provider.GetRowData(row => callback(RowToParametersTransformer.MapRow(row, provider.Schema, ProviderFieldNames, ConsumerFieldNames)));
-        }
     }
 }
