@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Web;
 using System.Web.Hosting;
 using Microsoft.SharePoint.Administration;
@@ -33,6 +34,16 @@ namespace Weltetia.Tests.Charts
             return output.ToString();
         }
 
+        /// <summary>
+        /// Posts the url-encoded form to the page and returns the response's bytes.
+        /// </summary>
+        public byte[] Post(string page, string form)
+        {
+            PostRequest request = new PostRequest("/" + page, Encoding.ASCII.GetBytes(form));
+            HttpRuntime.ProcessRequest(request);
+            return request.Output.ToArray();
+        }
+
         public void ExpireTrial()
         {
             LicensingHelper.SetInstallationTime(WeltetiaProductType.WeltetiaCharts, DateTime.Now.AddDays(-31), SPAdministrationWebApplication.Local);
@@ -64,6 +75,30 @@ namespace Weltetia.Tests.Charts
             public override string GetPathInfo() { return string.Empty; }
             public override string GetRawUrl() { return path + "?" + query; }
             public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1)); }
+        }
+
+        private class PostRequest : PageRequest
+        {
+            private readonly byte[] form;
+            public readonly MemoryStream Output = new MemoryStream();
+
+            public PostRequest(string path, byte[] form)
+                : base(path, string.Empty, TextWriter.Null)
+            {
+                this.form = form;
+            }
+
+            public override string GetHttpVerbName() { return "POST"; }
+            public override byte[] GetPreloadedEntityBody() { return form; }
+            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+            public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                if (index == HeaderContentType) return "application/x-www-form-urlencoded";
+                if (index == HeaderContentLength) return form.Length.ToString();
+                return base.GetKnownRequestHeader(index);
+            }
         }
 
         private static void Copy(string from, string to, params string[] patterns)
