@@ -1,8 +1,9 @@
 /*
  * The licence store of one product: a farm persisted object whose id is the product's GUID and
- * whose name comes from the licensing globals. It keeps the product's licences, the recorded
- * installation times and the install record as serialised text. Changes are held in memory until
- * Save or SaveInstallFlag writes the object back to the farm.
+ * whose name comes from the licensing globals. It keeps the product's licences and the install
+ * record as serialised text; the installation times are the farm's, kept in the charts' store
+ * for every product. Changes are held in memory until Save or SaveInstallFlag writes the objects
+ * back to the farm.
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,7 @@ namespace Weltetia.Licensing
     public class LicenseOperationHelper
     {
         private readonly LicenseStore store;
+        private readonly LicenseStore timesStore;
         private readonly Dictionary<WeltetiaProductType, DateTime> installationTimes;
 
         public List<WeltetiaLicense> Licenses { get; private set; }
@@ -28,15 +30,15 @@ namespace Weltetia.Licensing
 
         public LicenseOperationHelper(string productGuid)
         {
-            Guid id = new Guid(productGuid);
-            store = SPFarm.Local.GetObject(id) as LicenseStore ?? new LicenseStore(GetStoreName(productGuid), SPFarm.Local, id);
+            store = Open(productGuid);
+            timesStore = productGuid == WeltetiaLicensingPersistedObjectId.WeltetiaCharts ? store : Open(WeltetiaLicensingPersistedObjectId.WeltetiaCharts);
 
             Licenses = string.IsNullOrEmpty(store.LicenseDetails)
                 ? new List<WeltetiaLicense>()
                 : Utils.DeserializeObject<List<WeltetiaLicense>>(store.LicenseDetails);
-            installationTimes = string.IsNullOrEmpty(store.InstallationTimes)
+            installationTimes = string.IsNullOrEmpty(timesStore.InstallationTimes)
                 ? new Dictionary<WeltetiaProductType, DateTime>()
-                : Utils.DeserializeObject<Dictionary<WeltetiaProductType, DateTime>>(store.InstallationTimes);
+                : Utils.DeserializeObject<Dictionary<WeltetiaProductType, DateTime>>(timesStore.InstallationTimes);
             SelectionDialogInCA = string.IsNullOrEmpty(store.InstallFlag)
                 ? new WeltetiaInstall()
                 : Utils.DeserializeObject<WeltetiaInstall>(store.InstallFlag);
@@ -75,8 +77,12 @@ namespace Weltetia.Licensing
         public void Save()
         {
             store.LicenseDetails = Utils.SerializeObject(Licenses);
-            store.InstallationTimes = Utils.SerializeObject(installationTimes);
+            timesStore.InstallationTimes = Utils.SerializeObject(installationTimes);
             store.Update();
+            if (timesStore != store)
+            {
+                timesStore.Update();
+            }
         }
 
         public void Save(SPWebApplication webApp)
@@ -93,6 +99,12 @@ namespace Weltetia.Licensing
         public void SaveInstallFlag(SPWebApplication webApp)
         {
             SaveInstallFlag();
+        }
+
+        private static LicenseStore Open(string productGuid)
+        {
+            Guid id = new Guid(productGuid);
+            return SPFarm.Local.GetObject(id) as LicenseStore ?? new LicenseStore(GetStoreName(productGuid), SPFarm.Local, id);
         }
 
         private static string GetStoreName(string productGuid)
