@@ -9,13 +9,11 @@ using Weltetia.Data.Sources.Components;
 using Weltetia.Data.Sources.Configuration;
 using Weltetia.Data.Sources.Components.SPListHelpers;
 using Newtonsoft.Json;
-using Weltetia.Common.Components;
-using Weltetia.Common.Utils.SPListHelpers;
 using Weltetia.DataGrid.Components;
 using Weltetia.Data.Sources.Operations;
 using Weltetia.Common.Utils;
 using Weltetia.Common.Utils.Extension;
-using WebRequestHandler = Weltetia.DataGrid.DataGridLayout.WebRequestHandler;
+using WebRequestHandler = Weltetia.DataGrid.WebRequestHandler;
 using Microsoft.SharePoint;
 
 namespace Weltetia.DataGrid
@@ -46,7 +44,7 @@ namespace Weltetia.DataGrid
         {
             IDataSource dataSource = DataSourceManager.GetDataSource(webPartdID);
             dataSource.Configuration.TopOperation = new TopValueOperation();
-            dataSource.Configuration.TopOperation.TopFormat = TopValueFormat.PercentageBased;
+            dataSource.Configuration.TopOperation.TopFormat = TopValueFormat.Percentage;
             dataSource.Configuration.TopOperation.TopValue = 10;
             return GetJSON(dataGridConfiguration,dataSource,null,null,null,true);
         }
@@ -92,21 +90,21 @@ namespace Weltetia.DataGrid
                     switch (contextualFilter.Type)
                     {
                         case ContextualFilterType.CurrentUser:
-                            dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.Equal, LogicalType.And, FilterType.Text, string.Empty, "currentuser"));
+                            dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.Equal, LogicalType.AND, FilterType.Static, string.Empty, "currentuser"));
                             break;
-                        case ContextualFilterType.UserProperty:
-                            dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.Equal, LogicalType.And, FilterType.Text, SharePointUtils.GetUserProperty(SPContext.Current.Web.CurrentUser.LoginName, contextualFilter.UserPropertyToRetrieve), "Text"));
+                        case ContextualFilterType.CurrentUserProperty:
+                            dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.Equal, LogicalType.AND, FilterType.Static, SharePointUtils.GetUserProperty(SPContext.Current.Web.CurrentUser.LoginName, contextualFilter.UserPropertyToRetrieve), "Text"));
                             break;
-                        case ContextualFilterType.QueryStringParameter:
+                        case ContextualFilterType.TextQueryString:
                             if (queryStringParameters != null)
                             {
                                 QueryStringParameter queryStringValue = queryStringParameters.FirstOrDefault(x => x.parameter.Equals(contextualFilter.QueryStringParameterName));
                                 if (queryStringValue != null)
                                 {
                                     if (string.IsNullOrEmpty(contextualFilter.QueryStringValuesDelimiter))
-                                        dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.Equal, LogicalType.And, FilterType.Text, queryStringValue.value, "text"));
+                                        dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.Equal, LogicalType.AND, FilterType.Static, queryStringValue.value, "text"));
                                     else
-                                        dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.In, LogicalType.And, FilterType.Text, queryStringValue.value.Split(new string[] { contextualFilter.QueryStringValuesDelimiter }, StringSplitOptions.RemoveEmptyEntries).ToList(), "text"));
+                                        dataSource.Configuration.FilterOperations.Add(new FilterOperation(contextualFilter.ColumnName, FilterOperationType.IN, LogicalType.AND, FilterType.Static, queryStringValue.value.Split(new string[] { contextualFilter.QueryStringValuesDelimiter }, StringSplitOptions.RemoveEmptyEntries).ToList(), "text"));
                                 }
                             }
                             break;
@@ -117,7 +115,7 @@ namespace Weltetia.DataGrid
             DataTable data = dataSource.GetData(ConsumedConnectionHelper.GetConsumedConnection(consumedConnection));
             if (applyOnGridFilters.Count > 0)
             {
-                DataSourceConfiguration configuration = new DataSourceConfiguration(DataSourceType.DataTable, dataSource.Configuration.DataSourceUniqueKey);
+                DataSourceConfiguration configuration = new DataSourceConfiguration(DataSourceType.TableData, dataSource.Configuration.DataSourceUniqueKey);
                 configuration.FilterOperations = new List<FilterOperation>();
                 foreach (FilterOperation filter in applyOnGridFilters)
                 {
@@ -443,7 +441,7 @@ namespace Weltetia.DataGrid
             {
                 switch (aggrCase)
                 {
-                    case GroupByFunctions.Avg:
+                    case GroupByFunctions.Average:
                         return DataGridLocalizationHelper.Settings.GetLocalizedCommonString("Function_Average");
                     case GroupByFunctions.Sum:
                         return DataGridLocalizationHelper.Settings.GetLocalizedCommonString("Function_Sum");
@@ -496,7 +494,7 @@ namespace Weltetia.DataGrid
                 data.Columns.Remove(CELL_CONDITIONAL_FORMATTING_COLUMN_NAME);
             data.Columns.Add(CELL_CONDITIONAL_FORMATTING_COLUMN_NAME, typeof(string));            
 
-            DataTableSource dataTableSource = new DataTableSource(new DataSourceConfiguration(DataSourceType.DataTable, string.Empty), data);
+            DataTableSource dataTableSource = new DataTableSource(new DataSourceConfiguration(DataSourceType.TableData, string.Empty), data);
             if (dataGridConfiguration.RowConditionalFormattings != null && dataGridConfiguration.RowConditionalFormattings.Count > 0)
             {
                 foreach (RowConditionalFormatting rowStyle in dataGridConfiguration.RowConditionalFormattings)

@@ -99,7 +99,7 @@ namespace Weltetia.DataGrid
         public DataGridConfiguration(string webPartdID, NumberFormatType numberFormatType)
             : this(webPartdID)
         {
-            CultureCode = (numberFormatType == NumberFormatType.SolleNorUS) ? "en-EU" : "en-US";
+            CultureCode = (numberFormatType == NumberFormatType.Regular) ? "en-EU" : "en-US";
         }
     }
 }

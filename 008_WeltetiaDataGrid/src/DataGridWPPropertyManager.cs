@@ -182,7 +182,7 @@ namespace Weltetia.DataGrid
                                         DataGridConfiguration config = Newtonsoft.Json.JsonConvert.DeserializeObject<DataGridConfiguration>(dataGridWebPart.WP_GridConfiguration);
                                         config.SelectedTheme = themeName;
                                         dataGridWebPart.WP_GridConfiguration = Newtonsoft.Json.JsonConvert.SerializeObject(config);
-                                        manager.SaveChanges((WebPart)dataGridWebPart);
+                                        manager.SaveChanges((System.Web.UI.WebControls.WebParts.WebPart)dataGridWebPart);
                                     }
                                 }
                             }

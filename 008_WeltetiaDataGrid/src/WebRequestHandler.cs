@@ -753,7 +753,7 @@ namespace Weltetia.DataGrid
                     dataSourceConfiguration.ODBCConfiguration = null;
                     break;
 
-                case DataSourceType.Bdc:
+                case DataSourceType.BDC:
                     dataSourceConfiguration.SQLConfiguration = null;
                     dataSourceConfiguration.SPListConfiguration = null;
                     dataSourceConfiguration.ConnectableWebPartConfiguration = null;
@@ -762,8 +762,7 @@ namespace Weltetia.DataGrid
                     dataSourceConfiguration.ODBCConfiguration = null;
                     break;
 
-                case DataSourceType.ConnectableWebPart:
-                case DataSourceType.AnalysisServices:
+                case DataSourceType.ConnectedWebPart:
                     dataSourceConfiguration.SQLConfiguration = null;
                     dataSourceConfiguration.BdcConfiguration = null;
                     dataSourceConfiguration.SPListConfiguration = null;
@@ -790,7 +789,7 @@ namespace Weltetia.DataGrid
                     dataSourceConfiguration.ODBCConfiguration = null;
                     break;
 
-                case DataSourceType.MsSql:
+                case DataSourceType.MSSQL:
                 case DataSourceType.Oracle:
                     dataSourceConfiguration.BdcConfiguration = null;
                     dataSourceConfiguration.SPListConfiguration = null;
@@ -1222,7 +1221,7 @@ namespace Weltetia.DataGrid
             SqlDataSourceBase sqlDataSource;
             switch (dataSourceConfiguration.Type)
             {
-                case DataSourceType.MsSql:
+                case DataSourceType.MSSQL:
                     sqlDataSource = new MsSqlDataSource(dataSourceConfiguration);
                     break;
                 case DataSourceType.Oracle:

@@ -22,9 +22,9 @@ using Newtonsoft.Json;
 using Weltetia.Licensing;
 using Weltetia.Licensing.Base;
 using Weltetia.Licensing.Globals;
+using Weltetia.Common;
 
 using System.Web.UI.WebControls.WebParts;
-using Weltetia.Licensing.WebParts;
 using Dev.SharePoint.Base.WebParts;
 using Weltetia.Common.Security;
 using Microsoft.SharePoint.Administration;
@@ -126,8 +126,8 @@ namespace Weltetia.DataGrid
             {
                 if (_serverStatus == Weltetia.Licensing.Globals.WeltetiaServerStatus.NotSet)
                 {
-                    _WeltetiaServerType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.DataGrid);
-                    _serverStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.DataGrid);
+                    _WeltetiaServerType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaDataGrid);
+                    _serverStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaDataGrid);
                 }
                 return _serverStatus;
             }
@@ -139,7 +139,7 @@ namespace Weltetia.DataGrid
             {
                 if (string.IsNullOrEmpty(_evaluationText))
                 {
-                    _evaluationText = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.DataGrid);
+                    _evaluationText = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaDataGrid);
                 }
                 return _evaluationText;
             }
@@ -157,7 +157,7 @@ namespace Weltetia.DataGrid
 
         #region  ------>  WebPart Code <------
 
-        protected override void CreateChildControls()
+        protected override void CreateControls()
         {
 
             RegisterScriptsAndCss(DataGridConfig == null || string.IsNullOrEmpty(DataGridConfig.SelectedTheme) ? "metro" : DataGridConfig.SelectedTheme);
@@ -196,7 +196,7 @@ namespace Weltetia.DataGrid
             lblNote.Text = String.Empty;
             if (CurrentServerStatus != WeltetiaServerStatus.OnTrial)
             {
-                SetActivationText(WeltetiaServerStatus.Activated);
+                SetActivationText(WeltetiaServerStatus.Licensed);
             }
             else
             {
@@ -259,7 +259,7 @@ namespace Weltetia.DataGrid
                         foreach (IFilterValues filterVal in MultiConnectionFilterProviders)
                         {
                             if (filterVal.ParameterValues != null)
-                                _webPartConnectionFilters.Add(new ConsumedConnectionInformation(null, filterVal.ParameterName, null, ConsumedConnectionInformation.ConnectionType.Multi, filterVal.ParameterValues));
+                                _webPartConnectionFilters.Add(new ConsumedConnectionInformation(null, filterVal.ParameterName, null, ConsumedConnectionInformation.ConnectionType.MultiValued, filterVal.ParameterValues));
                         }
                     }
                     if (_parameterProviders != null && _parameterProviders.Count > 0)
@@ -551,7 +551,7 @@ namespace Weltetia.DataGrid
         {
             if (_serverStatus == WeltetiaServerStatus.TrialExpired)
             {
-                labelActivation.Text = HttpUtility.HtmlDecode(LicensingHelper.GetTrialMessage(WeltetiaProductType.DataGrid, -1, false, true));
+                labelActivation.Text = HttpUtility.HtmlDecode(LicensingHelper.GetTrialMessage(WeltetiaProductType.WeltetiaDataGrid, -1, false, true));
                 labelActivation.ToolTip = "";
                 return true;
             }
@@ -571,11 +571,11 @@ namespace Weltetia.DataGrid
             switch (status)
             {
                 case WeltetiaServerStatus.OnTrial:
-                case WeltetiaServerStatus.Evaluating:
+                case WeltetiaServerStatus.OnExtendedTrial:
                     SetActivationText(false);
                     break;
 
-                case WeltetiaServerStatus.ServerIsNoLongerValid:
+                case WeltetiaServerStatus.Surrendered:
                     labelActivation.Text = DataGridLocalizationHelper.Settings.GetLocalizedCommonString("LicenseNoLongerValid");
                     labelActivation.ToolTip = DataGridLocalizationHelper.Settings.GetLocalizedCommonString("LicenseNoLongerValidToolTip");
                     SetActivationText(false);
@@ -587,8 +587,8 @@ namespace Weltetia.DataGrid
                     SetActivationText(false);
                     break;
 
-                case WeltetiaServerStatus.ServerDeActivated:
-                case WeltetiaServerStatus.Activated:
+                case WeltetiaServerStatus.No_ServerID:
+                case WeltetiaServerStatus.Licensed:
                 case WeltetiaServerStatus.ServerCallFailed:
                 case WeltetiaServerStatus.UnLicensed:
                     SetActivationText(true);
@@ -610,7 +610,7 @@ namespace Weltetia.DataGrid
                 foreach (ConsumedConnectionInformation connectionInfo in consumedConnections)
                 {
                     connectionInfo.ConsumerField = Uri.EscapeDataString(connectionInfo.ConsumerField);
-                    if (connectionInfo.ConsumerConnectionType == ConsumedConnectionInformation.ConnectionType.Multi)
+                    if (connectionInfo.ConsumerConnectionType == ConsumedConnectionInformation.ConnectionType.MultiValued)
                     {
                         List<string> tmpList = new List<string>();
                         foreach (string mVal in connectionInfo.ConsumedMultiValue)
@@ -701,17 +701,17 @@ namespace Weltetia.DataGrid
                             case "SPRowToParametersTransformer":
                                 SPRowToParametersTransformer sprParamProvider = (SPRowToParametersTransformer)lastProvider;
                                 if (_filterFields[sprParamProvider.ConsumerFieldNames[0]] != null)
-                                    connectionInfo = new ConsumedConnectionInformation(sprParamProvider.ProviderFieldNames[0], sprParamProvider.ConsumerFieldNames[0], _filterFields[sprParamProvider.ConsumerFieldNames[0]].ToString(), ConsumedConnectionInformation.ConnectionType.Single, null);
+                                    connectionInfo = new ConsumedConnectionInformation(sprParamProvider.ProviderFieldNames[0], sprParamProvider.ConsumerFieldNames[0], _filterFields[sprParamProvider.ConsumerFieldNames[0]].ToString(), ConsumedConnectionInformation.ConnectionType.SingleValued, null);
                                 else
-                                    connectionInfo = new ConsumedConnectionInformation(sprParamProvider.ProviderFieldNames[0], sprParamProvider.ConsumerFieldNames[0], null, ConsumedConnectionInformation.ConnectionType.Single, null);
+                                    connectionInfo = new ConsumedConnectionInformation(sprParamProvider.ProviderFieldNames[0], sprParamProvider.ConsumerFieldNames[0], null, ConsumedConnectionInformation.ConnectionType.SingleValued, null);
                                 _webPartConnectionFilters.Add(connectionInfo);
                                 break;
                             case "RowToParametersTransformer":
                                 RowToParametersTransformer rowParamProvider = (RowToParametersTransformer)lastProvider;
                                 if (_filterFields[rowParamProvider.ConsumerFieldNames[0]] != null)
-                                    connectionInfo = new ConsumedConnectionInformation(rowParamProvider.ProviderFieldNames[0], rowParamProvider.ConsumerFieldNames[0], _filterFields[rowParamProvider.ConsumerFieldNames[0]].ToString(), ConsumedConnectionInformation.ConnectionType.Single, null);
+                                    connectionInfo = new ConsumedConnectionInformation(rowParamProvider.ProviderFieldNames[0], rowParamProvider.ConsumerFieldNames[0], _filterFields[rowParamProvider.ConsumerFieldNames[0]].ToString(), ConsumedConnectionInformation.ConnectionType.SingleValued, null);
                                 else
-                                    connectionInfo = new ConsumedConnectionInformation(rowParamProvider.ProviderFieldNames[0], rowParamProvider.ConsumerFieldNames[0], null, ConsumedConnectionInformation.ConnectionType.Single, null);
+                                    connectionInfo = new ConsumedConnectionInformation(rowParamProvider.ProviderFieldNames[0], rowParamProvider.ConsumerFieldNames[0], null, ConsumedConnectionInformation.ConnectionType.SingleValued, null);
                                 _webPartConnectionFilters.Add(connectionInfo);
                                 break;
                             case "TransformableFilterValuesToParametersTransformer":
@@ -720,9 +720,9 @@ namespace Weltetia.DataGrid
                                 string consumerField = GetConsumerFieldName(filterTransformerProvider);
 
                                 if (_filterFields[consumerField] != null)
-                                    connectionInfo = new ConsumedConnectionInformation(providerField, consumerField, _filterFields[consumerField].ToString(), ConsumedConnectionInformation.ConnectionType.Single, null);
+                                    connectionInfo = new ConsumedConnectionInformation(providerField, consumerField, _filterFields[consumerField].ToString(), ConsumedConnectionInformation.ConnectionType.SingleValued, null);
                                 else
-                                    connectionInfo = new ConsumedConnectionInformation(providerField, consumerField, null, ConsumedConnectionInformation.ConnectionType.Single, null);
+                                    connectionInfo = new ConsumedConnectionInformation(providerField, consumerField, null, ConsumedConnectionInformation.ConnectionType.SingleValued, null);
                                 _webPartConnectionFilters.Add(connectionInfo);
                                 break;
                         }
@@ -755,7 +755,7 @@ namespace Weltetia.DataGrid
             if (provider.GetType().Equals(typeof(TransformableFilterValuesToFilterValuesTransformer)))
             {
                 TransformableFilterValuesToFilterValuesTransformer fTranformerConnection = provider as TransformableFilterValuesToFilterValuesTransformer;
-                if (CurrentServerStatus != WeltetiaServerStatus.Activated && string.IsNullOrEmpty(fTranformerConnection.MappedConsumerParameterName))
+                if (CurrentServerStatus != WeltetiaServerStatus.Licensed && string.IsNullOrEmpty(fTranformerConnection.MappedConsumerParameterName))
                 {
                     isBlocked = true;
                 }
@@ -763,7 +763,7 @@ namespace Weltetia.DataGrid
             else if (provider.GetType().Equals(typeof(TransformableFilterValuesToParametersTransformer)))
             {
                 TransformableFilterValuesToParametersTransformer paramTranformerConnection = provider as TransformableFilterValuesToParametersTransformer;
-                if (CurrentServerStatus != WeltetiaServerStatus.Activated && paramTranformerConnection.ConsumerFieldNames.Count() == 0)
+                if (CurrentServerStatus != WeltetiaServerStatus.Licensed && paramTranformerConnection.ConsumerFieldNames.Count() == 0)
                 {
                     isBlocked = true;
                 }

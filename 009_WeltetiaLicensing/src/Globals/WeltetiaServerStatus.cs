@@ -16,6 +16,8 @@ namespace Weltetia.Licensing.Globals
         No_ServerID,
         No_ServerID_Expired,
         LicenseExpired,
-        Standard
+        Standard,
+        ServerCallFailed,
+        UnLicensed
     }
 }

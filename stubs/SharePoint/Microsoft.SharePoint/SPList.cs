@@ -245,6 +245,12 @@ namespace Microsoft.SharePoint
             get { return DefaultView == null ? RootFolder.ServerRelativeUrl : DefaultView.ServerRelativeUrl; }
         }
 
+        /// <summary>The server-relative URL of the list's edit form.</summary>
+        public string DefaultEditFormUrl
+        {
+            get { return SPUrl.Combine(rootFolderUrl, IsLibrary ? "Forms/EditForm.aspx" : "EditForm.aspx"); }
+        }
+
         public SPFolder RootFolder
         {
             get { return new SPFolder(ParentWeb, rootFolderUrl); }

@@ -214,6 +214,14 @@ namespace System.Web.UI.WebControls.WebParts
             ID = id;
         }
 
+        public ConnectionProviderAttribute(string displayName, Type connectionPointType)
+            : this(displayName)
+        {
+            ConnectionPointType = connectionPointType;
+        }
+
+        public Type ConnectionPointType { get; private set; }
+
         public string DisplayName { get; private set; }
 
         public string ID { get; private set; }

@@ -22,6 +22,8 @@ namespace Weltetia.Tests.Charts
             Copy(Path.Combine(repository, "host"), site, "*.aspx", "web.config", "seed.json");
             Copy(Path.Combine(repository, "001_WeltetiaCharts/Layouts"), Path.Combine(site, "_layouts"), "*");
             Copy(Path.Combine(repository, "001_WeltetiaCharts/ControlTemplates"), Path.Combine(site, "_CONTROLTEMPLATES"), "*");
+            Copy(Path.Combine(repository, "008_WeltetiaDataGrid/Layouts"), Path.Combine(site, "_layouts"), "*");
+            Copy(Path.Combine(repository, "008_WeltetiaDataGrid/ControlTemplates"), Path.Combine(site, "_CONTROLTEMPLATES"), "*");
             Copy(Path.Combine(repository, "011_WeltetiaLocalization/Resources"), Path.Combine(site, "Resources"), "*");
             return (HostedSite)ApplicationHost.CreateApplicationHost(typeof(HostedSite), "/", site);
         }

@@ -23,6 +23,14 @@ namespace Weltetia.Common.Utils.Extension
         }
 
         /// <summary>
+        /// The list without the pairs of the key.
+        /// </summary>
+        public static IList<KeyValuePair<TKey, TValue>> DeleteElementByKey<TKey, TValue>(this IList<KeyValuePair<TKey, TValue>> list, TKey key)
+        {
+            return list.Where(pair => !EqualityComparer<TKey>.Default.Equals(pair.Key, key)).ToList();
+        }
+
+        /// <summary>
         /// The element's content as XML text, without the element's own tags.
         /// </summary>
         public static string InnerXml(this XElement element)

@@ -19,6 +19,14 @@ namespace Weltetia.Common.Utils.Extension
             return column.DataType.IsDateTime();
         }
 
+        /// <summary>
+        /// The column's type as the grid names it: "number", "date" or "string".
+        /// </summary>
+        public static string GetSimplifiedColumnType(this DataColumn column)
+        {
+            return column.IsNumeric() ? "number" : column.IsDateTime() ? "date" : "string";
+        }
+
         public static List<T> GetDistinctElements<T>(this DataTable table, string columnName)
         {
             return table.GetDistinctElements<T>(columnName, long.MaxValue);

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Web;
 using System.Xml;
 
 namespace Weltetia.Common.Utils.Extension
@@ -36,6 +37,24 @@ namespace Weltetia.Common.Utils.Extension
         public static string DecodeName(this string name)
         {
             return XmlConvert.DecodeName(name);
+        }
+
+        /// <summary>
+        /// The name with the characters a name may not hold escaped as _xHHHH_ (the reverse of DecodeName).
+        /// </summary>
+        public static string EncodeName(this string name)
+        {
+            return XmlConvert.EncodeName(name);
+        }
+
+        public static string HtmlEncode(this string value)
+        {
+            return HttpUtility.HtmlEncode(value);
+        }
+
+        public static string FirstLetterToUpper(this string value)
+        {
+            return string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value.Substring(1);
         }
     }
 }

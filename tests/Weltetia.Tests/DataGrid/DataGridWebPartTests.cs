@@ -1,0 +1,49 @@
+using System.Text.RegularExpressions;
+using Weltetia.Tests.Charts;
+using Xunit;
+
+namespace Weltetia.Tests.DataGrid
+{
+    public class DataGridWebPartTests
+    {
+        private const string Service = "_layouts/Weltetia/DataParts/DataGrid/WebService.aspx";
+        private const string Part = "WebPartId=g_grid1&HostURL=/default.aspx";
+
+        [Fact]
+        public void RequestHandlerConfiguresTheGridOnAListThenReturnsItsRows()
+        {
+            HostedSite site = HostedSite.Start();
+            site.Get("default.aspx", "");
+            Save(site, string.Empty, string.Empty);
+            string list = Regex.Match(site.Get(Service, "Method=GetSPLists&" + Part), "\"Key\":\"Sales\",\"Value\":\"([^\"]+)\"").Groups[1].Value;
+
+            string saved = Save(site, ",\"ListId\":\"" + list + "\"", "&getConfigResponse=1");
+            string rows = site.Get(Service, "Method=GetDataGridJSON&" + Part);
+
+            Assert.Contains("\"Successful\":\"true\"", saved);
+            Assert.Equal(6, Regex.Matches(rows, "\"ID\":").Count);
+            Assert.Contains("\"Title\":\"Order 3\"", rows);
+            Assert.Contains("\"Region\":\"North\",\"Amount\":200.0,\"Units\":5", rows);
+            Assert.Contains("weltetia_renderGrid(", site.Get("default.aspx", ""));
+        }
+
+        private static string Save(HostedSite site, string listSettings, string response)
+        {
+            return site.Get(Service, "Method=SaveConfiguration&wizardStepNumber=0" + response + "&" + Part + "&configuration=" + System.Uri.EscapeDataString(
+                "{\"DataGridConfiguration\":{\"WebPartID\":\"g_grid1\"},\"DataSourceConfiguration\":{\"Type\":0,\"DataSourceUniqueKey\":\"g_grid1\",\"SPListConfiguration\":{\"ListLocation\":0" + listSettings + "}}}"));
+        }
+
+        [Fact]
+        public void AnExpiredTrialOpensTheTrialExpiredWindowInsteadOfTheWizard()
+        {
+            HostedSite site = HostedSite.Start();
+            Assert.Contains("Weltetia_DataGrid_ShowWizardWindow", site.Get("default.aspx", ""));
+
+            site.ExpireTrial();
+            string page = site.Get("default.aspx", "");
+
+            Assert.DoesNotContain("Weltetia_DataGrid_ShowWizardWindow", page);
+            Assert.Contains("onclick=\"CDG.ShowTrialExpiredWindow(&#39;WP_Menu_DataGrid_Edit&#39;,1,", page);
+        }
+    }
+}
