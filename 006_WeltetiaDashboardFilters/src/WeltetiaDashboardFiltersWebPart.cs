@@ -17,6 +17,7 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Administration;
 
+using Weltetia.Common;
 using Weltetia.Common.Security;
 using Weltetia.Common.Utils;
 using Dev.SharePoint.Base.WebParts;
@@ -128,12 +129,12 @@ namespace Weltetia.DashboardFilters
 
         #region Server License Details
         /// <summary>
-        /// NotChecked marks the licence lookup as pending. The server type default stays in place
+        /// NotSet marks the licence lookup as pending. The server type default stays in place
         /// until CurrentServerStatus is first read, so code that reads _WeltetiaServerType directly
         /// should read CurrentServerStatus first.
         /// </summary>
-        private WeltetiaServerStatus _serverStatus = WeltetiaServerStatus.NotChecked;
-        private WeltetiaServerType _WeltetiaServerType = WeltetiaServerType.DevelopmentPro;
+        private WeltetiaServerStatus _serverStatus = WeltetiaServerStatus.NotSet;
+        private WeltetiaServerType _WeltetiaServerType = WeltetiaServerType.Development;
         /// <summary>
         /// Gets the WeltetiaServer Status like Trial/Active/Expired/NotFound
         /// </summary>
@@ -144,10 +145,10 @@ namespace Weltetia.DashboardFilters
             {
                 // The licence lookup runs at most once per instance. It fills both the type and
                 // the status fields so later checks in the same request reuse the results.
-                if (_serverStatus == WeltetiaServerStatus.NotChecked)
+                if (_serverStatus == WeltetiaServerStatus.NotSet)
                 {
-                    _WeltetiaServerType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.DashboardFilters);
-                    _serverStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.DashboardFilters);
+                    _WeltetiaServerType = LicensingHelper.CheckServerType(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaFilter);
+                    _serverStatus = LicensingHelper.CheckServerStatus(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaFilter);
                 }
                 return _serverStatus;
             }
@@ -161,7 +162,7 @@ namespace Weltetia.DashboardFilters
                 // an empty string is repeated on every access.
                 if (string.IsNullOrEmpty(_evaluationText))
                 {
-                    _evaluationText = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.DashboardFilters);
+                    _evaluationText = LicensingHelper.GetWizardEvaluationTitle(SPServer.Local.Id.ToString(), WeltetiaProductType.WeltetiaFilter);
                 }
                 return _evaluationText;
             }
@@ -169,7 +170,7 @@ namespace Weltetia.DashboardFilters
         #endregion
 
         #region Events
-        protected override void CreateChildControls()
+        protected override void CreateControls()
         {
             // Falls back to the "metro" theme when there is no configuration or no theme is
             // selected. The name becomes part of the Kendo theme stylesheet paths, for example
@@ -207,11 +208,11 @@ namespace Weltetia.DashboardFilters
             //Add div which have note info.
             lblNote.Text = string.Empty;
 
-            // Every non-Active status, including trial states, is passed on as EvaluationExpired,
-            // so the switch below always reaches the path that calls SetActivationText(true).
-            if (CurrentServerStatus != WeltetiaServerStatus.Active)
+            // Every non-Licensed status, including trial states, is passed on as TrialExpired; the
+            // label then shows only what SetWaterMark writes.
+            if (CurrentServerStatus != WeltetiaServerStatus.Licensed)
             {
-                SetActivationText(WeltetiaServerStatus.EvaluationExpired);
+                SetActivationText(WeltetiaServerStatus.TrialExpired);
             }
             else
             {
@@ -591,8 +592,8 @@ namespace Weltetia.DashboardFilters
         {
             switch (status)
             {
-                case WeltetiaServerStatus.Active:
-                case WeltetiaServerStatus.TrialNotExpired:
+                case WeltetiaServerStatus.Licensed:
+                case WeltetiaServerStatus.OnTrial:
                     SetActivationText(false);
                     break;
                 case WeltetiaServerStatus.LicenseExpired:
@@ -600,15 +601,13 @@ namespace Weltetia.DashboardFilters
                     labelActivation.ToolTip = DashboardFiltersLocalizationHelper.Settings.GetLocalizedCommonString("LicenseNoLongerValidToolTip");
                     SetActivationText(false);
                     break;
-                case WeltetiaServerStatus.Expired:
+                case WeltetiaServerStatus.TrialExpired:
                     labelActivation.Text = DashboardFiltersLocalizationHelper.Settings.GetLocalizedString("LicenseExpired");
                     labelActivation.ToolTip = DashboardFiltersLocalizationHelper.Settings.GetLocalizedString("LicenseExpiredToolTip");
                     SetActivationText(false);
                     break;
-                case WeltetiaServerStatus.TrialExpired:
-                case WeltetiaServerStatus.EvaluationExpired:
-                case WeltetiaServerStatus.NotFound:
-                case WeltetiaServerStatus.Invalid:
+                case WeltetiaServerStatus.No_ServerID:
+                case WeltetiaServerStatus.Surrendered:
                     SetActivationText(true);
                     break;
             }
@@ -630,20 +629,20 @@ namespace Weltetia.DashboardFilters
         }
         /// <summary>
         /// Returns true when it wrote a notice into labelActivation, which keeps the label visible.
-        /// An Expired status takes priority over the DevelopmentPro server type, and when neither
+        /// A TrialExpired status takes priority over the Development server type, and when neither
         /// applies the label text is left as set earlier.
         /// </summary>
         private bool SetWaterMark()
         {
-            // This reads the backing field rather than CurrentServerStatus, so it sees NotChecked
+            // This reads the backing field rather than CurrentServerStatus, so it sees NotSet
             // unless CurrentServerStatus has already been read during this request.
-            if (_serverStatus == WeltetiaServerStatus.Expired)
+            if (_serverStatus == WeltetiaServerStatus.TrialExpired)
             {
-                labelActivation.Text = HttpUtility.HtmlDecode(LicensingHelper.GetTrialMessage(WeltetiaProductType.DashboardFilters, -1, false, true));
+                labelActivation.Text = HttpUtility.HtmlDecode(LicensingHelper.GetTrialMessage(WeltetiaProductType.WeltetiaFilter, -1, false, true));
                 labelActivation.ToolTip = "";
                 return true;
             }
-            else if (_WeltetiaServerType == WeltetiaServerType.DevelopmentPro)
+            else if (_WeltetiaServerType == WeltetiaServerType.Development)
             {
                 labelActivation.Text = DashboardFiltersLocalizationHelper.Settings.GetLocalizedCommonString("LicenseRunningProDev_UpgradeToProWFE");
                 labelActivation.ToolTip = "";

@@ -1,8 +1,8 @@
 /*
  * The licence store of one product: a farm persisted object whose id is the product's GUID and
- * whose name comes from the licensing globals. It keeps the product's licences, the recorded
- * installation times and the install record as serialised text. Changes are held in memory until
- * Save or SaveInstallFlag writes the object back to the farm.
+ * whose name comes from the licensing globals. It keeps the product's licences and the install
+ * record as serialised text; the farm's recorded installation times are kept in the charts' store.
+ * Changes are held in memory until Save or SaveInstallFlag writes the object back to the farm.
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +17,9 @@ namespace Weltetia.Licensing
     public class LicenseOperationHelper
     {
         private readonly LicenseStore store;
+        // The installation times are the farm's, kept in the charts' store, so that every
+        // product's helper reads the WeltetiaCharts entry as LicensingHelper does.
+        private readonly LicenseStore timesStore;
         private readonly Dictionary<WeltetiaProductType, DateTime> installationTimes;
 
         public List<WeltetiaLicense> Licenses { get; private set; }
@@ -30,13 +33,15 @@ namespace Weltetia.Licensing
         {
             Guid id = new Guid(productGuid);
             store = SPFarm.Local.GetObject(id) as LicenseStore ?? new LicenseStore(GetStoreName(productGuid), SPFarm.Local, id);
+            Guid timesId = new Guid(WeltetiaLicensingPersistedObjectId.WeltetiaCharts);
+            timesStore = id == timesId ? store : SPFarm.Local.GetObject(timesId) as LicenseStore ?? new LicenseStore(GetStoreName(WeltetiaLicensingPersistedObjectId.WeltetiaCharts), SPFarm.Local, timesId);
 
             Licenses = string.IsNullOrEmpty(store.LicenseDetails)
                 ? new List<WeltetiaLicense>()
                 : Utils.DeserializeObject<List<WeltetiaLicense>>(store.LicenseDetails);
-            installationTimes = string.IsNullOrEmpty(store.InstallationTimes)
+            installationTimes = string.IsNullOrEmpty(timesStore.InstallationTimes)
                 ? new Dictionary<WeltetiaProductType, DateTime>()
-                : Utils.DeserializeObject<Dictionary<WeltetiaProductType, DateTime>>(store.InstallationTimes);
+                : Utils.DeserializeObject<Dictionary<WeltetiaProductType, DateTime>>(timesStore.InstallationTimes);
             SelectionDialogInCA = string.IsNullOrEmpty(store.InstallFlag)
                 ? new WeltetiaInstall()
                 : Utils.DeserializeObject<WeltetiaInstall>(store.InstallFlag);
@@ -75,8 +80,10 @@ namespace Weltetia.Licensing
         public void Save()
         {
             store.LicenseDetails = Utils.SerializeObject(Licenses);
-            store.InstallationTimes = Utils.SerializeObject(installationTimes);
+            timesStore.InstallationTimes = Utils.SerializeObject(installationTimes);
             store.Update();
+            if (timesStore != store)
+                timesStore.Update();
         }
 
         public void Save(SPWebApplication webApp)

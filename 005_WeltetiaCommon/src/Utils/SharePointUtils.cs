@@ -68,6 +68,34 @@ namespace Weltetia.Common.Utils
             return URLHelper.GetRelativeURL(url);
         }
 
+        /// <summary>
+        /// Whether the current user may edit the page at this path, as the wizard reads it:
+        /// {"IsPageCheckedOut":false,"CheckedOutUser":"..."} when another user has it checked out.
+        /// </summary>
+        public static string GetPageCheckoutInfo(string pageUrl)
+        {
+            bool catchAccessDeniedException = SPSecurity.CatchAccessDeniedException;
+            string jsonFormat = "{{\"IsPageCheckedOut\":{0},\"CheckedOutUser\":\"{1}\"}}";
+            try
+            {
+                SPSecurity.CatchAccessDeniedException = false;
+                SPFile file = SPContext.Current.Web.GetFile(pageUrl);
+                if (file.Exists && file.Item != null && file.Item.ParentList.ForceCheckout)
+                {
+                    if (file.CheckOutType == SPFile.SPCheckOutType.None)
+                        return string.Format(jsonFormat, "false", "null");
+                    if (SPContext.Current.Web.CurrentUser.Sid != file.CheckedOutByUser.Sid)
+                        return string.Format(jsonFormat, "false", file.CheckedOutByUser.LoginName.Replace("\\", "\\\\\\\\"));
+                }
+            }
+            catch { }
+            finally
+            {
+                SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+            }
+            return string.Format(jsonFormat, "true", "null");
+        }
+
         public static Version GetSharePointVersion()
         {
             return SPFarm.Local.BuildVersion;

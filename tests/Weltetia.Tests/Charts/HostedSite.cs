@@ -20,8 +20,11 @@ namespace Weltetia.Tests.Charts
             string site = Path.Combine(Path.GetTempPath(), "weltetia-site-" + Guid.NewGuid().ToString("N"));
             Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(site, "bin"), "*.dll");
             Copy(Path.Combine(repository, "host"), site, "*.aspx", "web.config", "seed.json");
-            Copy(Path.Combine(repository, "001_WeltetiaCharts/Layouts"), Path.Combine(site, "_layouts"), "*");
-            Copy(Path.Combine(repository, "001_WeltetiaCharts/ControlTemplates"), Path.Combine(site, "_CONTROLTEMPLATES"), "*");
+            foreach (string part in Directory.GetDirectories(repository, "0*"))
+            {
+                if (Directory.Exists(Path.Combine(part, "Layouts"))) Copy(Path.Combine(part, "Layouts"), Path.Combine(site, "_layouts"), "*");
+                if (Directory.Exists(Path.Combine(part, "ControlTemplates"))) Copy(Path.Combine(part, "ControlTemplates"), Path.Combine(site, "_CONTROLTEMPLATES"), "*");
+            }
             Copy(Path.Combine(repository, "011_WeltetiaLocalization/Resources"), Path.Combine(site, "Resources"), "*");
             return (HostedSite)ApplicationHost.CreateApplicationHost(typeof(HostedSite), "/", site);
         }
