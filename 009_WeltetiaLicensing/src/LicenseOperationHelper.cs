@@ -1,8 +1,9 @@
 /*
  * The licence store of one product: a farm persisted object whose id is the product's GUID and
  * whose name comes from the licensing globals. It keeps the product's licences and the install
- * record as serialised text; the farm's recorded installation times are kept in the charts' store.
- * Changes are held in memory until Save or SaveInstallFlag writes the object back to the farm.
+ * record as serialised text; the installation times are the farm's, kept in the charts' store
+ * for every product. Changes are held in memory until Save or SaveInstallFlag writes the objects
+ * back to the farm.
  */
 using System;
 using System.Collections.Generic;
@@ -17,8 +18,6 @@ namespace Weltetia.Licensing
     public class LicenseOperationHelper
     {
         private readonly LicenseStore store;
-        // The installation times are the farm's, kept in the charts' store, so that every
-        // product's helper reads the WeltetiaCharts entry as LicensingHelper does.
         private readonly LicenseStore timesStore;
         private readonly Dictionary<WeltetiaProductType, DateTime> installationTimes;
 
@@ -31,10 +30,8 @@ namespace Weltetia.Licensing
 
         public LicenseOperationHelper(string productGuid)
         {
-            Guid id = new Guid(productGuid);
-            store = SPFarm.Local.GetObject(id) as LicenseStore ?? new LicenseStore(GetStoreName(productGuid), SPFarm.Local, id);
-            Guid timesId = new Guid(WeltetiaLicensingPersistedObjectId.WeltetiaCharts);
-            timesStore = id == timesId ? store : SPFarm.Local.GetObject(timesId) as LicenseStore ?? new LicenseStore(GetStoreName(WeltetiaLicensingPersistedObjectId.WeltetiaCharts), SPFarm.Local, timesId);
+            store = Open(productGuid);
+            timesStore = productGuid == WeltetiaLicensingPersistedObjectId.WeltetiaCharts ? store : Open(WeltetiaLicensingPersistedObjectId.WeltetiaCharts);
 
             Licenses = string.IsNullOrEmpty(store.LicenseDetails)
                 ? new List<WeltetiaLicense>()
@@ -83,7 +80,9 @@ namespace Weltetia.Licensing
             timesStore.InstallationTimes = Utils.SerializeObject(installationTimes);
             store.Update();
             if (timesStore != store)
+            {
                 timesStore.Update();
+            }
         }
 
         public void Save(SPWebApplication webApp)
@@ -100,6 +99,12 @@ namespace Weltetia.Licensing
         public void SaveInstallFlag(SPWebApplication webApp)
         {
             SaveInstallFlag();
+        }
+
+        private static LicenseStore Open(string productGuid)
+        {
+            Guid id = new Guid(productGuid);
+            return SPFarm.Local.GetObject(id) as LicenseStore ?? new LicenseStore(GetStoreName(productGuid), SPFarm.Local, id);
         }
 
         private static string GetStoreName(string productGuid)
