@@ -76,7 +76,7 @@ namespace Weltetia.Charts
             }
             catch (Exception ex)
             {
-                WeltetiaULS.LogException(webPartId, ex, EventType.DashboardFiltersWebRequestHandlerException);
+                ULSLogger.LogException(webPartId, ex, EventType.DashboardFiltersWebRequestHandlerException);
 
                 string errorMessage = ex.Message;
 
@@ -416,7 +416,7 @@ namespace Weltetia.Charts
                                                         }
                                                         else if (dashboardFilter.CurrentUserMode == CurrentUserFilterMode.Custom)
                                                         {
-                                                            currentUserDataGridFilter.Type = ContextualFilterType.UserProfileProperty;
+                                                            currentUserDataGridFilter.Type = ContextualFilterType.CurrentUserProperty;
                                                             currentUserDataGridFilter.UserPropertyToRetrieve = dashboardFilter.CurrentUserCustomProperty;
                                                         }
 
@@ -424,7 +424,7 @@ namespace Weltetia.Charts
                                                     case FilterType.QueryString:
                                                         ContextualFilter queryStringDataGridFilter = dataGridConfig.ContextualFilters.Last();
 
-                                                        queryStringDataGridFilter.Type = ContextualFilterType.QueryString;
+                                                        queryStringDataGridFilter.Type = ContextualFilterType.TextQueryString;
                                                         queryStringDataGridFilter.QueryStringParameterName = dashboardFilter.QueryStringParameterName;
                                                         queryStringDataGridFilter.QueryStringValuesDelimiter = dashboardFilter.MultiplePhraseDelimiter;
 
@@ -434,7 +434,7 @@ namespace Weltetia.Charts
                                                 }
                                             }
 
-                                            DataGridWPPropertyManager.SaveChanges(dataGridConfig.WebPartID, JsonConvert.SerializeObject(dataGridConfig), DataGridWPPropertyManager.ConfigurationType.GridAndDataSource);
+                                            DataGridWPPropertyManager.SaveChanges(dataGridConfig.WebPartID, JsonConvert.SerializeObject(dataGridConfig), DataGridWPPropertyManager.ConfigurationType.GridConfiguration);
                                         }
                                     }
                                     else if (webPart is WeltetiaChartWebPart)
@@ -471,14 +471,14 @@ namespace Weltetia.Charts
                                                         }
                                                         else if (dashboardFilter.CurrentUserMode == CurrentUserFilterMode.Custom)
                                                         {
-                                                            chartContextualFilter.Type = Weltetia.Charts.DAL.Charts.ContextualFilterType.UserProfileProperty;
+                                                            chartContextualFilter.Type = Weltetia.Charts.DAL.Charts.ContextualFilterType.CurrentUserProperty;
                                                             chartContextualFilter.UserPropertyToRetrieve = dashboardFilter.CurrentUserCustomProperty;
                                                         }
 
                                                         break;
                                                     case FilterType.QueryString:
 
-                                                        chartContextualFilter.Type = Weltetia.Charts.DAL.Charts.ContextualFilterType.QueryString;
+                                                        chartContextualFilter.Type = Weltetia.Charts.DAL.Charts.ContextualFilterType.TextQueryString;
                                                         chartContextualFilter.QueryStringParameterName = dashboardFilter.QueryStringParameterName;
                                                         chartContextualFilter.QueryStringValuesDelimiter = dashboardFilter.MultiplePhraseDelimiter;
 
@@ -618,9 +618,9 @@ namespace Weltetia.Charts
                         }
 
                         dataSourceConfigEntry.Value.FilterOperations.Add(new FilterOperation(dataSourceConfigEntry.Key.ConnectionField,
-                                                                                    FilterOperationType.StartsWith,
-                                                                                    LogicalType.And,
-                                                                                    Weltetia.Data.Sources.Operations.FilterType.Expression,
+                                                                                    FilterOperationType.BeginsWith,
+                                                                                    LogicalType.AND,
+                                                                                    Weltetia.Data.Sources.Operations.FilterType.Static,
                                                                                     searchValue,
                                                                                     "Text"));
                     }

@@ -12,5 +12,10 @@ namespace Weltetia.DashboardFilters
             var configuration = DashboardFiltersWPPropertyManager.GetChanges(webPartId);
             return string.IsNullOrEmpty(configuration) ? null : JsonConvert.DeserializeObject<DashboardFiltersConfiguration>(configuration);
         }
+
+        public void Save(DashboardFiltersConfiguration configuration)
+        {
+            DashboardFiltersWPPropertyManager.SaveChanges(configuration.WebPartID, JsonConvert.SerializeObject(configuration));
+        }
     }
 }

@@ -8,7 +8,7 @@ using Weltetia.Common.Utils;
 namespace Weltetia.DashboardFilters
 {
     /// <summary>
-    /// Reads the filters web part's stored properties on the page the request names.
+    /// Reads and saves the filters web part's stored properties on the page the request names.
     /// </summary>
     public static class DashboardFiltersWPPropertyManager
     {
@@ -22,6 +22,41 @@ namespace Weltetia.DashboardFilters
                     {
                         var webPart = manager.WebParts[WebPartId] as WeltetiaDashboardFiltersWebPart;
                         return webPart == null ? string.Empty : webPart.WP_DashboardFiltersConfiguration;
+                    }
+                }
+            }
+        }
+
+        public static void SaveChanges(string WebPartId, string Configuration)
+        {
+            bool CatchAccessDeniedException = SPSecurity.CatchAccessDeniedException;
+            using (SPSite currentSite = new SPSite(SPContext.Current.Site.ID))
+            {
+                using (SPWeb spWeb = currentSite.OpenWeb())
+                {
+                    bool RestoreValue = spWeb.AllowUnsafeUpdates;
+                    spWeb.AllowUnsafeUpdates = true;
+                    SPSecurity.CatchAccessDeniedException = false;
+                    try
+                    {
+                        using (SPLimitedWebPartManager manager = spWeb.GetLimitedWebPartManager(URLHelper.GetRelativeURL(GetWebPartPageURL()), PersonalizationScope.Shared))
+                        {
+                            var webPart = manager.WebParts[WebPartId] as WeltetiaDashboardFiltersWebPart;
+                            webPart.WP_DashboardFiltersConfiguration = Configuration;
+                            try
+                            {
+                                manager.SaveChanges(webPart);
+                            }
+                            catch (Exception ex)
+                            {
+                                throw new WeltetiaDashboardFiltersException(ex.Message);
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        spWeb.AllowUnsafeUpdates = RestoreValue;
+                        SPSecurity.CatchAccessDeniedException = CatchAccessDeniedException;
                     }
                 }
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint.Administration;
 
@@ -49,6 +50,14 @@ namespace Weltetia.Common.Log
                 categories.Add(new SPDiagnosticsCategory(logType.ToString(), TraceSeverity.High, EventSeverity.Error));
             }
             return new List<SPDiagnosticsArea> { new SPDiagnosticsArea(AreaName, categories) };
+        }
+
+        /// <summary>
+        /// Writes a web part's exception as an error.
+        /// </summary>
+        public static void LogException(string webPartId, Exception ex, EventType eventType)
+        {
+            LogException(string.Format("WebPart ID: {0}\nException: {1}", webPartId, ex), eventType, LogType.WeltetiaSPSolution);
         }
 
         /// <summary>

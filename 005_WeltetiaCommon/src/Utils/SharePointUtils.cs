@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
@@ -111,6 +113,25 @@ namespace Weltetia.Common.Utils
                 System.Web.UI.WebControls.WebParts.WebPart webPart = manager.WebParts[webPartId];
                 return webPart == null ? string.Empty : webPart.Title;
             }
+        }
+
+        /// <summary>
+        /// The web parts on the page.
+        /// </summary>
+        public static List<System.Web.UI.WebControls.WebParts.WebPart> GetWebPartsInPage(string pageUrl)
+        {
+            using (SPLimitedWebPartManager manager = SPContext.Current.Web.GetLimitedWebPartManager(URLHelper.GetRelativeURL(pageUrl), PersonalizationScope.Shared))
+            {
+                return manager.WebParts.Cast<System.Web.UI.WebControls.WebParts.WebPart>().ToList();
+            }
+        }
+
+        /// <summary>
+        /// The profile properties the site keeps for its users (those GetUserProperty reads).
+        /// </summary>
+        public static IEnumerable<string> GetUserProfileProperties()
+        {
+            return new[] { "AccountName", "PreferredName", "WorkEmail" };
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Weltetia.Tests.Charts;
 using Xunit;
 
@@ -18,5 +19,35 @@ namespace Weltetia.Tests.DashboardFilters
             Assert.DoesNotContain("Weltetia_DashboardFilters_ShowWizardWindow", page);
             Assert.Contains("onclick=\"CCSP.ShowTrialExpiredWindow(&#39;WP_Menu_DashboardFilters_Edit&#39;, 1);\">Edit Dashboard Filters", page);
         }
+
+        [Fact]
+        public void RequestHandlerSavesATextFilterOnTheGridThenGivesItsFieldsDistinctValues()
+        {
+            HostedSite site = HostedSite.Start();
+            site.Get("default.aspx", "");
+            SaveGrid(site, string.Empty);
+            string list = Regex.Match(site.Get(Grid, "Method=GetSPLists&WebPartId=g_grid1&HostURL=/default.aspx"), "\"Key\":\"Sales\",\"Value\":\"([^\"]+)\"").Groups[1].Value;
+            SaveGrid(site, ",\"ListId\":\"" + list + "\"");
+
+            string webParts = site.Get(Filters, "Method=GetWizardConfiguration&" + Part);
+            string saved = site.Get(Filters, "Method=SaveConfiguration&" + Part + "&configuration=" + System.Uri.EscapeDataString(
+                "{\"WebPartID\":\"g_filters1\",\"Filters\":{\"f1\":{\"FilterType\":0,\"Connections\":[{\"WebPartID\":\"g_grid1\",\"ConnectionField\":\"Region\"}]}}}"));
+            string values = site.Get(Filters, "Method=GetTextDistinctValues&FilterID=f1&" + Part);
+
+            Assert.Contains("{\"WebPartID\":\"g_grid1\",\"WebPartType\":\"Data Grid\",\"WebPartTitle\":\"Sales grid\"}", webParts);
+            Assert.Contains("\"ConnectionField\":\"Region\"", saved);
+            Assert.EndsWith("[\"East\",\"North\",\"South\",\"West\"]", values);
+            Assert.Contains("weltetia_renderDashboardFilters(", site.Get("default.aspx", ""));
+        }
+
+        private static void SaveGrid(HostedSite site, string listSettings)
+        {
+            site.Get(Grid, "Method=SaveConfiguration&wizardStepNumber=0&getConfigResponse=1&WebPartId=g_grid1&HostURL=/default.aspx&configuration=" + System.Uri.EscapeDataString(
+                "{\"DataGridConfiguration\":{\"WebPartID\":\"g_grid1\"},\"DataSourceConfiguration\":{\"Type\":0,\"DataSourceUniqueKey\":\"g_grid1\",\"SPListConfiguration\":{\"ListLocation\":0" + listSettings + "}}}"));
+        }
+
+        private const string Grid = "_layouts/Weltetia/DataParts/DataGrid/WebService.aspx";
+        private const string Filters = "_layouts/Weltetia/DataParts/DashboardFilters/DashboardFiltersWebRequestHandler.aspx";
+        private const string Part = "WebPartId=g_filters1&HostURL=/default.aspx";
     }
 }
