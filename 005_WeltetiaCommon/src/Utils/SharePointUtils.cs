@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
@@ -68,6 +70,34 @@ namespace Weltetia.Common.Utils
             return URLHelper.GetRelativeURL(url);
         }
 
+        /// <summary>
+        /// Whether the current user may edit the page at this path, as the wizard reads it:
+        /// {"IsPageCheckedOut":false,"CheckedOutUser":"..."} when another user has it checked out.
+        /// </summary>
+        public static string GetPageCheckoutInfo(string pageUrl)
+        {
+            bool catchAccessDeniedException = SPSecurity.CatchAccessDeniedException;
+            string jsonFormat = "{{\"IsPageCheckedOut\":{0},\"CheckedOutUser\":\"{1}\"}}";
+            try
+            {
+                SPSecurity.CatchAccessDeniedException = false;
+                SPFile file = SPContext.Current.Web.GetFile(pageUrl);
+                if (file.Exists && file.Item != null && file.Item.ParentList.ForceCheckout)
+                {
+                    if (file.CheckOutType == SPFile.SPCheckOutType.None)
+                        return string.Format(jsonFormat, "false", "null");
+                    if (SPContext.Current.Web.CurrentUser.Sid != file.CheckedOutByUser.Sid)
+                        return string.Format(jsonFormat, "false", file.CheckedOutByUser.LoginName.Replace("\\", "\\\\\\\\"));
+                }
+            }
+            catch { }
+            finally
+            {
+                SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+            }
+            return string.Format(jsonFormat, "true", "null");
+        }
+
         public static Version GetSharePointVersion()
         {
             return SPFarm.Local.BuildVersion;
@@ -83,6 +113,25 @@ namespace Weltetia.Common.Utils
                 System.Web.UI.WebControls.WebParts.WebPart webPart = manager.WebParts[webPartId];
                 return webPart == null ? string.Empty : webPart.Title;
             }
+        }
+
+        /// <summary>
+        /// The web parts on the page.
+        /// </summary>
+        public static List<System.Web.UI.WebControls.WebParts.WebPart> GetWebPartsInPage(string pageUrl)
+        {
+            using (SPLimitedWebPartManager manager = SPContext.Current.Web.GetLimitedWebPartManager(URLHelper.GetRelativeURL(pageUrl), PersonalizationScope.Shared))
+            {
+                return manager.WebParts.Cast<System.Web.UI.WebControls.WebParts.WebPart>().ToList();
+            }
+        }
+
+        /// <summary>
+        /// The profile properties the site keeps for its users (those GetUserProperty reads).
+        /// </summary>
+        public static IEnumerable<string> GetUserProfileProperties()
+        {
+            return new[] { "AccountName", "PreferredName", "WorkEmail" };
         }
 
         /// <summary>
