@@ -250,20 +250,9 @@ namespace Microsoft.SharePoint.WebPartPages
     }
 
     /// <summary>Gives a filter provider's first value to a parameters consumer as its mapped field.</summary>
-    public class TransformableFilterValuesToParametersTransformer : WebPartTransformer, IWebPartParameters
+    public class TransformableFilterValuesToParametersTransformer : ParametersTransformer
     {
         private ITransformableFilterValues provider;
-        private PropertyDescriptorCollection consumerSchema;
-
-        public TransformableFilterValuesToParametersTransformer()
-        {
-            ProviderFieldNames = new string[0];
-            ConsumerFieldNames = new string[0];
-        }
-
-        public string[] ProviderFieldNames { get; set; }
-
-        public string[] ConsumerFieldNames { get; set; }
 
         public override object Transform(object providerData)
         {
@@ -271,23 +260,7 @@ namespace Microsoft.SharePoint.WebPartPages
             return this;
         }
 
-        public PropertyDescriptorCollection Schema
-        {
-            get
-            {
-                if (consumerSchema == null)
-                    return PropertyDescriptorCollection.Empty;
-                return new PropertyDescriptorCollection(consumerSchema.Cast<PropertyDescriptor>()
-                    .Where(p => ConsumerFieldNames.Contains(p.Name, StringComparer.OrdinalIgnoreCase)).ToArray());
-            }
-        }
-
-        public void SetConsumerSchema(PropertyDescriptorCollection schema)
-        {
-            consumerSchema = schema;
-        }
-
-        public void GetParametersData(ParametersCallback callback)
+        public override void GetParametersData(ParametersCallback callback)
         {
             Hashtable values = new Hashtable(StringComparer.OrdinalIgnoreCase);
             if (provider != null && ConsumerFieldNames.Length > 0)

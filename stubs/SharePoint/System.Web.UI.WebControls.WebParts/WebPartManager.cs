@@ -256,13 +256,12 @@ namespace System.Web.UI.WebControls.WebParts
         public abstract object Transform(object providerData);
     }
 
-    /// <summary>Gives a provider's row to a parameters consumer, field by field.</summary>
-    public class RowToParametersTransformer : WebPartTransformer, IWebPartParameters
+    /// <summary>What the transformers to a parameters consumer share: the field mapping and the consumer's schema.</summary>
+    public abstract class ParametersTransformer : WebPartTransformer, IWebPartParameters
     {
-        private IWebPartRow provider;
         private PropertyDescriptorCollection consumerSchema;
 
-        public RowToParametersTransformer()
+        protected ParametersTransformer()
         {
             ProviderFieldNames = new string[0];
             ConsumerFieldNames = new string[0];
@@ -271,12 +270,6 @@ namespace System.Web.UI.WebControls.WebParts
         public string[] ProviderFieldNames { get; set; }
 
         public string[] ConsumerFieldNames { get; set; }
-
-        public override object Transform(object providerData)
-        {
-            provider = (IWebPartRow)providerData;
-            return this;
-        }
 
         /// <summary>The consumer's schema, limited to the mapped fields.</summary>
         public PropertyDescriptorCollection Schema
@@ -295,7 +288,21 @@ namespace System.Web.UI.WebControls.WebParts
             consumerSchema = schema;
         }
 
-        public void GetParametersData(ParametersCallback callback)
+        public abstract void GetParametersData(ParametersCallback callback);
+    }
+
+    /// <summary>Gives a provider's row to a parameters consumer, field by field.</summary>
+    public class RowToParametersTransformer : ParametersTransformer
+    {
+        private IWebPartRow provider;
+
+        public override object Transform(object providerData)
+        {
+            provider = (IWebPartRow)providerData;
+            return this;
+        }
+
+        public override void GetParametersData(ParametersCallback callback)
         {
             if (provider == null)
             {
