@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
 # Builds the product, lays the site out under site/ and serves it on http://127.0.0.1:8080/
-# (nginx in front of fastcgi-mono-server4). `./start.sh stop` stops both.
+# (nginx in front of fastcgi-mono-server4; WELTETIA_PORT sets another port). `./start.sh stop` stops both.
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
 site=$root/site
 run=$site/run
+port=${WELTETIA_PORT:-8080}
 export LANG=en_US.UTF-8 MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 stop() {
@@ -26,14 +27,14 @@ for part in 0*/; do
   [ -d "$part/ControlTemplates" ] && mkdir -p "$site/_CONTROLTEMPLATES" && cp -r "$part/ControlTemplates/." "$site/_CONTROLTEMPLATES/"
   [ -d "$part/Resources" ] && mkdir -p "$site/Resources" && cp -r "$part/Resources/." "$site/Resources/"
 done
-sed -e "s#@SITE@#$site#g" -e "s#@RUN@#$run#g" host/nginx.conf > "$run/nginx.conf"
+sed -e "s#@SITE@#$site#g" -e "s#@RUN@#$run#g" -e "s#@PORT@#$port#g" -e "s#@FCGI@#$((port + 1000))#g" host/nginx.conf > "$run/nginx.conf"
 
-WELTETIA_RESOURCES=$site/Resources WELTETIA_SITE_URL=http://127.0.0.1:8080 setsid fastcgi-mono-server4 /applications=/:"$site" \
-  /socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 < /dev/null &
+WELTETIA_RESOURCES=$site/Resources WELTETIA_SITE_URL=http://127.0.0.1:$port setsid fastcgi-mono-server4 /applications=/:"$site" \
+  /socket=tcp:127.0.0.1:$((port + 1000)) > "$run/fastcgi.log" 2>&1 < /dev/null &
 echo $! > "$run/fastcgi.pid"
 nginx -c "$run/nginx.conf"
 for _ in $(seq 1 60); do
-  if curl -sf -o /dev/null http://127.0.0.1:8080/; then break; fi
+  if curl -sf -o /dev/null http://127.0.0.1:$port/; then break; fi
   sleep 1
 done
-echo "Serving http://127.0.0.1:8080/ (stop with ./start.sh stop)"
+echo "Serving http://127.0.0.1:$port/ (stop with ./start.sh stop)"
