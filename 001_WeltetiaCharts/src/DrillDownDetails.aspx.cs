@@ -58,13 +58,14 @@ public class DrillDownDetails : LayoutsPageBase
             configuration.Height,
             configuration.IsFlashRender ? "Flash" : "JavaScript");
         sb.AppendFormat("chart.setDataURL('{0}');",
-            HttpUtility.UrlEncode(string.Format("{0}/_layouts/Weltetia/DataParts/Charts/WebService.aspx?method=GetDrillDownChartXml&webPartId={1}&label={2}&value={3}&series={4}&isGetDrillDownGrouping={5}",
+            HttpUtility.UrlEncode(string.Format("{0}/_layouts/Weltetia/DataParts/Charts/WebService.aspx?method=GetDrillDownChartXml&webPartId={1}&label={2}&value={3}&series={4}&isGetDrillDownGrouping={5}&HostURL={6}",
                                     SharePointUtils.GetCurrentWebSiteUrl(),
                                     _webPartId,
                                     labelValue,
                                     valueValue,
                                     seriesValue,
-                                    getDrillDownGroupingValue
+                                    getDrillDownGroupingValue,
+                                    Request["HostURL"]
                                     )));
         sb.AppendFormat("chart.setTransparent(true);");
         sb.AppendFormat("chart.render('{0}');", _chartPanel.ClientID);

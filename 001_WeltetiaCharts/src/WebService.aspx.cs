@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using System.Web.UI;
 using Weltetia.Charts.Business;
+using Weltetia.Charts.Business.Helpers;
 using Weltetia.Charts.Business.ProviderResponse;
 using Weltetia.Charts.Utils;
 using System.Xml;
@@ -156,7 +157,7 @@ namespace Weltetia.Charts
                         string label = URLHelper.URLDecode(Request["label"]);
                         string series = URLHelper.URLDecode(Request["series"]);
                         string isGetDrillDownGrouping = Request["isGetDrillDownGrouping"];
-                        int currentDatePos = Int32.Parse(Request["currentDatePos"]);
+                        int currentDatePos = Int32.TryParse(Request["currentDatePos"], out currentDatePos) ? currentDatePos : 0;
                         string drillLimit = Request["drillLimit"];
                         string isDynamic = GetIsDynamicFilter();
                         int industrayId;
@@ -164,7 +165,9 @@ namespace Weltetia.Charts
                         string title = URLHelper.URLDecode(Request["DrillDownTitle"]);
 
                         String drillDownLevel = Request["DrillDownLevel"];
-
+                        CreateResponse(service.GetDrillDownChartXml(GetWebPartId(), null, null, drillDownLevel ?? "1", series,
+                            Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new DrillDownFilters { label = label, value = value } }), isGetDrillDownGrouping,
+                            isDynamic, Request["ConsumedConnection"], WebPartPropertyManager.GetWebPartPageURL(), label, value));
                         break;
                     case "GetDrillDownXML":
                         string webPartId = Request["webPartId"];

@@ -3,7 +3,7 @@
  * whose name comes from the licensing globals. It keeps the product's licences and the install
  * record as serialised text; the installation times are the farm's, kept in the charts' store
  * for every product. Changes are held in memory until Save or SaveInstallFlag writes the objects
- * back to the farm.
+ * back to the farm; a product with no store (the empty GUID) keeps nothing.
  */
 using System;
 using System.Collections.Generic;
@@ -78,7 +78,10 @@ namespace Weltetia.Licensing
         {
             store.LicenseDetails = Utils.SerializeObject(Licenses);
             timesStore.InstallationTimes = Utils.SerializeObject(installationTimes);
-            store.Update();
+            if (store.Id != Guid.Empty)
+            {
+                store.Update();
+            }
             if (timesStore != store)
             {
                 timesStore.Update();
@@ -93,7 +96,10 @@ namespace Weltetia.Licensing
         public void SaveInstallFlag()
         {
             store.InstallFlag = Utils.SerializeObject(SelectionDialogInCA);
-            store.Update();
+            if (store.Id != Guid.Empty)
+            {
+                store.Update();
+            }
         }
 
         public void SaveInstallFlag(SPWebApplication webApp)

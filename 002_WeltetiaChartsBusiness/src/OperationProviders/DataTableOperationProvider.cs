@@ -92,11 +92,6 @@ namespace Weltetia.Charts.Business.OperationProviders
                 filter = String.Format(" ({0} = {2}{1}) ", Provider.GetFormattedColumnName(operation.ColumnName),
                     operation.Parameter.Name, ParameterPrefix);
 
-            if (operation.Parameter.ValueType == "System.String" || operation.Parameter.ValueType == "Text")
-            {
-                operation.Parameter.Value1 = operation.Parameter.Value1.Replace("'", "''");
-            }
-
             return filter;
         }
 
@@ -150,11 +145,6 @@ namespace Weltetia.Charts.Business.OperationProviders
             else
                 filter = String.Format(" ({0} <> {2}{1}) ", Provider.GetFormattedColumnName(operation.ColumnName),
                     operation.Parameter.Name, ParameterPrefix);
-
-            if (operation.Parameter.ValueType == "System.String" || operation.Parameter.ValueType == "Text")
-            {
-                operation.Parameter.Value1 = operation.Parameter.Value1.Replace("'", "''");
-            }
 
             return filter;
         }

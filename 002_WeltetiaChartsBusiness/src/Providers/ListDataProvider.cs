@@ -838,7 +838,7 @@ namespace Weltetia.Charts.Business.Providers
                 {
                     foreach (Helpers.ConnectionInformation webPart in consumedWebPartConnection)
                     {
-                        webPart.Value = XMLHelper.XmlEncode(webPart.Value.ToString());
+                        webPart.Value = XMLHelper.XmlEncode(Convert.ToString(webPart.Value));
                     }
 
                     query.Query = this.ModifyListQueryForCosumers(query.Query, list.Fields, consumedWebPartConnection);

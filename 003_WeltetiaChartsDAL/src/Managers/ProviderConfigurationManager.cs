@@ -463,15 +463,9 @@ namespace Weltetia.Charts.DAL.Managers
         /// <returns>A list with names of ProviderConfigurations.</returns>
         public IList<string> GetNames(string webPartId)
         {
-            Func<SPListItem,string> itemToObject = i => i.Title;
-            var query = new SPQuery
-                            {
-                                Query = CAML.Where(
-                                    CAML.Eq(
-                                        CAML.FieldRef(List.WebPartId), 
-                                        CAML.Value(webPartId)))
-                            };
-            return GetItems(query,itemToObject);
+            var configuration = (ProviderConfiguration)WebPartPropertyManager.GetChanges(webPartId,
+                                                                             WebPartPropertyManager.ConfigurationType.ProviderConfiguration);
+            return configuration == null ? new List<string>() : new List<string> { configuration.Name };
         }
 
         /// <summary>

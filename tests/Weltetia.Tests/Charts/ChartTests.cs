@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Weltetia.Charts.Business;
 using Weltetia.Charts.Business.Helpers;
+using Weltetia.Charts.Business.Providers;
 using Weltetia.Charts.DAL.Charts;
 using Weltetia.Charts.DAL.Managers;
 using Weltetia.Charts.DAL.Operations;
@@ -129,6 +130,32 @@ namespace Weltetia.Tests.Charts
             string id = NewChart(CsvBySum(new Operation(OperationType.Greater, "Sales", new Parameter("6", "Number"), "")), Chart("Region", "Sales"));
 
             Assert.Equal(new[] { "East=40", "North=7", "West=20" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
+        }
+
+        /// <summary>A SQL Server provider that keeps the SQL text it would send (no server here).</summary>
+        private class SqlText : MsSqlDataProvider
+        {
+            public string Sql;
+            public SqlText(ProviderConfiguration configuration) : base(configuration) { }
+            protected override System.Data.DataTable RetrieveData(string query, bool isPreview)
+            {
+                Sql = query;
+                return new System.Data.DataTable();
+            }
+        }
+
+        [Fact]
+        public void SqlTextFilterEscapesAQuoteOnceAndKeepsTheValue()
+        {
+            var filter = new Operation(OperationType.Equal, "Name", new Parameter("O'Brien", "Text"), "");
+            var provider = new SqlText(new ProviderConfiguration(null, new List<string> { "Name" }, new List<Operation> { filter }, null) { Type = ProviderType.MSSQL, Entity = "Customers" });
+            ChartConfiguration chart = Chart("Name", "Name");
+            SPContext.Current = new SPContext(web);
+            provider.GetData(chart, null, null);
+            provider.GetData(chart, null, null);
+
+            Assert.Contains("([Name] = 'O''Brien')", provider.Sql);
+            Assert.Equal("O'Brien", filter.Parameter.Value1);
         }
 
         [Fact]

@@ -278,6 +278,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                             parameter.ValueType.Equals("Date", StringComparison.OrdinalIgnoreCase))
                         {
                             value = parameter.Value1.XmlDecode();
+                            value = value.Replace("'", "''");
                             value = value.Replace("&apos;", "''");
                             value = string.Format("'{0}'", value);
                         }
