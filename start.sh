@@ -20,7 +20,7 @@ dotnet build host/Host.csproj -nologo -v q
 rm -rf "$site"
 mkdir -p "$site/bin" "$run"
 cp host/bin/Debug/*.dll host/bin/Debug/*.pdb "$site/bin/" 2>/dev/null || true
-cp host/web.config host/default.aspx host/seed.json "$site/"
+cp -r host/web.config host/default.aspx host/seed.json host/seed "$site/"
 # The folders SharePoint maps: Layouts at /_layouts, ControlTemplates at /_CONTROLTEMPLATES.
 for part in 0*/; do
   [ -d "$part/Layouts" ] && mkdir -p "$site/_layouts" && cp -r "$part/Layouts/." "$site/_layouts/"

@@ -1,7 +1,7 @@
 /*
- * The host example's web part page: takes its web parts from the stand-in's
- * SPLimitedWebPartManager for its own URL and puts each in its zone, as SharePoint's web part
- * page does.
+ * The host example's web part page: takes its web parts and their connections from the stand-in's
+ * SPLimitedWebPartManager for its own URL, puts each part in its zone and connects the parts, as
+ * SharePoint's web part page does.
  */
 using System;
 using System.Text;
@@ -33,6 +33,11 @@ namespace Weltetia.Host
                     SPWebPart spWebPart = webPart as SPWebPart;
                     Zone(spWebPart == null ? "Main" : spWebPart.ZoneID).Controls.Add(webPart);
                     webPartManager.AddWebPart(webPart);
+                }
+                foreach (SPWebPartConnection connection in manager.SPWebPartConnections)
+                {
+                    webPartManager.ConnectWebParts(webPartManager.WebParts[connection.ProviderID], connection.ProviderConnectionPointID,
+                        webPartManager.WebParts[connection.ConsumerID], connection.ConsumerConnectionPointID, null);
                 }
             }
         }

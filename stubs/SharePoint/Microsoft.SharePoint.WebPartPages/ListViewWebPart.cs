@@ -31,6 +31,11 @@ namespace Microsoft.SharePoint.WebPartPages
         [Personalizable]
         public Guid ListId { get; set; }
 
+        /// <summary>The view's id as text ("{guid}").</summary>
+        [Personalizable]
+        public string ViewGuid { get; set; }
+
+        /// <summary>The view: a View element with Query, ViewFields and RowLimit.</summary>
         [Personalizable]
         public string ListViewXml { get; set; }
     }

@@ -270,7 +270,7 @@ namespace Microsoft.SharePoint
             get { return web.GetFile(url); }
         }
 
-        /// <summary>Stores a file in the folder; in a library it also adds the library item.</summary>
+        /// <summary>Stores a file in the folder; in a library (or a folder of it) it also adds the library item.</summary>
         public SPFile Add(string url, byte[] content, bool overwrite)
         {
             string path = url.Contains("/") ? SPUrl.ServerRelative(web, url) : SPUrl.Combine(Folder.ServerRelativeUrl, url);
@@ -279,8 +279,7 @@ namespace Microsoft.SharePoint
                 throw new SPException(string.Format("A file named {0} already exists.", path));
             bool isNew = !web.Files.ContainsKey(path);
             web.Files[path] = new SPFile.Content { Bytes = (byte[])content.Clone() };
-            SPList library = web.Lists.Cast<SPList>().FirstOrDefault(l => l.IsLibrary
-                && string.Equals(l.RootFolder.ServerRelativeUrl, file.ParentFolder.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase));
+            SPList library = web.Lists.Cast<SPList>().FirstOrDefault(l => l.IsLibrary && SPUrl.IsUnder(file.ParentFolder.ServerRelativeUrl, l.RootFolder.ServerRelativeUrl));
             if (library != null && isNew)
             {
                 SPListItem item = library.Items.Add();

@@ -807,6 +807,19 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>The view as a View element: its attributes, Query, ViewFields and RowLimit.</summary>
+        public string HtmlSchemaXml
+        {
+            get
+            {
+                System.Xml.Linq.XElement view = System.Xml.Linq.XElement.Parse(PropertiesXml);
+                view.Add(System.Xml.Linq.XElement.Parse("<Query>" + Query + "</Query>"),
+                    new System.Xml.Linq.XElement("ViewFields", ViewFields.ToStringCollection().Cast<string>().Select(f => new System.Xml.Linq.XElement("FieldRef", new System.Xml.Linq.XAttribute("Name", f)))),
+                    new System.Xml.Linq.XElement("RowLimit", new System.Xml.Linq.XAttribute("Paged", Paged ? "TRUE" : "FALSE"), RowLimit));
+                return view.ToString();
+            }
+        }
+
         public bool DefaultView { get; set; }
 
         public bool Hidden { get; set; }

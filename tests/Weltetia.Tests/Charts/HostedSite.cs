@@ -21,6 +21,7 @@ namespace Weltetia.Tests.Charts
             string site = Path.Combine(Path.GetTempPath(), "weltetia-site-" + Guid.NewGuid().ToString("N"));
             Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(site, "bin"), "*.dll");
             Copy(Path.Combine(repository, "host"), site, "*.aspx", "web.config", "seed.json");
+            Copy(Path.Combine(repository, "host/seed"), Path.Combine(site, "seed"), "*");
             foreach (string part in Directory.GetDirectories(repository, "0*"))
             {
                 if (Directory.Exists(Path.Combine(part, "Layouts"))) Copy(Path.Combine(part, "Layouts"), Path.Combine(site, "_layouts"), "*");

@@ -34,6 +34,21 @@ namespace Weltetia.Tests.DataGrid
         }
 
         [Fact]
+        public void SeededConnectionHandsTheProvidersTableToTheConsumingGrid()
+        {
+            HostedSite site = HostedSite.Start();
+            site.Get("sales.aspx", "");
+            const string consumer = "WebPartId=g_grid2&HostURL=/sales.aspx";
+            site.Get(Service, "Method=SaveConfiguration&wizardStepNumber=0&" + consumer + "&configuration=" + System.Uri.EscapeDataString(
+                "{\"DataGridConfiguration\":{\"WebPartID\":\"g_grid2\"},\"DataSourceConfiguration\":{\"Type\":6,\"DataSourceUniqueKey\":\"g_grid2\",\"ConnectableWebPartConfiguration\":{\"WebPartURL\":\"/sales.aspx\",\"WebPartID\":\"g_table1\"}}}"));
+
+            string rows = site.Get(Service, "Method=GetDataGridJSON&" + consumer);
+
+            Assert.Equal(3, Regex.Matches(rows, "\"Region\":").Count);
+            Assert.Contains("\"Region\":\"South\",\"Amount\":230.0", rows);
+        }
+
+        [Fact]
         public void AnExpiredTrialOpensTheTrialExpiredWindowInsteadOfTheWizard()
         {
             HostedSite site = HostedSite.Start();
