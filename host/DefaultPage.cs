@@ -34,11 +34,15 @@ namespace Weltetia.Host
                     Zone(spWebPart == null ? "Main" : spWebPart.ZoneID).Controls.Add(webPart);
                     webPartManager.AddWebPart(webPart);
                 }
+                // The tool pane of the part whose "Edit Web Part" was chosen.
+                SPWebPart edited = manager.WebParts[Request["WebPartID"]] as SPWebPart;
+                if (Request["ToolPaneView"] == "2" && edited != null)
+                    form.Controls.Add(new ToolPane(edited, pageUrl));
             }
         }
 
         /// <summary>
-        /// Puts each part's menu before it, as the web part's chrome does.
+        /// Puts each part's menu before it, as the web part's chrome does, ending with "Edit Web Part".
         /// </summary>
         protected override void OnPreRenderComplete(EventArgs e)
         {
@@ -46,13 +50,14 @@ namespace Weltetia.Host
             foreach (WebPart webPart in WebPartManager.GetCurrentWebPartManager(this).WebParts)
             {
                 SPWebPart spWebPart = webPart as SPWebPart;
-                if (spWebPart != null && spWebPart.WebPartMenu.MenuItems.Count > 0)
+                if (spWebPart != null)
                 {
                     StringBuilder menu = new StringBuilder("<ul class=\"ms-wpmenu\">");
                     foreach (MenuItem item in spWebPart.WebPartMenu.MenuItems)
                     {
                         menu.AppendFormat("<li><a href=\"#\" onclick=\"{0}\">{1}</a></li>", HttpUtility.HtmlAttributeEncode(item.ClientEvent), HttpUtility.HtmlEncode(item.Text));
                     }
+                    menu.AppendFormat("<li><a href=\"?ToolPaneView=2&amp;WebPartID={0}\">Edit Web Part</a></li>", HttpUtility.UrlEncode(webPart.ID));
                     webPart.Parent.Controls.AddAt(webPart.Parent.Controls.IndexOf(webPart), new LiteralControl(menu.Append("</ul>").ToString()));
                 }
             }

@@ -1,8 +1,13 @@
 // Stand-in for the SharePoint host: part of the SharePoint stand-in, not the real product.
-// The one farm of this process, its one server and its services.
+// The one farm of this process, its one server and its services. When WELTETIA_FARM names a file,
+// the farm keeps there its persisted objects, feature definitions and active features, and loads
+// them at start, as SharePoint keeps them in its configuration database.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -11,6 +16,7 @@ namespace Microsoft.SharePoint.Administration
     public class SPFarm : SPPersistedObject
     {
         private static readonly object Sync = new object();
+        private static readonly string StateFile = Environment.GetEnvironmentVariable("WELTETIA_FARM");
         private static SPFarm local;
 
         private readonly SPFeatureDefinitionCollection featureDefinitions = new SPFeatureDefinitionCollection();
@@ -31,8 +37,9 @@ namespace Microsoft.SharePoint.Administration
                     if (local == null)
                     {
                         local = new SPFarm("SharePoint_Config", StableId("farm:" + Environment.MachineName));
-                        local.Update();
                         local.features = new SPFeatureCollection(local);
+                        local.Load();
+                        local.Update();
                         new SPServer(Environment.MachineName, local).Update();
                         SPWebService.CreateServices(local);
                         new BusinessData.SharedService.BdcService(local).Update();
@@ -79,6 +86,33 @@ namespace Microsoft.SharePoint.Administration
         public override void Delete()
         {
             throw new InvalidOperationException("The local farm cannot be deleted.");
+        }
+
+        private void Load()
+        {
+            if (string.IsNullOrEmpty(StateFile) || !File.Exists(StateFile))
+                return;
+            object[] state;
+            using (FileStream stream = File.OpenRead(StateFile))
+                state = (object[])new BinaryFormatter().Deserialize(stream);
+            Restore((Dictionary<Guid, Record>)state[0]);
+            foreach (SPFeatureDefinition definition in (List<SPFeatureDefinition>)state[1])
+                featureDefinitions.Restore(definition);
+            foreach (Guid featureId in (List<Guid>)state[2])
+                features.Restore(featureDefinitions[featureId]);
+        }
+
+        /// <summary>Writes the farm's file, if one is set.</summary>
+        internal static void Persist()
+        {
+            lock (Sync)
+            {
+                if (string.IsNullOrEmpty(StateFile) || local == null)
+                    return;
+                object[] state = { Copies(), local.featureDefinitions.ToList(), local.features.Select(f => f.DefinitionId).ToList() };
+                using (FileStream stream = File.Create(StateFile))
+                    new BinaryFormatter().Serialize(stream, state);
+            }
         }
 
         // A Guid that stays the same for the same text, so ids survive a restart of the process.

@@ -1,5 +1,6 @@
 // Stand-in for the SharePoint host: part of the SharePoint stand-in, not the real product.
-// The farm's persisted-object store, kept in memory for the life of the process.
+// The farm's persisted-object store, kept in memory (and, for the project's objects, in the farm's
+// file when one is set: see SPFarm).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,11 +24,13 @@ namespace Microsoft.SharePoint.Administration
         // their [Persisted] fields, so only what Update() saw is found again.
         private static readonly Dictionary<Guid, Record> Store = new Dictionary<Guid, Record>();
 
-        private class Record
+        [Serializable]
+        internal class Record
         {
             public Type Type;
             public string Name;
             public Guid ParentId;
+            [NonSerialized]
             public SPPersistedObject Instance;
             public Dictionary<FieldInfo, object> Fields;
         }
@@ -105,6 +108,7 @@ namespace Microsoft.SharePoint.Administration
                     record.Fields = CopyFields(this);
                 Store[Id] = record;
             }
+            SPFarm.Persist();
         }
 
         public virtual void Delete()
@@ -113,6 +117,7 @@ namespace Microsoft.SharePoint.Administration
             {
                 Store.Remove(Id);
             }
+            SPFarm.Persist();
         }
 
         public virtual void Unprovision()
@@ -138,6 +143,28 @@ namespace Microsoft.SharePoint.Administration
         private bool KeepsInstance
         {
             get { return GetType().Assembly == typeof(SPPersistedObject).Assembly; }
+        }
+
+        /// <summary>The project's objects, as the farm's file keeps them.</summary>
+        internal static Dictionary<Guid, Record> Copies()
+        {
+            lock (Sync)
+            {
+                Dictionary<Guid, Record> copies = new Dictionary<Guid, Record>();
+                foreach (KeyValuePair<Guid, Record> pair in Store)
+                    if (pair.Value.Instance == null)
+                        copies[pair.Key] = pair.Value;
+                return copies;
+            }
+        }
+
+        internal static void Restore(Dictionary<Guid, Record> copies)
+        {
+            lock (Sync)
+            {
+                foreach (KeyValuePair<Guid, Record> pair in copies)
+                    Store[pair.Key] = pair.Value;
+            }
         }
 
         internal static SPPersistedObject FindById(Guid id)

@@ -114,7 +114,15 @@ namespace Microsoft.SharePoint
             SPFeatureReceiver receiver = definition.CreateReceiver();
             if (receiver != null)
                 receiver.FeatureActivated(new SPFeatureReceiverProperties(definition, feature));
+            if (parent is SPFarm)
+                SPFarm.Persist();
             return feature;
+        }
+
+        /// <summary>A farm feature active in the farm's file.</summary>
+        internal void Restore(SPFeatureDefinition definition)
+        {
+            features.Add(new SPFeature(definition, parent));
         }
 
         /// <summary>Runs the receiver's FeatureDeactivating and deactivates the feature.</summary>
@@ -127,6 +135,8 @@ namespace Microsoft.SharePoint
             if (receiver != null)
                 receiver.FeatureDeactivating(new SPFeatureReceiverProperties(feature.Definition, feature));
             features.Remove(feature);
+            if (parent is SPFarm)
+                SPFarm.Persist();
         }
 
         public IEnumerator<SPFeature> GetEnumerator()
@@ -144,6 +154,7 @@ namespace Microsoft.SharePoint
 namespace Microsoft.SharePoint.Administration
 {
     /// <summary>A feature installed in the farm, with the receiver class that handles its events.</summary>
+    [Serializable]
     public class SPFeatureDefinition
     {
         public SPFeatureDefinition(Guid id, string displayName, Version version, SPFeatureScope scope, Type receiverType)
@@ -209,7 +220,14 @@ namespace Microsoft.SharePoint.Administration
             SPFeatureReceiver receiver = definition.CreateReceiver();
             if (receiver != null)
                 receiver.FeatureInstalled(new SPFeatureReceiverProperties(definition, null));
+            SPFarm.Persist();
             return definition;
+        }
+
+        /// <summary>A feature installed in the farm's file.</summary>
+        internal void Restore(SPFeatureDefinition definition)
+        {
+            definitions.Add(definition);
         }
 
         /// <summary>Runs the receiver's FeatureUninstalling and removes the feature.</summary>
@@ -222,6 +240,7 @@ namespace Microsoft.SharePoint.Administration
             if (receiver != null)
                 receiver.FeatureUninstalling(new SPFeatureReceiverProperties(definition, null));
             definitions.Remove(definition);
+            SPFarm.Persist();
         }
 
         public IEnumerator<SPFeatureDefinition> GetEnumerator()

@@ -27,6 +27,22 @@ namespace Weltetia.Tests.Charts
             Assert.Contains("\"Successful\":false", site.Get(Service, "method=NoSuchMethod&webPartId=g_chart1"));
         }
 
+        [Fact]
+        public void TheToolPaneAppliesTheChartsEditorPartAndSavesIt()
+        {
+            HostedSite site = HostedSite.Start();
+            Assert.Contains("<a href=\"?ToolPaneView=2&amp;WebPartID=g_chart1\">Edit Web Part</a>", site.Get("default.aspx", ""));
+            string pane = site.Get("default.aspx", "ToolPaneView=2&WebPartID=g_chart1");
+            string duration = "ToolPane$g_chart1_WeltetiaChartEditorPart$ctl00$txtCacheDuration";
+            string form = "ToolPaneView=2&WebPartID=g_chart1&ToolPane%24OK=OK&" + Uri.EscapeDataString(duration) + "=30";
+            foreach (Match hidden in Regex.Matches(pane, "name=\"(__\\w+)\" id=\"\\w+\" value=\"([^\"]*)\""))
+                form += "&" + hidden.Groups[1].Value + "=" + Uri.EscapeDataString(hidden.Groups[2].Value);
+
+            site.Post("default.aspx", form);
+
+            Assert.Contains("value=\"30\" name=\"" + duration + "\"", site.Get("default.aspx", "ToolPaneView=2&WebPartID=g_chart1"));
+        }
+
         private static string SaveProvider(HostedSite site, string listSettings)
         {
             return site.Get(Service, "method=SaveProviderConfiguration&webPartId=g_chart1&HostURL=/default.aspx&configuration=" + Uri.EscapeDataString(
