@@ -1,10 +1,11 @@
 /*
- * Loads the seed site file into the SharePoint stand-in: lists with their fields and items, and
- * web part pages with their web parts.
+ * Loads the seed site file into the SharePoint stand-in: user profiles, lists with their fields
+ * and items (a person by login), and web part pages with their web parts.
  */
 using System;
 using System.IO;
 using System.Web.UI.WebControls.WebParts;
+using Microsoft.Office.Server.UserProfiles;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
@@ -17,6 +18,10 @@ namespace Weltetia.Host
         public static void Load(string path, SPWeb web)
         {
             JObject seed = JObject.Parse(File.ReadAllText(path));
+            foreach (JProperty user in seed["profiles"] ?? new JObject())
+            {
+                AddProfile(web, user);
+            }
             foreach (JObject list in seed["lists"] ?? new JArray())
             {
                 AddList(web, list);
@@ -24,6 +29,21 @@ namespace Weltetia.Host
             foreach (JObject page in seed["pages"] ?? new JArray())
             {
                 AddPage(web, page);
+            }
+        }
+
+        // A user of the site with a profile: the property values by name.
+        private static void AddProfile(SPWeb web, JProperty user)
+        {
+            UserProfileManager profiles = new UserProfileManager(SPServiceContext.GetContext(web.Site));
+            if (profiles.UserExists(user.Name))
+            {
+                return;
+            }
+            UserProfile profile = profiles.CreateUserProfile(web.EnsureUser(user.Name).LoginName);
+            foreach (JProperty property in ((JObject)user.Value).Properties())
+            {
+                profile[property.Name].Value = (string)property.Value;
             }
         }
 
@@ -45,7 +65,13 @@ namespace Weltetia.Host
                 SPListItem item = list.Items.Add();
                 foreach (JProperty value in values.Properties())
                 {
-                    item[value.Name] = ((JValue)value.Value).Value;
+                    object raw = ((JValue)value.Value).Value;
+                    if (list.Fields.GetField(value.Name).Type == SPFieldType.User)
+                    {
+                        SPUser user = web.EnsureUser((string)raw);
+                        raw = new SPFieldLookupValue(user.ID, user.Name).ToString();
+                    }
+                    item[value.Name] = raw;
                 }
                 item.Update();
             }

@@ -42,7 +42,7 @@ namespace SharpVectors.Converters
 
         /// <summary>
         /// Renders the SVG read from svgReader into imageStream with the chosen encoder; JPEG has
-        /// no transparency, so it is drawn on white.
+        /// no transparency, so it is drawn on white, and is written at 96 dpi.
         /// </summary>
         public bool Convert(TextReader svgReader, Stream imageStream)
         {
@@ -62,7 +62,17 @@ namespace SharpVectors.Converters
                         graphics.Clear(Color.White);
                         graphics.DrawImage(drawing, 0, 0, drawing.Width, drawing.Height);
                     }
-                    opaque.Save(imageStream, ImageFormat.Jpeg);
+                    using (MemoryStream jpeg = new MemoryStream())
+                    {
+                        opaque.Save(jpeg, ImageFormat.Jpeg);
+                        // libgdiplus writes the JFIF density as 1:1 with no unit: make it 96 dots per inch
+                        // (byte 13 the unit, 14-15 and 16-17 the densities).
+                        byte[] bytes = jpeg.ToArray();
+                        bytes[13] = 1;
+                        bytes[15] = 96;
+                        bytes[17] = 96;
+                        imageStream.Write(bytes, 0, bytes.Length);
+                    }
                 }
             }
             return true;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Office.Server.UserProfiles;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
@@ -127,27 +128,23 @@ namespace Weltetia.Common.Utils
         }
 
         /// <summary>
-        /// The profile properties the site keeps for its users (those GetUserProperty reads).
+        /// The properties of the farm's user profiles (those GetUserProperty reads).
         /// </summary>
         public static IEnumerable<string> GetUserProfileProperties()
         {
-            return new[] { "AccountName", "PreferredName", "WorkEmail" };
+            UserProfileManager manager = new UserProfileManager(SPServiceContext.GetContext(SPContext.Current.Site));
+            return manager.Properties.Cast<Property>().Select(p => p.Name).ToList();
         }
 
         /// <summary>
-        /// A profile property of the user as the site keeps it (AccountName, PreferredName,
-        /// WorkEmail); empty for a property the site does not keep.
+        /// A property of the user's profile; empty when the user has no profile or the profile
+        /// no value for the property.
         /// </summary>
         public static string GetUserProperty(string loginName, string propertyName)
         {
-            SPUser user = SPContext.Current.Web.EnsureUser(loginName);
-            switch ((propertyName ?? string.Empty).ToLowerInvariant())
-            {
-                case "accountname": return user.LoginName;
-                case "preferredname": return user.Name;
-                case "workemail": return user.Email;
-                default: return string.Empty;
-            }
+            UserProfileManager manager = new UserProfileManager(SPServiceContext.GetContext(SPContext.Current.Site));
+            object value = manager.UserExists(loginName) ? manager.GetUserProfile(loginName)[propertyName].Value : null;
+            return value == null ? string.Empty : value.ToString();
         }
     }
 }

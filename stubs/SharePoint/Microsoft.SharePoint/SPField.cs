@@ -53,6 +53,8 @@ namespace Microsoft.SharePoint
         public static readonly Guid Editor = SPFarm.StableId("field:Editor");
         public static readonly Guid FileLeafRef = SPFarm.StableId("field:FileLeafRef");
         public static readonly Guid FileRef = SPFarm.StableId("field:FileRef");
+        public static readonly Guid LinkTitle = SPFarm.StableId("field:LinkTitle");
+        public static readonly Guid LinkTitleNoMenu = SPFarm.StableId("field:LinkTitleNoMenu");
     }
 
     public class SPField
@@ -79,6 +81,12 @@ namespace Microsoft.SharePoint
         public string StaticName
         {
             get { return InternalName; }
+        }
+
+        // The field whose stored value this field shows: LinkTitle and LinkTitleNoMenu show the Title.
+        internal string ValueName
+        {
+            get { return Id == SPBuiltInFieldId.LinkTitle || Id == SPBuiltInFieldId.LinkTitleNoMenu ? "Title" : InternalName; }
         }
 
         public string Title { get; set; }

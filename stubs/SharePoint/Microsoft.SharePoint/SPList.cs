@@ -172,6 +172,8 @@ namespace Microsoft.SharePoint
             fields = new SPFieldCollection(this);
             fields.AddBuiltIn("ID", "ID", SPFieldType.Counter, SPBuiltInFieldId.ID);
             fields.AddBuiltIn("Title", "Title", SPFieldType.Text, SPBuiltInFieldId.Title);
+            fields.AddBuiltIn("LinkTitle", "Title", SPFieldType.Computed, SPBuiltInFieldId.LinkTitle);
+            fields.AddBuiltIn("LinkTitleNoMenu", "Title", SPFieldType.Computed, SPBuiltInFieldId.LinkTitleNoMenu);
             fields.AddBuiltIn("Created", "Created", SPFieldType.DateTime, SPBuiltInFieldId.Created);
             fields.AddBuiltIn("Modified", "Modified", SPFieldType.DateTime, SPBuiltInFieldId.Modified);
             fields.AddBuiltIn("Author", "Created By", SPFieldType.User, SPBuiltInFieldId.Author);
@@ -529,14 +531,17 @@ namespace Microsoft.SharePoint
             get { return new SPAttachmentCollection(this); }
         }
 
-        /// <summary>The value as text: a lookup or user by its shown value, a date by the web's culture.</summary>
+        /// <summary>
+        /// The value as text: a lookup or user by its shown value (FileRef holds its URL alone), a
+        /// date by the web's culture.
+        /// </summary>
         public string GetFormattedValue(string fieldName)
         {
             SPField field = Fields.GetField(fieldName);
             object value = Get(field);
             if (value == null)
                 return string.Empty;
-            if (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User)
+            if ((field.Type == SPFieldType.Lookup && field.Id != SPBuiltInFieldId.FileRef) || field.Type == SPFieldType.User)
                 return new SPFieldLookupValue(value.ToString()).LookupValue;
             return Convert.ToString(value, Web.Locale);
         }
@@ -583,7 +588,7 @@ namespace Microsoft.SharePoint
         private object Get(SPField field)
         {
             object value;
-            return values.TryGetValue(field.InternalName, out value) ? value : null;
+            return values.TryGetValue(field.ValueName, out value) ? value : null;
         }
 
         private void Set(SPField field, object value)

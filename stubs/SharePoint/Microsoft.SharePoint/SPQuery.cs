@@ -92,8 +92,8 @@ namespace Microsoft.SharePoint
     /// Or), the OrderBy element, then one page of RowLimit rows from ListItemCollectionPosition.
     /// A FieldRef names a field by internal name or title, or by ID. Values compare by their Type:
     /// numbers as numbers, dates by day unless IncludeTimeValue="TRUE", text without case, a lookup
-    /// or user by its shown value or, with LookupId="TRUE" on the FieldRef, by its id. An empty
-    /// field matches only IsNull.
+    /// or user by its shown value or, with LookupId="TRUE" on the FieldRef, by its id; a Value
+    /// holding &lt;UserID/&gt; is the current user's id. An empty field matches only IsNull.
     /// </summary>
     internal static class SPQueryEvaluator
     {
@@ -160,6 +160,8 @@ namespace Microsoft.SharePoint
             if (IsEmpty(itemValue))
                 return false;
             XElement value = condition.Element("Value");
+            if (value != null && value.Element("UserID") != null)
+                value = new XElement("Value", list.ParentWeb.CurrentUser.ID);
             switch (condition.Name.LocalName)
             {
                 case "Eq":
@@ -192,7 +194,7 @@ namespace Microsoft.SharePoint
         private static object Raw(SPListItem item, SPField field)
         {
             object value;
-            return item.Values.TryGetValue(field.InternalName, out value) ? value : null;
+            return item.Values.TryGetValue(field.ValueName, out value) ? value : null;
         }
 
         private static bool IsEmpty(object value)

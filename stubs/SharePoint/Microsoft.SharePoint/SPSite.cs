@@ -44,7 +44,7 @@ namespace Microsoft.SharePoint
             EnsureUser(SPUser.DefaultLoginName, null, null).IsSiteAdmin = true;
         }
 
-        /// <summary>Opens the site collection that holds the URL (the one in-memory site).</summary>
+        /// <summary>Opens the site collection that holds the URL; none holds a URL outside the web application.</summary>
         public SPSite(string requestUrl)
         {
             if (string.IsNullOrEmpty(requestUrl))
@@ -209,19 +209,19 @@ namespace Microsoft.SharePoint
             return SPWebService.ContentService.WebApplications.SelectMany(w => w.Sites.Cast<SPSite>());
         }
 
-        // The site whose URL best matches; any other http(s) URL reaches the one site there is.
-        // A file path or a URL of another scheme is not in the farm.
+        // The site whose URL best matches among the sites at the URL's scheme, host and port. A
+        // file path or a URL outside the web applications is not in the farm.
         private static SPSite Find(string url)
         {
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
                 throw new FileNotFoundException(string.Format("The Web application at {0} could not be found.", url));
-            List<SPSite> sites = AllSites().ToList();
             string path = SPUrl.PathOf(url);
-            SPSite best = sites.Where(s => SPUrl.IsUnder(path, s.ServerRelativeUrl)).OrderByDescending(s => s.ServerRelativeUrl.Length).FirstOrDefault();
-            if (best == null && sites.Count == 0)
-                throw new FileNotFoundException(string.Format("The site {0} could not be found.", url));
-            return best ?? sites[0];
+            SPSite best = AllSites().Where(s => Uri.Compare(new Uri(s.Url), uri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0 && SPUrl.IsUnder(path, s.ServerRelativeUrl))
+                .OrderByDescending(s => s.ServerRelativeUrl.Length).FirstOrDefault();
+            if (best == null)
+                throw new FileNotFoundException(string.Format("The Web application at {0} could not be found.", url));
+            return best;
         }
     }
 

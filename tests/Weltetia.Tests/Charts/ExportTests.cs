@@ -22,7 +22,7 @@ namespace Weltetia.Tests.Charts
         [Fact]
         public void ExcelExportIsAValidPackageHoldingTheDataAndTheChartImage()
         {
-            SPContext.Current = new SPContext(new SPSite("http://127.0.0.1:8080/").RootWeb);
+            SPContext.Current = new SPContext(new SPSite("http://localhost:8080/").RootWeb);
             MemoryStream chartImage = CreateChartImage();
             DataTable data = new DataTable();
             data.Columns.Add("Region");

@@ -59,7 +59,7 @@ namespace Weltetia.Tests.Charts
 
         /// <summary>
         /// A request for a page in a folder of the site (the simple request takes its first
-        /// folder for the page).
+        /// folder for the page), at the farm's site URL, http://localhost:8080.
         /// </summary>
         private class PageRequest : SimpleWorkerRequest
         {
@@ -77,6 +77,8 @@ namespace Weltetia.Tests.Charts
             public override string GetFilePath() { return path; }
             public override string GetPathInfo() { return string.Empty; }
             public override string GetRawUrl() { return path + "?" + query; }
+            public override string GetServerName() { return "localhost"; }
+            public override int GetLocalPort() { return 8080; }
             public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1)); }
         }
 

@@ -1,6 +1,11 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml.Packaging;
 using Xunit;
+using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
 
 namespace Weltetia.Tests.Charts
 {
@@ -25,6 +30,34 @@ namespace Weltetia.Tests.Charts
             Assert.Contains("/MediaBox [0 0 300 200]", text);
             Assert.Contains("/Filter /DCTDecode", text);
             Assert.EndsWith("%%EOF\n", text);
+        }
+
+        [Fact]
+        public void ExcelExportFromAnSvgHoldsTheChartDataAndItsPicture()
+        {
+            HostedSite site = HostedSite.Start();
+            site.Get("default.aspx", "");
+            string service = "_layouts/Weltetia/DataParts/Charts/WebService.aspx", part = "webPartId=g_chart1&HostURL=/default.aspx";
+            site.Get(service, "method=SaveProviderConfiguration&" + part + "&configuration=" + Uri.EscapeDataString("{\"Name\":\"g_chart1\",\"WebPartId\":\"g_chart1\",\"Type\":0}"));
+            string list = Regex.Match(site.Get(service, "method=GetEntities&name=g_chart1&" + part), "\"Name\":\"Sales\",\"Value\":\"([^\"]+)\"").Groups[1].Value;
+            site.Get(service, "method=SaveProviderConfiguration&" + part + "&configuration=" + Uri.EscapeDataString("{\"Name\":\"g_chart1\",\"WebPartId\":\"g_chart1\",\"Type\":0,\"EntityScope\":\"1\",\"Entity\":\"" + list +
+                "\",\"ViewFields\":[\"Region\",\"Amount\"],\"GroupBy\":{\"ColumnName\":\"Region\",\"Functions\":[{\"ColumnName\":\"Amount\",\"DisplayName\":\"Amount\",\"Function\":3}]}}"));
+            // A multi-series spline, which the sheet holds as a picture.
+            site.Get(service, "method=SaveChartConfiguration&" + part + "&configuration=" + Uri.EscapeDataString(
+                "{\"WebPartId\":\"g_chart1\",\"Type\":20,\"DataSets\":[{\"ColumnName\":\"Amount\"}],\"Categories\":{\"ColumnName\":\"Region\"},\"Settings\":\"{\\\"chart\\\":{\\\"data\\\":null}}\"}"));
+
+            byte[] xlsx = site.Post(Exporter, Form("xlsx") + "&HostURL=/default.aspx&params=" + Uri.EscapeDataString(
+                "{\"webUrl\":\"http://localhost:8080/default.aspx\",\"webPartId\":\"g_chart1\",\"drilllevel\":\"0\",\"filterString\":\"\",\"isNormalGrouping\":\"true\",\"seriesName\":\"\"}"));
+
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(new MemoryStream(xlsx), false))
+            {
+                WorksheetPart sheet = document.WorkbookPart.WorksheetParts.Single();
+                string[] values = sheet.Worksheet.Descendants<Cell>().Where(cell => cell.CellValue != null).Select(cell => cell.CellValue.Text).ToArray();
+                Assert.Contains("North", values);
+                Assert.Contains("320.5", values);
+                Stream picture = sheet.DrawingsPart.ImageParts.Single().GetStream();
+                Assert.Equal(new[] { 0xFF, 0xD8 }, new[] { picture.ReadByte(), picture.ReadByte() });
+            }
         }
 
         private static string Form(string format)

@@ -27,6 +27,24 @@ namespace Weltetia.Tests.DataGrid
             Assert.Contains("weltetia_renderGrid(", site.Get("default.aspx", ""));
         }
 
+        [Fact]
+        public void TheCurrentUserFilterKeepsTheRowsOfTheCurrentUser()
+        {
+            HostedSite site = HostedSite.Start();
+            site.Get("default.aspx", "");
+            Save(site, string.Empty, string.Empty);
+            string list = Regex.Match(site.Get(Service, "Method=GetSPLists&" + Part), "\"Key\":\"Sales\",\"Value\":\"([^\"]+)\"").Groups[1].Value;
+            Save(site, ",\"ListId\":\"" + list + "\"", "&getConfigResponse=1");
+
+            site.Get(Service, "Method=SaveConfiguration&wizardStepNumber=1&" + Part + "&configuration=" + System.Uri.EscapeDataString(
+                "{\"DataGridConfiguration\":{\"WebPartID\":\"g_grid1\",\"ColumnConfigurations\":{}},\"DataSourceConfiguration\":{\"Type\":0,\"DataSourceUniqueKey\":\"g_grid1\",\"SPListConfiguration\":{\"ListLocation\":0,\"ListId\":\"" + list +
+                "\"},\"SelectedFields\":[\"Title\",\"Owner\"],\"FilterOperations\":[{\"ColumnName\":\"Owner\",\"FilterValue\":{\"ValueType\":\"currentuser\"}}]}}"));
+            string rows = site.Get(Service, "Method=GetDataGridJSON&" + Part);
+
+            Assert.Equal(3, Regex.Matches(rows, "\"Owner\":\"admin\"").Count);
+            Assert.Equal(3, Regex.Matches(rows, "\"ID\":").Count);
+        }
+
         private static string Save(HostedSite site, string listSettings, string response)
         {
             return site.Get(Service, "Method=SaveConfiguration&wizardStepNumber=0" + response + "&" + Part + "&configuration=" + System.Uri.EscapeDataString(
