@@ -1,5 +1,5 @@
 /*
- * Loads the seed site file into the SharePoint stand-in: lists (generic lists or libraries) with
+ * Loads the seed site file into the SharePoint stand-in: user profiles, lists (generic lists or libraries) with
  * their fields, items, folders and files, list views, sub webs, BDC entities, and web part pages
  * with their web parts, the parts' properties and the connections between them.
  */
@@ -8,6 +8,7 @@ using System.Data;
 using System.IO;
 using System.Reflection;
 using System.Web.UI.WebControls.WebParts;
+using Microsoft.Office.Server.UserProfiles;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.BusinessData.SharedService;
@@ -22,6 +23,10 @@ namespace Weltetia.Host
         public static void Load(string path, SPWeb web)
         {
             JObject seed = JObject.Parse(File.ReadAllText(path));
+            foreach (JProperty user in seed["profiles"] ?? new JObject())
+            {
+                AddProfile(web, user);
+            }
             foreach (JObject list in seed["lists"] ?? new JArray())
             {
                 AddList(web, list, Path.GetDirectoryName(path));
@@ -45,6 +50,21 @@ namespace Weltetia.Host
             }
         }
 
+        // A user of the site with a profile: the property values by name.
+        private static void AddProfile(SPWeb web, JProperty user)
+        {
+            UserProfileManager profiles = new UserProfileManager(SPServiceContext.GetContext(web.Site));
+            if (profiles.UserExists(user.Name))
+            {
+                return;
+            }
+            UserProfile profile = profiles.CreateUserProfile(web.EnsureUser(user.Name).LoginName);
+            foreach (JProperty property in ((JObject)user.Value).Properties())
+            {
+                profile[property.Name].Value = (string)property.Value;
+            }
+        }
+
         private static void AddList(SPWeb web, JObject seed, string folder)
         {
             string title = (string)seed["title"];
@@ -63,7 +83,13 @@ namespace Weltetia.Host
                 SPListItem item = list.Items.Add();
                 foreach (JProperty value in values.Properties())
                 {
-                    item[value.Name] = ((JValue)value.Value).Value;
+                    object raw = ((JValue)value.Value).Value;
+                    if (list.Fields.GetField(value.Name).Type == SPFieldType.User)
+                    {
+                        SPUser user = web.EnsureUser((string)raw);
+                        raw = new SPFieldLookupValue(user.ID, user.Name).ToString();
+                    }
+                    item[value.Name] = raw;
                 }
                 item.Update();
             }
