@@ -363,8 +363,6 @@ namespace Weltetia.Charts
 
         private void InsertContextualFiltersToOriginalDataSource(string connectingWebPartID, IEnumerable<DashboardFilter> contextualFilters, string pageUrl)
         {
-            if (contextualFilters.Count() > 0)
-            {
                 using (SPSite site = new SPSite(SPContext.Current.Site.ID))
                 {
                     using (SPWeb web = site.OpenWeb(SPContext.Current.Web.ID))
@@ -503,7 +501,6 @@ namespace Weltetia.Charts
                         }
                     }
                 }
-            }
         }
 
         private string GetWeltetiaDataPartsColumns(string dataPartWebPartID, string isFilterOnRenderedField, string pageURL)

@@ -103,6 +103,7 @@ namespace Weltetia.DashboardFilters
 
         private static IDataSource GetDataSource(KeyValuePair<FilterConnection, DataSourceConfiguration> dataSource, List<WeltetiaFilterOnSource> filtersOnSource)
         {
+            var renderedDataFilters = new List<FilterOperation>();
             foreach (var filterOnSource in filtersOnSource.Where(f => f.WebPartID == dataSource.Key.WebPartID))
             {
                 if (dataSource.Value.FilterOperations == null)
@@ -111,10 +112,20 @@ namespace Weltetia.DashboardFilters
                 }
                 foreach (var filter in filterOnSource.Filters)
                 {
-                    dataSource.Value.FilterOperations.Add(filter);
+                    if (filter.ApplyFilterOnRenderedData)
+                        renderedDataFilters.Add(filter);
+                    else
+                        dataSource.Value.FilterOperations.Add(filter);
                 }
             }
-            return DataSourceFactory.GetDataSource(dataSource.Value);
+            IDataSource source = DataSourceFactory.GetDataSource(dataSource.Value);
+            if (renderedDataFilters.Count > 0)
+            {
+                var configuration = new DataSourceConfiguration(DataSourceType.TableData, dataSource.Value.DataSourceUniqueKey);
+                configuration.FilterOperations = renderedDataFilters;
+                return new DataTableSource(configuration, source.GetData(null));
+            }
+            return source;
         }
     }
 

@@ -642,7 +642,7 @@ namespace Weltetia.DataGrid
                 }
                 else if (wizardStepNumber.Equals("2"))
                 {
-                    configuration.DataSourceConfiguration.GroupOperation = null;
+                    configuration.DataSourceConfiguration.GroupOperation = new GroupByOperations();
                     configuration.DataGridConfiguration.AggregationSettings = null;
 
                     this.ClearInvalidRowConditions(configuration.DataGridConfiguration.RowConditionalFormattings, configuration.DataSourceConfiguration.SelectedFields);

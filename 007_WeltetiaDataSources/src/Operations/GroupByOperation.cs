@@ -147,10 +147,13 @@ namespace Weltetia.Data.Sources.Operations
         public IList<GroupByValue> GroupValues { get; set; }
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="GroupByOperations"/> class.
+        /// Initializes a new instance of the <see cref="GroupByOperations"/> class, grouping by nothing.
         /// </summary>
         public GroupByOperations()
         {
+            GroupByColumns = new List<GroupColumn>();
+            PivotColumns = new List<GroupColumn>();
+            GroupValues = new List<GroupByValue>();
         }
     }
 }

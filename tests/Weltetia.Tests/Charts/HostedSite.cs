@@ -30,10 +30,10 @@ namespace Weltetia.Tests.Charts
             return (HostedSite)ApplicationHost.CreateApplicationHost(typeof(HostedSite), "/", site);
         }
 
-        public string Get(string page, string query)
+        public string Get(string page, string query, string cookie = null)
         {
             StringWriter output = new StringWriter();
-            HttpRuntime.ProcessRequest(new PageRequest("/" + page, query, output));
+            HttpRuntime.ProcessRequest(new PageRequest("/" + page, query, output) { Cookie = cookie });
             return output.ToString();
         }
 
@@ -65,6 +65,7 @@ namespace Weltetia.Tests.Charts
         {
             private readonly string path;
             private readonly string query;
+            public string Cookie;
 
             public PageRequest(string path, string query, TextWriter output)
                 : base(string.Empty, query, output)
@@ -78,6 +79,7 @@ namespace Weltetia.Tests.Charts
             public override string GetPathInfo() { return string.Empty; }
             public override string GetRawUrl() { return path + "?" + query; }
             public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1)); }
+            public override string GetKnownRequestHeader(int index) { return index == HeaderCookie && Cookie != null ? Cookie : base.GetKnownRequestHeader(index); }
         }
 
         private class PostRequest : PageRequest

@@ -1,4 +1,9 @@
+using System;
+using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Weltetia.Tests.Charts;
 using Xunit;
 
@@ -25,6 +30,50 @@ namespace Weltetia.Tests.DataGrid
             Assert.Contains("\"Title\":\"Order 3\"", rows);
             Assert.Contains("\"Region\":\"North\",\"Amount\":200.0,\"Units\":5", rows);
             Assert.Contains("weltetia_renderGrid(", site.Get("default.aspx", ""));
+        }
+
+        [Fact]
+        public void ADateFilterKeepsTheRowsOfTheChosenQuarterOrMonths()
+        {
+            HostedSite site = HostedSite.Start();
+            ConfigureOnSales(site);
+
+            Assert.Equal("1 2 3 4", Ids(site.Get(Service, "Method=GetDataGridJSON&" + Part + "&collabFilter=" + DateFilter("{\"Key\":2,\"Value\":\"Q1'2026\"}"))));
+            Assert.Equal("2 3 5 6", Ids(site.Get(Service, "Method=GetDataGridJSON&" + Part + "&collabFilter=" + DateFilter("{\"Key\":3,\"Value\":\"Feb'2026\"},{\"Key\":3,\"Value\":\"Apr'2026\"}"))));
+        }
+
+        private static string DateFilter(string dateParts)
+        {
+            return Uri.EscapeDataString("[{\"filter\":{\"OperationType\":15,\"ColumnName\":\"OrderDate\",\"FilterValue\":{\"ValueType\":\"DateTime\",\"Values\":[" + JsonConvert.ToString("[" + dateParts + "]") + "]}}}]");
+        }
+
+        private static string Ids(string rows)
+        {
+            return string.Join(" ", Regex.Matches(rows, "\"ID\":(\\d+)").Cast<Match>().Select(m => m.Groups[1].Value));
+        }
+
+        [Fact]
+        public void TheGroupingStepWithNoGroupingSavesTheConfigurationAsTheSelectFieldsStepHandsItBack()
+        {
+            HostedSite site = HostedSite.Start();
+            string list = ConfigureOnSales(site);
+            string fields = site.Get(Service, "Method=SaveConfiguration&wizardStepNumber=2&getConfigResponse=1&" + Part + "&configuration=" + Uri.EscapeDataString(
+                "{\"DataGridConfiguration\":{\"WebPartID\":\"g_grid1\"},\"DataSourceConfiguration\":{\"Type\":0,\"DataSourceUniqueKey\":\"g_grid1\",\"SelectedFields\":[\"Title\",\"Amount\"],\"SPListConfiguration\":{\"ListId\":\"" + list + "\"}}}"));
+            JObject settings = JObject.Parse((string)JObject.Parse(fields.Substring(fields.IndexOf('{')))["Settings"]);
+
+            byte[] grouping = site.Post(Service, "Method=SaveConfiguration&wizardStepNumber=3&getConfigResponse=1&" + Part + "&configuration=" + Uri.EscapeDataString(
+                new JObject { ["DataGridConfiguration"] = settings["DataGridConfiguration"], ["DataSourceConfiguration"] = settings["DataSource"] }.ToString()));
+
+            Assert.Contains("\"Successful\":\"true\"", Encoding.UTF8.GetString(grouping));
+        }
+
+        private static string ConfigureOnSales(HostedSite site)
+        {
+            site.Get("default.aspx", "");
+            Save(site, string.Empty, string.Empty);
+            string list = Regex.Match(site.Get(Service, "Method=GetSPLists&" + Part), "\"Key\":\"Sales\",\"Value\":\"([^\"]+)\"").Groups[1].Value;
+            Save(site, ",\"ListId\":\"" + list + "\"", "&getConfigResponse=1");
+            return list;
         }
 
         private static string Save(HostedSite site, string listSettings, string response)

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Configuration.Provider;
+using System.Globalization;
 using System.IO;
 using Dev.Core.Utils.Extensions;
 
@@ -65,7 +66,7 @@ namespace Dev.Core.Logs.Providers
                 {
                     using (StreamWriter sw = new StreamWriter(logFile, true))
                     {
-                        sw.Write(FormatMessage(type, message));
+                        sw.WriteLine(FormatMessage(type, message));
                     }
                 }
             }
@@ -81,9 +82,8 @@ namespace Dev.Core.Logs.Providers
 
             if (String.IsNullOrEmpty(this.FileName))
             {
-                // The date uses the current culture's short format, so the file name changes with
-                // both the day and the culture.
-                logFileName = String.Format("{0}.log", DateTime.Now.ToShortDateString());
+                // One file per day, e.g. 2026-12-18.log.
+                logFileName = String.Format("{0}.log", DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
             else 
             {
