@@ -55,6 +55,7 @@ namespace Weltetia.Tests.Charts
                 string[] values = sheet.Worksheet.Descendants<Cell>().Where(cell => cell.CellValue != null).Select(cell => cell.CellValue.Text).ToArray();
                 Assert.Contains("North", values);
                 Assert.Contains("320.5", values);
+                Assert.Equal("image/jpeg", sheet.DrawingsPart.ImageParts.Single().ContentType);
                 Stream picture = sheet.DrawingsPart.ImageParts.Single().GetStream();
                 Assert.Equal(new[] { 0xFF, 0xD8 }, new[] { picture.ReadByte(), picture.ReadByte() });
             }
