@@ -8,6 +8,7 @@ using Weltetia.Common.Utils;
 using JohnHolliday.Caml.Net;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
+using Newtonsoft.Json;
 
 namespace Weltetia.Charts.Business.OperationProviders
 {
@@ -241,9 +242,20 @@ namespace Weltetia.Charts.Business.OperationProviders
         /// </summary>
         protected override string BusinessWeekRange(Operation operation, bool isCurrentLast)
         {
-            string result = string.Empty;
+            return OrOperations(DateRangeHelper.GetBusinessWeekOperations(operation, false, isCurrentLast));
+        }
 
-            List<Operation> operations = DateRangeHelper.GetBusinessWeekOperations(operation, false, isCurrentLast);
+        /// <summary>
+        /// Returns operation for the date parts chosen (each one's range, or-ed)
+        /// </summary>
+        protected override string DateHierarchical(Operation operation)
+        {
+            return OrOperations(DateRangeHelper.GetHierarchicalDateOperations(operation, JsonConvert.DeserializeObject<List<KeyValuePair<GroupDatesPart, string>>>(operation.Parameter.Value1)));
+        }
+
+        private string OrOperations(List<Operation> operations)
+        {
+            string result = string.Empty;
 
             if (operations.Count > 0)
             {

@@ -1,15 +1,15 @@
+using System.Security;
+
 namespace Weltetia.Common.Utils
 {
     public static class XMLHelper
     {
         /// <summary>
-        /// The text with the XML special characters of element text (&amp; &lt; &gt;) replaced by entities.
+        /// The text with the XML special characters (&amp; &lt; &gt; " ') replaced by entities.
         /// </summary>
         public static string XmlEncode(string value)
         {
-            if (value == null)
-                return null;
-            return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+            return SecurityElement.Escape(value);
         }
 
         /// <summary>

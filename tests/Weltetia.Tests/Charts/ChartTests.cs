@@ -104,24 +104,42 @@ namespace Weltetia.Tests.Charts
             Assert.Equal("Sales", new ChartConfigurationManager(true).Get(id).DataSets[0].ColumnName);
         }
 
-        [Fact]
-        public void ListProviderChartShowsTheListItems()
+        // A chart of Sales by Region on a new list whose items are the given regions, sales and days.
+        private string NewListChart(params Tuple<string, double, DateTime>[] rows)
         {
             SPContext.Current = new SPContext(web);
             SPList list = web.Lists[web.Lists.Add("Sales" + Guid.NewGuid().ToString("N"), string.Empty, SPListTemplateType.GenericList)];
             list.Fields.Add("Region", SPFieldType.Text, false);
             list.Fields.Add("Sales", SPFieldType.Number, false);
-            foreach (var row in new[] { Tuple.Create("North", 12.5), Tuple.Create("South", 8.0) })
+            list.Fields.Add("Day", SPFieldType.DateTime, false);
+            foreach (var row in rows)
             {
                 SPListItem item = list.Items.Add();
                 item["Region"] = row.Item1;
                 item["Sales"] = row.Item2;
+                item["Day"] = row.Item3;
                 item.Update();
             }
             var provider = new ProviderConfiguration(null, new List<string> { "Region", "Sales" }, null, null) { Type = ProviderType.List, Entity = list.ID.ToString() };
-            string id = NewChart(provider, Chart("Region", "Sales"));
+            return NewChart(provider, Chart("Region", "Sales"));
+        }
 
-            Assert.Equal(new[] { "North=12.5", "South=8" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
+        [Fact]
+        public void ListProviderChartShowsTheListItems()
+        {
+            string id = NewListChart(Tuple.Create("27\" screens", 12.5, DateTime.Today), Tuple.Create("R&D", 8.0, DateTime.Today));
+
+            Assert.Equal(new[] { "27\" screens=12.5", "R&D=8" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
+        }
+
+        [Fact]
+        public void ADashboardDateFilterOnAListChartKeepsEveryChosenMonth()
+        {
+            string id = NewListChart(Tuple.Create("North", 1.0, new DateTime(2026, 2, 3)), Tuple.Create("South", 2.0, new DateTime(2026, 3, 3)), Tuple.Create("West", 3.0, new DateTime(2026, 4, 28)));
+            string months = Newtonsoft.Json.JsonConvert.ToString("[{\"Key\":3,\"Value\":\"Feb'2026\"},{\"Key\":3,\"Value\":\"Apr'2026\"}]");
+            string filter = "[{\"filter\":{\"OperationType\":15,\"ColumnName\":\"Day\",\"FilterValue\":{\"ValueType\":\"DateTime\",\"Values\":[" + months + "]}}}]";
+
+            Assert.Equal(new[] { "North=1", "West=3" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null, filter, null)));
         }
 
         [Fact]

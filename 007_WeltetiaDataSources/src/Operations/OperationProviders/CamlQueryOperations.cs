@@ -257,7 +257,7 @@ namespace Weltetia.Data.Sources.Operations.OperationProviders
         protected override string DateHierarchical(FilterOperation operation)
         {
             string hierarchicalCAML = string.Empty;
-            List<KeyValuePair<GroupDatesPart, string>> selectedValues = JsonConvert.DeserializeObject<List<KeyValuePair<GroupDatesPart, string>>>(operation.FilterValue.Values[0]);
+            List<KeyValuePair<GroupDatesPart, string>> selectedValues = JsonConvert.DeserializeObject<List<KeyValuePair<GroupDatesPart, string>>>(operation.FilterValue.Values[0].XmlDecode());
             List<FilterOperation> operations = DateRangeHelper.GetHierarchicalDateOperations(operation, selectedValues);
             if (operations.Count > 0)
             {
