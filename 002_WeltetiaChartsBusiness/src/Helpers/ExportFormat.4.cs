@@ -52,6 +52,18 @@ namespace Weltetia.Charts.Business.Helpers
             {
                 Val = (stacked == false ? BarGroupingValues.Clustered : _100PStacked == false ? BarGroupingValues.Stacked : BarGroupingValues.PercentStacked)
             };
+            if (_2D)
+            {
+                barChart.Append(barDirection);
+                barChart.Append(barGrouping1);
+                barChart.Append(new VaryColors() { Val = true });
+            }
+            else
+            {
+                bar3DChart1.Append(barDirection);
+                bar3DChart1.Append(barGrouping1);
+                bar3DChart1.Append(new VaryColors() { Val = true });
+            }
             if (data != null)
             {
                 uint seriesCount = 0;
@@ -70,45 +82,16 @@ namespace Weltetia.Charts.Business.Helpers
 
                     if (_2D)
                     {
-                        barChartSeriesX = barChart.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, values1));
+                        barChartSeriesX = barChart.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, categoryAxisData1, values1));
                     }
                     else
                     {
-                        barChartSeriesX = bar3DChart1.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, values1));
+                        barChartSeriesX = bar3DChart1.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, categoryAxisData1, values1));
                     }
-
-                    barChartSeriesX.AppendChild(categoryAxisData1);
 
                     ++seriesCount;
                 }
             }
-            if (_2D)
-            {
-                barChart.Append(barDirection);
-                barChart.Append(barGrouping1);
-                barChart.Append(new GapWidth() { Val = (UInt16Value)500U });
-                barChart.Append(new Shape() { Val = ShapeValues.Box });
-                barChart.Append(new AxisId() { Val = (UInt32Value)74774400U });
-                barChart.Append(new AxisId() { Val = (UInt32Value)74775936U });
-                barChart.Append(new AxisId() { Val = (UInt32Value)0U });
-                barChart.Append(new VaryColors() { Val = true });
-                if (stacked == true)
-                {
-                    barChart.Append(new DocumentFormat.OpenXml.Drawing.Charts.Overlap() { Val = (SByteValue)100 });
-                }
-            }
-            else
-            {
-                bar3DChart1.Append(barDirection);
-                bar3DChart1.Append(barGrouping1);
-                bar3DChart1.Append(new GapWidth() { Val = (UInt16Value)500U });
-                bar3DChart1.Append(new Shape() { Val = ShapeValues.Box });
-                bar3DChart1.Append(new AxisId() { Val = (UInt32Value)74774400U });
-                bar3DChart1.Append(new AxisId() { Val = (UInt32Value)74775936U });
-                bar3DChart1.Append(new AxisId() { Val = (UInt32Value)0U });
-                bar3DChart1.Append(new VaryColors() { Val = true });
-            }
-
 
 
             #region plotArea1
@@ -143,11 +126,11 @@ namespace Weltetia.Charts.Business.Helpers
 
             chartShapeProperties2.Append(outline1);
 
-            categoryAxis1.Append(new Title());
             categoryAxis1.Append(axisId7);
             categoryAxis1.Append(scaling2);
             categoryAxis1.Append(new Delete() { Val = false });
             categoryAxis1.Append(axisPosition1);
+            categoryAxis1.Append(new Title());
             categoryAxis1.Append(new MajorTickMark() { Val = TickMarkValues.Outside });
             categoryAxis1.Append(new MinorTickMark() { Val = TickMarkValues.Cross });
             categoryAxis1.Append(tickLabelPosition1);
@@ -212,12 +195,12 @@ namespace Weltetia.Charts.Business.Helpers
 
             chartShapeProperties4.Append(outline3);
 
-            valueAxis1.Append(new Title());
             valueAxis1.Append(axisId11);
             valueAxis1.Append(scaling3);
             valueAxis1.Append(new Delete() { Val = false });
             valueAxis1.Append(axisPosition2);
             valueAxis1.Append(majorGridlines1);
+            valueAxis1.Append(new Title());
             valueAxis1.Append(numberingFormat1);
             valueAxis1.Append(new MajorTickMark() { Val = TickMarkValues.Outside });
             valueAxis1.Append(new MinorTickMark() { Val = TickMarkValues.Cross });
@@ -248,18 +231,30 @@ namespace Weltetia.Charts.Business.Helpers
 
             if (stacked == false && _2D == true)
             {
-                dataLabels4.Append(new DataLabelPosition() { Val = DataLabelPositionValues.OutsideEnd });
+                dataLabels4.PrependChild(new DataLabelPosition() { Val = DataLabelPositionValues.OutsideEnd });
                 dataLabels4.Append(new ShowLeaderLines() { Val = true });
             }
 
             if (_2D)
             {
                 barChart.Append(dataLabels4);
+                barChart.Append(new GapWidth() { Val = (UInt16Value)500U });
+                if (stacked == true)
+                {
+                    barChart.Append(new DocumentFormat.OpenXml.Drawing.Charts.Overlap() { Val = (SByteValue)100 });
+                }
+                barChart.Append(new AxisId() { Val = (UInt32Value)74774400U });
+                barChart.Append(new AxisId() { Val = (UInt32Value)74775936U });
                 plotArea1.Append(barChart);
             }
             else
             {
                 bar3DChart1.Append(dataLabels4);
+                bar3DChart1.Append(new GapWidth() { Val = (UInt16Value)500U });
+                bar3DChart1.Append(new Shape() { Val = ShapeValues.Box });
+                bar3DChart1.Append(new AxisId() { Val = (UInt32Value)74774400U });
+                bar3DChart1.Append(new AxisId() { Val = (UInt32Value)74775936U });
+                bar3DChart1.Append(new AxisId() { Val = (UInt32Value)0U });
                 plotArea1.Append(bar3DChart1);
             }
 
@@ -291,10 +286,10 @@ namespace Weltetia.Charts.Business.Helpers
             chartShapeProperties1.Append(outline7);
             Overlay overlay1 = new Overlay() { Val = false };
 
-            legend1.Append(chartShapeProperties1);
-            legend1.Append(overlay1);
             legend1.Append(legendPosition1);
             legend1.Append(new DocumentFormat.OpenXml.Drawing.Charts.Layout());
+            legend1.Append(overlay1);
+            legend1.Append(chartShapeProperties1);
 
             Floor floor2 = new Floor();
             Thickness thickness2 = new Thickness() { Val = (byte)0 };
@@ -330,9 +325,9 @@ namespace Weltetia.Charts.Business.Helpers
 
           chartShapeProperties1.Append(outline7);
 
-           chartPart.ChartSpace.Append(chartShapeProperties1);
             chartPart.ChartSpace.Append(editingLanguage);
             chartPart.ChartSpace.Append(chart);
+           chartPart.ChartSpace.Append(chartShapeProperties1);
 
 
         }

@@ -148,9 +148,9 @@ namespace Weltetia.Charts.Business.Helpers
                     worksheet.MCAttributes = new MarkupCompatibilityAttributes() { Ignorable = "x14ac" };
                     //***DocumentFormat.OpenXml.Spreadsheet.Worksheet --Starts 
                     DocumentFormat.OpenXml.Spreadsheet.Worksheet workSheet = worksheet;
-                    workSheet.AddNamespaceDeclaration("r", "http://schemas.openxmlformats.org/officeDocument/2006/relationships”");                     
-                    workSheet.AddNamespaceDeclaration("mc", "http://schemas.openxmlformats.org/markup-compatibility/2006″"); 
-                    workSheet.AddNamespaceDeclaration("x14ac", "http://schemas.microsoft.com/office/spreadsheetml/2009/9/ac”");
+                    workSheet.AddNamespaceDeclaration("r", "http://schemas.openxmlformats.org/officeDocument/2006/relationships");                     
+                    workSheet.AddNamespaceDeclaration("mc", "http://schemas.openxmlformats.org/markup-compatibility/2006"); 
+                    workSheet.AddNamespaceDeclaration("x14ac", "http://schemas.microsoft.com/office/spreadsheetml/2009/9/ac");
 
 
 
@@ -253,7 +253,8 @@ namespace Weltetia.Charts.Business.Helpers
                     dataRow = dataRow + 1;
                     ApplyRowStyle((uint)dataRow, sheetData1, 3);
                     dataRow = dataRow + 1;
-                    ApplyRowStyle((uint)dataRow, sheetData1, 5);
+                    if (!_xlChartSupported)
+                        ApplyRowStyle((uint)dataRow, sheetData1, 5);
 
         
                     ChartAxis[] hsAxisValue = new ChartAxis[0];

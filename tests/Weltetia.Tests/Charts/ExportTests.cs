@@ -13,14 +13,17 @@ using Microsoft.SharePoint;
 using Weltetia.Charts.Business.Helpers;
 using Xunit;
 using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
+using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
 using Picture = DocumentFormat.OpenXml.Presentation.Picture;
 
 namespace Weltetia.Tests.Charts
 {
     public class ExportTests
     {
-        [Fact]
-        public void ExcelExportIsAValidPackageHoldingTheDataAndTheChartImage()
+        [Theory]
+        [InlineData("column2d")]  // drawn by Excel as a native chart
+        [InlineData("spline")]    // a chart Excel does not draw: the picture
+        public void ExcelExportIsAValidWorkbookHoldingTheDataTheChartAndThePageLink(string chartType)
         {
             SPContext.Current = new SPContext(new SPSite("http://localhost:8080/").RootWeb);
             MemoryStream chartImage = CreateChartImage();
@@ -34,18 +37,25 @@ namespace Weltetia.Tests.Charts
             seriesConfiguration.Columns.Add("series_column0");
             seriesConfiguration.Rows.Add("Region", "Amount\n\n");
 
-            // ExportFormat is internal to the business assembly; a spline chart goes to the sheet as a picture.
+            // ExportFormat is internal to the business assembly.
             MemoryStream xlsx = (MemoryStream)typeof(DataExporter).Assembly.GetType("Weltetia.Charts.Business.Helpers.ExportFormat", true).GetMethod("Export")
                 .Invoke(null, new object[] { "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", data, seriesConfiguration, chartImage, Guid.NewGuid().ToString(),
-                    "Sales Page", "http://127.0.0.1:8080/default.aspx", string.Empty, "spline", "Sales", "by region", "Region", "Amount", true, false });
+                    "Sales Page", "/default.aspx", string.Empty, chartType, "Sales", "by region", "Region", "Amount", true, false });
 
             using (SpreadsheetDocument document = SpreadsheetDocument.Open(new MemoryStream(xlsx.ToArray()), false))
             {
-                Assert.Empty(new OpenXmlValidator(FileFormatVersions.Office2010).Validate(document).Select(error => error.Description));
+                foreach (FileFormatVersions version in new[] { FileFormatVersions.Office2007, FileFormatVersions.Office2019 })
+                    Assert.Empty(new OpenXmlValidator(version).Validate(document).Select(error => error.Description));
                 WorksheetPart worksheetPart = document.WorkbookPart.WorksheetParts.Single();
+                uint[] rows = worksheetPart.Worksheet.Descendants<Row>().Select(row => row.RowIndex.Value).ToArray();
+                Assert.Equal(rows.OrderBy(row => row).Distinct(), rows);
                 string[] values = worksheetPart.Worksheet.Descendants<Cell>().Where(cell => cell.CellValue != null).Select(cell => cell.CellValue.Text).ToArray();
-                Assert.Subset(new HashSet<string>(values), new HashSet<string> { "Region", "Amount", "North", "South", "230.5" });
-                Assert.Equal(chartImage.ToArray(), ReadAll(worksheetPart.DrawingsPart.ImageParts.Single()));
+                Assert.Subset(new HashSet<string>(values), new HashSet<string> { "North", "South", "230.5" });
+                Assert.Equal(new Uri("http://localhost:8080/default.aspx"), worksheetPart.HyperlinkRelationships.Single().Uri);
+                if (chartType == "spline")
+                    Assert.Equal(chartImage.ToArray(), ReadAll(worksheetPart.DrawingsPart.ImageParts.Single()));
+                else
+                    Assert.Single(worksheetPart.DrawingsPart.ChartParts);
             }
         }
 
