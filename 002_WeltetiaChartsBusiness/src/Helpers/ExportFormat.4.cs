@@ -78,15 +78,13 @@ namespace Weltetia.Charts.Business.Helpers
                     SeriesText seriesText1 = new SeriesText(new StringReference(new Formula(chartAxis[i]._SeriesName)));
                     Values values1 = new Values(new NumberReference(new Formula(chartAxis[i]._ColumnName)));
 
-                    BarChartSeries barChartSeriesX = null;
-
                     if (_2D)
                     {
-                        barChartSeriesX = barChart.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, categoryAxisData1, values1));
+                        barChart.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, categoryAxisData1, values1));
                     }
                     else
                     {
-                        barChartSeriesX = bar3DChart1.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, categoryAxisData1, values1));
+                        bar3DChart1.AppendChild(new BarChartSeries(new Index() { Val = new UInt32Value(seriesCount) }, new Order() { Val = new UInt32Value(seriesCount) }, seriesText1, categoryAxisData1, values1));
                     }
 
                     ++seriesCount;
