@@ -47,6 +47,18 @@ namespace Weltetia.Charts.Business.Helpers
             else
                 _doughnutChart = new DoughnutChart();
 
+            if (Pie)
+            {
+                if (_2D)
+                    _pieChart.Append(new VaryColors() { Val = true });
+                else
+                    _pie3DChart.Append(new VaryColors() { Val = true });
+            }
+            else
+            {
+                _doughnutChart.Append(new VaryColors() { Val = true });
+            }
+
             if (data != null)
             {
                 UInt32 i = 0;
@@ -88,12 +100,14 @@ namespace Weltetia.Charts.Business.Helpers
                                 (new PieChartSeries(new Index() { Val = new UInt32Value(i) },
                                                     new Order() { Val = new UInt32Value(i) },
                                                     seriesText1,
+                                                    categoryAxisData1,
                                                     values1));
                         else
                             pieChartSeries1 = _pie3DChart.AppendChild<PieChartSeries>
                                 (new PieChartSeries(new Index() { Val = new UInt32Value(i) },
                                                     new Order() { Val = new UInt32Value(i) },
                                                     seriesText1,
+                                                    categoryAxisData1,
                                                     values1));
                     }
                     else
@@ -101,9 +115,8 @@ namespace Weltetia.Charts.Business.Helpers
                             (new PieChartSeries(new Index() { Val = new UInt32Value(i) },
                                                 new Order() { Val = new UInt32Value(i) },
                                                 seriesText1,
+                                                categoryAxisData1,
                                                 values1));
-
-                    pieChartSeries1.AppendChild<CategoryAxisData>(categoryAxisData1);
 
                     if (_2D)
                     {
@@ -118,7 +131,7 @@ namespace Weltetia.Charts.Business.Helpers
                         _effectList.Append(_outerShadow);
                         _chartShapeProperties.Append(_effectList);
 
-                        pieChartSeries1.AppendChild<ChartShapeProperties>(_chartShapeProperties);
+                        pieChartSeries1.InsertAfter(_chartShapeProperties, seriesText1);
                     }
                     else
                     {
@@ -155,26 +168,13 @@ namespace Weltetia.Charts.Business.Helpers
                         _chartShapeProperties.Append(scene3DType1);
                         _chartShapeProperties.Append(shape3DType1);
 
-                        pieChartSeries1.AppendChild<ChartShapeProperties>(_chartShapeProperties);
+                        pieChartSeries1.InsertAfter(_chartShapeProperties, seriesText1);
                     }
 
                     if (j == 1)
                         break;
                     i++;
                 }
-            }
-
-            if (Pie)
-            {
-                if (_2D)
-                    _pieChart.Append(new VaryColors() { Val = true });
-                else
-                    _pie3DChart.Append(new VaryColors() { Val = true });
-            }
-            else
-            {
-                _doughnutChart.Append(new VaryColors() { Val = true });
-                _doughnutChart.Append(new HoleSize() { Val = (byte)50 });
             }
 
             DataLabels dataLabels1 = new DataLabels();
@@ -190,9 +190,10 @@ namespace Weltetia.Charts.Business.Helpers
             dataLabels1.Append(showSeriesName1);
             dataLabels1.Append(showPercent1);
 
+            chart.Append(title);
             if (Pie)
             {
-                dataLabels1.Append(new DataLabelPosition() { Val = DataLabelPositionValues.OutsideEnd });
+                dataLabels1.PrependChild(new DataLabelPosition() { Val = DataLabelPositionValues.OutsideEnd });
                 dataLabels1.Append(new ShowLeaderLines() { Val = true });
                 if (_2D)
                 {
@@ -209,6 +210,7 @@ namespace Weltetia.Charts.Business.Helpers
             else
             {
                 _doughnutChart.Append(dataLabels1);
+                _doughnutChart.Append(new HoleSize() { Val = (byte)50 });
                 plotArea.Append(_doughnutChart);
             }
 
@@ -230,11 +232,10 @@ namespace Weltetia.Charts.Business.Helpers
 
             Overlay overlay1 = new Overlay() { Val = false };
 
-            legend1.Append(_chartShapeProperties);
             legend1.Append(legendPosition1);
             legend1.Append(overlay1);
+            legend1.Append(_chartShapeProperties);
 
-            chart.Append(title);
             chart.Append(plotArea);
             chart.Append(legend1);
             chart.AppendChild<PlotVisibleOnly>(new PlotVisibleOnly() { Val = true });
@@ -246,9 +247,9 @@ namespace Weltetia.Charts.Business.Helpers
             _outline.Append(_noFill);
             _chartShapeProperties.Append(_outline);
 
-            chartPart.ChartSpace.Append(_chartShapeProperties);
             chartPart.ChartSpace.Append(editingLanguage);
             chartPart.ChartSpace.Append(chart);
+            chartPart.ChartSpace.Append(_chartShapeProperties);
         }
     }
 }

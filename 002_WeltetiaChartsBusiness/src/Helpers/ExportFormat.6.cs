@@ -37,6 +37,16 @@ namespace Weltetia.Charts.Business.Helpers
             else
             { line3DChart = new DocumentFormat.OpenXml.Drawing.Charts.Line3DChart(); }
             
+            if (_2D)
+            {
+                linechart.Append(new Grouping() { Val = GroupingValues.Standard });
+                linechart.Append(new VaryColors() { Val = true });
+            }
+            else
+            {
+                line3DChart.Append(new Grouping() { Val = GroupingValues.Standard });
+                line3DChart.Append(new VaryColors() { Val = true });
+            }
             if (data != null)
             {
                 UInt32 count = 0;
@@ -53,28 +63,11 @@ namespace Weltetia.Charts.Business.Helpers
                     Values values1 = new Values(new NumberReference() { Formula = new Formula(chartAxis[i]._ColumnName) });
                     LineChartSeries lineChartSeries1;
                     if (_2D)
-                    lineChartSeries1 = linechart.AppendChild<LineChartSeries>(new LineChartSeries(new Index() { Val = new UInt32Value(count) }, new Order() { Val = new UInt32Value(count) }, seriesText, values1));
+                    lineChartSeries1 = linechart.AppendChild<LineChartSeries>(new LineChartSeries(new Index() { Val = new UInt32Value(count) }, new Order() { Val = new UInt32Value(count) }, seriesText, categoryAxisData, values1));
                     else
-                    lineChartSeries1 = line3DChart.AppendChild<LineChartSeries>(new LineChartSeries(new Index() { Val = new UInt32Value(count) }, new Order() { Val = new UInt32Value(count) }, seriesText, values1));
-                    lineChartSeries1.AppendChild<CategoryAxisData>(categoryAxisData);
+                    lineChartSeries1 = line3DChart.AppendChild<LineChartSeries>(new LineChartSeries(new Index() { Val = new UInt32Value(count) }, new Order() { Val = new UInt32Value(count) }, seriesText, categoryAxisData, values1));
                     count += 1;
                 }
-            }
-            if (_2D)
-            {
-                linechart.Append(new Shape() { Val = ShapeValues.Box });
-                linechart.Append(new AxisId() { Val = (uint)74774400 });
-                linechart.Append(new AxisId() { Val = (uint)74775936 });
-                linechart.Append(new AxisId() { Val = (uint)0 });
-                linechart.Append(new VaryColors() { Val = true });
-            }
-            else
-            {
-                line3DChart.Append(new Shape() { Val = ShapeValues.Box });
-                line3DChart.Append(new AxisId() { Val = (uint)74774400 });
-                line3DChart.Append(new AxisId() { Val = (uint)74775936 });
-                line3DChart.Append(new AxisId() { Val = (uint)0 });
-                line3DChart.Append(new VaryColors() { Val = true });
             }
 
 
@@ -98,11 +91,10 @@ namespace Weltetia.Charts.Business.Helpers
             AutoLabeled autoLabeled1 = new AutoLabeled() { Val = true };
             LabelAlignment labelAlignment1 = new LabelAlignment() { Val = LabelAlignmentValues.Center };
             LabelOffset labelOffset1 = new LabelOffset() { Val = (UInt16Value)100U };
-            categoryAxis1.Append(new Title());
-
             categoryAxis1.Append(axisId1);
             categoryAxis1.Append(scaling1);
             categoryAxis1.Append(axisPosition1);
+            categoryAxis1.Append(new Title());
             categoryAxis1.Append(tickLabelPosition1);
             categoryAxis1.Append(crossingAxis1);
             categoryAxis1.Append(crosses1);
@@ -149,11 +141,16 @@ namespace Weltetia.Charts.Business.Helpers
             if (_2D)
             {
                 linechart.Append(dataLabels);
+                linechart.Append(new AxisId() { Val = (uint)74774400 });
+                linechart.Append(new AxisId() { Val = (uint)74775936 });
                 pa.Append(linechart);
             }
             else
             {
                 line3DChart.Append(dataLabels);
+                line3DChart.Append(new AxisId() { Val = (uint)74774400 });
+                line3DChart.Append(new AxisId() { Val = (uint)74775936 });
+                line3DChart.Append(new AxisId() { Val = (uint)0 });
                 pa.Append(line3DChart);
             }
             pa.Append(categoryAxis1);
@@ -180,10 +177,10 @@ namespace Weltetia.Charts.Business.Helpers
             chartShapeProperties1.Append(outline1);
 
             Overlay overlay1 = new Overlay() { Val = false };
-            legend.Append(chartShapeProperties1);
-            legend.Append(overlay1);
             legend.Append(legendPosition1);
             legend.Append(new DocumentFormat.OpenXml.Drawing.Charts.Layout());
+            legend.Append(overlay1);
+            legend.Append(chartShapeProperties1);
 
             PlotVisibleOnly plotVisibleOnly1 = new PlotVisibleOnly() { Val = true };
 
@@ -198,9 +195,9 @@ namespace Weltetia.Charts.Business.Helpers
 
             outline1.Append(noFill1);
             chartShapeProperties1.Append(outline1);
-            chartPart.ChartSpace.Append(chartShapeProperties1);
             chartPart.ChartSpace.Append(el);
             chartPart.ChartSpace.Append(chart);
+            chartPart.ChartSpace.Append(chartShapeProperties1);
         }
     }
 }

@@ -31,6 +31,32 @@ namespace Weltetia.Charts.Business.Helpers
 
             DocumentFormat.OpenXml.Drawing.Charts.BarGrouping barGrouping = new DocumentFormat.OpenXml.Drawing.Charts.BarGrouping() { Val = stacked ? !_100PStacked ? DocumentFormat.OpenXml.Drawing.Charts.BarGroupingValues.Stacked : DocumentFormat.OpenXml.Drawing.Charts.BarGroupingValues.PercentStacked : DocumentFormat.OpenXml.Drawing.Charts.BarGroupingValues.Standard };
 
+            if (_2D)
+            {
+                areaChart.Append(new OpenXmlElement[] { barGrouping });
+                areaChart.Append(new OpenXmlElement[]
+				{
+					new DocumentFormat.OpenXml.Drawing.Charts.VaryColors()
+					{
+						Val = true
+					}
+				});
+            }
+            else
+            {
+                area3DChart.Append(new OpenXmlElement[]
+				{
+					barGrouping
+				});
+                area3DChart.Append(new OpenXmlElement[]
+				{
+					new DocumentFormat.OpenXml.Drawing.Charts.VaryColors()
+					{
+						Val = true
+					}
+				});
+            }
+
             if (data != null)
             {
                 uint x = 0;
@@ -79,6 +105,7 @@ namespace Weltetia.Charts.Business.Helpers
                                 Val = new DocumentFormat.OpenXml.UInt32Value(x)
                             },
                             seriesText1,
+                            categoryAxisData,
                             values1
                         }));
 
@@ -96,95 +123,12 @@ namespace Weltetia.Charts.Business.Helpers
                                 Val = new DocumentFormat.OpenXml.UInt32Value(x)
                             },
                             seriesText1,
+                            categoryAxisData,
                             values1
                         }));
                     }
-                    areaChartSeries1.AppendChild<DocumentFormat.OpenXml.Drawing.Charts.CategoryAxisData>(categoryAxisData);
-
                     ++x;
                 }
-            }
-
-            if (_2D)
-            {
-                areaChart.Append(new OpenXmlElement[] { barGrouping });
-                areaChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.Shape()
-					{
-						Val = DocumentFormat.OpenXml.Drawing.Charts.ShapeValues.Box
-					}
-				});
-                areaChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
-					{
-						Val = 74774400u
-					}
-				});
-                areaChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
-					{
-						Val = 74775936u
-					}
-				});
-                areaChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
-					{
-						Val = 0u
-					}
-				});
-                areaChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.VaryColors()
-					{
-						Val = true
-					}
-				});
-            }
-            else
-            {
-                area3DChart.Append(new OpenXmlElement[]
-				{
-					barGrouping
-				});
-                area3DChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.Shape()
-					{
-						Val = DocumentFormat.OpenXml.Drawing.Charts.ShapeValues.Box
-					}
-				});
-                area3DChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
-					{
-						Val = 74774400u
-					}
-				});
-                area3DChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
-					{
-						Val = 74775936u
-					}
-				});
-                area3DChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
-					{
-						Val = 0u
-					}
-				});
-                area3DChart.Append(new OpenXmlElement[]
-				{
-					new DocumentFormat.OpenXml.Drawing.Charts.VaryColors()
-					{
-						Val = true
-					}
-				});
             }
 
             DocumentFormat.OpenXml.Drawing.Charts.AxisId axisId1 = null;
@@ -212,10 +156,10 @@ namespace Weltetia.Charts.Business.Helpers
             labelAlignment1 = new DocumentFormat.OpenXml.Drawing.Charts.LabelAlignment() { Val = DocumentFormat.OpenXml.Drawing.Charts.LabelAlignmentValues.Center };
             labelOffset1 = new DocumentFormat.OpenXml.Drawing.Charts.LabelOffset() { Val = 100 };
 
-            categoryAxis.Append(new OpenXmlElement[] { new DocumentFormat.OpenXml.Drawing.Charts.Title() });
             categoryAxis.Append(new OpenXmlElement[] { axisId1 });
             categoryAxis.Append(new OpenXmlElement[] { scaling1 });
             categoryAxis.Append(new OpenXmlElement[] { axisPosition1 });
+            categoryAxis.Append(new OpenXmlElement[] { new DocumentFormat.OpenXml.Drawing.Charts.Title() });
             categoryAxis.Append(new OpenXmlElement[] { tickLabelPosition1 });
             categoryAxis.Append(new OpenXmlElement[] { crossingAxis1 });
             categoryAxis.Append(new OpenXmlElement[] { crosses1 });
@@ -274,11 +218,46 @@ namespace Weltetia.Charts.Business.Helpers
             if (_2D)
             {
                 areaChart.Append(new OpenXmlElement[] { dataLabels });
+                areaChart.Append(new OpenXmlElement[]
+				{
+					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
+					{
+						Val = 74774400u
+					}
+				});
+                areaChart.Append(new OpenXmlElement[]
+				{
+					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
+					{
+						Val = 74775936u
+					}
+				});
                 plotArea.Append(new OpenXmlElement[] { areaChart });
             }
             else
             {
                 area3DChart.Append(new OpenXmlElement[] { dataLabels });
+                area3DChart.Append(new OpenXmlElement[]
+				{
+					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
+					{
+						Val = 74774400u
+					}
+				});
+                area3DChart.Append(new OpenXmlElement[]
+				{
+					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
+					{
+						Val = 74775936u
+					}
+				});
+                area3DChart.Append(new OpenXmlElement[]
+				{
+					new DocumentFormat.OpenXml.Drawing.Charts.AxisId()
+					{
+						Val = 0u
+					}
+				});
                 plotArea.Append(new OpenXmlElement[] { area3DChart });
             }
 
@@ -307,10 +286,10 @@ namespace Weltetia.Charts.Business.Helpers
             chartShapeProperties1.Append(new OpenXmlElement[] { outline1 });
             DocumentFormat.OpenXml.Drawing.Charts.Overlay overlay1 = new DocumentFormat.OpenXml.Drawing.Charts.Overlay() { Val = false };
 
-            legend.Append(new OpenXmlElement[] { chartShapeProperties1 });
-            legend.Append(new OpenXmlElement[] { overlay1 });
             legend.Append(new OpenXmlElement[] { legendPosition1 });
             legend.Append(new OpenXmlElement[] { new DocumentFormat.OpenXml.Drawing.Charts.Layout() });
+            legend.Append(new OpenXmlElement[] { overlay1 });
+            legend.Append(new OpenXmlElement[] { chartShapeProperties1 });
 
             DocumentFormat.OpenXml.Drawing.Charts.PlotVisibleOnly plotVisibleOnly1 = new DocumentFormat.OpenXml.Drawing.Charts.PlotVisibleOnly() { Val = true };
 
@@ -327,9 +306,9 @@ namespace Weltetia.Charts.Business.Helpers
             outline1.Append(new OpenXmlElement[] { noFill1 });
             chartShapeProperties1.Append(new OpenXmlElement[] { outline1 });
 
-            chartPart.ChartSpace.Append(new OpenXmlElement[] { chartShapeProperties1 });
             chartPart.ChartSpace.Append(new OpenXmlElement[] { editingLanguage });
             chartPart.ChartSpace.Append(new OpenXmlElement[] { chart });
+            chartPart.ChartSpace.Append(new OpenXmlElement[] { chartShapeProperties1 });
         }
 
         #endregion

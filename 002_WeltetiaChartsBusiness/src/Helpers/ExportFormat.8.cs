@@ -27,12 +27,22 @@ namespace Weltetia.Charts.Business.Helpers
             BubbleChart bubbleChart = null;
 
             if (bubble)
+            {
                 bubbleChart = new BubbleChart();
+                bubbleChart.Append(new OpenXmlElement[] 
+                                      {
+                                          new VaryColors() {Val = true}
+                                      });
+            }
             else
             {
                 scatterChart = new ScatterChart();
                 var scatterStyle = new ScatterStyle { Val = ScatterStyleValues.Line };
                 scatterChart.Append(scatterStyle);
+                scatterChart.Append(new OpenXmlElement[] 
+                                          { 
+                                              new VaryColors() {Val = true}
+                                          });
             }
             if (data != null)
             {
@@ -71,15 +81,13 @@ namespace Weltetia.Charts.Business.Helpers
                         var bubbleChartSeries = bubbleChart.AppendChild(new BubbleChartSeries(
                                                        new Index() { Val = new DocumentFormat.OpenXml.UInt32Value(i) },
                                                        new Order() { Val = new DocumentFormat.OpenXml.UInt32Value(i) },
-                                                       bubbleSize, xvalues, yvalues)
+                                                       seriesText, xvalues, yvalues, bubbleSize)
                                                 );
 
                         bubbleChartSeries.Append(new OpenXmlElement[] 
                                                 {
                                                     new Bubble3D() {Val = DocumentFormat.OpenXml.BooleanValue.FromBoolean(true) }
                                                 });
-
-                        bubbleChartSeries.AppendChild(seriesText);
                     }
                     else
                     {
@@ -93,59 +101,13 @@ namespace Weltetia.Charts.Business.Helpers
                         var scatterChartSeries = scatterChart.AppendChild<ScatterChartSeries>(new ScatterChartSeries(
                                                 new Index() { Val = new DocumentFormat.OpenXml.UInt32Value(i) },
                                                 new Order() { Val = new DocumentFormat.OpenXml.UInt32Value(i) },
-                                                xvalues, yvalues)
+                                                seriesText, chartShapeProperties, xvalues, yvalues)
                                                 );
-                        scatterChartSeries.AppendChild<SeriesText>(seriesText);
-                        scatterChartSeries.Append(new OpenXmlElement[] 
-                                                {
-                                                    chartShapeProperties
-                                                });
                     }
                     i++;
                 }
             }
 
-            if (bubble)
-            {
-                #region axis
-                bubbleChart.Append(new OpenXmlElement[] 
-                                       {
-                                            new AxisId() { Val = 74774400} //x
-                                       });
-                bubbleChart.Append(new OpenXmlElement[] 
-                                       {
-                                           new AxisId() { Val = 74775936} //y
-                                       });
-                bubbleChart.Append(new OpenXmlElement[] 
-                                       {
-                                           new AxisId() { Val = 0} //z
-                                       });
-                bubbleChart.Append(new OpenXmlElement[] 
-                                      {
-                                          new VaryColors() {Val = true}
-                                      });
-                #endregion
-            }
-            else
-            {
-                scatterChart.Append(new OpenXmlElement[] 
-                                        {
-                                            new AxisId() { Val = 74774400} //x
-                                        });
-                scatterChart.Append(new OpenXmlElement[] 
-                                        {
-                                            new AxisId() { Val = 74775936} //y
-                                        });
-                scatterChart.Append(new OpenXmlElement[] 
-                                        {
-                                            new AxisId() { Val = 0} //z
-                                        });
-
-                scatterChart.Append(new OpenXmlElement[] 
-                                          { 
-                                              new VaryColors() {Val = true}
-                                          });
-            }
             AxisId axId = null;
             Scaling scaling = null;
             Orientation orientation = null;
@@ -164,10 +126,10 @@ namespace Weltetia.Charts.Business.Helpers
             crossingAxis = new CrossingAxis() { Val = 74775936 };
             crosses = new Crosses() { Val = CrossesValues.AutoZero };
             CrossBetween crossBetween = new CrossBetween() { Val = CrossBetweenValues.MidpointCategory };
-            valueAxis.Append(new OpenXmlElement[] { new DocumentFormat.OpenXml.Drawing.Charts.Title() });
             valueAxis.Append(new OpenXmlElement[] { axId });
             valueAxis.Append(new OpenXmlElement[] { scaling });
             valueAxis.Append(new OpenXmlElement[] { axisPosition });
+            valueAxis.Append(new OpenXmlElement[] { new DocumentFormat.OpenXml.Drawing.Charts.Title() });
             valueAxis.Append(new OpenXmlElement[] { tickLabelPosition });
             valueAxis.Append(new OpenXmlElement[] { crossingAxis });
             valueAxis.Append(new OpenXmlElement[] { crosses });
@@ -210,11 +172,29 @@ namespace Weltetia.Charts.Business.Helpers
             if (bubble)
             {
                 bubbleChart.Append(new OpenXmlElement[] { groupDataLabels });
+                #region axis
+                bubbleChart.Append(new OpenXmlElement[] 
+                                       {
+                                            new AxisId() { Val = 74774400} //x
+                                       });
+                bubbleChart.Append(new OpenXmlElement[] 
+                                       {
+                                           new AxisId() { Val = 74775936} //y
+                                       });
+                #endregion
                 plotArea.Append(new OpenXmlElement[] { bubbleChart });
             }
             else
             {
                 scatterChart.Append(new OpenXmlElement[] { groupDataLabels });
+                scatterChart.Append(new OpenXmlElement[] 
+                                        {
+                                            new AxisId() { Val = 74774400} //x
+                                        });
+                scatterChart.Append(new OpenXmlElement[] 
+                                        {
+                                            new AxisId() { Val = 74775936} //y
+                                        });
                 plotArea.Append(new OpenXmlElement[] { scatterChart });
             }
             plotArea.Append(new OpenXmlElement[] { valueAxis });
@@ -230,10 +210,10 @@ namespace Weltetia.Charts.Business.Helpers
             outline.Append(outlineFill);
             chartShapeProperties.Append(outline);
             Overlay overlay = new Overlay() { Val = false };
-            legend.Append(new OpenXmlElement[] { chartShapeProperties });
-            legend.Append(new OpenXmlElement[] { overlay });
             legend.Append(new OpenXmlElement[] { legendPosition });
             legend.Append(new OpenXmlElement[] { new Layout() });
+            legend.Append(new OpenXmlElement[] { overlay });
+            legend.Append(new OpenXmlElement[] { chartShapeProperties });
 
             PlotVisibleOnly plotVisibleOnly = new PlotVisibleOnly() { Val = true };
             chart.Append(new OpenXmlElement[] { title });
@@ -247,9 +227,9 @@ namespace Weltetia.Charts.Business.Helpers
             var rectFill = new DocumentFormat.OpenXml.Drawing.NoFill();
             outline.Append(rectFill);
             chartShapeProperties.Append(outline);
-            chartPart.ChartSpace.Append(new OpenXmlElement[] { chartShapeProperties });
             chartPart.ChartSpace.Append(new OpenXmlElement[] { editingLanguage });
             chartPart.ChartSpace.Append(new OpenXmlElement[] { chart });
+            chartPart.ChartSpace.Append(new OpenXmlElement[] { chartShapeProperties });
         }
     }
 }

@@ -30,6 +30,7 @@ namespace Weltetia.Charts.Business.Helpers
             C.RightAngleAxes rightAngleAxes1 = new C.RightAngleAxes() { Val = true };
             view3D1.Append(rightAngleAxes1);
             radarChart1.Append(radarStyle1);
+            radarChart1.Append(new C.VaryColors() { Val = true });
 
             if(data!=null)
             {
@@ -56,16 +57,10 @@ namespace Weltetia.Charts.Business.Helpers
                     radarChart1.AppendChild(new RadarChartSeries(
                                                 new C.Index() { Val = new UInt32Value(j) },
                                                 new C.Order() { Val = new UInt32Value(j) },seriesText1,
-                                                values1)).AppendChild(categoryAxisData1);
+                                                categoryAxisData1, values1));
                 }
             }
 
-            radarChart1.Append(new Shape() { Val = ShapeValues.Box });
-
-            radarChart1.Append(new C.AxisId() { Val = (UInt32Value)74774400U });
-            radarChart1.Append(new C.AxisId() { Val = (UInt32Value)74775936U });
-            radarChart1.Append(new C.AxisId() { Val = (UInt32Value)0U });
-            radarChart1.Append(new C.VaryColors() { Val = true });
 
            
             CategoryAxis categoryAxis1 = new CategoryAxis();
@@ -140,6 +135,8 @@ namespace Weltetia.Charts.Business.Helpers
             dataLabels1.Append(showPercent1);
          
             radarChart1.Append(dataLabels1);
+            radarChart1.Append(new C.AxisId() { Val = (UInt32Value)74774400U });
+            radarChart1.Append(new C.AxisId() { Val = (UInt32Value)74775936U });
 
             plotArea1.Append(new C.Layout());
             plotArea1.Append(radarChart1);
@@ -167,10 +164,10 @@ namespace Weltetia.Charts.Business.Helpers
             chartShapeProperties2.Append(outline1);
             
             Overlay overlay1 = new Overlay() { Val = false };
-            legend1.Append(chartShapeProperties2);
-            legend1.Append(overlay1);
             legend1.Append(legendPosition1);
             legend1.Append(new Layout());
+            legend1.Append(overlay1);
+            legend1.Append(chartShapeProperties2);
 
             PlotVisibleOnly plotVisibleOnly1 = new PlotVisibleOnly() { Val = true };
 
@@ -187,9 +184,9 @@ namespace Weltetia.Charts.Business.Helpers
 
             chartShapeProperties1.Append(outline2);
 
-            chartSpace1.Append(chartShapeProperties1);
             chartSpace1.Append(editingLanguage1);
             chartSpace1.Append(chart2);
+            chartSpace1.Append(chartShapeProperties1);
 
             chartPart.ChartSpace = chartSpace1;           
         }

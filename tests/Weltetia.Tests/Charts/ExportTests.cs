@@ -21,7 +21,12 @@ namespace Weltetia.Tests.Charts
     public class ExportTests
     {
         [Theory]
-        [InlineData("column2d")]  // drawn by Excel as a native chart
+        [InlineData("column2d")]  // drawn by Excel as a native chart, as are the next five
+        [InlineData("pie3d")]
+        [InlineData("line")]
+        [InlineData("stackedarea2d")]
+        [InlineData("radar")]
+        [InlineData("bubble")]
         [InlineData("spline")]    // a chart Excel does not draw: the picture
         public void ExcelExportIsAValidWorkbookHoldingTheDataTheChartAndThePageLink(string chartType)
         {
@@ -35,7 +40,7 @@ namespace Weltetia.Tests.Charts
             DataTable seriesConfiguration = new DataTable();
             seriesConfiguration.Columns.Add("category_column");
             seriesConfiguration.Columns.Add("series_column0");
-            seriesConfiguration.Rows.Add("Region", "Amount\n\n");
+            seriesConfiguration.Rows.Add("Region", "Amount\nRegion\nAmount");  // y, then x and z for the bubble
 
             // ExportFormat is internal to the business assembly.
             MemoryStream xlsx = (MemoryStream)typeof(DataExporter).Assembly.GetType("Weltetia.Charts.Business.Helpers.ExportFormat", true).GetMethod("Export")
