@@ -590,7 +590,7 @@ namespace Weltetia.Charts.Business
                             provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(string.Empty, "currentuser"), string.Empty));
                             break;
                         case ContextualFilterType.CurrentUserProperty:
-                            provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(SharePointUtils.GetUserProperty(SPContext.Current.Web.CurrentUser.LoginName, contextualFilter.UserPropertyToRetrieve), "text"), string.Empty));
+                            provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(SharePointUtils.GetUserProperty(SPContext.Current.Web.CurrentUser.LoginName, contextualFilter.UserPropertyToRetrieve), "Text"), string.Empty));
                             break;
                         case ContextualFilterType.TextQueryString:
                             if (qs != null)
@@ -599,9 +599,9 @@ namespace Weltetia.Charts.Business
                                 if (queryStringParam != null)
                                 {
                                     if (string.IsNullOrEmpty(contextualFilter.QueryStringValuesDelimiter))
-                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(queryStringParam.value, "text"), string.Empty));
+                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.Equal, contextualFilter.ColumnName, new Parameter(queryStringParam.value, "Text"), string.Empty));
                                     else
-                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.IN, contextualFilter.ColumnName, new Parameter(queryStringParam.value.Split(new[] { contextualFilter.QueryStringValuesDelimiter }, StringSplitOptions.RemoveEmptyEntries).ToList(), "text"), string.Empty));
+                                        provider.Configuration.FilterOperations.Add(new Operation(OperationType.IN, contextualFilter.ColumnName, new Parameter(queryStringParam.value.Split(new[] { contextualFilter.QueryStringValuesDelimiter }, StringSplitOptions.RemoveEmptyEntries).ToList(), "Text"), string.Empty));
                                 }
                             }
                             break;

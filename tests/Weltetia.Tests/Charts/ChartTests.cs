@@ -133,6 +133,16 @@ namespace Weltetia.Tests.Charts
         }
 
         [Fact]
+        public void AQueryStringFilterOnAListChartMatchesAValueWithAnAmpersand()
+        {
+            string id = NewListChart(Tuple.Create("R&D", 8.0, DateTime.Today), Tuple.Create("North", 1.0, DateTime.Today));
+            ChartConfiguration chart = new ChartConfigurationManager(true).Get(id);
+            chart.ContextualFilters = new List<ContextualFilter> { new ContextualFilter { Type = ContextualFilterType.TextQueryString, QueryStringParameterName = "region", ColumnName = "Region" } };
+
+            Assert.Equal(new[] { "R&D=8" }, Sets(ChartBuilder.GetXml(chart, false, "", "", "[{\"parameter\":\"region\",\"value\":\"R&D\"}]")));
+        }
+
+        [Fact]
         public void ADashboardDateFilterOnAListChartKeepsEveryChosenMonth()
         {
             string id = NewListChart(Tuple.Create("North", 1.0, new DateTime(2026, 2, 3)), Tuple.Create("South", 2.0, new DateTime(2026, 3, 3)), Tuple.Create("West", 3.0, new DateTime(2026, 4, 28)));
