@@ -78,7 +78,7 @@ namespace Weltetia.Charts
             {
                 ULSLogger.LogException(webPartId, ex, EventType.DashboardFiltersWebRequestHandlerException);
 
-                string errorMessage = ex.Message;
+                string errorMessage = "An unexpected error occurred while processing the request.";
 
                 if (ex is WeltetiaDataSourceException ||
                     ex is WeltetiaDashboardFiltersException)
