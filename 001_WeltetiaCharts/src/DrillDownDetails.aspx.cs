@@ -17,12 +17,14 @@ public class DrillDownDetails : LayoutsPageBase
 
     protected override void OnInit(EventArgs e)
     {
+       base.OnInit(e);
        _chartPanel = (Panel)FindControl("_chartPanel");
        _chartExportPanel = (Panel)FindControl("_chartPanelChartExport");
     }
 
     protected override void OnPreRender(EventArgs e)
     {
+        base.OnPreRender(e);
         RegisterScriptsAndCss();
         _webPartId = Request["webpartid"];
         if (_webPartId == null)
@@ -61,9 +63,9 @@ public class DrillDownDetails : LayoutsPageBase
             HttpUtility.UrlEncode(string.Format("{0}/_layouts/Weltetia/DataParts/Charts/WebService.aspx?method=GetDrillDownChartXml&webPartId={1}&label={2}&value={3}&series={4}&isGetDrillDownGrouping={5}&HostURL={6}",
                                     SharePointUtils.GetCurrentWebSiteUrl(),
                                     _webPartId,
-                                    labelValue,
-                                    valueValue,
-                                    seriesValue,
+                                    HttpUtility.UrlEncode(labelValue),
+                                    HttpUtility.UrlEncode(valueValue),
+                                    HttpUtility.UrlEncode(seriesValue),
                                     getDrillDownGroupingValue,
                                     Request["HostURL"]
                                     )));
