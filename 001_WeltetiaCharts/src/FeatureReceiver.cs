@@ -27,7 +27,7 @@ namespace Weltetia.Charts
         {
             // The lists the charts read and write; the error log's lookups need the chart and
             // provider configuration lists first.
-            using (SPWeb web = GetWeb(properties))
+            SPWeb web = GetWeb(properties);
             {
                 Weltetia.Charts.DAL.MF.CreateLists(web, null);
                 new Weltetia.Charts.DAL.Managers.ActivationManager().CreateList(web);
@@ -37,7 +37,7 @@ namespace Weltetia.Charts
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            using (SPWeb site = GetWeb(properties))
+            SPWeb site = GetWeb(properties);
             {
                 // Matches are copied into a list first, so deleting items does not change the
                 // gallery collection while it is being enumerated. The name test is
