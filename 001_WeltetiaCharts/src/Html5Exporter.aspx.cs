@@ -204,7 +204,7 @@ namespace Weltetia.Charts
             }
 
             //Get Parameters
-            string[] parameters = Request["parameters"].ToString().Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parameters = (Request["parameters"] ?? "").Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
             //Add the same to Exportdata
             foreach (string strValuePair in parameters)
@@ -234,7 +234,7 @@ namespace Weltetia.Charts
 
             // exportformat is compared in lowercase and mapped to the MIME type that drives
             // ProcessChart and setupDownload; xls and xlsx both produce an .xlsx workbook.
-            switch (exportData["exportformat"].ToString().ToLower())
+            switch (Convert.ToString(exportData["exportformat"]).ToLower())
             {
                 case "pdf":
                     exportData["type"] = "application/pdf";
@@ -296,7 +296,9 @@ namespace Weltetia.Charts
                 // "</svg>"), and &nbsp; is replaced because XML, unlike HTML, does not define that
                 // entity, so an SVG parser would reject it.
                 svg = exportData["svg"].ToString();
-                svg = svg.Substring(0, svg.IndexOf("</svg>") + 6);
+                int svgEnd = svg.IndexOf("</svg>");
+                if (svgEnd >= 0)
+                    svg = svg.Substring(0, svgEnd + 6);
                 svg = svg.Replace("&nbsp;", " ");
 
                 exportData["svg"] = svg;
@@ -360,7 +362,7 @@ namespace Weltetia.Charts
                     // not a readable image, which Page_Load turns into the error log; the Image
                     // itself is discarded, and because setupDownload uses WriteTo, the stream
                     // position it leaves does not matter.
-                    Image.FromStream(exportObj, true);
+                    using (Image.FromStream(exportObj, true)) { }
                 }
                 if (ProcessPdf)
                 {
