@@ -108,7 +108,7 @@ namespace Weltetia.Charts
         protected Image imgDrillChartType;
         protected Label labelActivation;
         protected Panel EditChartContainer;
-        private static int webPartConnectionCounter;
+        private int webPartConnectionCounter;
         private HttpCookie cookie;
         private IWebPartTable _tableProvider;
         private IDictionary _filterFields;
@@ -739,7 +739,7 @@ namespace Weltetia.Charts
         {
             string chartPanelRealID = ChartPanelID + "Chart";
             StringBuilder script = new StringBuilder();
-            string ChartId = "chart_" + DateTime.Now.Ticks.ToString("x");
+            string ChartId = "chart_" + Guid.NewGuid().ToString("N");
             string WebURL = SharePointUtils.GetCurrentWebSiteUrl();
 
             script.Append(GetHeightScript(configuration));
