@@ -242,6 +242,7 @@ namespace Weltetia.Charts.Business.Helpers
             }
             catch (InvalidOperationException)
             {
+                throw;
             }
 
             return ExportFormat.Export(this.Type, serviceDate, filterTable, chartImage, this.WebPartId, this.PageTitle, this.URL, this.FilterParameters, this.ChartType, this.ChartTitle, this.ChartSubTitle, this.ChartXAxisTitle, this.ChartPrimaryYAxisTitle, this.RotateHorzXAxisTitle, this.RotateHorzYAxisTitle);
