@@ -14,15 +14,15 @@ namespace Weltetia.Common.Utils
              {
                  "System.Decimal",
                  "System.Double",
-                 "System.Single",
-                 "System.Byte"
+                 "System.Single"
              });
 
         private static readonly List<string> IntegerType = new List<string>(new[]
              {
                  "System.Int16",
                  "System.Int32",
-                 "System.Int64"
+                 "System.Int64",
+                 "System.Byte"
              });
 
         private static readonly List<string> DateTimeType = new List<string>(new[]
