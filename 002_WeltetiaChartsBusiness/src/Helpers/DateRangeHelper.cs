@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Weltetia.Charts.DAL;
 using Weltetia.Charts.DAL.Operations;
@@ -46,16 +47,16 @@ namespace Weltetia.Charts.Business.Helpers
                     startDate = today.Date.AddDays(-quantity);
                     break;
                 case "Week(s) (Sun-Sat)":
-                    startDate = WeekSunStartDate(today, quantity);
+                    startDate = WeekSunStartDate(today.Date, quantity);
 
                     break;
                 case "Week(s) (Mon-Sun)":
-                    startDate = WeekMonStartDate(today, quantity);
+                    startDate = WeekMonStartDate(today.Date, quantity);
 
                     break;
                 case "Business week(s) (Mon-Fri)":
                     int nextWeek = (int)today.DayOfWeek == 0 ? quantity : quantity - 1;
-                    startDate = today.AddDays(-(int)today.DayOfWeek + 1 - (nextWeek) * 7);
+                    startDate = today.Date.AddDays(-(int)today.DayOfWeek + 1 - (nextWeek) * 7);
                     if (today.DayOfWeek == DayOfWeek.Saturday)
                     {
                         endDate = today.AddDays(-1);
@@ -67,11 +68,11 @@ namespace Weltetia.Charts.Business.Helpers
 
                     break;
                 case "Month(s)":
-                    startDate = GetMonthStart(today, quantity);
+                    startDate = GetMonthStart(today.Date, quantity);
 
                     break;
                 case "Quarter(s)":
-                    startDate = GetQuarterStartDate(today, quantity);
+                    startDate = GetQuarterStartDate(today.Date, quantity);
 
                     break;
                 case "Year(s)":
@@ -186,11 +187,11 @@ namespace Weltetia.Charts.Business.Helpers
                 DateTime today = DateTime.Now;
                 if ((int)today.DayOfWeek == 0)
                 {
-                    startDate = today.AddDays(-6);
+                    startDate = today.Date.AddDays(-6);
                 }
                 else
                 {
-                    startDate = today.AddDays(-(int)today.DayOfWeek + 1);
+                    startDate = today.Date.AddDays(-(int)today.DayOfWeek + 1);
                 }
 
                 DateTime endDate;
@@ -331,9 +332,9 @@ namespace Weltetia.Charts.Business.Helpers
 
 
                 if (!isStartDate)
-                    return GetQuarterEndDate(DateTime.Now, quantity);
+                    return GetQuarterEndDate(DateTime.Now.Date, quantity);
 
-                return GetQuarterStartDate(DateTime.Now, quantity);
+                return GetQuarterStartDate(DateTime.Now.Date, quantity);
             }
 
             if (timeRange.Equals("This Quarter"))
@@ -341,9 +342,9 @@ namespace Weltetia.Charts.Business.Helpers
 
 
                 if (!isStartDate)
-                    return GetQuarterEndDate(DateTime.Now, quantity);
+                    return GetQuarterEndDate(DateTime.Now.Date, quantity);
 
-                return GetQuarterStartDate(DateTime.Now, quantity);
+                return GetQuarterStartDate(DateTime.Now.Date, quantity);
             }
 
             if (timeRange.Equals("This Year"))
@@ -612,8 +613,8 @@ namespace Weltetia.Charts.Business.Helpers
                 operation.Parameter.ValueType = baseFilterOperation.Parameter.ValueType;
                 operation.Parameter.Name = baseFilterOperation.Parameter.Name;
 
-                operation.Parameter.Value1 = startDate.ToString("MM/dd/yyyy");
-                operation.Parameter.Value2 = endDate.ToString("MM/dd/yyyy");
+                operation.Parameter.Value1 = startDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+                operation.Parameter.Value2 = endDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
                 retValue.Add(operation);
             }
