@@ -28,7 +28,9 @@ namespace Weltetia.Charts.Business.Helpers
                     using (SPWeb currentWeb = site.RootWeb)
                     {
                         web = currentWeb;
-                        spList = (currentWeb.Lists["WeltetiaCharts_ErrorLog"] == null ? null : currentWeb.Lists["WeltetiaCharts_ErrorLog"]);
+                        spList = currentWeb.Lists.TryGetList("WeltetiaCharts_ErrorLog");
+                        debugInfo.Append(GetLastEntriesFromSPList(spList, 5, web));
+                        debugInfo.AppendLine();
                     }
                 }
             }
@@ -39,13 +41,12 @@ namespace Weltetia.Charts.Business.Helpers
                     using (SPWeb currentWeb = site.RootWeb)
                     {
                         web = currentWeb;
-                        spList = (currentWeb.Lists["WeltetiaCharts_ErrorLog"] == null ? null : currentWeb.Lists["WeltetiaCharts_ErrorLog"]);
+                        spList = currentWeb.Lists.TryGetList("WeltetiaCharts_ErrorLog");
+                        debugInfo.Append(GetLastEntriesFromSPList(spList, 5, web));
+                        debugInfo.AppendLine();
                     }
                 }
             }
-            debugInfo.Append(GetLastEntriesFromSPList(spList, 5, web));
-            debugInfo.AppendLine();
-
             debugInfo.Append(GetChartXMLInfo(webPartId));
             debugInfo.AppendLine();
 
@@ -103,6 +104,8 @@ namespace Weltetia.Charts.Business.Helpers
                             var chartConfiguration = GetItemContainingValue(web.Lists["WeltetiaCharts_ChartConfiguration"],
                             "WebPartId", chartConfigLookupValue);
 
+                            if (chartConfiguration != null)
+                            {
                             debugInfo.AppendLine("Chart Configuration: ");
                             debugInfo.AppendLine("   WebPartId: " + chartConfiguration["WebPartId"]?.ToString());
                             debugInfo.AppendLine("   Settings: " + chartConfiguration["Settings"]?.ToString());
@@ -125,6 +128,7 @@ namespace Weltetia.Charts.Business.Helpers
                             debugInfo.AppendLine("   GroupDatesBy: " + chartConfiguration["GroupDatesBy"]?.ToString());
 
                             debugInfo.AppendLine();
+                            }
                         }
                     }
 
