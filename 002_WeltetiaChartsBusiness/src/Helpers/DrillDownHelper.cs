@@ -104,7 +104,8 @@ namespace Weltetia.Charts.Business.Helpers
             if (dataset == null)
             {
                 dataset = configuration.DataSets.FirstOrDefault(i =>
-                 provider.Configuration.GroupBy.Functions.FirstOrDefault(ii => string.Format("{0} ({1})", ii.ColumnName, ii.Function.ToString()).Equals(series)) != null);
+                 provider.Configuration.GroupBy.Functions.FirstOrDefault(ii => ii.ColumnName == i.ColumnName && string.Format("{0} ({1})", ii.ColumnName, ii.Function.ToString()).Equals(series)) != null);
+                seriesIndex = configuration.DataSets.IndexOf(dataset);
             }
 
             configuration.DataSets.Clear();
@@ -126,7 +127,7 @@ namespace Weltetia.Charts.Business.Helpers
                     });
                 }
 
-                drillDownbyColumnValue = mulitleveldrilldownlist.FirstOrDefault(i => i.Order == Level);
+                drillDownbyColumnValue = mulitleveldrilldownlist.FirstOrDefault(i => i.Order == Level) ?? new MultilevelDrillDown();
 
                 if (drillDownbyColumnValue.Order == 0)
                     drillDownbyColumnValue.ColumnName = configuration.DrillDown.GroupBy;
@@ -186,7 +187,7 @@ namespace Weltetia.Charts.Business.Helpers
                     });
                 }
 
-                drillDownByColumnValue = multileveldrilldownlist.FirstOrDefault(i => i.Order == Level);
+                drillDownByColumnValue = multileveldrilldownlist.FirstOrDefault(i => i.Order == Level) ?? new MultilevelDrillDownDateTime();
                 if (isXml && drillDownByColumnValue.Order == -1) //Last level is reached, and no charting is required
                     return "<chart />";
 
