@@ -116,6 +116,13 @@ namespace Weltetia.Charts.Business.Helpers
                 }
             }
 
+            if (RowLimit > 0 && dtData != null)
+            {
+                while (dtData.Rows.Count > RowLimit)
+                {
+                    dtData.Rows.RemoveAt(dtData.Rows.Count - 1);
+                }
+            }
             return dtData;
         }
 
