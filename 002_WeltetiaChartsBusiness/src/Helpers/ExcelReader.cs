@@ -591,7 +591,7 @@ namespace Weltetia.Charts.Business.Helpers
                         {
                             // Unlike the row test, IsNull matches only DBNull cells, so a column
                             // holding empty strings is kept.
-                            if (sourceDataTable.AsEnumerable().All(dr => dr.IsNull(column)))
+                            if (sourceDataTable.Rows.Count > 0 && sourceDataTable.AsEnumerable().All(dr => dr.IsNull(column)))
                             {
                                 sourceDataTable.Columns.Remove(column);
                                 break;
@@ -640,7 +640,7 @@ namespace Weltetia.Charts.Business.Helpers
                     {
                         if (columnNames[j] == columnNames[i])
                         {
-                            columnNames[i] = string.Format(columnNames[j] + " (Col-{0})", (i + 1).ToString());
+                            columnNames[i] = string.Format("{0} (Col-{1})", columnNames[j], (i + 1).ToString());
                         }
                     }
                 }
