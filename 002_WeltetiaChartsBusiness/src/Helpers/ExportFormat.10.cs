@@ -1,6 +1,7 @@
 using System.Linq;
 using System;
 using System.Data;
+using System.Globalization;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -83,7 +84,7 @@ namespace Weltetia.Charts.Business.Helpers
 
                     // Insert cell value
                     cellValue = new CellValue();
-                    cellValue.Text = dr[colInx].ToString();
+                    cellValue.Text = cell.DataType.Value == CellValues.Number ? n.ToString("R", CultureInfo.InvariantCulture) : dr[colInx].ToString();
 
                     cell.Append(cellValue);
                     row.Append(cell);
