@@ -12,7 +12,7 @@ namespace Weltetia.Charts.Business.Helpers
     {
         public static DataTable CopyToDataTableWithColumnCaption(this DataRow[] data, IList<DataColumnDefinition> columns)
         {
-            DataTable result = data.CopyToDataTable();
+            DataTable result = data.Length > 0 ? data.CopyToDataTable() : new DataTable();
             
             foreach (DataColumn column in result.Columns)
             {
