@@ -179,26 +179,27 @@ namespace Weltetia.Charts.Business.Helpers
 
             foreach (var pair in child)
             {
-                // The key from json1 is passed as it stands, and each helper adds its own
-                // underscore before matching or adding it. For example, key "title" is looked up
-                // and written as "_title" in json2.
-                if (AttributeExists(json2, pair.Key))
+                // The key from json1 loses one leading underscore here, and each helper adds its
+                // own underscore before matching or adding it. For example, keys "_title" and
+                // "title" are both looked up and written as "_title" in json2.
+                string key = pair.Key.StartsWith("_") ? pair.Key.Substring(1) : pair.Key;
+                if (AttributeExists(json2, key))
                 {
                     if (pair.Value.Type == JTokenType.String)
                     {
-                        json2 = ReplaceAttributeValue(json2, (string)pair.Key.ToString(), (string)pair.Value);
+                        json2 = ReplaceAttributeValue(json2, key, (string)pair.Value);
                     }
                     else
                     {
-                        json2 = ReplaceAttributeValue(json2,(string) pair.Key.ToString(),(string)pair.Value.ToString());
+                        json2 = ReplaceAttributeValue(json2, key,(string)pair.Value.ToString());
                     }
                 }
                 else
                 {
                     if (pair.Value.Type == JTokenType.String)
-                        json2 = AddAttribute(json2, (string)pair.Key.ToString(), (string)pair.Value);
+                        json2 = AddAttribute(json2, key, (string)pair.Value);
                     else
-                        json2 = AddAttribute(json2, (string)pair.Key.ToString(),(string) pair.Value.ToString());
+                        json2 = AddAttribute(json2, key,(string) pair.Value.ToString());
                 }
             }
             return json2;
@@ -216,7 +217,9 @@ namespace Weltetia.Charts.Business.Helpers
             // Reads only the root, by the exact key with no underscore added, and ignores any
             // "chart" wrapper. Only string and integer values give a result; anything else gives
             // null.
-            JValue typeToken =(JValue) JObject.Parse(json)[attribute];
+            JValue typeToken = JObject.Parse(json)[attribute] as JValue;
+            if (typeToken == null)
+                return null;
             if (typeToken.Type == JTokenType.String)
             {
                 attribVal = (string)((JValue)typeToken).Value;
