@@ -320,14 +320,14 @@ namespace Weltetia.Charts.Business.Helpers
                             // Empty text becomes DBNull, and other text goes through
                             // DateTimeHelper.ParseTime. An exception from a later row goes to the
                             // outer catch with this column only partly converted.
-                            table.Rows[index][column.ColumnName] = (string.IsNullOrEmpty((string)table.Rows[index][tempName])) ? DBNull.Value : (object)(DateTimeHelper.ParseTime(table.Rows[index][tempName]));
+                            table.Rows[index][column.ColumnName] = (string.IsNullOrEmpty(table.Rows[index][tempName] as string)) ? DBNull.Value : (object)(DateTimeHelper.ParseTime(table.Rows[index][tempName]));
                         }
                         else
                         {
                             // Numbers are parsed with the invariant culture and NumberStyles.Any,
                             // so "1,234.5" gives 1234.5. A failed parse gives DBNull instead of an
                             // error.
-                            table.Rows[index][column.ColumnName] = (string.IsNullOrEmpty((string)table.Rows[index][tempName])) ? DBNull.Value : (double.TryParse(table.Rows[index][tempName].ToString(), NumberStyles.Any, numFormat, out doubleValue)) ? (object)doubleValue : (object)DBNull.Value;
+                            table.Rows[index][column.ColumnName] = (string.IsNullOrEmpty(table.Rows[index][tempName] as string)) ? DBNull.Value : (double.TryParse(table.Rows[index][tempName].ToString(), NumberStyles.Any, numFormat, out doubleValue)) ? (object)doubleValue : (object)DBNull.Value;
                         }
                     }
                     // The caption is copied before the temporary column is dropped, so the
