@@ -74,7 +74,7 @@ namespace Weltetia.Charts.Business.Helpers
             }
             catch (Exception ex)
             {
-                throw new WeltetiaChartsException(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_UnabletoConnectList"), ex.InnerException);
+                throw new WeltetiaChartsException(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_UnabletoConnectList"), ex);
             }
 
         }
