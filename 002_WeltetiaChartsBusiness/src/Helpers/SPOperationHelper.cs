@@ -46,6 +46,7 @@ namespace Weltetia.Charts.Business.Helpers
                         subSites.Add(new SubSite(rootWeb.ID.ToString(), webUrl));
 
                         foreach (Microsoft.SharePoint.SPWeb web in rootWeb.Webs)
+                        using (web)
                         {
                             loginName = string.Empty;
                             try
@@ -58,7 +59,7 @@ namespace Weltetia.Charts.Business.Helpers
                             }
                             if (web.DoesUserHavePermissions(loginName, Microsoft.SharePoint.SPBasePermissions.ViewListItems | Microsoft.SharePoint.SPBasePermissions.ViewPages))
                             {
-                                webUrl = web.ServerRelativeUrl.Replace(spSite.ServerRelativeUrl, "").Trim();
+                                webUrl = web.ServerRelativeUrl.Substring(spSite.ServerRelativeUrl.TrimEnd('/').Length).Trim();
                                 webUrl = String.IsNullOrEmpty(webUrl) ? "/" : webUrl;
                                 subSites.Add(new SubSite(web.ID.ToString(), webUrl));
                             }
@@ -72,7 +73,7 @@ namespace Weltetia.Charts.Business.Helpers
         public static IList<SPOperationEntity> GetSubSites()
         {
 
-            subSites = new List<SPOperationEntity>();
+            IList<SPOperationEntity> subSites = new List<SPOperationEntity>();
 
             var webApplication = Microsoft.SharePoint.SPContext.Current.Site.WebApplication;
             var site = Microsoft.SharePoint.SPContext.Current.Site;
@@ -95,6 +96,7 @@ namespace Weltetia.Charts.Business.Helpers
                 finally
                 {
                     Microsoft.SharePoint.SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+                    siteCollection.Dispose();
                 }
             }
 
@@ -171,6 +173,7 @@ namespace Weltetia.Charts.Business.Helpers
                     {
                         siteCollection.CatchAccessDeniedException = catchAccessDeniedException;
                         Microsoft.SharePoint.SPSecurity.CatchAccessDeniedException = spsCatchAccessDeniedException;
+                        siteCollection.Dispose();
                     }
                 }
             });
