@@ -37,6 +37,11 @@ namespace Weltetia.Common.Utils.JSONConverter
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Date)
+            {
+                return reader.Value is DateTimeOffset ? ((DateTimeOffset)reader.Value).DateTime : reader.Value;
+            }
+
             if (reader.TokenType != JsonToken.String)
             {
                 throw new Exception(
