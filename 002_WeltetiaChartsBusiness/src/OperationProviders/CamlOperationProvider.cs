@@ -145,7 +145,7 @@ namespace Weltetia.Charts.Business.OperationProviders
         {
             string result = string.Empty;
 
-            if (operation.Parameter.ValueType.Equals("user", StringComparison.OrdinalIgnoreCase))
+            if (operation.Parameter.ValueType.Equals("user", StringComparison.OrdinalIgnoreCase) && operation.Parameter.Values.Count > 0)
             {
                 result = this.GetUserFilterCAML(operation.ColumnName, operation.Parameter.Values[0]);
 
@@ -381,7 +381,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                     if (DateTime.TryParseExact(value, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
                     {
                         string camlValue = SPUtility.CreateISO8601DateTimeFromSystemDateTime(DateTimeHelper.GetClientDateTime(value));
-                        caml.Add(CAML.Value("Date/Time", camlValue));
+                        caml.Add(CAML.Value("DateTime", camlValue));
                     }
                     else if (DateTime.TryParseExact(value, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
                     {
