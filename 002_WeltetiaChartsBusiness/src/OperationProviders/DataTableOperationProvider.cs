@@ -355,13 +355,21 @@ namespace Weltetia.Charts.Business.OperationProviders
                             filterDate.ToString(), toDate.ToString());
                     }
                 }
-                filter.Remove(filter.Length - 4, 4);
+                if (formattedValues.Count > 0)
+                {
+                    filter.Remove(filter.Length - 4, 4);
+                }
+                else
+                {
+                    filter.Append("1 = 0");
+                }
                 filter.Append(") ");
             }
             else
             {
                 filter.AppendFormat(" ({0} IN ({1})) ", columnName,
-                    String.Join(",", formattedValues.Select(x => String.Format("{0}{1}", ParameterPrefix, x))
+                    String.Join(",", formattedValues.Select(x => String.Format("{0}{1}", ParameterPrefix,
+                        IsStringTypeFilter(operation.Parameter.ValueType) ? x : FormatRangeValue(operation, x)))
                     .ToArray()));
             }
 
