@@ -64,7 +64,7 @@ namespace Weltetia.Charts.Business.OperationProviders {
             for (int i = 1; i < components.Count; i++) {
                 sb.Append(GetOrOperation(ProcessOperation(components[i])));
             }
-            return sb.ToString();
+            return components.Count > 1 ? "(" + sb.ToString() + ")" : sb.ToString();
         }
 
         protected virtual string DateHierarchical(Operation operation) {
@@ -74,7 +74,7 @@ namespace Weltetia.Charts.Business.OperationProviders {
             for (int i = 1; i < components.Count; i++) {
                 sb.Append(GetOrOperation(ProcessOperation(components[i])));
             }
-            return sb.ToString();
+            return components.Count > 1 ? "(" + sb.ToString() + ")" : sb.ToString();
         }
 
         public abstract string GetCombineOperation(string operation);
