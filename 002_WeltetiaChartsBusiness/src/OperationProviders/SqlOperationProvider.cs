@@ -264,8 +264,16 @@ namespace Weltetia.Charts.Business.OperationProviders
                     }
                 }
 
-                // remove last " or " separator
-                sb.Remove(sb.Length - 4, 4).Append(") ");
+                if (formattedValues.Count > 0)
+                {
+                    // remove last " or " separator
+                    sb.Remove(sb.Length - 4, 4);
+                }
+                else
+                {
+                    sb.Append("1 = 0");
+                }
+                sb.Append(") ");
             }
             else
             {
