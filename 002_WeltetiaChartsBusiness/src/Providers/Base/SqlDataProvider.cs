@@ -523,7 +523,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 {
                     if (consumedWebPartConnection != null && consumedWebPartConnection.Count > 0)
                     {
-                        dataTable = dt.Select(this.ModifyQueryForConsumer(dt, consumedWebPartConnection)).CopyToDataTable();
+                        dataTable = CopyRowsOrEmpty(dt.Select(this.ModifyQueryForConsumer(dt, consumedWebPartConnection)), dt);
                     }
                     else
                     {
@@ -537,7 +537,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                         where = "(" + where + ") AND " + this.ModifyQueryForConsumer(dt, consumedWebPartConnection);
                     }
 
-                    dataTable = dt.Select(where).CopyToDataTable();
+                    dataTable = CopyRowsOrEmpty(dt.Select(where), dt);
                 }
 
                 if (this.Configuration.FilterOperations.Count > 0 && this.Configuration.FilterOperations[0].AddEmptyRecords)
@@ -653,7 +653,7 @@ namespace Weltetia.Charts.Business.Providers.Base
 
                     orderByQuery = string.IsNullOrEmpty(Sort)
                                     ? string.Empty
-                                    : string.Format(" order by {0}{1}", orderBy, Sort);
+                                    : string.Format(" order by {0}{1}", this.GetFormattedColumnName(orderBy), Sort);
                 }
                 if (includeFiltering) filterQuery = this.BuildCombinedWhereFilter((string)this.ApplyParameters(this.BuildWehereQuery(ChartConfiguration)), null);
 
@@ -778,7 +778,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                     where = DataTableOp.ApplyParameter(where);
                 }
 
-                dataTable = dt.Select(where).CopyToDataTable();
+                dataTable = CopyRowsOrEmpty(dt.Select(where), dt);
 
                 if (this.Configuration.FilterOperations.Count > 0 && this.Configuration.FilterOperations[0].AddEmptyRecords)
                 {
@@ -1032,6 +1032,10 @@ namespace Weltetia.Charts.Business.Providers.Base
                                 param = param + ".0";
                             }
                         }
+                        else
+                        {
+                            param = string.Format("'{0}'", XMLHelper.XmlDecode(confParam.Value1).Replace("'", "''"));
+                        }
 
                         query = query.Replace(confParam.Name, param);
                     }
@@ -1191,8 +1195,8 @@ namespace Weltetia.Charts.Business.Providers.Base
 
         private static string GetAllowedQuery(string query)
         {
-            var newQuery = string.Format(" {0} ", query).ToLowerInvariant();
-            if (newQuery.Contains(" delete ") || newQuery.Contains(" drop ") || newQuery.Contains(" alter ") || newQuery.Contains(" update ") || newQuery.Contains(" create ") || newQuery.Contains(" insert "))
+            var newQuery = string.Format(" {0} ", ClearSeperator(query)).ToLowerInvariant();
+            if (newQuery.Contains(" delete ") || newQuery.Contains(" drop ") || newQuery.Contains(" alter ") || newQuery.Contains(" update ") || newQuery.Contains(" create ") || newQuery.Contains(" insert ") || newQuery.Contains(" exec ") || newQuery.Contains(" execute ") || newQuery.Contains(" truncate "))
             {
                 throw new ArgumentException(Weltetia.Charts.DAL.ChartsLocalizationHelper.Settings.GetLocalizedCommonString("WPArguemntErrorInvalidQuery"));
             }
@@ -1266,7 +1270,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                             if (this.Configuration.FilterOperations[i].Type == OperationType.NotEqual)
                             {
                                 query = string.Format(
-                                    "({0} is not null or {0} != '')",
+                                    "({0} is not null and {0} != '')",
                                     this.GetFormattedColumnName(this.Configuration.FilterOperations[i].ColumnName));
                             }
                             else
@@ -1480,9 +1484,14 @@ namespace Weltetia.Charts.Business.Providers.Base
             throw new FormatException(string.Format("The value '{0}' is not a valid number.", text));
         }
 
-        private string ClearSeperator(string inputString)
+        private static string ClearSeperator(string inputString)
         {
             return Regex.Replace(inputString, "\\t|\\n|\\r", " ");
+        }
+
+        private static DataTable CopyRowsOrEmpty(DataRow[] rows, DataTable source)
+        {
+            return rows.Length > 0 ? rows.CopyToDataTable() : source.Clone();
         }
 
         private DataTable GetCustomQueryData(string query)
@@ -1556,7 +1565,7 @@ namespace Weltetia.Charts.Business.Providers.Base
 
         private string GetOrclTopSmallPercentQuery()
         {
-            return "select * from ({0}) where rownum <= case round(" + ((double)this.Configuration.TopOperation.TopValue / 100).ToString() + " * " + "(select count(1) from ({0}))) " + "when 0 then 1 else round(" + ((double)this.Configuration.TopOperation.TopValue / 100).ToString() + " * " + "(select count(1) from ({0}))) " + "end";
+            return "select * from ({0}) where rownum <= case round(" + ((double)this.Configuration.TopOperation.TopValue / 100).ToString(CultureInfo.InvariantCulture) + " * " + "(select count(1) from ({0}))) " + "when 0 then 1 else round(" + ((double)this.Configuration.TopOperation.TopValue / 100).ToString(CultureInfo.InvariantCulture) + " * " + "(select count(1) from ({0}))) " + "end";
         }
     }
 }
