@@ -132,8 +132,8 @@ namespace Weltetia.Charts.Business.Providers
                     if (part.AllowConnect && SupportedWebPartTypes.Contains(part.GetType().Name))
                     {
                         result.Add(new Instance(part.DisplayTitle, part.ID));
-                        part.Dispose();
                     }
+                    part.Dispose();
                 }
 
                 foreach (SPWebPartConnection conn in manager.SPWebPartConnections)
@@ -300,6 +300,8 @@ namespace Weltetia.Charts.Business.Providers
             IFilterCollection filters = entityDefinition.GetDefaultFinderFilters();
             IEntityInstanceEnumerator entitiesEnumerator = entityDefinition.FindFiltered(filters, lobSystemInstance);
 
+            try
+            {
             if (entitiesEnumerator.MoveNext())
             {
                 foreach (DataColumn column in entitiesEnumerator.Current.EntityAsDataTable.Columns)
@@ -310,6 +312,11 @@ namespace Weltetia.Charts.Business.Providers
             else
             {
                 throw new Exception(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_RemoteserverNodata"));
+            }
+            }
+            finally
+            {
+                entitiesEnumerator.Close();
             }
 
             if (dataTable.Columns.Contains("BdcIdentity") && dataTable.Columns.CanRemove(dataTable.Columns["BdcIdentity"]))
@@ -365,7 +372,11 @@ namespace Weltetia.Charts.Business.Providers
         {
             DataTable result;
             SPQuery query = new SPQuery();
-            viewDef.Descendants("RowLimit").FirstOrDefault().Value = list.ItemCount.ToString();
+            XElement rowLimit = viewDef.Descendants("RowLimit").FirstOrDefault();
+            if (rowLimit != null)
+            {
+                rowLimit.Value = list.ItemCount.ToString();
+            }
 
             query.ViewXml = viewDef.ToString();
 
