@@ -62,7 +62,8 @@ namespace Weltetia.Charts.Business.Providers
             query = (String)ApplyParameters(query);
 
             Configuration.Type = savedValue;
-            return dt.Select(query).CopyToDataTable();
+            var rows = dt.Select(query);
+            return rows.Length > 0 ? rows.CopyToDataTable() : dt.Clone();
         }
 
         protected override DataTable RetrieveData()
@@ -73,7 +74,7 @@ namespace Weltetia.Charts.Business.Providers
                 {
                     string csvDataFromConnection=null;
 
-                    if (Configuration.Connection != null)
+                    if (!string.IsNullOrEmpty(Configuration.Connection))
                     {
                         csvDataFromConnection = DownloadFile(Configuration.Connection, Configuration.Login, Configuration.Password);
                     }
@@ -171,6 +172,7 @@ namespace Weltetia.Charts.Business.Providers
                         }
                         catch
                         {
+                            if (Request is HttpWebRequest) throw;
                             try
                             {
                                 using (new Impersonator(userName, userDomain, password, LogonType.LOGON32_LOGON_NEW_CREDENTIALS, LogonProvider.LOGON32_PROVIDER_WINNT50))
