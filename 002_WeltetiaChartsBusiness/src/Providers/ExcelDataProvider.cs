@@ -85,7 +85,7 @@ namespace Weltetia.Charts.Business.Providers
                     }
                     else
                     {
-                        infoResponse = new InfoResponse(false, e.ToString() + "   _______HERE");                    
+                        infoResponse = new InfoResponse(false, e.Message);
                     }
             }
 
