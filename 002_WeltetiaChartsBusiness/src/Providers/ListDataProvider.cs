@@ -124,6 +124,8 @@ namespace Weltetia.Charts.Business.Providers
                                 break;
                         }
 
+                        try
+                        {
                         SPList list = web.Lists[listID];
                         SPUser user = null;
                         string loginName = string.Empty;
@@ -148,8 +150,19 @@ namespace Weltetia.Charts.Business.Providers
                             }
                         }
 
-                        web.Dispose();
-                        site.Dispose();
+                        }
+                        finally
+                        {
+                            if (web != null)
+                            {
+                                web.Dispose();
+                            }
+
+                            if (site != null)
+                            {
+                                site.Dispose();
+                            }
+                        }
                     });
             return views;
         }
@@ -634,8 +647,15 @@ namespace Weltetia.Charts.Business.Providers
             }
             finally
             {
-                site.Dispose();
-                web.Dispose();
+                if (site != null)
+                {
+                    site.Dispose();
+                }
+
+                if (web != null)
+                {
+                    web.Dispose();
+                }
             }
                  
             return folderList;
@@ -680,12 +700,12 @@ namespace Weltetia.Charts.Business.Providers
 
                     if (!list.DoesUserHavePermissions(user, SPBasePermissions.ViewListItems))
                     {
-                        throw new WeltetiaChartAccessDeniedException(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_ListAccessDenied ") + list.Title);
+                        throw new WeltetiaChartAccessDeniedException(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_ListAccessDenied") + list.Title);
                     }
                 }
                 else if ((list.AnonymousPermMask64 & SPBasePermissions.ViewListItems) != SPBasePermissions.ViewListItems)
                 {
-                    throw new WeltetiaChartAccessDeniedException(ChartsLocalizationHelper.Settings.GetLocalizedString(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_ListAnnonymousDenied") + list.Title));
+                    throw new WeltetiaChartAccessDeniedException(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_ListAnnonymousDenied") + list.Title);
                 }
 
                 var isExternalList = SharePointUtils.IsExternalList(list);
@@ -737,14 +757,18 @@ namespace Weltetia.Charts.Business.Providers
                     data = DataTableHelper.ApplyGroupBy(data, this.Configuration.GroupBy, chartConfig);
                 }
             }
-            catch (Exception ex)
-            {
-                throw new WeltetiaSuggestionLimitExceededException();
-            }
             finally
             {
-                web.Dispose();
-                spObjects.Dispose();
+                if (web != null)
+                {
+                    web.Dispose();
+                }
+
+                if (spObjects != null)
+                {
+                    spObjects.Dispose();
+                }
+
                 web = null;
                 spObjects = null;
             }
@@ -1236,6 +1260,7 @@ namespace Weltetia.Charts.Business.Providers
                     }
                 }
 
+                Logs.LogManager.LogException(ex, "List Data Error", Configuration.WebPartId, "GetDataFromFolder()");
                 return data;
             }
             finally
@@ -1466,6 +1491,8 @@ namespace Weltetia.Charts.Business.Providers
                 }
             }
 
+            columns = ListDataHelper.GetTransformDictionary(true, this.Columns);
+            this.RenameFilterOperations(columns);
             if (!string.IsNullOrEmpty(tmp))
             {
                 if (order != null)
@@ -1628,6 +1655,7 @@ namespace Weltetia.Charts.Business.Providers
                 {
                     if ("System.DateTime" == parameter.ValueType || "Date/Time" == parameter.ValueType || parameter.ValueType.Equals("Date", StringComparison.OrdinalIgnoreCase))
                     {
+                        valueString = string.Empty;
                         var culture = System.Globalization.CultureInfo.InvariantCulture;
                         DateTime clientTime;
                         if (DateTime.TryParseExact(parameter.Value1, "yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out clientTime))
@@ -1867,8 +1895,9 @@ namespace Weltetia.Charts.Business.Providers
 
                 return columns;
             }
-            catch
+            catch (Exception ex)
             {
+                Logs.LogManager.LogException(ex, "List Data Error", Configuration.WebPartId, "GetColumns()");
                 throw GetArgumentException();
             }
             finally
@@ -2260,6 +2289,10 @@ namespace Weltetia.Charts.Business.Providers
                         DateTime.TryParse(sValue, out formattedValue))
                     {
                         sValue = CAML.Value(SPUtility.CreateISO8601DateTimeFromSystemDateTime(formattedValue));
+                    }
+                    else if (!string.IsNullOrEmpty(sValue))
+                    {
+                        sValue = CAML.Value(sValue);
                     }
 
                     if (string.IsNullOrEmpty(sValue))
