@@ -119,7 +119,7 @@ namespace Weltetia.Charts.Business.Providers
 				.AppendFormat("SELECT @ColumnName= ISNULL(@ColumnName + ',','')+ QUOTENAME([{0}]) FROM (SELECT DISTINCT [{0}] FROM {1} {2}) AS s ", Configuration.GroupBy.SplitByColumnName, source, where)
 				.AppendFormat(
 					"SET @DynamicPivotQuery = N'select {6} * from (select [{0}], [{1}], [{2}] from {3} {4}) as s PIVOT( {5} for [{1}] in (' + @ColumnName + ')) AS PVTTable {7}' ", 
-					Configuration.GroupBy.ColumnName, Configuration.GroupBy.SplitByColumnName, this.Configuration.GroupBy.Functions.First().ColumnName, source, where, splitByFunction, top, orderBy)
+					Configuration.GroupBy.ColumnName, Configuration.GroupBy.SplitByColumnName, this.Configuration.GroupBy.Functions.First().ColumnName, (source ?? string.Empty).Replace("'", "''"), (where ?? string.Empty).Replace("'", "''"), splitByFunction, top, orderBy)
                 .Append("EXEC sp_executesql @DynamicPivotQuery");
 
             return resultQuery.ToString(); ;
@@ -207,6 +207,10 @@ namespace Weltetia.Charts.Business.Providers
                     time = Weltetia.Common.Utils.DateTimeHelper.ParseTime(Configuration.GroupBy.FilterGroupDateValue);
                     return string.Format("YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3} and DATEPART(Hour, {0}) = {4}",
                         GetFormattedColumnName(Configuration.GroupBy.ColumnName), time.Year, time.Month, time.Day, time.Hour);
+                case GroupDatesPart.Minute:	//26 Feb 2013 09:37
+                    time = Weltetia.Common.Utils.DateTimeHelper.ParseTime(Configuration.GroupBy.FilterGroupDateValue);
+                    return string.Format("YEAR({0}) = {1} and MONTH({0}) = {2} and DAY({0}) = {3} and DATEPART(Hour, {0}) = {4} and DATEPART(Minute, {0}) = {5}",
+                        GetFormattedColumnName(Configuration.GroupBy.ColumnName), time.Year, time.Month, time.Day, time.Hour, time.Minute);
                 default:
                     return string.Empty;
             }
