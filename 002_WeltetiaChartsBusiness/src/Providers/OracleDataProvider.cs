@@ -179,12 +179,16 @@ namespace Weltetia.Charts.Business.Providers
                         GetFormattedColumnName(Configuration.GroupBy.ColumnName), Configuration.GroupBy.FilterGroupDateValue.Replace("'", "''"));
                 case GroupDatesPart.Day:	//26 Feb 2013
                     var time = Weltetia.Common.Utils.DateTimeHelper.ParseTime(Configuration.GroupBy.FilterGroupDateValue);
-                    return string.Format("to_char({0}, 'dd Mon YYYY') = '{1}'",
-                        GetFormattedColumnName(Configuration.GroupBy.ColumnName), time.ToString("dd MMM yyyy"));
+                    return string.Format("to_char({0}, 'YYYY/mm/dd') = '{1}'",
+                        GetFormattedColumnName(Configuration.GroupBy.ColumnName), time.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture));
                 case GroupDatesPart.Hour:	//26 Feb 2013 09
                     time = Weltetia.Common.Utils.DateTimeHelper.ParseTime(Configuration.GroupBy.FilterGroupDateValue);
-                    return string.Format("to_char({0}, 'dd Mon YYYY hh24') = '{1}'",
-                        GetFormattedColumnName(Configuration.GroupBy.ColumnName), time.ToString("dd MMM yyyy HH"));
+                    return string.Format("to_char({0}, 'YYYY/mm/dd hh24') = '{1}'",
+                        GetFormattedColumnName(Configuration.GroupBy.ColumnName), time.ToString("yyyy/MM/dd HH", CultureInfo.InvariantCulture));
+                case GroupDatesPart.Minute:	//26 Feb 2013 09:13
+                    time = Weltetia.Common.Utils.DateTimeHelper.ParseTime(Configuration.GroupBy.FilterGroupDateValue);
+                    return string.Format("to_char({0}, 'YYYY/mm/dd hh24:mi') = '{1}'",
+                        GetFormattedColumnName(Configuration.GroupBy.ColumnName), time.ToString("yyyy/MM/dd HH:mm", CultureInfo.InvariantCulture));
                 default:
                     return string.Empty;
             }
