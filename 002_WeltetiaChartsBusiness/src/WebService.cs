@@ -886,8 +886,8 @@ namespace Weltetia.Charts.Business
             }
             catch
             {
+                throw;
             }
-            return xml;
         }
 
         /// <summary>
@@ -958,13 +958,13 @@ namespace Weltetia.Charts.Business
                     CacheManager.Current.AddToCache(webPartId, webPartId, sWhole);
 
                     var availableExportCharts = JsonConvert.SerializeObject(result);
-                    return "{'success':true, 'ErrorMessage':'', 'data':'" + availableExportCharts + "'}";
+                    return JsonConvert.SerializeObject(new { success = true, ErrorMessage = "", data = availableExportCharts });
                 }
                 return "{'success':false, 'ErrorMessage':'Invalid xml.'}";
             }
             catch (Exception ex)
             {
-                return "{'success':false, 'ErrorMessage':'" + ex.Message + "'}";
+                return JsonConvert.SerializeObject(new { success = false, ErrorMessage = ex.Message });
             }
         }
 
@@ -1272,7 +1272,7 @@ namespace Weltetia.Charts.Business
         /// <returns></returns>
         public string GetWebPartTitle(string webPartUrl, string webPartId)
         {
-            return String.Format("{{title: \"{0}\"}}", SharePointUtils.GetWebPartTitle(webPartUrl, webPartId));
+            return JsonConvert.SerializeObject(new { title = SharePointUtils.GetWebPartTitle(webPartUrl, webPartId) });
         }
 
         /// <summary>
