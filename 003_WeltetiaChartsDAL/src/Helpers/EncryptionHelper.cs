@@ -39,7 +39,7 @@ namespace Weltetia.Charts.DAL.Helpers
                     toEncrypt = Convert.ToBase64String(encryptArray, 0, encryptArray.Length);
                 }
             }
-            catch { }
+            catch { throw; }
             return toEncrypt;
         }
 
@@ -69,7 +69,7 @@ namespace Weltetia.Charts.DAL.Helpers
                     cipherString = UTF8Encoding.UTF8.GetString(decryptArray);
                 }
             }
-            catch { }
+            catch { throw; }
             return cipherString;
         }
     }
