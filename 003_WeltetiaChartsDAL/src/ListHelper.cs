@@ -81,7 +81,7 @@ namespace Weltetia.Charts.DAL
                 }
             });
 
-            return llist;
+            return llist != null ? wweb.Lists.GetList(llist.ID, true) : null;
         }
 
         /// <summary>
@@ -236,7 +236,8 @@ namespace Weltetia.Charts.DAL
                             spFieldMultiLineText.RichText = false;
                         }
 
-                        field.Update();
+                        spFieldMultiLineText.Update();
+                        field = spFieldMultiLineText;
                     }
                 }
 
@@ -451,19 +452,25 @@ namespace Weltetia.Charts.DAL
                 // Always adds one new item per element and never looks for existing ones, so
                 // saving the same data twice stores it twice. Each item is saved on its own, so
                 // items written before a failing element stay saved. Empty data adds nothing.
-                foreach (T item in data)
+                try
                 {
-                    SPListItem spItem = list.Items.Add();
-
-                    if (insertConverter != null)
+                    foreach (T item in data)
                     {
-                        insertConverter(spItem, item);
-                    }
+                        SPListItem spItem = list.Items.Add();
 
-                    spItem.Update();
+                        if (insertConverter != null)
+                        {
+                            insertConverter(spItem, item);
+                        }
+
+                        spItem.Update();
+                    }
+                }
+                finally
+                {
+                    web.AllowUnsafeUpdates = webAllowUnsafeUpdates;
                 }
 
-                web.AllowUnsafeUpdates = webAllowUnsafeUpdates;
                 return;
             }
 
