@@ -15,6 +15,10 @@ namespace Weltetia.Charts.DAL
             SPSecurity.RunWithElevatedPrivileges(
                     delegate ()
                     {
+                        using (SPSite elevatedSite = new SPSite(web.Site.ID))
+                        using (SPWeb elevatedWeb = elevatedSite.OpenWeb(web.ID))
+                        {
+                        web = elevatedWeb;
                         bool allowUnsafeUpdates = web.AllowUnsafeUpdates;
                         web.AllowUnsafeUpdates = true;
                         if (modifyFunction != null)
@@ -71,6 +75,7 @@ namespace Weltetia.Charts.DAL
                             new ExportChartsManager().CreateList(web);
                         }
                         web.AllowUnsafeUpdates = allowUnsafeUpdates;
+                        }
                     }
                 );
 
@@ -81,6 +86,10 @@ namespace Weltetia.Charts.DAL
             SPSecurity.RunWithElevatedPrivileges(
                     delegate ()
                     {
+                        using (SPSite elevatedSite = new SPSite(web.Site.ID))
+                        using (SPWeb elevatedWeb = elevatedSite.OpenWeb(web.ID))
+                        {
+                        web = elevatedWeb;
                         bool allowUnsafeUpdates = web.AllowUnsafeUpdates;
                         web.AllowUnsafeUpdates = true;
                         new DataSetManager().DeleteList(web);
@@ -88,7 +97,9 @@ namespace Weltetia.Charts.DAL
                         new ProviderConfigurationManager().DeleteList(web);
                         new FilterOperationManager().DeleteList(web);
                         new AggregateCaseManager().DeleteList(web);
+                        new ExportChartsManager().DeleteList(web);
                         web.AllowUnsafeUpdates = allowUnsafeUpdates;
+                        }
                     }
                 );
 
