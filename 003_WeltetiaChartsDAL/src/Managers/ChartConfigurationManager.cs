@@ -270,7 +270,7 @@ namespace Weltetia.Charts.DAL.Managers
                 config.IsFlashRender = true;
                 return config;
             }
-            if (!ListExists(List.ListTitle))
+            if (!ListExists(ListTitle))
                 return null;
 
             SPQuery query = CreateQuery(webPartId);
@@ -466,7 +466,7 @@ namespace Weltetia.Charts.DAL.Managers
             SPQuery query = new SPQuery()
             {
                 RowLimit = 1,
-                Query = CAML.Where(CAML.And(CAML.Eq(CAML.FieldRef(List.WebPartId), CAML.Value(webPartId)), CAML.Eq(CAML.FieldRef(SPBuiltInFieldId.Title.ToString()), CAML.Value(providerName))))
+                Query = CAML.Where(CAML.And(CAML.Eq(CAML.FieldRef(List.WebPartId), CAML.Value(webPartId)), CAML.Eq(CAML.FieldRef("Title"), CAML.Value(providerName))))
             };
             return query;
         }
