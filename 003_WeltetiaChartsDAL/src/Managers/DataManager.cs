@@ -100,9 +100,9 @@ namespace Weltetia.Charts.DAL.Managers
         /// <returns>True if list exists</returns>
         protected virtual bool ListExists(string listTitle)
         {
-            // Asks ListHelper whether the list named by ListTitle exists on the context's web.
+            // Asks ListHelper whether the list named by listTitle exists on the context's web.
             using (var SPObj = new SPObjects(UseAdminCrendentials))
-                return ListHelper.ListExists(SPObj.Web, ListTitle);
+                return ListHelper.ListExists(SPObj.Web, listTitle);
         }
         /// <summary>
         /// Runs the query on ListTitle and returns what ListHelper.Get builds with the converter. T
