@@ -210,7 +210,7 @@ namespace Weltetia.Charts.DAL.Managers
 
         private static SPQuery GetDefaultQuery(string webPartId)
         {
-            return GetQuery(List.WebPartId, webPartId);
+            return GetQuery("WebPart_x0020_ID", webPartId);
         }
 
         private static SPQuery GetQuery(string fieldRef, string fieldValue)
