@@ -229,7 +229,7 @@ namespace Weltetia.Charts.DAL.Managers
                 return configuration;
             }
 
-            if (!ListExists(List.ListTitle))
+            if (!ListExists(ListTitle))
             {
                 return null;
             }
@@ -340,9 +340,9 @@ namespace Weltetia.Charts.DAL.Managers
             ProviderConfiguration configuration = null;
             if (SPContext.Current.Web.CurrentUser == null && !string.IsNullOrEmpty(IsDynamicFilter))
             {
-                if (CookieUtils.ContainsCookie("WP_ProviderConfigration"))
+                if (CookieUtils.ContainsCookie("WP_ProviderConfigration" + webPartId))
                 {
-                    configuration = JsonConvert.DeserializeObject<ProviderConfiguration>(EncryptionHelper.Decrypt(CookieUtils.GetValue("WP_ProviderConfigration")));
+                    configuration = JsonConvert.DeserializeObject<ProviderConfiguration>(EncryptionHelper.Decrypt(CookieUtils.GetValue("WP_ProviderConfigration" + webPartId)));
                 }
                 else
                 {
@@ -481,9 +481,9 @@ namespace Weltetia.Charts.DAL.Managers
                 ProviderConfiguration oldConfiguration = null;
                 if (SPContext.Current.Web.CurrentUser == null)
                 {
-                    if (CookieUtils.ContainsCookie("WP_ProviderConfigration"))
+                    if (CookieUtils.ContainsCookie("WP_ProviderConfigration" + configuration.WebPartId))
                     {
-                        oldConfiguration = JsonConvert.DeserializeObject<ProviderConfiguration>(EncryptionHelper.Decrypt(CookieUtils.GetValue("WP_ProviderConfigration")));
+                        oldConfiguration = JsonConvert.DeserializeObject<ProviderConfiguration>(EncryptionHelper.Decrypt(CookieUtils.GetValue("WP_ProviderConfigration" + configuration.WebPartId)));
                     }
                     else
                     {
@@ -518,7 +518,7 @@ namespace Weltetia.Charts.DAL.Managers
             configuration.Domain = EncryptionHelper.Encrypt(configuration.Domain);
             if(!string.IsNullOrEmpty(configuration.IsDynamicFilter))
             {
-                CookieUtils.CreateCookie("WP_ProviderConfigration", EncryptionHelper.Encrypt(JsonConvert.SerializeObject(configuration)));
+                CookieUtils.CreateCookie("WP_ProviderConfigration" + configuration.WebPartId, EncryptionHelper.Encrypt(JsonConvert.SerializeObject(configuration)));
             }
             else
             {
