@@ -177,7 +177,7 @@ namespace Weltetia.Charts.Logs
                             var li = web.Lists[LogListNames.LogList.ListTitle].Items.Add();
                             li[LogListNames.LogList.Date] = DateTime.Now;
                             li[LogListNames.LogList.Type] = type.ToString();
-                            li[SPBuiltInFieldId.Title] = message;
+                            li[SPBuiltInFieldId.Title] = (message == null || message.Length < 255 ? message : message.Remove(254));
                             li[LogListNames.LogList.Request] = FormatRequest();
                             li.Update();
 
@@ -259,7 +259,7 @@ namespace Weltetia.Charts.Logs
 
                                 if (ex.InnerException != null)
                                 {
-                                    li[LogListNames.LogList.InnerException] = ex.InnerException.Message;
+                                    li[LogListNames.LogList.InnerException] = (ex.InnerException.Message.Length < 255 ? ex.InnerException.Message : ex.InnerException.Message.Remove(254));
                                     li[LogListNames.LogList.InnerStackTrace] = ex.InnerException.StackTrace;
                                 }
                                 li.Update();
