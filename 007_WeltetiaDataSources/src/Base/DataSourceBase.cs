@@ -527,7 +527,7 @@ namespace Weltetia.Data.Sources.Base
 
         public static IEnumerable<DataRow> FormatDataForDateParts(IEnumerable<DataRow> sourceRows, GroupByOperations groupByOperations)
         {
-            if (groupByOperations != null &&
+            if (groupByOperations != null && sourceRows.Any() &&
                 ((groupByOperations.GroupByColumns != null && groupByOperations.GroupByColumns.Any(groupCol => groupCol.GroupDatesPart != GroupDatesPart.None)) ||
                 (groupByOperations.PivotColumns != null && groupByOperations.PivotColumns.Any(groupCol => groupCol.GroupDatesPart != GroupDatesPart.None))))
             {
