@@ -153,10 +153,16 @@ namespace Weltetia.Data.Sources.Base {
                 Configuration.FilterOperations = new List<FilterOperation>();
             }
 
-            Configuration.FilterOperations.Add(new FilterOperation(fieldName, FilterOperationType.NotEmpty, LogicalType.AND, FilterType.Static,
-                               String.Empty, "Text"));
+            var notEmptyFilter = new FilterOperation(fieldName, FilterOperationType.NotEmpty, LogicalType.AND, FilterType.Static,
+                               String.Empty, "Text");
+            Configuration.FilterOperations.Add(notEmptyFilter);
 
-            var filterQuery = BuildCombinedWhereFilter(BuildFilterQuery(), null);
+            string filterQuery;
+            try {
+                filterQuery = BuildCombinedWhereFilter(BuildFilterQuery(), null);
+            } finally {
+                Configuration.FilterOperations.Remove(notEmptyFilter);
+            }
 
             query = "select distinct {0} from {1} {2} order by {0}";
             query = string.Format(query, GetFormattedColumnName(fieldName), tableName, filterQuery);
@@ -194,9 +200,15 @@ namespace Weltetia.Data.Sources.Base {
                 Configuration.FilterOperations = new List<FilterOperation>();
             }
 
-            Configuration.FilterOperations.Add(new FilterOperation(fieldName, FilterOperationType.NotEmpty, LogicalType.AND, FilterType.Static, String.Empty, "Text"));
+            var notEmptyFilter = new FilterOperation(fieldName, FilterOperationType.NotEmpty, LogicalType.AND, FilterType.Static, String.Empty, "Text");
+            Configuration.FilterOperations.Add(notEmptyFilter);
 
-            var filterQuery = BuildCombinedWhereFilter(BuildFilterQuery(), null);
+            string filterQuery;
+            try {
+                filterQuery = BuildCombinedWhereFilter(BuildFilterQuery(), null);
+            } finally {
+                Configuration.FilterOperations.Remove(notEmptyFilter);
+            }
 
             query = "select MIN({0}) as MIN_VALUE, MAX({0}) as MAX_VALUE from {1} {2}";
             query = string.Format(query, GetFormattedColumnName(fieldName), tableName, filterQuery);
@@ -205,8 +217,13 @@ namespace Weltetia.Data.Sources.Base {
             var previewDataTable = RetrieveData(query);
 
             if (previewDataTable != null) {
-                peaks.Min = double.Parse(previewDataTable.Rows[0]["MIN_VALUE"].ToString());
-                peaks.Max = double.Parse(previewDataTable.Rows[0]["MAX_VALUE"].ToString());
+                double minValue, maxValue;
+                if (double.TryParse(previewDataTable.Rows[0]["MIN_VALUE"].ToString(), out minValue)) {
+                    peaks.Min = minValue;
+                }
+                if (double.TryParse(previewDataTable.Rows[0]["MAX_VALUE"].ToString(), out maxValue)) {
+                    peaks.Max = maxValue;
+                }
             }
 
             return peaks;
@@ -389,13 +406,13 @@ namespace Weltetia.Data.Sources.Base {
                             using (var connection = CreateConnection()) {
                                 using (var command = connection.CreateCommand()) {
                                     command.CommandText = query;
-                                    var adapter = CreateDataAdapter();
+                                    using (var adapter = CreateDataAdapter()) {
 
                                     adapter.SelectCommand = command;
                                     dataTable = new DataTable();
                                     adapter.Fill(dataTable);
 
-                                    adapter.Dispose();
+                                    }
                                 }
                             }
                         }
@@ -404,13 +421,13 @@ namespace Weltetia.Data.Sources.Base {
                     using (var connection = CreateConnection()) {
                         using (var command = connection.CreateCommand()) {
                             command.CommandText = query;
-                            var adapter = CreateDataAdapter();
+                            using (var adapter = CreateDataAdapter()) {
 
                             adapter.SelectCommand = command;
                             dataTable = new DataTable();
                             adapter.Fill(dataTable);
 
-                            adapter.Dispose();
+                            }
                         }
                     }
                 }
@@ -657,9 +674,14 @@ namespace Weltetia.Data.Sources.Base {
          
         private void CheckCustomQuery(string query) {
             var sqlQuery = string.Format(" {0} ", query).ToLowerInvariant();
+            foreach (var separator in new[] { '\r', '\n', '\t', '(', ')', ';', '/', '*' }) {
+                sqlQuery = sqlQuery.Replace(separator, ' ');
+            }
             var isForbidden = sqlQuery.Contains(" delete ") || sqlQuery.Contains(" drop ") ||
                               sqlQuery.Contains(" alter ") || sqlQuery.Contains(" update ") ||
-                              sqlQuery.Contains(" create ") || sqlQuery.Contains(" insert ");
+                              sqlQuery.Contains(" create ") || sqlQuery.Contains(" insert ") ||
+                              sqlQuery.Contains(" truncate ") || sqlQuery.Contains(" merge ") ||
+                              sqlQuery.Contains(" exec ") || sqlQuery.Contains(" execute ");
             if (isForbidden) {
                 throw new ArgumentException(DataSourceLocalizationSettings.CommonStrings.GetLocalizedCommonString("WPArguemntErrorInvalidQuery"));
             }
