@@ -191,6 +191,10 @@ namespace Weltetia.Data.Sources
                     }
                     catch
                     {
+                        if (myRequest is HttpWebRequest)
+                        {
+                            throw;
+                        }
                         try
                         {
                             using (new Impersonator(
