@@ -28,12 +28,11 @@ namespace Weltetia.Data.Sources.Components
         public static string GetCurrencySymbol(ref Dictionary<string, string> GetCulturesInfo)
         {
             StringBuilder currency = new StringBuilder();
-            RegionInfo regInfo = new RegionInfo(Thread.CurrentThread.CurrentUICulture.LCID);
             foreach (CultureInfo IC in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
             {
                 if (!IC.Equals(CultureInfo.InvariantCulture))
                 {
-                    RegionInfo ri = new RegionInfo(IC.LCID);
+                    RegionInfo ri = new RegionInfo(IC.Name);
                     currency.Append("(^" + Utils.EscapeRegexCharacters(ri.CurrencySymbol) + ")|");
                     if (!GetCulturesInfo.ContainsKey(ri.CurrencySymbol))
                     {
