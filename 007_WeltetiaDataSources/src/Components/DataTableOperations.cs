@@ -34,6 +34,12 @@ namespace Weltetia.Data.Sources.Components
 
             //Combine Where query and consumedconnection query
             filterOperations.AddRange(DataTableOperations.ConvertConsumedConnectionToFilterOperations(consumedConnection, columns));
+
+            if (filterOperations.Count == 0)
+            {
+                return null;
+            }
+
             FilterOperation dateHieracrhicalOperation = filterOperations.FirstOrDefault(x => x.OperationType == FilterOperationType.DateHierarchical);
 
             if (dateHieracrhicalOperation != null)
@@ -538,6 +544,13 @@ namespace Weltetia.Data.Sources.Components
                     return Expression.AndAlso(checkNotNull, contains);
 
                 case FilterOperationType.IN:
+                    if (filterValueType != typeof(string))
+                    {
+                        List<object> typedValues = filterValue.Values.Select(v => filterValueType.IsDateTime() ? (object)DateTimeHelper.GetClientDateTime(v) : Convert.ChangeType(v, filterValueType.GetActualType())).ToList();
+                        Expression isTypedInclude = Expression.Call(Expression.Constant(typedValues, typeof(List<object>)), typeof(List<object>).GetMethod("Contains", new[] { typeof(object) }), Expression.Convert(getColumnValueFromFieldMethod, typeof(object)));
+                        return Expression.AndAlso(checkNotNull, isTypedInclude);
+                    }
+
                     Expression isInclude = Expression.Call(Expression.Constant(filterValue.Values, typeof(List<string>)), typeof(List<string>).GetMethod("Contains", new[] { typeof(string) }), getColumnValueFromFieldMethod);
                     return Expression.AndAlso(checkNotNull, isInclude);
 

@@ -79,6 +79,9 @@ namespace Weltetia.Tests.DataSources
             DataSourceConfiguration configuration = Config(DataSourceType.TableData,
                 new FilterOperation("Region", FilterOperationType.IN, LogicalType.AND, FilterType.Static, new List<string> { "East", "West" }, "System.String"));
             Assert.Equal(new List<double> { 45.25, 99.99 }, Amounts(Get(configuration)));
+            configuration.FilterOperations = new List<FilterOperation> {
+                new FilterOperation("Amount", FilterOperationType.IN, LogicalType.AND, FilterType.Static, new List<string> { "80", "200" }, "System.Double") };
+            Assert.Equal(new List<double> { 80, 200 }, Amounts(Get(configuration)));
         }
 
         [Fact]
