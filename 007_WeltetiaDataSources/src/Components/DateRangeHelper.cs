@@ -78,12 +78,12 @@ namespace Weltetia.Data.Sources.Components
                 DateTime endDate;
                 if ((int)now.DayOfWeek == 0)
                 {
-                    StartDate = now.AddDays(-6);
+                    StartDate = now.Date.AddDays(-6);
                     endDate = now.AddDays(-2);
                 }
                 else
                 {
-                    StartDate = now.AddDays(-(int)now.DayOfWeek + 1);
+                    StartDate = now.Date.AddDays(-(int)now.DayOfWeek + 1);
                     endDate = now;
 
                     if (now.DayOfWeek == DayOfWeek.Saturday)
@@ -139,7 +139,7 @@ namespace Weltetia.Data.Sources.Components
                         businessweeks = quantity - 1;
                     }
 
-                    startDate = now.AddDays(-(int)now.DayOfWeek + 1 - (businessweeks * 7));
+                    startDate = now.Date.AddDays(-(int)now.DayOfWeek + 1 - (businessweeks * 7));
 
                     if (now.DayOfWeek == DayOfWeek.Saturday)
                     {
