@@ -53,6 +53,13 @@ namespace Weltetia.Data.Sources.Components
                     throw ex1;
                 }
             }
+            if (RowLimit > 0 && dataFromExcel != null)
+            {
+                while (dataFromExcel.Rows.Count > RowLimit)
+                {
+                    dataFromExcel.Rows.RemoveAt(dataFromExcel.Rows.Count - 1);
+                }
+            }
             return dataFromExcel;
         }
             /// <summary>
