@@ -67,7 +67,7 @@ namespace Weltetia.Data.Sources.Components
                                 spFile = w.GetFile(excelConfig.FilePath);
                                 if (!spFile.Exists)
                                 {
-                                    throw new WeltetiaDataSourceException(DataSourceLocalizationSettings.CommonStrings.GetLocalizedCommonString("Excel_File_NotFound "));
+                                    throw new WeltetiaDataSourceException(DataSourceLocalizationSettings.CommonStrings.GetLocalizedCommonString("Excel_File_NotFound"));
                                 }
 
                                 excelFileStream = spFile.OpenBinaryStream().ConvertStreamToMemoryStream();
