@@ -51,7 +51,16 @@ namespace Weltetia.Data.Sources.Components
         public ExcelReader(string xlsxFile)
         {
             this.XLFile.XLFileStream = new FileStream(xlsxFile, FileMode.Open, FileAccess.Read);
-            this.XLFile.XLPackage = new ExcelPackage(this.XLFile.XLFileStream);
+            try
+            {
+                this.XLFile.XLPackage = new ExcelPackage(this.XLFile.XLFileStream);
+            }
+            catch
+            {
+                this.XLFile.XLFileStream.Dispose();
+                this.XLFile.XLFileStream = null;
+                throw;
+            }
         }
 
         public ExcelReader(string xlsxFile, string password)
@@ -319,7 +328,7 @@ namespace Weltetia.Data.Sources.Components
                         {
 
                             // Check If Column Contains All NULL Rows
-                            if (sourceDataTable.AsEnumerable().All(dr => dr.IsNull(column)))
+                            if (sourceDataTable.Rows.Count > 0 && sourceDataTable.AsEnumerable().All(dr => dr.IsNull(column)))
                             {
                                 // All Rows are NULL Delete The Column.
                                 sourceDataTable.Columns.Remove(column);
