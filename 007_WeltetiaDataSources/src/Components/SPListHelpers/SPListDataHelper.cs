@@ -218,12 +218,12 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
                     {
                         if (type == typeof(DateTime))
                         {
-                            table.Rows[count][column.ColumnName] = string.IsNullOrEmpty((string)table.Rows[count][oldRecordTypeColumnName]) ? (object)DBNull.Value : DateTimeHelper.ParseTime(table.Rows[count][oldRecordTypeColumnName]);
+                            table.Rows[count][column.ColumnName] = string.IsNullOrEmpty(table.Rows[count][oldRecordTypeColumnName] as string) ? (object)DBNull.Value : DateTimeHelper.ParseTime(table.Rows[count][oldRecordTypeColumnName]);
                         }
                         else
                         {
                             table.Rows[count][column.ColumnName] =
-                                !string.IsNullOrEmpty((string)table.Rows[count][oldRecordTypeColumnName]) ? (double.TryParse(table.Rows[count][oldRecordTypeColumnName].ToString(), NumberStyles.Any, provider, out result) ? (object)result : DBNull.Value) :
+                                !string.IsNullOrEmpty(table.Rows[count][oldRecordTypeColumnName] as string) ? (double.TryParse(table.Rows[count][oldRecordTypeColumnName].ToString(), NumberStyles.Any, provider, out result) ? (object)result : DBNull.Value) :
                                 (object)DBNull.Value;
                         }
                     }
