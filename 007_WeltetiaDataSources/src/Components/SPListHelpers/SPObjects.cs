@@ -215,9 +215,9 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
             SPUser currentUser = SPContext.Current.Web.CurrentUser;
             SPSecurity.CatchAccessDeniedException = false;
 
-            spweb?.Dispose();
+            if (spweb != SPContext.Current.Web) spweb?.Dispose();
             spweb = null;
-            spsite?.Dispose();
+            if (spsite != SPContext.Current.Site) spsite?.Dispose();
             spsite = null;
 
             SPUserToken token = null;
@@ -324,9 +324,9 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
         {
             bool isCatchingAccessDenied = SPSecurity.CatchAccessDeniedException;
             SPSecurity.CatchAccessDeniedException = false;
-            spweb?.Dispose();
+            if (spweb != SPContext.Current.Web) spweb?.Dispose();
             spweb = null;
-            spsite?.Dispose();
+            if (spsite != SPContext.Current.Site) spsite?.Dispose();
             spsite = null;
             SPUser currentUser = SPContext.Current.Web.CurrentUser;
 
@@ -577,7 +577,7 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
                 foreach (var lookupField in lookupColumns)
                 {
                     var val = item[lookupField.Id] as SPFieldLookupValueCollection;
-                    if (val.Count > 0)
+                    if (val != null && val.Count > 0)
                     {
                         string Lookupvalue = string.Join(", ", val.Cast<SPFieldLookupValue>()
                         .Select((SPFieldLookupValue) =>
