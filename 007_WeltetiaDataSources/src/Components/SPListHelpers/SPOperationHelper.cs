@@ -69,7 +69,7 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
         /// <returns></returns>
         public static IList<KeyValuePair<string, string>> GetSubSites()
         {
-            SubSites = new List<KeyValuePair<string, string>>();
+            IList<KeyValuePair<string, string>> subSites = new List<KeyValuePair<string, string>>();
             SPWebApplication webApp = SPContext.Current.Site.WebApplication;
 
             foreach (SPSite site in SPContext.Current.Site.WebApplication.Sites)
@@ -80,7 +80,7 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
                 {
                     if (site.RootWeb.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems | SPBasePermissions.ViewPages))
                     {
-                        SubSites.Add(new KeyValuePair<string, string>(site.Url, site.ID.ToString()));
+                        subSites.Add(new KeyValuePair<string, string>(site.Url, site.ID.ToString()));
                     }
                 }
                 catch (Exception)
@@ -90,10 +90,12 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
                 finally
                 {
                     SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+                    site.Dispose();
                 }
 
             }
-            return SubSites;
+            SubSites = subSites;
+            return subSites;
         }
 
         /// <summary>
@@ -156,6 +158,7 @@ namespace Weltetia.Data.Sources.Components.SPListHelpers
                     {
                         site.CatchAccessDeniedException = siteCatchAccessDeniedException;
                         SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+                        site.Dispose();
                     }
                 }
             });
