@@ -222,8 +222,10 @@ namespace Weltetia.Data.Sources
 			}
 			else
 			{
+				entityEnumerator.Close();
 				throw new WeltetiaDataSourceException(DataSourceLocalizationSettings.CommonStrings.GetLocalizedString("Exception_RemoteserverNodata"));
 			}
+			entityEnumerator.Close();
 
 			// Remove redundant BdcIdentity field
 			if (tmpResultDatatable.Columns.Contains("BdcIdentity"))
@@ -557,8 +559,9 @@ namespace Weltetia.Data.Sources
 				rowIndex++;
 
 				// Add the single row of this entity to the returned data table
-				Utils.ParseRow(tmpDT.Rows[0].ItemArray);
-				tmpResultDatatable.Rows.Add(tmpDT.Rows[0].ItemArray);
+				var itemArray = tmpDT.Rows[0].ItemArray;
+				Utils.ParseRow(itemArray);
+				tmpResultDatatable.Rows.Add(itemArray);
 			}
 			entityEnumerator.Close();
 
