@@ -53,7 +53,8 @@ namespace Weltetia.Data.Sources
                 }
                 catch
                 {
-                    return null;
+                    _originalDataTable = null;
+                    throw;
                 }
             }
         }
