@@ -311,8 +311,8 @@ namespace Weltetia.Data.Sources.Operations.OperationProviders
             }
             else
             {
-                startDateOperation.FilterValue = new FilterValue(startDateTime.ToString("MM/dd/yyyy"), operation.FilterValue.ValueType);
-                stopDateOperation.FilterValue = new FilterValue(stopDateTime.ToString("MM/dd/yyyy"), operation.FilterValue.ValueType);
+                startDateOperation.FilterValue = new FilterValue(startDateTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), operation.FilterValue.ValueType);
+                stopDateOperation.FilterValue = new FilterValue(stopDateTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), operation.FilterValue.ValueType);
             }
 
             string startDateCAML = this.GreaterEqual(startDateOperation);
