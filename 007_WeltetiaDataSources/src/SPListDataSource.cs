@@ -272,7 +272,7 @@ namespace Weltetia.Data.Sources
 
                 if (!string.IsNullOrEmpty(Configuration.SPListConfiguration.ListViewId) && spList.Views.Contains(new Guid(Configuration.SPListConfiguration.ListViewId)))
                 {
-                    var listQuery = new SPQuery() { Query = spList.Views[new Guid(Configuration.SPListConfiguration.ListViewId)].Query };
+                    var listQuery = new SPQuery() { Query = spList.Views[new Guid(Configuration.SPListConfiguration.ListViewId)].Query, ViewFields = viewFields };
                     BuildQueryWithFolder(web1, spObjects.FolderUrl, spObjects.GetDataRecursive, ref listQuery);
                     query = listQuery;
                 }
@@ -291,8 +291,9 @@ namespace Weltetia.Data.Sources
                     throw new WeltetiaDataSourceException(DataSourceLocalizationSettings.CommonStrings.GetLocalizedCommonString("Exception_NoRecordsFound"), new Exception(detailedExceptionText));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DataSourceLogHelper.LogException(Configuration.DataSourceUniqueKey, ex);
                 return returnDataTable;
             }
             finally
@@ -459,6 +460,8 @@ namespace Weltetia.Data.Sources
                         break;
                 }
 
+                try
+                {
                 SPList list = viewOnlyWeb.Lists[listID];
                 var externalList = SharePointUtils.IsExternalList(list);
                 bool listHasFolder = false;
@@ -505,8 +508,14 @@ namespace Weltetia.Data.Sources
                         }
                     }
                 }
-                viewOnlyWeb.Dispose();
-                viewOnlySite.Dispose();
+                }
+                finally
+                {
+                    if (viewOnlyWeb != null)
+                        viewOnlyWeb.Dispose();
+                    if (viewOnlySite != null)
+                        viewOnlySite.Dispose();
+                }
             });
 
             return filterQuery.Trim();
@@ -587,6 +596,8 @@ namespace Weltetia.Data.Sources
                         viewOnlyWeb = viewOnlySite.AllWebs[webGuid];
                         break;
                 }
+                try
+                {
                 SPList list = viewOnlyWeb.Lists[listID];
 
                 //Get Current user
@@ -615,8 +626,14 @@ namespace Weltetia.Data.Sources
                     }
                 }
 
-                viewOnlyWeb.Dispose();
-                viewOnlySite.Dispose();
+                }
+                finally
+                {
+                    if (viewOnlyWeb != null)
+                        viewOnlyWeb.Dispose();
+                    if (viewOnlySite != null)
+                        viewOnlySite.Dispose();
+                }
             });
 
             return views;
@@ -1440,6 +1457,10 @@ namespace Weltetia.Data.Sources
                     {
                         tempdate = JohnHolliday.Caml.Net.CAML.Value((object)SPUtility.CreateISO8601DateTimeFromSystemDateTime(dateValue));
                     }
+                    else if (!string.IsNullOrEmpty(tempdate))
+                    {
+                        tempdate = new XElement("Value", new XAttribute("Type", "DateTime"), tempdate).ToString(SaveOptions.DisableFormatting);
+                    }
 
                     if (string.IsNullOrEmpty(tempdate))
                     {
@@ -1569,8 +1590,9 @@ namespace Weltetia.Data.Sources
 
                 return dt;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DataSourceLogHelper.LogException(Configuration.DataSourceUniqueKey, ex);
                 throw new WeltetiaSuggestionLimitExceededException();
             }
             finally
