@@ -169,7 +169,7 @@ namespace Weltetia.DataGrid
                 formatting.Append('.').Append('#', (int)numberFormatting.RoundNumber);
 
             if (!string.IsNullOrEmpty(numberFormatting.NumberSuffix))
-                formatting.AppendFormat(EscapeNumberPrefixSuffixSpecialCharacter(numberFormatting.NumberSuffix));
+                formatting.Append(EscapeNumberPrefixSuffixSpecialCharacter(numberFormatting.NumberSuffix));
 
             if (formatting.Length > 0)
                 return string.Format("{{0: {0}}}", formatting.ToString());
@@ -309,7 +309,8 @@ namespace Weltetia.DataGrid
                 while (currentPosition != dataSource.Configuration.GroupOperation.GroupByColumns.Count)
                 {
                     if (gridConfiguration.ColumnConfigurations.ContainsKey(dataSource.Configuration.GroupOperation.GroupByColumns[currentPosition].ColumnName))
-                        gridConfiguration.ColumnConfigurations[dataSource.Configuration.GroupOperation.GroupByColumns[currentPosition].ColumnName].PositionFromLeft = ++currentPosition;
+                        gridConfiguration.ColumnConfigurations[dataSource.Configuration.GroupOperation.GroupByColumns[currentPosition].ColumnName].PositionFromLeft = currentPosition + 1;
+                    currentPosition++;
                 }
 
                 // Next update pivot columns
@@ -386,7 +387,7 @@ namespace Weltetia.DataGrid
                 IEnumerable<DataColumn> checkboxFields = new SPListDataSource(dataSource.Configuration).GetAllColumns().Where(c => c.ExtendedProperties.ContainsKey("checkbox"));
                 if (checkboxFields.Count() > 0)
                 {
-                    IEnumerable<string> checkboxFieldNames = checkboxFields.Select(i => i.ColumnName);
+                    IEnumerable<string> checkboxFieldNames = checkboxFields.Select(i => i.ColumnName.EncodeName());
                     checkboxColumns.AddRange(checkboxFieldNames);
                 }
             }
@@ -430,7 +431,7 @@ namespace Weltetia.DataGrid
                 else
                 {
                     columnDataType.Add(columnId, new ColumnTypeResponse(column.Value.DataType));
-                    columns.Add(new ColumnData(columnId, column.Value.ColumnDisplayFormat, column.Value.DisplayName, column.Value.ColumnWidth, column.Value.IsFreezeColumn, column.Value.IsEncoded, column.Value.IsLargeText, checkBoxSettingsTemplate.Replace("--col--", column.Key)));
+                    columns.Add(new ColumnData(columnId, column.Value.ColumnDisplayFormat, column.Value.DisplayName, column.Value.ColumnWidth, column.Value.IsFreezeColumn, column.Value.IsEncoded, column.Value.IsLargeText, checkBoxSettingsTemplate.Replace("--col--", columnId)));
                 }
             }
 
