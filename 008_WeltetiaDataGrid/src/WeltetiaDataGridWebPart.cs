@@ -55,7 +55,7 @@ namespace Weltetia.DataGrid
         private List<ConsumedConnectionInformation> _webPartConnectionFilters = new List<ConsumedConnectionInformation>();
         private List<IFilterValues> _multiConnectionFilterProviders = new List<IFilterValues>();
 
-        private static int webPartConnectionCounter = 0;
+        private int webPartConnectionCounter = 0;
 
         #region  ------>  WebPart Properties <------
         [
@@ -786,7 +786,7 @@ namespace Weltetia.DataGrid
         {
             get
             {
-                System.ComponentModel.PropertyDescriptorCollection pd = System.ComponentModel.TypeDescriptor.GetProperties(_providerTableData.DefaultView[0]);
+                System.ComponentModel.PropertyDescriptorCollection pd = _providerTableData.DefaultView.Count > 0 ? System.ComponentModel.TypeDescriptor.GetProperties(_providerTableData.DefaultView[0]) : System.ComponentModel.PropertyDescriptorCollection.Empty;
                 return pd;
             }
         }
@@ -922,9 +922,10 @@ namespace Weltetia.DataGrid
                     this._providerTableData.Columns[i].ColumnName = this._providerTableData.Columns[i].Caption;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                _providerTableData = null;
+                LogManager.LogException(ex, ex.GetType().ToString(), ID, "GetConnectionInterface");
+                _providerTableData = new DataTable();
             }
             return this;
         }
