@@ -161,7 +161,7 @@ namespace Weltetia.Localization
                 cAvailableLanguages.Update(false);
             }
             catch (ArgumentException) { 
-
+                throw;
             }
         }
 
