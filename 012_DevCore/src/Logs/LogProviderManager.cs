@@ -72,7 +72,11 @@ namespace Dev.Core.Logs
 
                 foreach (ProviderSettings settings in config.Providers)
                 {
-                    var provider = InitializeProvider(settings, typeof(ProviderBase));
+                    if (providers.Contains(settings.Name))
+                    {
+                        continue;
+                    }
+                    var provider = InitializeProvider(settings, typeof(BaseLogProvider));
                     providers.Add(provider);
                 }
             }
