@@ -68,13 +68,15 @@ namespace Dev.Core.Mail
                     message.Attachments.Add(new Attachment(this.AttachmentFile, this.AttachmentFileName));
                 }
 
-                var client = new SmtpClient(this.SmtpServer);
-                // Credentials are always set from the stored user name and password, even when
-                // those settings are absent.
-                client.Credentials = new NetworkCredential(this.SmtpUsername, this.SmtpUserPassword);
-                client.EnableSsl = this.EnableSsl;
+                using (var client = new SmtpClient(this.SmtpServer))
+                {
+                    // Credentials are always set from the stored user name and password, even when
+                    // those settings are absent.
+                    client.Credentials = new NetworkCredential(this.SmtpUsername, this.SmtpUserPassword);
+                    client.EnableSsl = this.EnableSsl;
 
-                client.Send(message);
+                    client.Send(message);
+                }
             }
         }
     }
