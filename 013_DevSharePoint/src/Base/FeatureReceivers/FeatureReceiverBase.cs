@@ -72,7 +72,10 @@ namespace Dev.SharePoint.Base.FeatureReceivers
             Type webPartType = GetWebPartType();
             SPFile file = web.GetFile(string.Format("{0}/_catalogs/wp/{1}.webpart", web.Site.Url, webPartType.Name));
 
-            file.Delete();
+            if (file.Exists)
+            {
+               file.Delete();
+            }
          }
       }
 
@@ -116,13 +119,22 @@ namespace Dev.SharePoint.Base.FeatureReceivers
 
                   XmlDocument doc = new XmlDocument();
                   doc.XmlResolver = null;
-                  doc.Load(file.OpenBinaryStream());
+                  using (System.IO.Stream stream = file.OpenBinaryStream())
+                  {
+                     doc.Load(stream);
+                  }
                   XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(doc.NameTable);
                   xmlNamespaceManager.AddNamespace("wp", "http://schemas.microsoft.com/WebPart/v3");
 
                   XmlNode node = doc.SelectSingleNode("webParts/wp:webPart/wp:metaData/wp:type/@name", xmlNamespaceManager);
                   
                   node.InnerXml = webPartType.AssemblyQualifiedName;
+
+                  using (System.IO.MemoryStream output = new System.IO.MemoryStream())
+                  {
+                     doc.Save(output);
+                     file.SaveBinary(output.ToArray());
+                  }
 
                   file.CheckIn("version modified.");
                }
