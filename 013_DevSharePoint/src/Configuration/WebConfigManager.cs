@@ -35,7 +35,7 @@ namespace Dev.SharePoint.Configuration
 				{
 				   webApp.WebConfigModifications.Add(modification);
 				}
-				else
+				else if (modification.Owner != C.NotDeleteOwner)
 				{
 				   webApp.WebConfigModifications.Add(modification);
 				}
