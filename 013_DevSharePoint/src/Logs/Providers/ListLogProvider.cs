@@ -68,7 +68,7 @@ namespace Dev.SharePoint.Logs.Providers
                             SPListItem item = web.Lists[ListName].Items.Add();
                             item["Date"] = DateTime.Now;
                             item["Title"] = exception.Message;
-                            item["Type"] = LogType.Exception.ToString();
+                            item["Type"] = type.ToString();
                             item["Stack Trace"] = exception.StackTrace;
                             item["Request"] = FormatRequest();
 
