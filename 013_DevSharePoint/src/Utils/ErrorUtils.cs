@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
 using System;
 
 namespace Dev.SharePoint.Utils
@@ -24,7 +25,7 @@ namespace Dev.SharePoint.Utils
 				sb.AppendLine("</div>");
 				sb.AppendLine("<div style=\"display:none;\" id=\"" + divErrorId + "\">");
 				sb.AppendLine("<div style=\"margin-top:10px\">");
-				sb.AppendLine(ex.Message);
+				sb.AppendLine(SPHttpUtility.HtmlEncode(ex.Message));
 				sb.AppendLine("<pre>");
 				sb.AppendLine(ex.StackTrace);
 				sb.AppendLine("</pre>");
