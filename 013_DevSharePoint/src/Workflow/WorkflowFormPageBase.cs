@@ -373,8 +373,16 @@ namespace Dev.SharePoint.Workflow
 			{
 				newAssoc = false;
 				this.assocTemplate.Name = this.workflowName;
-				this.assocTemplate.SetTaskList(taskObj);
-				this.assocTemplate.SetHistoryList(histTaskObj);
+				if (!this.contentTypeTemplate)
+				{
+					this.assocTemplate.SetTaskList(taskObj);
+					this.assocTemplate.SetHistoryList(histTaskObj);
+				}
+				else
+				{
+					this.assocTemplate.TaskListTitle = this.taskListName;
+					this.assocTemplate.HistoryListTitle = this.historyListName;
+				}
 			}
 
 			this.assocTemplate.Name = this.workflowName;

@@ -78,11 +78,11 @@ namespace Microsoft.SharePoint.Workflow
 
         public Guid TaskListId { get; private set; }
 
-        public string TaskListTitle { get; private set; }
+        public string TaskListTitle { get; set; }
 
         public Guid HistoryListId { get; private set; }
 
-        public string HistoryListTitle { get; private set; }
+        public string HistoryListTitle { get; set; }
 
         public bool LockItem { get; set; }
 
