@@ -24,7 +24,7 @@ mkdir -p "$site/bin" "$run" "$farm"
 cp host/bin/Debug/*.dll host/bin/Debug/*.pdb "$site/bin/" 2>/dev/null || true
 cp -r host/web.config host/default.aspx host/seed.json host/seed "$site/"
 # The folders SharePoint maps: Layouts at /_layouts, ControlTemplates at /_CONTROLTEMPLATES.
-for part in 0*/; do
+for part in Weltetia.*/ Dev.*/; do
   [ -d "$part/Layouts" ] && mkdir -p "$site/_layouts" && cp -r "$part/Layouts/." "$site/_layouts/"
   [ -d "$part/ControlTemplates" ] && mkdir -p "$site/_CONTROLTEMPLATES" && cp -r "$part/ControlTemplates/." "$site/_CONTROLTEMPLATES/"
   [ -d "$part/Resources" ] && mkdir -p "$site/Resources" && cp -r "$part/Resources/." "$site/Resources/"

@@ -22,12 +22,12 @@ namespace Weltetia.Tests.Charts
             Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(site, "bin"), "*.dll");
             Copy(Path.Combine(repository, "host"), site, "*.aspx", "web.config", "seed.json");
             Copy(Path.Combine(repository, "host/seed"), Path.Combine(site, "seed"), "*");
-            foreach (string part in Directory.GetDirectories(repository, "0*"))
+            foreach (string part in Directory.GetDirectories(repository))
             {
                 if (Directory.Exists(Path.Combine(part, "Layouts"))) Copy(Path.Combine(part, "Layouts"), Path.Combine(site, "_layouts"), "*");
                 if (Directory.Exists(Path.Combine(part, "ControlTemplates"))) Copy(Path.Combine(part, "ControlTemplates"), Path.Combine(site, "_CONTROLTEMPLATES"), "*");
             }
-            Copy(Path.Combine(repository, "011_WeltetiaLocalization/Resources"), Path.Combine(site, "Resources"), "*");
+            Copy(Path.Combine(repository, "Weltetia.Localization/Resources"), Path.Combine(site, "Resources"), "*");
             return (HostedSite)ApplicationHost.CreateApplicationHost(typeof(HostedSite), "/", site);
         }
 
