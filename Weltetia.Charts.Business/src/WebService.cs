@@ -850,44 +850,37 @@ namespace Weltetia.Charts.Business
         /// <returns></returns>
         private string AttachGuid(string xml, string WebPartId)
         {
-            try
+            var WebpartsXML = LoadWebpartsXML(xml);
+            var webparts = WebpartsXML.GetElementsByTagName("webParts");
+            if (webparts != null && webparts.Count >= 1)
             {
-                var WebpartsXML = LoadWebpartsXML(xml);
-                var webparts = WebpartsXML.GetElementsByTagName("webParts");
-                if (webparts != null && webparts.Count >= 1)
-                {
-                    var NewID = WebpartsXML.CreateNode(XmlNodeType.Attribute, "id", string.Empty);
-                    NewID.Value = Guid.NewGuid().ToString();
-                    webparts[0].Attributes.SetNamedItem(NewID);
-                }
-                var chartConfigurationManager = new ChartConfigurationManager(true);
-                ChartConfiguration chartConfigInstance = chartConfigurationManager.Get(WebPartId);
-                Providers.Base.IDataProvider Provider = ProviderManager.GetProvider(chartConfigInstance.WebPartId, chartConfigInstance.ProviderName, string.Empty);
-                ProviderConfiguration ProviderConfigInstance = Provider.Configuration;
-
-                foreach (XmlElement xnl in WebpartsXML.DocumentElement.GetElementsByTagName("property"))
-                {
-                    if (xnl.GetAttribute("name").Equals("WP_ChartConfiguration"))
-                    {
-                        xnl.InnerText = JsonConvert.SerializeObject(chartConfigInstance);
-                    }
-                    else if (xnl.GetAttribute("name").Equals("WP_ProviderConfiguration"))
-                    {
-                        // Encrypt confidential data
-                        ProviderConfigInstance.Connection = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Connection, false);
-                        ProviderConfigInstance.Password = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Password, false);
-                        ProviderConfigInstance.Login = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Login, false);
-                        ProviderConfigInstance.Domain = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Domain, false);
-
-                        xnl.InnerText = JsonConvert.SerializeObject(ProviderConfigInstance);
-                    }
-                }
-                return WebpartsXML.OuterXml;
+                var NewID = WebpartsXML.CreateNode(XmlNodeType.Attribute, "id", string.Empty);
+                NewID.Value = Guid.NewGuid().ToString();
+                webparts[0].Attributes.SetNamedItem(NewID);
             }
-            catch
+            var chartConfigurationManager = new ChartConfigurationManager(true);
+            ChartConfiguration chartConfigInstance = chartConfigurationManager.Get(WebPartId);
+            Providers.Base.IDataProvider Provider = ProviderManager.GetProvider(chartConfigInstance.WebPartId, chartConfigInstance.ProviderName, string.Empty);
+            ProviderConfiguration ProviderConfigInstance = Provider.Configuration;
+
+            foreach (XmlElement xnl in WebpartsXML.DocumentElement.GetElementsByTagName("property"))
             {
-                throw;
+                if (xnl.GetAttribute("name").Equals("WP_ChartConfiguration"))
+                {
+                    xnl.InnerText = JsonConvert.SerializeObject(chartConfigInstance);
+                }
+                else if (xnl.GetAttribute("name").Equals("WP_ProviderConfiguration"))
+                {
+                    // Encrypt confidential data
+                    ProviderConfigInstance.Connection = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Connection, false);
+                    ProviderConfigInstance.Password = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Password, false);
+                    ProviderConfigInstance.Login = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Login, false);
+                    ProviderConfigInstance.Domain = Weltetia.Charts.DAL.Helpers.EncryptionHelper.Encrypt(ProviderConfigInstance.Domain, false);
+
+                    xnl.InnerText = JsonConvert.SerializeObject(ProviderConfigInstance);
+                }
             }
+            return WebpartsXML.OuterXml;
         }
 
         /// <summary>

@@ -138,31 +138,25 @@ namespace Weltetia.Localization
 
         public void CreatePersistedObject()
         {
+            WeltetiaLanguageSettingsPersisted cAvailableLanguages =
+                new WeltetiaLanguageSettingsPersisted("WeltetiaLanguageSettings", SPFarm.Local,
+                    LanguageSettingsGlobal.LanguageSettingsID);
+
+            // Designate 1033 as default.
+            WeltetiaLanguage cLanguage = new WeltetiaLanguage("en-US", "English - United States");
+
+
             try
             {
-                WeltetiaLanguageSettingsPersisted cAvailableLanguages =
-                    new WeltetiaLanguageSettingsPersisted("WeltetiaLanguageSettings", SPFarm.Local,
-                        LanguageSettingsGlobal.LanguageSettingsID);
-
-                // Designate 1033 as default.
-                WeltetiaLanguage cLanguage = new WeltetiaLanguage("en-US", "English - United States");
-
-
-                try
-                {
-                    cAvailableLanguages.Delete();
-                }
-                catch { }
-
-                cAvailableLanguages = new WeltetiaLanguageSettingsPersisted("WeltetiaLanguageSettings", SPFarm.Local,
-                        LanguageSettingsGlobal.LanguageSettingsID);
-                cAvailableLanguages.WeltetiaAvailableLanguage.Add(1033, JsonConvert.SerializeObject(cLanguage));
-
-                cAvailableLanguages.Update(false);
+                cAvailableLanguages.Delete();
             }
-            catch (ArgumentException) { 
-                throw;
-            }
+            catch { }
+
+            cAvailableLanguages = new WeltetiaLanguageSettingsPersisted("WeltetiaLanguageSettings", SPFarm.Local,
+                    LanguageSettingsGlobal.LanguageSettingsID);
+            cAvailableLanguages.WeltetiaAvailableLanguage.Add(1033, JsonConvert.SerializeObject(cLanguage));
+
+            cAvailableLanguages.Update(false);
         }
 
         /// <summary>

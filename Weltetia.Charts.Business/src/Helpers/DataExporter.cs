@@ -157,93 +157,86 @@ namespace Weltetia.Charts.Business.Helpers
                 }
             }
 
-            try
-            {
-                ChartConfiguration chartConfig = (new ChartConfigurationManager(true)).Get(this.WebPartId);
-                chartConfig = null;
+            ChartConfiguration chartConfig = (new ChartConfigurationManager(true)).Get(this.WebPartId);
+            chartConfig = null;
 
-                if (level > 0)
+            if (level > 0)
+            {
+                serviceDate = DrillDownHelper.GetDrillDownChartDataTable(this.WebPartId, this.Level, this.SeriesName, this.Filters, this.NormalGrouping, this.DynamicFilter, connectionInfo, ref columnDefinition, ref filterOperation, ref chartConfig);
+            }
+            else
+            {
+                chartConfig = (new ChartConfigurationManager(true)).Get(this.WebPartId);
+                serviceDate = (ChartBuilder.ProcessFilters(ProviderManager.GetProvider(chartConfig.WebPartId, chartConfig.ProviderName, this.DynamicFilter), chartConfig, connectionInfo, serviceDate, false, ref columnDefinition, ref filterOperation, this.Level, null, null).CopyToDataTableWithColumnCaption(columnDefinition, chartConfig));
+            }
+
+            if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "caption"))
+            {
+                this.ChartTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "caption").ToString();
+            }
+
+            if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "subcaption"))
+            {
+                this.ChartSubTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "subcaption").ToString();
+            }
+
+            if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "xaxisname"))
+            {
+                this.ChartXAxisTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "xaxisname").ToString();
+            }
+
+            if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "yaxisname"))
+            {
+                this.ChartPrimaryYAxisTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "yaxisname").ToString();
+            }
+
+            if (string.IsNullOrEmpty(this.ChartPrimaryYAxisTitle))
+            {
+                if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "pyaxisname"))
                 {
-                    serviceDate = DrillDownHelper.GetDrillDownChartDataTable(this.WebPartId, this.Level, this.SeriesName, this.Filters, this.NormalGrouping, this.DynamicFilter, connectionInfo, ref columnDefinition, ref filterOperation, ref chartConfig);
+                    this.ChartPrimaryYAxisTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "pyaxisname").ToString();
+                }
+            }
+
+            if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "rotateyaxisname"))
+            {
+                if (JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "rotateyaxisname").ToString().Equals("1"))
+                {
+                    this.RotateHorzYAxisTitle = false;
                 }
                 else
                 {
-                    chartConfig = (new ChartConfigurationManager(true)).Get(this.WebPartId);
-                    serviceDate = (ChartBuilder.ProcessFilters(ProviderManager.GetProvider(chartConfig.WebPartId, chartConfig.ProviderName, this.DynamicFilter), chartConfig, connectionInfo, serviceDate, false, ref columnDefinition, ref filterOperation, this.Level, null, null).CopyToDataTableWithColumnCaption(columnDefinition, chartConfig));
+                    this.RotateHorzYAxisTitle = true;
                 }
-
-                if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "caption"))
-                {
-                    this.ChartTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "caption").ToString();
-                }
-
-                if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "subcaption"))
-                {
-                    this.ChartSubTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "subcaption").ToString();
-                }
-
-                if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "xaxisname"))
-                {
-                    this.ChartXAxisTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "xaxisname").ToString();
-                }
-
-                if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "yaxisname"))
-                {
-                    this.ChartPrimaryYAxisTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "yaxisname").ToString();
-                }
-
-                if (string.IsNullOrEmpty(this.ChartPrimaryYAxisTitle))
-                {
-                    if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "pyaxisname"))
-                    {
-                        this.ChartPrimaryYAxisTitle = JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "pyaxisname").ToString();
-                    }
-                }
-
-                if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "rotateyaxisname"))
-                {
-                    if (JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "rotateyaxisname").ToString().Equals("1"))
-                    {
-                        this.RotateHorzYAxisTitle = false;
-                    }
-                    else
-                    {
-                        this.RotateHorzYAxisTitle = true;
-                    }
-                }
-
-                if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "rotatexaxisname"))
-                {
-                    if (JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "rotatexaxisname").ToString().Equals("1"))
-                    {
-                        this.RotateHorzXAxisTitle = false;
-                    }
-                    else
-                    {
-                        this.RotateHorzXAxisTitle = true;
-                    }
-                }
-
-                this.ChartType = chartConfig.Type.ToString();
-
-                filterTable.Columns.Add("category_column", typeof(string));
-
-                object[] columns = new object[chartConfig.DataSets.Count + 1];
-                columns[0] = this.DecodeColumnName(serviceDate, chartConfig.Categories.ColumnName);
-
-                for (int index = 0; index < chartConfig.DataSets.Count; index++)
-                {
-                    filterTable.Columns.Add("series_column" + index.ToString(), typeof(string));
-                    columns[index + 1] = this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnName) + "\n" + this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnNameX) + "\n" + this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnNameZ);
-                }
-
-                filterTable.Rows.Add(columns);
-                chartConfig = null;
             }
-            catch (InvalidOperationException)
+
+            if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "rotatexaxisname"))
             {
-                throw;
+                if (JsonOperationHelper.GetAttributeValue(chartConfig.Settings, "rotatexaxisname").ToString().Equals("1"))
+                {
+                    this.RotateHorzXAxisTitle = false;
+                }
+                else
+                {
+                    this.RotateHorzXAxisTitle = true;
+                }
             }
+
+            this.ChartType = chartConfig.Type.ToString();
+
+            filterTable.Columns.Add("category_column", typeof(string));
+
+            object[] columns = new object[chartConfig.DataSets.Count + 1];
+            columns[0] = this.DecodeColumnName(serviceDate, chartConfig.Categories.ColumnName);
+
+            for (int index = 0; index < chartConfig.DataSets.Count; index++)
+            {
+                filterTable.Columns.Add("series_column" + index.ToString(), typeof(string));
+                columns[index + 1] = this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnName) + "\n" + this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnNameX) + "\n" + this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnNameZ);
+            }
+
+            filterTable.Rows.Add(columns);
+            chartConfig = null;
 
             return ExportFormat.Export(this.Type, serviceDate, filterTable, chartImage, this.WebPartId, this.PageTitle, this.URL, this.FilterParameters, this.ChartType, this.ChartTitle, this.ChartSubTitle, this.ChartXAxisTitle, this.ChartPrimaryYAxisTitle, this.RotateHorzXAxisTitle, this.RotateHorzYAxisTitle);
         }
