@@ -191,7 +191,7 @@ namespace Weltetia.Charts.Business.Helpers
                     }
                     else
                     {
-                        json2 = ReplaceAttributeValue(json2, key,(string)pair.Value.ToString());
+                        json2 = ReplaceAttributeValue(json2, key, pair.Value.ToString());
                     }
                 }
                 else
@@ -199,7 +199,7 @@ namespace Weltetia.Charts.Business.Helpers
                     if (pair.Value.Type == JTokenType.String)
                         json2 = AddAttribute(json2, key, (string)pair.Value);
                     else
-                        json2 = AddAttribute(json2, key,(string) pair.Value.ToString());
+                        json2 = AddAttribute(json2, key, pair.Value.ToString());
                 }
             }
             return json2;
@@ -222,11 +222,11 @@ namespace Weltetia.Charts.Business.Helpers
                 return null;
             if (typeToken.Type == JTokenType.String)
             {
-                attribVal = (string)((JValue)typeToken).Value;
+                attribVal = (string)typeToken.Value;
             }
             else if (typeToken.Type == JTokenType.Integer)
             {
-                attribVal = Convert.ToInt32(((JValue)typeToken).Value);
+                attribVal = Convert.ToInt32(typeToken.Value);
             }
             typeToken = null;
             return attribVal;
