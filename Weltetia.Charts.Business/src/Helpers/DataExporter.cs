@@ -140,7 +140,7 @@ namespace Weltetia.Charts.Business.Helpers
         {
             int level = Int32.Parse(this.Level);
             DataTable filterTable = new DataTable();
-            DataTable serviceDate = null;
+            DataTable serviceData = null;
             IList<DataColumnDefinition> columnDefinition = null;
             List<Operation> filterOperation = null;
             List<ConnectionInformation> connectionInfo = null;
@@ -162,12 +162,12 @@ namespace Weltetia.Charts.Business.Helpers
 
             if (level > 0)
             {
-                serviceDate = DrillDownHelper.GetDrillDownChartDataTable(this.WebPartId, this.Level, this.SeriesName, this.Filters, this.NormalGrouping, this.DynamicFilter, connectionInfo, ref columnDefinition, ref filterOperation, ref chartConfig);
+                serviceData = DrillDownHelper.GetDrillDownChartDataTable(this.WebPartId, this.Level, this.SeriesName, this.Filters, this.NormalGrouping, this.DynamicFilter, connectionInfo, ref columnDefinition, ref filterOperation, ref chartConfig);
             }
             else
             {
                 chartConfig = (new ChartConfigurationManager(true)).Get(this.WebPartId);
-                serviceDate = (ChartBuilder.ProcessFilters(ProviderManager.GetProvider(chartConfig.WebPartId, chartConfig.ProviderName, this.DynamicFilter), chartConfig, connectionInfo, serviceDate, false, ref columnDefinition, ref filterOperation, this.Level, null, null).CopyToDataTableWithColumnCaption(columnDefinition, chartConfig));
+                serviceData = (ChartBuilder.ProcessFilters(ProviderManager.GetProvider(chartConfig.WebPartId, chartConfig.ProviderName, this.DynamicFilter), chartConfig, connectionInfo, serviceData, false, ref columnDefinition, ref filterOperation, this.Level, null, null).CopyToDataTableWithColumnCaption(columnDefinition, chartConfig));
             }
 
             if (JsonOperationHelper.AttributeExists(chartConfig.Settings, "caption"))
@@ -227,18 +227,18 @@ namespace Weltetia.Charts.Business.Helpers
             filterTable.Columns.Add("category_column", typeof(string));
 
             object[] columns = new object[chartConfig.DataSets.Count + 1];
-            columns[0] = this.DecodeColumnName(serviceDate, chartConfig.Categories.ColumnName);
+            columns[0] = this.DecodeColumnName(serviceData, chartConfig.Categories.ColumnName);
 
             for (int index = 0; index < chartConfig.DataSets.Count; index++)
             {
                 filterTable.Columns.Add("series_column" + index.ToString(), typeof(string));
-                columns[index + 1] = this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnName) + "\n" + this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnNameX) + "\n" + this.DecodeColumnName(serviceDate, chartConfig.DataSets[index].ColumnNameZ);
+                columns[index + 1] = this.DecodeColumnName(serviceData, chartConfig.DataSets[index].ColumnName) + "\n" + this.DecodeColumnName(serviceData, chartConfig.DataSets[index].ColumnNameX) + "\n" + this.DecodeColumnName(serviceData, chartConfig.DataSets[index].ColumnNameZ);
             }
 
             filterTable.Rows.Add(columns);
             chartConfig = null;
 
-            return ExportFormat.Export(this.Type, serviceDate, filterTable, chartImage, this.WebPartId, this.PageTitle, this.URL, this.FilterParameters, this.ChartType, this.ChartTitle, this.ChartSubTitle, this.ChartXAxisTitle, this.ChartPrimaryYAxisTitle, this.RotateHorzXAxisTitle, this.RotateHorzYAxisTitle);
+            return ExportFormat.Export(this.Type, serviceData, filterTable, chartImage, this.WebPartId, this.PageTitle, this.URL, this.FilterParameters, this.ChartType, this.ChartTitle, this.ChartSubTitle, this.ChartXAxisTitle, this.ChartPrimaryYAxisTitle, this.RotateHorzXAxisTitle, this.RotateHorzYAxisTitle);
         }
 
         /// <summary>
