@@ -10,6 +10,11 @@ namespace Weltetia.Charts.Business.Helpers
 {
     public static class ExtensionsHelper
     {
+        public static DataTable CopyRowsOrEmpty(this DataRow[] rows, DataTable source)
+        {
+            return rows.Length > 0 ? rows.CopyToDataTable() : source.Clone();
+        }
+
         public static DataTable CopyToDataTableWithColumnCaption(this DataRow[] data, IList<DataColumnDefinition> columns)
         {
             DataTable result = data.Length > 0 ? data.CopyToDataTable() : new DataTable();

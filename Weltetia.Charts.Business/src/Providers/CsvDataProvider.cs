@@ -62,8 +62,7 @@ namespace Weltetia.Charts.Business.Providers
             query = (String)ApplyParameters(query);
 
             Configuration.Type = savedValue;
-            var rows = dt.Select(query);
-            return rows.Length > 0 ? rows.CopyToDataTable() : dt.Clone();
+            return dt.Select(query).CopyRowsOrEmpty(dt);
         }
 
         protected override DataTable RetrieveData()

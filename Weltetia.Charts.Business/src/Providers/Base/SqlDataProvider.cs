@@ -523,7 +523,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 {
                     if (consumedWebPartConnection != null && consumedWebPartConnection.Count > 0)
                     {
-                        dataTable = CopyRowsOrEmpty(dt.Select(this.ModifyQueryForConsumer(dt, consumedWebPartConnection)), dt);
+                        dataTable = dt.Select(this.ModifyQueryForConsumer(dt, consumedWebPartConnection)).CopyRowsOrEmpty(dt);
                     }
                     else
                     {
@@ -537,7 +537,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                         where = "(" + where + ") AND " + this.ModifyQueryForConsumer(dt, consumedWebPartConnection);
                     }
 
-                    dataTable = CopyRowsOrEmpty(dt.Select(where), dt);
+                    dataTable = dt.Select(where).CopyRowsOrEmpty(dt);
                 }
 
                 if (this.Configuration.FilterOperations.Count > 0 && this.Configuration.FilterOperations[0].AddEmptyRecords)
@@ -778,7 +778,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                     where = DataTableOp.ApplyParameter(where);
                 }
 
-                dataTable = CopyRowsOrEmpty(dt.Select(where), dt);
+                dataTable = dt.Select(where).CopyRowsOrEmpty(dt);
 
                 if (this.Configuration.FilterOperations.Count > 0 && this.Configuration.FilterOperations[0].AddEmptyRecords)
                 {
@@ -1487,11 +1487,6 @@ namespace Weltetia.Charts.Business.Providers.Base
         private static string ClearSeperator(string inputString)
         {
             return Regex.Replace(inputString, "\\t|\\n|\\r", " ");
-        }
-
-        private static DataTable CopyRowsOrEmpty(DataRow[] rows, DataTable source)
-        {
-            return rows.Length > 0 ? rows.CopyToDataTable() : source.Clone();
         }
 
         private DataTable GetCustomQueryData(string query)
