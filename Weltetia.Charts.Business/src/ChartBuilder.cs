@@ -681,6 +681,7 @@ namespace Weltetia.Charts.Business
                             if (info.ConsumerConnectionType == ConnectionInformation.ConnectionType.MultiValued)
                             {
                                 sbFilter.Append("(");
+                                if (info.ConsumedMultiValue.Count == 0) sbFilter.Append("1 = 1 OR ");
                                 foreach (string multiValue in info.ConsumedMultiValue)
                                 {
                                     sbFilter.Append(Providers.Base.DataProviderBase.GetConsumerQuery(consumerColumns.First().ColumnName, data, multiValue)).Append(" OR ");
@@ -742,6 +743,7 @@ namespace Weltetia.Charts.Business
                 collabDashboardsFilters.Count > 0)
             {
                 var lenght = provider.Configuration.DynamicFilterOperations != null ? provider.Configuration.DynamicFilterOperations.Count : 0;
+                provider.Configuration.DynamicFilterOperations = provider.Configuration.DynamicFilterOperations ?? new List<Operation>();
                 provider.Configuration.DynamicFilterOperations.AddRange(collabDashboardsFilters);
                 var dynData = new Providers.CsvDataProvider(provider.Configuration);
                 data = dynData.GetDataWithDynamicFilter(data);
@@ -890,7 +892,7 @@ namespace Weltetia.Charts.Business
                         chartXElement.Attributes("clickurl").First().Remove();
                     }
                 }
-                else if (chartXElement.Attributes("clickurl").First().Value.StartsWith("s-", StringComparison.OrdinalIgnoreCase))
+                else if (chartXElement.Attributes("clickurl").Any(x => x.Value.StartsWith("s-", StringComparison.OrdinalIgnoreCase)))
                 {
                     chartXElement.Attributes("clickurl").First().Value = chartXElement.Attributes("clickurl").First().Value.Substring(2);
                 }
@@ -1090,7 +1092,7 @@ namespace Weltetia.Charts.Business
                 }
                 if (isMacroUsed.Contains(USERFILTER, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (drilldownparams.drilllevel == "0" && configuration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField && provider.Configuration.DynamicFilterOperations != null)
+                    if ((drilldownparams == null || drilldownparams.drilllevel == "0") && configuration.DynamicFilterConfiguration.FilterType == DynamicFilterType.FilterOnChartField && provider.Configuration.DynamicFilterOperations != null)
                     {
                         column = provider.GetColumnsToView(configuration, true);
                     }

@@ -101,9 +101,11 @@ namespace Weltetia.Data.Sources
 				{
 					columns.Columns.Add(c.ColumnName, c.DataType);
 				}
+				instances.Close();
 			}
 			else
 			{
+				instances.Close();
 				throw new WeltetiaDataSourceException(DataSourceLocalizationSettings.CommonStrings.GetLocalizedCommonString("Exception_RemoteServer"));
 			}
 

@@ -117,6 +117,9 @@ namespace Weltetia.Data.Sources
                                 SPUserToken token = null;
                                 if (!(String.IsNullOrEmpty(login) || String.IsNullOrEmpty(password)))
                                 {
+                                    // A network logon refuses a wrong password before the login's token is taken.
+                                    var loginTokens = login.Split('\\');
+                                    new Impersonator(loginTokens.Last(), loginTokens.Length > 1 ? loginTokens[0] : null, password, LogonType.LOGON32_LOGON_NETWORK, LogonProvider.LOGON32_PROVIDER_DEFAULT).Dispose();
                                     token = GetUserToken(spsite, spweb, login);
                                 }
                                 else

@@ -38,8 +38,8 @@ namespace Dev.Core.Mail
 
             bool enableSsl;
             // A missing or unparsable setting leaves enableSsl false, so SSL stays off unless the
-            // value parses as true.
-            Boolean.TryParse(ConfigurationManager.AppSettings["SmptEnableSsl"], out enableSsl);
+            // value parses as true. The key is spelled as the other SMTP settings, or as C names it.
+            Boolean.TryParse(ConfigurationManager.AppSettings["SmtpEnableSsl"] ?? ConfigurationManager.AppSettings[C.ApplicationSettings.SmtpEnableSsl], out enableSsl);
             this.EnableSsl = enableSsl;
         }
 

@@ -163,23 +163,24 @@ namespace Weltetia.Charts.Business.Helpers
             }
         }
         #endregion
-        private static string _WebPartId = string.Empty;
-        private static string _WebPartTitle = string.Empty;
-        private static string _PageTitle = string.Empty;
-        private static string _PageURL = string.Empty;
+        // One export's values: each request thread keeps its own.
+        [ThreadStatic] private static string _WebPartId = string.Empty;
+        [ThreadStatic] private static string _WebPartTitle = string.Empty;
+        [ThreadStatic] private static string _PageTitle = string.Empty;
+        [ThreadStatic] private static string _PageURL = string.Empty;
         private static string _Filters = string.Empty;
-        private static string _ChartTitle = string.Empty;
-        private static string _ChartSubTitle = string.Empty;
-        private static string _ChartXAxisTitle = string.Empty;
-        private static string _ChartPrimaryYAxisTitle = string.Empty;
+        [ThreadStatic] private static string _ChartTitle = string.Empty;
+        [ThreadStatic] private static string _ChartSubTitle = string.Empty;
+        [ThreadStatic] private static string _ChartXAxisTitle = string.Empty;
+        [ThreadStatic] private static string _ChartPrimaryYAxisTitle = string.Empty;
         private static string _FontName = "Calibri";
         private static int _FontSize = 11;
-        private static int _startRow = 1;
-        private static string _sheetName = string.Empty;
-        private static bool _xlChartSupported = false;
-        private static string _currentChartType = string.Empty;
-        private static bool _RotateHorzXAxisTitle = true;
-        private static bool _RotateHorzYAxisTitle = false;
+        [ThreadStatic] private static int _startRow = 1;
+        [ThreadStatic] private static string _sheetName = string.Empty;
+        [ThreadStatic] private static bool _xlChartSupported = false;
+        [ThreadStatic] private static string _currentChartType = string.Empty;
+        [ThreadStatic] private static bool _RotateHorzXAxisTitle = true;
+        [ThreadStatic] private static bool _RotateHorzYAxisTitle = false;
 
         private struct ChartAxis
         {

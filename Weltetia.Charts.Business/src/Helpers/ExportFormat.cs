@@ -563,9 +563,10 @@ namespace Weltetia.Charts.Business.Helpers
         }
         private static void SetColumnWidth(Worksheet worksheet, uint StartColumnIndex, uint EndColumnIndex, double ColumnWidth, UInt32Value styleIndex)
         {
-            Columns cols = new Columns();
-
-            cols.Append(new Column
+            // One columns element, its ranges apart: a width set later is cut out of the range it starts.
+            Columns cols = worksheet.GetFirstChild<Columns>() ?? worksheet.AppendChild(new Columns());
+            Column rest = cols.Elements<Column>().FirstOrDefault(c => c.Min.Value == StartColumnIndex && c.Max.Value > EndColumnIndex);
+            Column column = new Column
             {
                 Min = StartColumnIndex,
                 Max = EndColumnIndex,
@@ -573,12 +574,17 @@ namespace Weltetia.Charts.Business.Helpers
                 CustomWidth = true,
                 BestFit = true,
                 Style = styleIndex
-            });
+            };
 
-
-
-            // add columns
-            worksheet.Append(cols);
+            if (rest != null)
+            {
+                rest.Min = EndColumnIndex + 1;
+                cols.InsertBefore(column, rest);
+            }
+            else
+            {
+                cols.Append(column);
+            }
         }
         #endregion
     }

@@ -66,9 +66,11 @@ namespace Weltetia.Charts.Business.Providers
                     {
                         dt.Columns.Add(each.ColumnName, each.DataType);
                     }
+                    enumerator.Close();
                 }
                 else
                 {
+                    enumerator.Close();
                     throw new Exception(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_RemoteServer"));
                 }
 

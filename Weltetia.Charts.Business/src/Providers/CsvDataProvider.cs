@@ -115,7 +115,12 @@ namespace Weltetia.Charts.Business.Providers
                         {
                             SPUserToken usertoken = null;
                             if (!string.IsNullOrEmpty(login) && !string.IsNullOrEmpty(password))
-                            { usertoken = GetUserToken(site, web, login); }
+                            {
+                                // A network logon refuses a wrong password before the login's token is taken.
+                                string[] loginTokens = login.Split('\\');
+                                new Impersonator(loginTokens.Last(), loginTokens.Length > 1 ? loginTokens[0] : null, password, LogonType.LOGON32_LOGON_NETWORK, LogonProvider.LOGON32_PROVIDER_DEFAULT).Dispose();
+                                usertoken = GetUserToken(site, web, login);
+                            }
                             else { usertoken = GetUserToken(site, web, SPContext.Current.Web.CurrentUser.ToString()); }
 
                             using (SPSite elevatedSite = new SPSite(requestUrl, usertoken))

@@ -609,6 +609,7 @@ namespace Weltetia.Data.Sources.Base {
                 var filterColumn = allFields.FirstOrDefault(x => (x.ColumnName.Equals(connection.ConsumerField, StringComparison.OrdinalIgnoreCase)));
                 if (connection.ConsumerConnectionType == ConsumedConnectionInformation.ConnectionType.MultiValued) {
                     filterStringBuilder.Append("(");
+                    if (connection.ConsumedMultiValue.Count == 0) filterStringBuilder.Append("1 = 1 or ");
                     foreach (var value in connection.ConsumedMultiValue) {
                         if (filterColumn.IsNumeric()) {
                             if (string.IsNullOrEmpty(value)) {

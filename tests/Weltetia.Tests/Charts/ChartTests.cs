@@ -160,6 +160,28 @@ namespace Weltetia.Tests.Charts
             Assert.Equal(new[] { "East=40", "North=7", "West=20" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
         }
 
+        [Fact]
+        public void CsvChartConsumingSeveralValuesKeepsTheirRowsAndAllRowsWhenNoneIsChosen()
+        {
+            string id = NewChart(CsvBySum(), Chart("Region", "Sales"));
+            Func<string, string[]> consuming = values => Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "[{\"ProviderField\":\"Region\",\"ConsumerField\":\"Region\",\"ConsumerConnectionType\":1,\"ConsumedMultiValue\":" + values + "}]", null, null, null));
+
+            Assert.Equal(new[] { "East=40", "North=7" }, consuming("[\"North\",\"East\"]"));
+            Assert.Equal(new[] { "East=40", "North=7", "West=25" }, consuming("[]"));
+        }
+
+        [Fact]
+        public void ChartErrorsReachTheCallerAndATitleNamesTheUsersFilterWithoutADrillDown()
+        {
+            ChartConfiguration chart = Chart("Region", "Sales");
+            chart.Settings = "{\"chart\":{\"_caption\":\"Sales {userFilter}\",\"data\":null}}";
+            string id = NewChart(CsvBySum(), chart);
+            Assert.StartsWith("Sales", (string)XElement.Parse(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)).Attribute("caption"));
+
+            id = NewChart(CsvBySum(new Operation(OperationType.Greater, "Returns", new Parameter("6", "Number"), "")), Chart("Region", "Sales"));
+            Assert.Contains("Returns", Assert.ThrowsAny<Exception>(() => ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)).Message);
+        }
+
         /// <summary>A SQL Server provider that keeps the SQL text it would send (no server here).</summary>
         private class SqlText : MsSqlDataProvider
         {
@@ -192,7 +214,9 @@ namespace Weltetia.Tests.Charts
             ChartConfiguration chart = Chart("Region", "Sales");
             chart.DrillDown.GroupBy = "Product";
             chart.DrillDown.MultiLevelDrillDownConfig = string.Empty;
+            chart.Settings = "{\"chart\":{\"_clickurl\":\"s-http://example.org/\",\"data\":null}}";
             string id = NewChart(CsvBySum(), chart);
+            Assert.DoesNotContain("clickurl", ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null));
 
             string answer = DrillDownHelper.GetDrillDownChartXml(id, "", "", "1", "Sales", "[{\"label\":\"Region\",\"value\":\"East\"}]", "true", "", "", "http://localhost:8080" + page, "Region", "East");
             string xml = Uri.UnescapeDataString(answer.Substring(answer.IndexOf("xml:\"") + 5).TrimEnd('}', '"'));

@@ -13,6 +13,8 @@ using Microsoft.SharePoint;
 using Weltetia.Charts.Business.Helpers;
 using Xunit;
 using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
+using Column = DocumentFormat.OpenXml.Spreadsheet.Column;
+using Columns = DocumentFormat.OpenXml.Spreadsheet.Columns;
 using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
 using Picture = DocumentFormat.OpenXml.Presentation.Picture;
 
@@ -54,6 +56,8 @@ namespace Weltetia.Tests.Charts
                 WorksheetPart worksheetPart = document.WorkbookPart.WorksheetParts.Single();
                 uint[] rows = worksheetPart.Worksheet.Descendants<Row>().Select(row => row.RowIndex.Value).ToArray();
                 Assert.Equal(rows.OrderBy(row => row).Distinct(), rows);
+                Column[] columns = worksheetPart.Worksheet.Elements<Columns>().Single().Elements<Column>().ToArray();
+                Assert.All(columns.Zip(columns.Skip(1), (left, right) => left.Max.Value < right.Min.Value), Assert.True);
                 string[] values = worksheetPart.Worksheet.Descendants<Cell>().Where(cell => cell.CellValue != null).Select(cell => cell.CellValue.Text).ToArray();
                 Assert.Subset(new HashSet<string>(values), new HashSet<string> { "North", "South", "230.5" });
                 Assert.Equal(new Uri("http://localhost:8080/default.aspx"), worksheetPart.HyperlinkRelationships.Single().Uri);

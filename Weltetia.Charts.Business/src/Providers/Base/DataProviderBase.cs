@@ -229,14 +229,16 @@ namespace Weltetia.Charts.Business.Providers.Base
                 foreach (var filter in consumedWebPartConnection)
                 {
                     var columns = GetColumns().Where(x => (x.Title != null || x.ColumnName != null) &&
-                        (x.ColumnName.Equals(filter.ConsumerField, StringComparison.OrdinalIgnoreCase) ||
-                        x.Title.Equals(filter.ConsumerField, StringComparison.OrdinalIgnoreCase)));
+                        (string.Equals(x.ColumnName, filter.ConsumerField, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(x.Title, filter.ConsumerField, StringComparison.OrdinalIgnoreCase)));
                     if (columns.Count() > 0)
                     {
                         // If there are multiple values, need to add an "OR" statement
                         if (filter.ConsumerConnectionType == Helpers.ConnectionInformation.ConnectionType.MultiValued)
                         {
                             sb.Append("(");
+                            // No value chosen: this connection filters nothing, as in the list provider.
+                            if (filter.ConsumedMultiValue.Count == 0) sb.Append("1 = 1 OR ");
                             foreach (var value in filter.ConsumedMultiValue)
                             {
                                 sb.Append(GetConsumerQuery(columns.First().ColumnName, data, value)).Append(" OR ");

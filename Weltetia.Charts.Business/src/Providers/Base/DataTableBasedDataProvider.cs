@@ -399,7 +399,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 if (exception is WeltetiaChartAccessDeniedException || exception is WeltetiaChartsException)
                     throw;
 
-                return dataTable;
+                throw;
             }
 
             return dataTable;

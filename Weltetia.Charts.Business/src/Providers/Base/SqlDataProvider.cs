@@ -1402,6 +1402,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 if (info.ConsumerConnectionType == ConnectionInformation.ConnectionType.MultiValued)
                 {
                     queryBuilder.Append("(");
+                    if (info.ConsumedMultiValue.Count == 0) queryBuilder.Append("1 = 1 or ");
                     foreach (string val in info.ConsumedMultiValue)
                     {
                         if (DataTypeHelper.IsNumeric(column.DataType))
