@@ -93,6 +93,8 @@ namespace Weltetia.Data.Sources
 			DataTable columns = new DataTable("BDC Data");
 
 			IEntityInstanceEnumerator instances = GetEnumerator();
+			try
+			{
 			if (instances.MoveNext())
 			{
 				DataTable dtColumns = instances.Current.EntityAsDataTable;
@@ -101,12 +103,15 @@ namespace Weltetia.Data.Sources
 				{
 					columns.Columns.Add(c.ColumnName, c.DataType);
 				}
-				instances.Close();
 			}
 			else
 			{
-				instances.Close();
 				throw new WeltetiaDataSourceException(DataSourceLocalizationSettings.CommonStrings.GetLocalizedCommonString("Exception_RemoteServer"));
+			}
+			}
+			finally
+			{
+				instances.Close();
 			}
 
 			if (columns.Columns.Contains("BdcIdentity"))

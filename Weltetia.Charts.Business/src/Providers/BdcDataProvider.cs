@@ -60,18 +60,23 @@ namespace Weltetia.Charts.Business.Providers
                 //Gets all the columns by taking an entity object
 
                 IEntityInstanceEnumerator enumerator = GetEnumerator();
+                try
+                {
                 if (enumerator.MoveNext())
                 {
                     foreach (DataColumn each in enumerator.Current.EntityAsDataTable.Columns)
                     {
                         dt.Columns.Add(each.ColumnName, each.DataType);
                     }
-                    enumerator.Close();
                 }
                 else
                 {
-                    enumerator.Close();
                     throw new Exception(ChartsLocalizationHelper.Settings.GetLocalizedCommonString("Exception_RemoteServer"));
+                }
+                }
+                finally
+                {
+                    enumerator.Close();
                 }
 
                 if (dt.Columns.Contains("BdcIdentity") && dt.Columns.CanRemove(dt.Columns["BdcIdentity"]))
