@@ -1369,7 +1369,7 @@ namespace Weltetia.Charts.Business
                 }
                 else
                 {
-                    url = string.Format(url + "?LabelName={0}&LabelValue={1}&SeriesName={2}&Value={3}", new object[] { URLHelper.QueryStringEncode(labelName), URLHelper.QueryStringEncode(labelValue), URLHelper.QueryStringEncode(seriesName), URLHelper.QueryStringEncode(seriesValue) });
+                    url += string.Format("?LabelName={0}&LabelValue={1}&SeriesName={2}&Value={3}", new object[] { URLHelper.QueryStringEncode(labelName), URLHelper.QueryStringEncode(labelValue), URLHelper.QueryStringEncode(seriesName), URLHelper.QueryStringEncode(seriesValue) });
                 }
             }
             if (url.StartsWith("s-"))

@@ -810,7 +810,7 @@ namespace Weltetia.Data.Sources
                         }
                     }
 
-                    if (!Configuration.SelectedFields.Contains("ID"))
+                    if (Configuration.SelectedFields != null && !Configuration.SelectedFields.Contains("ID"))
                     {
                         Configuration.SelectedFields.Add("ID");
                     }
@@ -826,7 +826,7 @@ namespace Weltetia.Data.Sources
             catch (Exception ex)
             {
                 DataSourceLogHelper.LogException(Configuration.DataSourceUniqueKey, ex);
-                return returnTable;
+                throw;
             }
             finally
             {

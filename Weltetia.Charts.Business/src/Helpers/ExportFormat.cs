@@ -285,7 +285,7 @@ namespace Weltetia.Charts.Business.Helpers
                                     {                                       
                                         if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 0, out ColumnIndex))
                                         {
-                                            hsAxisValue[iColumn]._SeriesName = "'" + _sheetName + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
+                                            hsAxisValue[iColumn]._SeriesName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
                                         }
                                     }
                                 }
@@ -293,7 +293,7 @@ namespace Weltetia.Charts.Business.Helpers
                                 {
                                     if (GetColumnIndex(table, seriesConfiguration, 0, iColumn - 1, 0, out ColumnIndex))
                                     {
-                                        hsAxisValue[iColumn - 1]._SeriesName = "'" + _sheetName + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
+                                        hsAxisValue[iColumn - 1]._SeriesName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
                                     }
                                 }
                             }
@@ -329,15 +329,15 @@ namespace Weltetia.Charts.Business.Helpers
                                             {
                                                 if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 1, out ColumnIndex))
                                                 {
-                                                    hsAxisValue[iColumn]._Category = "'" + _sheetName + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn]._Category = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                                 if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 0, out ColumnIndex))
                                                 {
-                                                    hsAxisValue[iColumn]._ColumnName = "'" + _sheetName + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn]._ColumnName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                                 if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 2, out ColumnIndex))
                                                 {
-                                                    hsAxisValue[iColumn]._ColumnNameZ = "'" + _sheetName + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn]._ColumnNameZ = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                             }
                                         }
@@ -347,12 +347,12 @@ namespace Weltetia.Charts.Business.Helpers
                                             {
                                                 if ((iColumn - 1) == 0)
                                                 {
-                                                    hsAxisValue[iColumn - 1]._Category = "'" + _sheetName + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn - 1]._Category = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                                 else
                                                 {
                                                     hsAxisValue[iColumn - 1]._Category = hsAxisValue[(iColumn - 1) - 1]._Category;                                                    
-                                                    hsAxisValue[iColumn - 1]._ColumnName = "'" + _sheetName + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn - 1]._ColumnName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                             }
                                         }
@@ -428,14 +428,12 @@ namespace Weltetia.Charts.Business.Helpers
                     
                 }
             }
-            catch (Exception ex)
+            finally
             {
-                byte[] Errors = System.Text.Encoding.UTF8.GetBytes(ex.Message.ToString());
-                finalStream.Write(Errors, 0, Errors.Length);
-            }            
-            if (loImage != null)
-            {
-                loImage.Dispose();
+                if (loImage != null)
+                {
+                    loImage.Dispose();
+                }
             }
             return finalStream;
         }
@@ -510,9 +508,8 @@ namespace Weltetia.Charts.Business.Helpers
             Workbook workbook = new Workbook();
             Sheets sheets = new Sheets();
 
-            sheetname = sheetname.Trim();
+            sheetname = RemoveInvalidChar(sheetname).Trim().Trim('\'');
             _sheetName = sheetname.Length > 0 ? sheetname : "Chart";
-            _sheetName = RemoveInvalidChar(_sheetName);
             if (_sheetName.Length > 27)
             {
                 _sheetName = _sheetName.Substring(0, 27) + "...";
@@ -527,7 +524,7 @@ namespace Weltetia.Charts.Business.Helpers
         }
         private static string RemoveInvalidChar(string sheetname)
         {
-            char[] illegalchars = { '<', '>', '*', '?', '"', '|', ':', '/','[',']' };
+            char[] illegalchars = { '<', '>', '*', '?', '"', '|', ':', '/','\\','[',']' };
             try 
 	        {	 
                 return String.Join("", sheetname.Split(illegalchars, StringSplitOptions.RemoveEmptyEntries));

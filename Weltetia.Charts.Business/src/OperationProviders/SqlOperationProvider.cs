@@ -185,7 +185,7 @@ namespace Weltetia.Charts.Business.OperationProviders
         {
             DateTime start = DateRangeHelper.GetStartDate(operation.Parameter.Value2, int.Parse(operation.Parameter.Value1));
             DateTime end = DateRangeHelper.GetEndDate(operation.Parameter.Value2, int.Parse(operation.Parameter.Value1));
-            return string.Format(" ({0} >= '{1}' and {0} <= '{2}') ", Provider.GetFormattedColumnName(operation.ColumnName), start, end);
+            return string.Format(" ({0} >= '{1:s}' and {0} <= '{2:s}') ", Provider.GetFormattedColumnName(operation.ColumnName), start, end);
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace Weltetia.Charts.Business.OperationProviders
         {
             DateTime start = DateRangeHelper.GetStartDate(operation.Parameter.Value2, int.Parse(operation.Parameter.Value1));
             DateTime end = DateRangeHelper.GetEndDate(operation.Parameter.Value2, int.Parse(operation.Parameter.Value1));
-            return string.Format(" ({0} >= '{1}' and {0} <= '{2}') ", Provider.GetFormattedColumnName(operation.ColumnName), start, end);
+            return string.Format(" ({0} >= '{1:s}' and {0} <= '{2:s}') ", Provider.GetFormattedColumnName(operation.ColumnName), start, end);
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace Weltetia.Charts.Business.OperationProviders
             DateTime start = DateTime.Now;
             DateTime end = DateTime.Now;
             DateRangeHelper.GetStartEndDateCurrentLast(operation.Parameter.Value2, int.Parse(operation.Parameter.Value1), out start, out end);
-            return string.Format(" ({0} >= '{1}' and {0} <= '{2}') ", Provider.GetFormattedColumnName(operation.ColumnName), start, end);
+            return string.Format(" ({0} >= '{1:s}' and {0} <= '{2:s}') ", Provider.GetFormattedColumnName(operation.ColumnName), start, end);
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace Weltetia.Charts.Business.OperationProviders
                     }
                     else
                     {
-                        sb.AppendFormat("({0} >= '{1}' AND {0} <= '{2}') or ", formattedColumnName, dateTimeValue.ToString(), endDateValue.ToString());
+                        sb.AppendFormat("({0} >= '{1}' AND {0} <= '{2}') or ", formattedColumnName, dateTimeValue.ToString("s"), endDateValue.ToString("s"));
                     }
                 }
 

@@ -986,7 +986,7 @@ namespace Weltetia.Charts.Business.Providers
                     }
 
                     Logs.LogManager.LogException(ex, "List Data Error", Configuration.WebPartId, "GetDataFromStorage1()");
-                    return data;
+                    throw;
                 }
             }
             finally
@@ -1179,7 +1179,7 @@ namespace Weltetia.Charts.Business.Providers
                     }
                 }
                 Logs.LogManager.LogException(ex, "List Data Error", Configuration.WebPartId, "GetDataFromStorage2()");
-                return data;
+                throw;
             }
             finally
             {

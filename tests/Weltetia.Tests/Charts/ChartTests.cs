@@ -130,6 +130,11 @@ namespace Weltetia.Tests.Charts
             string id = NewListChart(Tuple.Create("27\" screens", 12.5, DateTime.Today), Tuple.Create("R&D", 8.0, DateTime.Today));
 
             Assert.Equal(new[] { "27\" screens=12.5", "R&D=8" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
+
+            ProviderConfiguration provider = new ProviderConfigurationManager(true).Get(id, id);
+            provider.GroupBy = new GroupByOperation("Missing", null, GroupDatesPart.None, GroupDatesPart.None, null, new List<AggregateCase> { new AggregateCase { ColumnName = "Sales", DisplayName = "Total", Function = AggregateFunction.Sum } });
+            new ProviderConfigurationManager(true).Save(provider);
+            Assert.ThrowsAny<Exception>(() => ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null));
         }
 
         [Fact]
@@ -158,6 +163,10 @@ namespace Weltetia.Tests.Charts
             string id = NewChart(CsvBySum(new Operation(OperationType.Greater, "Sales", new Parameter("6", "Number"), "")), Chart("Region", "Sales"));
 
             Assert.Equal(new[] { "East=40", "North=7", "West=20" }, Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
+
+            id = NewChart(CsvBySum(new Operation(OperationType.Equal, "Region", new Parameter("[Me]", "Text"), "")), Chart("Region", "Sales"));
+            SPContext.Current = new SPContext(web, web.EnsureUser("i:0#.w|weltetia\\o'brien"));
+            Assert.Empty(Sets(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)));
         }
 
         [Fact]
@@ -168,6 +177,12 @@ namespace Weltetia.Tests.Charts
 
             Assert.Equal(new[] { "East=40", "North=7" }, consuming("[\"North\",\"East\"]"));
             Assert.Equal(new[] { "East=40", "North=7", "West=25" }, consuming("[]"));
+
+            var table = new System.Data.DataTable();
+            table.Columns.Add("Sales Region");
+            table.Rows.Add("North");
+            table.Rows.Add(DBNull.Value);
+            Assert.Single(table.Select(Weltetia.Charts.Business.Providers.Base.DataProviderBase.GetConsumerQuery("Sales Region", table, "")));
         }
 
         [Fact]
@@ -222,6 +237,12 @@ namespace Weltetia.Tests.Charts
             string xml = Uri.UnescapeDataString(answer.Substring(answer.IndexOf("xml:\"") + 5).TrimEnd('}', '"'));
 
             Assert.Equal(new[] { "Ink=30", "Pens=10" }, Sets(xml));
+
+            chart = Chart("Region", "Sales");
+            chart.Settings = "{\"chart\":{\"_clickurl\":\"http://example.org/{id}\",\"_isquerystringtoset\":\"1\",\"data\":null}}";
+            id = NewChart(CsvBySum(), chart);
+            string link = (string)XElement.Parse(ChartBuilder.GetXml(new ChartConfigurationManager(true).Get(id), false, "", "", null)).Element("set").Attribute("link");
+            Assert.StartsWith("http://example.org/{id}?LabelName=Region&LabelValue=East", Uri.UnescapeDataString(link));
         }
     }
 }

@@ -33,6 +33,9 @@ namespace Weltetia.Tests.Charts
         public void ExcelExportIsAValidWorkbookHoldingTheDataTheChartAndThePageLink(string chartType)
         {
             SPContext.Current = new SPContext(new SPSite("http://localhost:8080/").RootWeb);
+            string webPartId = "g_" + Guid.NewGuid().ToString("N");
+            using (var manager = SPContext.Current.Web.GetLimitedWebPartManager("/default.aspx", System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared))
+                manager.AddWebPart(new ChartTests.ChartPart { ID = webPartId, Title = "O'Brien \\ sales" }, "Main", 0);
             MemoryStream chartImage = CreateChartImage();
             DataTable data = new DataTable();
             data.Columns.Add("Region");
@@ -46,13 +49,14 @@ namespace Weltetia.Tests.Charts
 
             // ExportFormat is internal to the business assembly.
             MemoryStream xlsx = (MemoryStream)typeof(DataExporter).Assembly.GetType("Weltetia.Charts.Business.Helpers.ExportFormat", true).GetMethod("Export")
-                .Invoke(null, new object[] { "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", data, seriesConfiguration, chartImage, Guid.NewGuid().ToString(),
+                .Invoke(null, new object[] { "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", data, seriesConfiguration, chartImage, webPartId,
                     "Sales Page", "/default.aspx", string.Empty, chartType, "Sales", "by region", "Region", "Amount", true, false });
 
             using (SpreadsheetDocument document = SpreadsheetDocument.Open(new MemoryStream(xlsx.ToArray()), false))
             {
                 foreach (FileFormatVersions version in new[] { FileFormatVersions.Office2007, FileFormatVersions.Office2019 })
                     Assert.Empty(new OpenXmlValidator(version).Validate(document).Select(error => error.Description));
+                Assert.Equal("O'Brien  sales", document.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single().Name.Value);
                 WorksheetPart worksheetPart = document.WorkbookPart.WorksheetParts.Single();
                 uint[] rows = worksheetPart.Worksheet.Descendants<Row>().Select(row => row.RowIndex.Value).ToArray();
                 Assert.Equal(rows.OrderBy(row => row).Distinct(), rows);
@@ -64,7 +68,7 @@ namespace Weltetia.Tests.Charts
                 if (chartType == "spline")
                     Assert.Equal(chartImage.ToArray(), ReadAll(worksheetPart.DrawingsPart.ImageParts.Single()));
                 else
-                    Assert.Single(worksheetPart.DrawingsPart.ChartParts);
+                    Assert.All(worksheetPart.DrawingsPart.ChartParts.Single().ChartSpace.Descendants<DocumentFormat.OpenXml.Drawing.Charts.Formula>(), formula => Assert.StartsWith("'O''Brien  sales'!", formula.Text));
             }
         }
 

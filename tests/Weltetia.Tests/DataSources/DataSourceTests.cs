@@ -144,6 +144,9 @@ namespace Weltetia.Tests.DataSources
             DataTable table = DataSourceFactory.GetDataSource(configuration).GetData(null);
             Assert.Equal(new List<double> { 80 }, Amounts(table));
             Assert.Equal(new[] { "ID", "Region", "Amount" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).OrderBy(n => n == "ID" ? 0 : 1).ToArray());
+
+            configuration.GroupOperation = new GroupByOperations { GroupByColumns = { new GroupColumn("Missing") }, GroupValues = { new GroupByValue("Amount", "Amount", GroupByFunctions.Sum) } };
+            Assert.ThrowsAny<Exception>(() => DataSourceFactory.GetDataSource(configuration).GetData(null));
         }
 
         [Fact]

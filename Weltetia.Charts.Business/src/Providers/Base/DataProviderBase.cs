@@ -414,7 +414,7 @@ namespace Weltetia.Charts.Business.Providers.Base
             {
                 if (String.IsNullOrEmpty(value))
                 {
-                    sb.AppendFormat("({0} IS NULL)", columnName);
+                    sb.AppendFormat("([{0}] IS NULL)", columnName);
                 }
                 else {
                     // Number fields.
@@ -427,7 +427,7 @@ namespace Weltetia.Charts.Business.Providers.Base
                 {
 
                     // Date fields.
-                    sb.AppendFormat("([{0}] = '' OR {0} IS NULL)", columnName);
+                    sb.AppendFormat("([{0}] = '' OR [{0}] IS NULL)", columnName);
                 }
                 else {
 
@@ -438,7 +438,7 @@ namespace Weltetia.Charts.Business.Providers.Base
             else if (String.IsNullOrEmpty(value))
             {
                 // Text Fields
-                sb.AppendFormat("([{0}] = '' OR {0} IS NULL)", columnName);
+                sb.AppendFormat("([{0}] = '' OR [{0}] IS NULL)", columnName);
             }
             else
             {

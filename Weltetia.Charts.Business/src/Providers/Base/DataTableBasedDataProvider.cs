@@ -250,11 +250,13 @@ namespace Weltetia.Charts.Business.Providers.Base
                         //Handling lookup columns
                         parameter.Value1 = GetUserName();
                         value = parameter.Value1.XmlDecode();
+                        value = value.Replace("'", "''");
                         value = value.Replace("&apos;", "''");
                         value = string.Format("'{0}'", value);
 
                         string valueWithDomain = GetUserNameWithDomain().XmlDecode();
                         valueWithDomain = valueWithDomain.XmlDecode();
+                        valueWithDomain = valueWithDomain.Replace("'", "''");
                         valueWithDomain = valueWithDomain.Replace("&apos;", "''");
                         valueWithDomain = string.Format("'{0}'", valueWithDomain);
 
@@ -359,6 +361,8 @@ namespace Weltetia.Charts.Business.Providers.Base
                     }
                     dataTable = data.Select(query).CopyToDataTableWithColumnCaption(columnsToSelect);
                 }
+                if (dataTable.Columns.Count == 0)
+                    dataTable = data.Clone();
 
                 if (Configuration.FilterOperations.Count() > 0 && Configuration.FilterOperations[0].AddEmptyRecords)
                 {
