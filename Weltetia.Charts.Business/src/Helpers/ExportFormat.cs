@@ -134,6 +134,8 @@ namespace Weltetia.Charts.Business.Helpers
                     WorkbookPart wbPart = hsSpreadsheeDocument.AddWorkbookPart();
                     _WebPartTitle = SharePointUtils.GetWebPartTitle(_PageURL, _WebPartId);
                     CreateWorkbookPart(wbPart, _WebPartTitle);
+                    // The sheet as chart formulas quote it: an apostrophe in its name is doubled.
+                    string sheetReference = "'" + _sheetName.Replace("'", "''") + "'!$";
                     //**DocumentFormat.OpenXml.Packaging.WorkbookPart --Ends
 
                     //**DocumentFormat.OpenXml.Packaging.WorkbookStylesPart --Starts
@@ -285,7 +287,7 @@ namespace Weltetia.Charts.Business.Helpers
                                     {                                       
                                         if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 0, out ColumnIndex))
                                         {
-                                            hsAxisValue[iColumn]._SeriesName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
+                                            hsAxisValue[iColumn]._SeriesName = sheetReference + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
                                         }
                                     }
                                 }
@@ -293,7 +295,7 @@ namespace Weltetia.Charts.Business.Helpers
                                 {
                                     if (GetColumnIndex(table, seriesConfiguration, 0, iColumn - 1, 0, out ColumnIndex))
                                     {
-                                        hsAxisValue[iColumn - 1]._SeriesName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
+                                        hsAxisValue[iColumn - 1]._SeriesName = sheetReference + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow;
                                     }
                                 }
                             }
@@ -329,15 +331,15 @@ namespace Weltetia.Charts.Business.Helpers
                                             {
                                                 if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 1, out ColumnIndex))
                                                 {
-                                                    hsAxisValue[iColumn]._Category = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn]._Category = sheetReference + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                                 if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 0, out ColumnIndex))
                                                 {
-                                                    hsAxisValue[iColumn]._ColumnName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn]._ColumnName = sheetReference + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                                 if (GetColumnIndex(table, seriesConfiguration, 0, iColumn, 2, out ColumnIndex))
                                                 {
-                                                    hsAxisValue[iColumn]._ColumnNameZ = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn]._ColumnNameZ = sheetReference + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                             }
                                         }
@@ -347,12 +349,12 @@ namespace Weltetia.Charts.Business.Helpers
                                             {
                                                 if ((iColumn - 1) == 0)
                                                 {
-                                                    hsAxisValue[iColumn - 1]._Category = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn - 1]._Category = sheetReference + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                                 else
                                                 {
                                                     hsAxisValue[iColumn - 1]._Category = hsAxisValue[(iColumn - 1) - 1]._Category;                                                    
-                                                    hsAxisValue[iColumn - 1]._ColumnName = "'" + _sheetName.Replace("'", "''") + "'!$" + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
+                                                    hsAxisValue[iColumn - 1]._ColumnName = sheetReference + NumberToColumnName(ColumnIndex + 1) + "$" + dataRow.ToString() + ":$" + NumberToColumnName(ColumnIndex + 1) + "$" + (dataRow + table.Rows.Count - 1).ToString();
                                                 }
                                             }
                                         }
